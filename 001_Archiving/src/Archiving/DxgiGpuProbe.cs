@@ -1,0 +1,229 @@
+using System.Buffers.Binary;
+using System.Runtime.InteropServices;
+using Jalrinix.Core;
+
+namespace Archiving;
+
+internal sealed class DxgiGpuProbe : ICatalog
+{
+    private const uint SoftwareAdapterFlag = 2;
+    private const int MaxDevices = 1024;
+    private const int DxgiErrorNotFound = unchecked((int)0x887a0002);
+    private const int HipErrorNoDevice = 100;
+
+    public IReadOnlyList<GpuAdapterInfo> GetEntries()
+    {
+        if (!OperatingSystem.IsWindows()) return Array.Empty<GpuAdapterInfo>();
+        var iid = new Guid("770aae78-f26f-4dba-a829-253c83d1b387");
+        nint factory = 0;
+        try
+        {
+            Marshal.ThrowExceptionForHR(CreateDxgiFactory1(ref iid, out factory));
+            if (factory == 0) throw new InvalidOperationException(CultureHelper.Localize("Factory DXGI non creata.", "DXGI factory was not created."));
+            // Slot indexes count pointer-sized entries in the COM vtable, so slot 12 is read at
+            // byte offset 96 on a 64-bit process.
+            var enumAdapters = GetVirtualMethod<EnumAdaptersProc>(factory, 12);
+            var result = new List<GpuAdapterInfo>();
+            // MaxDevices caps the loop; running past it without a not-found result ends with the
+            // exception below instead of looping without end.
+            for (uint i = 0; i < MaxDevices; i++)
+            {
+                nint adapter = 0;
+                try
+                {
+                    var hr = enumAdapters(factory, i, out adapter);
+                    // The not-found HRESULT is the normal end of enumeration, so the adapters
+                    // collected so far are returned.
+                    if (hr == DxgiErrorNotFound) return result;
+                    Marshal.ThrowExceptionForHR(hr);
+                    if (adapter == 0) throw new InvalidOperationException(CultureHelper.Localize("Adapter DXGI non creato.", "DXGI adapter was not created."));
+                    var getDesc = GetVirtualMethod<GetAdapterDescProc>(adapter, 10);
+                    Marshal.ThrowExceptionForHR(getDesc(adapter, out var desc));
+                    // The description is a fixed 128-character field, so trailing NULs are trimmed
+                    // from the marshalled string.
+                    var name = desc.Description?.TrimEnd('\0') ?? CultureHelper.Localize("GPU senza nome", "Unnamed GPU");
+                    // The signed high part is reinterpreted as uint so that FormatLuid prints it
+                    // as eight hex digits without a sign.
+                    result.Add(new GpuAdapterInfo(FormatLuid(desc.Luid.LowPart, (uint)desc.Luid.HighPart), name, GetVendorName(desc.VendorId), desc.VendorId, desc.DeviceId, (ulong)desc.DedicatedVideoMemory, (ulong)desc.SharedSystemMemory, (desc.Flags & SoftwareAdapterFlag) != 0));
+                }
+                finally { if (adapter != 0) Marshal.Release(adapter); }
+            }
+            throw new InvalidOperationException(CultureHelper.Localize("Enumerazione adapter DXGI non terminata.", "DXGI adapter enumeration did not terminate."));
+        }
+        finally { if (factory != 0) Marshal.Release(factory); }
+    }
+
+    public GpuProbeResult GetHeader()
+    {
+        if (!OperatingSystem.IsWindows()) return EmptyResult(GpuProbeStatus.UnsupportedPlatform, null, CultureHelper.Localize("ROCm AMD richiede Windows.", "AMD ROCm on Windows requires Windows."));
+        NativeLibraryHandle library = new();
+        int? runtimeVersion = null;
+        try
+        {
+            // Only System32 is searched for the HIP runtime; if it is not found there, the result
+            // is DriverMissing rather than an exception.
+            if (!NativeLibrary.TryLoad("amdhip64.dll", typeof(DxgiGpuProbe).Assembly, DllImportSearchPath.System32, out library.Handle)) return EmptyResult(GpuProbeStatus.DriverMissing, null, CultureHelper.Localize("ROCm/HIP AMD non disponibile: amdhip64.dll non trovato.", "AMD ROCm/HIP is unavailable: amdhip64.dll was not found."));
+            var setup = GetExport<SetupProc>("hipGetDeviceCount", ref library);
+            var getRuntimeVersion = GetExport<GetCountProc>("hipRuntimeGetVersion", ref library);
+            var getCount = GetExport<CountProc>("hipGetDevice", ref library);
+            var getDevice = GetExport<GetOutputProc>("hipGetDeviceProperties", ref library);
+            var getName = GetExport<GetNameProc>("hipDeviceGetName", ref library);
+            SecondaryVTable table;
+            table.Query = GetExport<QueryProc>("hipDeviceGetAttribute", ref library);
+            var getTotalMemory = GetExport<GetMemoryProc>("hipDeviceTotalMem", ref library);
+            // This export is optional: if it is absent, pci stays null and each device is reported
+            // without a bus id.
+            var pci = NativeLibrary.TryGetExport(library.Handle, "hipDeviceGetPCIBusId", out var pciExport) ? Marshal.GetDelegateForFunctionPointer<GetDriverInfoProc>(pciExport) : null;
+
+            // The runtime version is kept only when the call succeeds and yields a positive value;
+            // otherwise it stays null in every result.
+            if (getRuntimeVersion(out var version) == 0 && version > 0) runtimeVersion = version;
+            var hr = setup(0);
+            // This result code is reported as NoDevices, not Failed, and the version read above is
+            // kept.
+            if (hr == HipErrorNoDevice) return EmptyResult(GpuProbeStatus.NoDevices, runtimeVersion, CultureHelper.Localize("ROCm non segnala dispositivi.", "ROCm reports no devices."));
+            Check(hr, "hipGetDeviceCount");
+            Check(getCount(out var count), "hipGetDevice");
+            // A count outside 0..MaxDevices is rejected before it can drive the loop.
+            if (count < 0 || count > MaxDevices) throw new InvalidOperationException(CultureHelper.Localize("ROCm ha riportato un conteggio dispositivi non valido.", "ROCm returned an invalid device count."));
+            if (count == 0) return EmptyResult(GpuProbeStatus.NoDevices, runtimeVersion, CultureHelper.Localize("ROCm non segnala dispositivi.", "ROCm reports no devices."));
+            var devices = new List<GpuOutput>();
+            var warnings = new List<string>();
+            OutputHandle handle = default;
+            for (var device = 0; device < count; device++)
+            {
+                // Each device has its own try, so a failure on one device becomes a warning and
+                // the remaining devices are still read.
+                try
+                {
+                    Check(getDevice(out handle.Value, device), "hipGetDeviceProperties");
+                    var nameBuffer = new byte[256];
+                    Check(getName(nameBuffer, nameBuffer.Length, handle.Value), "hipDeviceGetName");
+                    // If the 256-byte buffer holds no NUL terminator, the whole buffer is decoded.
+                    var index = Array.IndexOf(nameBuffer, (byte)0);
+                    var deviceName = System.Text.Encoding.UTF8.GetString(nameBuffer, 0, index < 0 ? nameBuffer.Length : index);
+                    var totalGlobalMemBytes = GetAttribute(75, ref table, ref handle);
+                    var multiProcessorCount = GetAttribute(76, ref table, ref handle);
+                    var gcnArch = GetAttribute(16, ref table, ref handle);
+                    var isIntegrated = GetAttribute(20, ref table, ref handle);
+                    Check(getTotalMemory(out var totalMemory, handle.Value), "hipDeviceTotalMem");
+                    string? pciBusId = null;
+                    if (pci is not null)
+                    {
+                        var idBuffer = new byte[8];
+                        // A successful call that leaves all eight bytes at zero is treated as
+                        // giving no bus id.
+                        if (pci(idBuffer, out var pciLength, handle.Value) == 0 && idBuffer.Any(static value => value != 0))
+                        {
+                            pciBusId = FormatLuid(BinaryPrimitives.ReadUInt32LittleEndian(idBuffer), BinaryPrimitives.ReadUInt32LittleEndian(idBuffer.AsSpan(4)));
+                        }
+                    }
+                    devices.Add(new GpuOutput(device, deviceName, pciBusId, totalGlobalMemBytes, multiProcessorCount, (ulong)totalMemory, gcnArch, isIntegrated == 2));
+                }
+                catch (Exception exception) when (exception is not OutOfMemoryException)
+                {
+                    warnings.Add(CultureHelper.Localize($"Proprietà device AMD {device} non lette: {exception.Message}", $"AMD device property {device} could not be read: {exception.Message}"));
+                }
+            }
+            // The status is Succeeded when at least one device was read, even if others failed;
+            // warnings are joined with spaces, or null when there are none.
+            return new GpuProbeResult(devices.Count > 0 ? GpuProbeStatus.Succeeded : GpuProbeStatus.Failed, runtimeVersion, Array.AsReadOnly(devices.ToArray()), warnings.Count == 0 ? null : string.Join(" ", warnings));
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { return EmptyResult(GpuProbeStatus.Failed, runtimeVersion, exception.Message); }
+        finally { if (library.Handle != 0) NativeLibrary.Free(library.Handle); }
+    }
+
+    private static GpuProbeResult EmptyResult(GpuProbeStatus status, int? runtimeVersion, string message) => new(status, runtimeVersion, Array.AsReadOnly(Array.Empty<GpuOutput>()), message);
+    private static void Check(int result, string function) { if (result != 0) throw new InvalidOperationException(CultureHelper.Localize($"{function} fallito ({result}).", $"{function} failed ({result}).")); }
+    /// <summary>
+    /// The high part comes first; for example high 0x1 and low 0x2A give "000000010000002a".
+    /// </summary>
+    private static string FormatLuid(uint lowPart, uint highPart) => $"{highPart:x8}{lowPart:x8}";
+    private static string GetVendorName(uint vendorId)
+        => vendorId switch { 0x10de => "NVIDIA", 0x1002 or 0x1022 => "AMD", 0x8086 => "Intel", 0x1414 => Resources.StringTable.GetString522(), 0x106b => Resources.StringTable.GetString523(), _ => $"VEN_{vendorId:x4}" };
+    /// <summary>
+    /// The first read gets the vtable pointer from the object and the second reads the function
+    /// pointer at slot * pointer size; checked makes a huge slot throw instead of wrapping.
+    /// </summary>
+    private static T GetVirtualMethod<T>(nint instance, int slot) where T : Delegate => Marshal.GetDelegateForFunctionPointer<T>(Marshal.ReadIntPtr(Marshal.ReadIntPtr(instance), checked(slot * nint.Size)));
+    private static T GetExport<T>(string name, ref NativeLibraryHandle library) where T : Delegate => Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(library.Handle, name));
+
+    [DllImport("dxgi.dll", EntryPoint = "CreateDXGIFactory1", ExactSpelling = true)]
+    [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+    private static extern int CreateDxgiFactory1(ref Guid riid, out nint factory);
+
+    /// <summary>
+    /// Any nonzero result from the attribute query throws, and the caller's per-device catch turns
+    /// it into a warning.
+    /// </summary>
+    private static int GetAttribute(int attribute, ref SecondaryVTable table, ref OutputHandle device)
+    {
+        Check(table.Query(out var value, attribute, device.Value), "hipDeviceGetAttribute");
+        return value;
+    }
+
+    private struct AdapterLuid
+    {
+        public uint LowPart;
+        public int HighPart;
+    }
+
+    /// <summary>
+    /// The field order and the 128-character inline string must match the native layout, because
+    /// the description is marshalled by value.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct AdapterDescription
+    {
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
+        public string? Description;
+        public uint VendorId;
+        public uint DeviceId;
+        public uint SubSystemId;
+        public uint Revision;
+        public nuint DedicatedVideoMemory;
+        public nuint DedicatedSystemMemory;
+        public nuint SharedSystemMemory;
+        public AdapterLuid Luid;
+        public uint Flags;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct NativeLibraryHandle
+    {
+        public nint Handle;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct SecondaryVTable
+    {
+        public QueryProc Query;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct OutputHandle
+    {
+        public int Value;
+    }
+
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int EnumAdaptersProc(nint p0, uint p1, out nint p2);
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int GetAdapterDescProc(nint p0, out AdapterDescription p1);
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int SetupProc(uint p0);
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int GetCountProc(out int p0);
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int CountProc(out int p0);
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int GetOutputProc(out int p0, int p1);
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int GetNameProc([Out] byte[] p0, int p1, int p2);
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int QueryProc(out int p0, int p1, int p2);
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int GetMemoryProc(out nuint p0, int p1);
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate int GetDriverInfoProc([Out] byte[] p0, out uint p1, int p2);
+}

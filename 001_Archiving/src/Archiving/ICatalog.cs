@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace Archiving
+{
+    /// <summary>
+    /// The returned list is read-only through this interface, so callers cannot add or remove
+    /// entries.
+    /// </summary>
+    internal interface ICatalog
+    {
+        IReadOnlyList<GpuAdapterInfo> GetEntries();
+
+        CatalogHeader GetHeader();
+    }
+}

@@ -1,0 +1,308 @@
+using App.Compressor;
+using App.Text;
+
+namespace ArchiveBrowser;
+
+/// <summary>
+/// Main Form — async action orchestration, UI tasks, and file-system operation wrappers.
+/// </summary>
+internal sealed partial class MainForm2 : Form
+{
+    /// <summary>
+    /// A job that builds an archive on a worker thread, then reports the size ratio, block reuse
+    /// and elapsed time, and reloads the result.
+    /// </summary>
+    private sealed class ArchiveFileJob
+    {
+        public string ArchivePath3;
+        public string[] InputFiles;
+        public Jalrinix.Core.CompressionProfile Profile;
+        public string OutputPath;
+        public MainForm2 OwnerForm;
+
+        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        {
+            // ConfigureAwait(true) brings the continuation back to the UI thread, which the form
+            // field updates that follow rely on.
+            Jalrinix.Core.ArchiveStatistics ah = await Task.Run(new ArchiveFileWorker()
+            {
+                Job = this,
+
+                Progress = ag,
+            }.Execute)
+                .ConfigureAwait(true);
+
+            // The new archive is registered with archiveSource before it is reloaded, so the later
+            // load can find the output path it was written to.
+            OwnerForm.archiveSource.A(ArchivePath3, OutputPath);
+            // A ratio is formed only when the original size is positive; zero or negative
+            // originals take the fixed text instead, which avoids dividing by zero. For 1000 bytes
+            // packed into 250, the ratio is 25.
+            string ai = 0 >= ah.OriginalBytes ? StringCache.ax() : Localizer.A($"{StringCache.CachedString479()}" + (100.0 * ah.ArchiveBytes / ah.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.hE()}", $"{StringCache.CachedString479()}" + (100.0 * ah.ArchiveBytes / ah.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.he()}");
+            MainForm2 aj = OwnerForm;
+            aj.currentDirectory = Localizer.A($"{StringCache.hF()}" + Path.GetFileName(ArchivePath3) + $"{StringCache.CachedString479()}" + Palette.A(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.A(ah.ArchiveBytes) + ai, $"{StringCache.hG()}" + Path.GetFileName(ArchivePath3) + $"{StringCache.CachedString479()}" + Palette.A(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.A(ah.ArchiveBytes) + ai);
+            OwnerForm.archiveSession?.AppendLog(OwnerForm.currentDirectory);
+            OwnerForm.archiveSession?.AppendLog(Localizer.A(ah.Files.ToString(StringCache.BT()) + $"{StringCache.hC()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hg()}" + Palette.A(ah.ReusedBytes) + $"{StringCache.hH()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}", ah.Files.ToString(StringCache.BT()) + $"{StringCache.hD()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hI()}" + Palette.A(ah.ReusedBytes) + $"{StringCache.hi()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}"));
+
+            // The archive is reopened only after the statistics are logged, so the view shows the
+            // file that was just written.
+            await OwnerForm.LoadArchiveAsync(ArchivePath3)
+                .ConfigureAwait(true);
+        }
+    }
+
+    private sealed class ArchiveFileWorker
+    {
+        public IProgress<ArchiveProgress> Progress;
+        public ArchiveFileJob Job;
+
+        internal Jalrinix.Core.ArchiveStatistics Execute() => ArchiveOpener.A(Job.ArchivePath3, Job.InputFiles, Job.Profile, Progress, Job.OutputPath, Job.OwnerForm.OperationCancellationToken);
+    }
+
+    private sealed class AddFileJob
+    {
+        public MainForm2 Form;
+        public string FilePath;
+        public string Password;
+        public string EntryPath;
+
+        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        {
+            await Task.Run(new AddFileWorker()
+            {
+                Job = this,
+
+                Progress = ag,
+            }.Run)
+                .ConfigureAwait(true);
+
+            Form.currentDirectory = Localizer.A($"{StringCache.hJ()}" + Path.GetFileName(FilePath) + $"{StringCache.hj()}", $"{StringCache.hK()}" + Path.GetFileName(FilePath) + $"{StringCache.hk()}");
+            Form.archiveSession?.AppendLog(Localizer.A($"{StringCache.hL()}", $"{StringCache.hl()}") + EntryPath);
+        }
+    }
+
+    private sealed class AddFileWorker
+    {
+        public IProgress<ArchiveProgress> Progress;
+        public AddFileJob Job;
+
+        internal void Run()
+        {
+            // The token is checked before the archive is opened, so a job cancelled while queued
+            // does no file work.
+            Job.Form.OperationCancellationToken.ThrowIfCancellationRequested();
+            using ArchiveHandle ag = ArchiveOpener.A(Job.FilePath, Job.Password);
+            // The numeric argument is passed as-is to the handle together with the shared
+            // cancellation token.
+            ag.A(Job.EntryPath, 107374182400, Progress, Job.Form.OperationCancellationToken);
+        }
+    }
+
+    private sealed class EntryContext
+    {
+        public string FilePath;
+        public string OutputDir;
+        public string Password;
+        public MainForm2 Form;
+
+        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        {
+            await Task.Run(new ExtractFileWorker()
+            {
+                Job = this,
+
+                Progress = ag,
+            }.Run)
+                .ConfigureAwait(true);
+
+            Form.currentDirectory = Localizer.A($"{StringCache.hJ()}" + Path.GetFileName(FilePath) + $"{StringCache.hj()}", $"{StringCache.hK()}" + Path.GetFileName(FilePath) + $"{StringCache.hk()}");
+            Form.archiveSession?.AppendLog(Localizer.A($"{StringCache.hL()}", $"{StringCache.hl()}") + OutputDir);
+        }
+    }
+
+    private sealed class ExtractFileWorker
+    {
+        public IProgress<ArchiveProgress> Progress;
+        public EntryContext Job;
+
+        internal void Run() => ArchiveExtractor.ExtractArchive(Job.FilePath, Job.OutputDir, Progress, Job.Password, Job.Form.OperationCancellationToken);
+    }
+
+    private sealed class AddDirectoryJob
+    {
+        public MainForm2 Form;
+        public string DirectoryPath;
+        public string Password;
+
+        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        {
+            await Task.Run(new AddDirectoryWorker()
+            {
+                Job = this,
+
+                Progress = ag,
+            }.Run)
+                .ConfigureAwait(true);
+
+            Form.currentDirectory = Localizer.A($"{StringCache.hM()}" + Path.GetFileName(DirectoryPath), $"{StringCache.hm()}" + Path.GetFileName(DirectoryPath));
+            Form.archiveSession?.AppendLog(Localizer.A($"{StringCache.hN()}", $"{StringCache.hn()}"));
+        }
+    }
+
+    private sealed class AddDirectoryWorker
+    {
+        public IProgress<ArchiveProgress> Progress;
+        public AddDirectoryJob Job;
+
+        internal void Run()
+        {
+            // The token is checked before opening, as in the file add.
+            Job.Form.OperationCancellationToken.ThrowIfCancellationRequested();
+            using ArchiveHandle ag = ArchiveOpener.A(Job.DirectoryPath, Job.Password);
+            ag.A(107374182400, Progress, Job.Form.OperationCancellationToken);
+        }
+    }
+
+    /// <summary>
+    /// A job that extracts the selected archives in turn to a place chosen by Launch.
+    /// </summary>
+    private sealed class ExtractSelectedJob
+    {
+        public MainForm2 Form;
+        public string[] FilePaths;
+        public Jalrinix.Desktop.LaunchAction Launch;
+        public string DestinationDir;
+        public Func<long[]> CachedSizes;
+
+        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        {
+            // The sizes are fetched once on a worker thread, and the delegate is kept in
+            // CachedSizes so a rerun of this job reuses it instead of building a new one. The
+            // array is indexed in step with FilePaths, so it must have one entry per path.
+            long[] ah = await Task.Run(CachedSizes ??= new Func<long[]>(GetSizes))
+                .ConfigureAwait(true);
+
+            long ai = MainForm2.SumSizes(ah);
+            long aj = 0;
+
+            for (int ak = 0; ak < FilePaths.Length; ak++)
+            {
+                ExtractSelectedFileWorker al = new ExtractSelectedFileWorker();
+                al.Job = this;
+
+                // Cancellation is checked before each archive, so a cancel between archives stops
+                // the loop before the next one is opened and logged.
+                Form.OperationCancellationToken.ThrowIfCancellationRequested();
+                al.SourcePath = FilePaths[ak];
+                // ExtractHere writes beside the archive, ExtractTo writes to a fresh path named
+                // after the archive inside DestinationDir, and any other action falls back to a
+                // free path derived from the archive path itself.
+                al.OutputPath = Launch switch
+                {
+                    Jalrinix.Desktop.LaunchAction.ExtractHere => Path.GetDirectoryName(Path.GetFullPath(al.SourcePath)),
+                    Jalrinix.Desktop.LaunchAction.ExtractTo => MainForm2.GetUniquePath(Path.Combine(DestinationDir, MainForm2.GetArchiveDisplayName(al.SourcePath))),
+                    _ => ArchiveExtractor.GetUniquePath(al.SourcePath),
+                };
+
+                // The reporter gets the offset of the finished archives, the grand total and this
+                // archive's own size, so progress stays on one scale across the whole batch.
+                al.Reporter = new FileProgress(ag, aj, ai, ah[ak], Jalrinix.Core.ArchiveOperationPhase.Extracting, Path.GetFileName(al.SourcePath));
+                Form.archiveSession?.AppendLog(Localizer.A($"{StringCache.hO()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al.SourcePath), $"{StringCache.hP()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al.SourcePath)));
+                Form.archiveSession?.AppendLog(Localizer.A($"{StringCache.hL()}", $"{StringCache.hl()}") + al.OutputPath);
+
+                await Task.Run(new Action(al.Run))
+                    .ConfigureAwait(true);
+
+                // The running offset grows only after an archive finishes, so each FileProgress
+                // starts where the previous archives ended; checked arithmetic throws instead of
+                // wrapping if the summed sizes overflow a long. With sizes 300 and 700, the second
+                // archive reports from offset 300 against a total of 1000.
+                aj = checked(aj + ah[ak]);
+            }
+
+            // The final report sets done equal to total with the Completed phase, so the bar fills
+            // even when the summed sizes are zero.
+            ag.Report(new ArchiveProgress(ai, ai, Jalrinix.Core.ArchiveOperationPhase.Completed, null, 0, 0));
+            // The status text uses the count form for zero or several archives and the single form
+            // only for exactly one.
+            Form.currentDirectory = FilePaths.Length != 1 ? Localizer.A(FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hp()}", FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hQ()}") : Localizer.A($"{StringCache.hq()}", $"{StringCache.hR()}");
+        }
+
+        internal long[] GetSizes() => Form.GetEntrySizes(FilePaths);
+    }
+
+    private sealed class ExtractSelectedFileWorker
+    {
+        public string SourcePath;
+        public string OutputPath;
+        public FileProgress Reporter;
+        public ExtractSelectedJob Job;
+
+        internal void Run()
+        {
+            Job.Form.OperationCancellationToken.ThrowIfCancellationRequested();
+            // ExtractHere opens the archive through a handle with the password from archiveSource;
+            // the other actions go through ArchiveExtractor with the same password.
+            if (Job.Launch == Jalrinix.Desktop.LaunchAction.ExtractHere)
+            {
+                using ArchiveHandle ag = ArchiveOpener.A(SourcePath, Job.Form.archiveSource.A(SourcePath));
+                ag.A(OutputPath, 107374182400, Reporter, Job.Form.OperationCancellationToken);
+            }
+            else
+            {
+                ArchiveExtractor.ExtractArchive(SourcePath, OutputPath, Reporter, Job.Form.archiveSource.A(SourcePath), Job.Form.OperationCancellationToken);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A job that extracts each archive beside itself, one after another, with progress summed
+    /// across all of them.
+    /// </summary>
+    private sealed class ExtractionJobs
+    {
+        public MainForm2 Form;
+        public string[] FilePaths;
+        public Func<long[]> SizeProvider;
+
+        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        {
+            long[] ah = await Task.Run(SizeProvider ??= new Func<long[]>(GetSizes))
+                .ConfigureAwait(true);
+
+            long ai = MainForm2.SumSizes(ah);
+            long aj = 0;
+            for (int ak = 0; ak < FilePaths.Length; ak++)
+            {
+                Form.OperationCancellationToken.ThrowIfCancellationRequested();
+                string al = FilePaths[ak];
+                FileProgress am = new FileProgress(ag, aj, ai, ah[ak], Jalrinix.Core.ArchiveOperationPhase.Extracting, Path.GetFileName(al));
+                Form.archiveSession?.AppendLog(Localizer.A($"{StringCache.hO()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al), $"{StringCache.hP()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al)));
+                Form.archiveSession?.AppendLog(Localizer.A($"{StringCache.hL()}", $"{StringCache.hl()}") + al);
+
+                await Task.Run(delegate
+                {
+                    Form.OperationCancellationToken.ThrowIfCancellationRequested();
+                    using ArchiveHandle an = ArchiveOpener.A(al, Form.archiveSource.A(al));
+                    // A path with no directory part falls back to the current directory, so the
+                    // output folder is never null.
+                    string ao = Path.GetDirectoryName(Path.GetFullPath(al)) ?? Directory.GetCurrentDirectory();
+                    an.A(ao, 107374182400, am, Form.OperationCancellationToken);
+                })
+                    .ConfigureAwait(true);
+
+                checked
+                {
+                    // Same overflow rule as in the selected-extraction job: the offset advances
+                    // only after the archive completes.
+                    aj += ah[ak];
+                }
+            }
+
+            ag.Report(new ArchiveProgress(ai, ai, Jalrinix.Core.ArchiveOperationPhase.Completed, null, 0, 0));
+            Form.currentDirectory = FilePaths.Length != 1 ? Localizer.A(FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hp()}", FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hQ()}") : Localizer.A($"{StringCache.hq()}", $"{StringCache.hR()}");
+        }
+
+        internal long[] GetSizes() => Form.GetEntrySizes(FilePaths);
+    }
+}

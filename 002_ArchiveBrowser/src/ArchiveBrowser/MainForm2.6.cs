@@ -1,0 +1,301 @@
+using System;
+using System.Collections.Specialized;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using App.Compressor;
+using App.Text;
+using Jalrinix.Desktop;
+
+namespace ArchiveBrowser;
+
+internal sealed partial class MainForm2 : Form
+{
+    private async Task GoBackAsync()
+    {
+        if (hasOpenArchive || isBusy || folderHistory.Count == 0)
+        {
+            return;
+        }
+        ArchiveLocation location = folderHistory.Pop();
+        // The flag stays set while this step is replayed, and the finally block clears it even
+        // when loading fails, so back-navigation never stays paused.
+        isHistoryPaused = true;
+        try
+        {
+            if (location.Archive != null)
+            {
+                await RenameEntryAsync(location.Archive);
+                NavigateTo(location.Folder);
+            }
+            else
+            {
+                await LoadDirectoryAsync(location.Directory ?? StringCache.ax());
+            }
+        }
+        finally
+        {
+            isHistoryPaused = false;
+            UpdateButtonStates();
+        }
+    }
+
+    private async Task GoUpAsync()
+    {
+        if (hasOpenArchive || isBusy)
+        {
+            return;
+        }
+        if (archivePath != null)
+        {
+            if (currentDirectory2.Length > 0)
+            {
+                PushHistory();
+                // Dropping the last segment gives the parent. For example, "a/b/c" becomes "a/b",
+                // and "a" with no slash goes to the archive root.
+                int num = currentDirectory2.LastIndexOf('/');
+                NavigateTo((num < 0) ? StringCache.ax() : currentDirectory2[..num]);
+            }
+            else
+            {
+                // At the archive root, going up leaves the archive and lists the directory that
+                // contains it.
+                await LoadDirectoryAsync(Path.GetDirectoryName(archivePath));
+            }
+        }
+        else if (!string.IsNullOrEmpty(currentFolder))
+        {
+            // The trailing separator is trimmed first. Otherwise GetDirectoryName of "C:\x\y\"
+            // would return "C:\x\y" instead of "C:\x".
+            await LoadDirectoryAsync(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(currentFolder)) ?? StringCache.ax());
+        }
+    }
+
+    private async void HandleMouseClickAsync(object sender, MouseEventArgs e)
+    {
+        // A left click counts as a drag only once the pointer leaves a DragSize rectangle centred
+        // on the recorded press point. For example, a 4x4 drag size at (100,50) ignores releases
+        // from (98,48) up to (102,52).
+        if (hasOpenArchive || isBusy || dragActive || !(contextMenuPoint is Point point) || e.Button != MouseButtons.Left || new Rectangle(point.X - SystemInformation.DragSize.Width / 2, point.Y - SystemInformation.DragSize.Height / 2, SystemInformation.DragSize.Width, SystemInformation.DragSize.Height).Contains(e.Location))
+        {
+            return;
+        }
+        // The press point is cleared before any await, so one press starts at most one drag.
+        contextMenuPoint = null;
+        if (GetSelectedEntries() is not { Count: > 0 } entries)
+        {
+            return;
+        }
+        dragActive = true;
+        long allocatedBytes = MemoryMonitor.AllocatedBytes;
+        try
+        {
+            try
+            {
+                if (archivePath != null)
+                {
+                    // The busy flag is set before the drag task runs, so the button refresh and
+                    // the re-entry guards on other handlers see the drag as active while it is
+                    // awaited.
+                    hasOpenArchive = true;
+                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ArchiveEntry2 entry) => entry.Path), currentDirectory2, archiveSource.A(archivePath));
+                    UpdateButtonStates();
+                    await dragTask;
+                }
+                else
+                {
+                    // Outside an archive, only directory entries are offered as a file-drop list.
+                    // If there are none, it returns early, and the finally block still resets both
+                    // flags.
+                    StringCollection stringCollection = [.. entries.Where((ArchiveEntry2 entry) => entry.IsDirectory).Select((ArchiveEntry2 entry) => entry.ArchivePath)];
+                    if (stringCollection.Count == 0)
+                    {
+                        return;
+                    }
+                    DataObject data = new();
+                    data.SetFileDropList(stringCollection);
+                    _ = entryGrid.DoDragDrop(data, DragDropEffects.Copy);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                statusLabel.Text = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
+                statusLabel.ForeColor = Palette.fB;
+            }
+            catch (Exception ex) when (!(ex is OutOfMemoryException))
+            {
+                ShowError(ex.Message, Localizer.A(StringCache.CachedString728(), StringCache.CachedString729()));
+            }
+        }
+        finally
+        {
+            // Memory is compared with the snapshot taken before the drag. Collection runs on a
+            // worker thread so the UI stays responsive.
+            if (hasOpenArchive && MemoryMonitor.ExceedsThreshold(allocatedBytes))
+            {
+                await Task.Run(MemoryMonitor.CollectMemory);
+            }
+            // Both flags are cleared on every exit path, including cancellation and errors.
+            hasOpenArchive = (dragActive = false);
+            UpdateButtonStates();
+        }
+    }
+
+    private async void HandleDropAsync(object sender, DragEventArgs e)
+    {
+        try
+        {
+            // Data this form exported itself is rejected, so a drag that comes back to the same
+            // window does not import its own entries.
+            if (hasOpenArchive || isBusy || dragActive || e.Data == null || DragDropHelper.IsArchiveExport(e.Data) || !(e.Data.GetData(DataFormats.FileDrop) is string[] strings) || strings.Length == 0)
+            {
+                return;
+            }
+            if (archivePath != null)
+            {
+                // By default, files go into the folder currently shown inside the archive.
+                string newArchivePath = currentDirectory2;
+                if (object.ReferenceEquals(sender, entryGrid))
+                {
+                    Point point = entryGrid.PointToClient(new Point(e.X, e.Y));
+                    // HitTest returns -1 outside any row. The bounds check also guards against a
+                    // list that is shorter than the grid.
+                    int rowIndex = entryGrid.HitTest(point.X, point.Y).RowIndex;
+                    // Dropping onto a directory row targets that directory instead of the current
+                    // folder.
+                    if (rowIndex >= 0 && rowIndex < currentEntries.Count && currentEntries[rowIndex].IsDirectory)
+                    {
+                        newArchivePath = currentEntries[rowIndex].ArchivePath;
+                    }
+                }
+                await ImportFilesAsync(strings, newArchivePath);
+            }
+            else if (strings.Length == 1 && System.IO.File.Exists(strings[0]) && strings[0].EndsWith(StringCache.aD(), StringComparison.OrdinalIgnoreCase))
+            {
+                await RenameEntryAsync(strings[0]);
+            }
+            else
+            {
+                await ExtractEntriesAsync(strings, false);
+            }
+        }
+        catch (Exception ex) when (!(ex is OutOfMemoryException))
+        {
+            ShowError(ex.Message, Localizer.A(StringCache.CachedString728(), StringCache.CachedString729()));
+        }
+    }
+
+    private async Task OpenPathsAsync(string[] paths, LaunchAction action)
+    {
+        ExtractSelectedJob job = new()
+        {
+            Form = this,
+            FilePaths = paths,
+            Launch = action
+        };
+        // The job is built before this check, but nothing runs when the form is busy or no paths
+        // are given.
+        if (hasOpenArchive || job.FilePaths.Length == 0)
+        {
+            return;
+        }
+        job.DestinationDir = null;
+        bool flag = false;
+        if (job.Launch == LaunchAction.ExtractTo)
+        {
+            if (job.FilePaths.Length == 1)
+            {
+                // For a single file, the dialog suggests a unique path next to the source. An
+                // existing directory is saved into, and any other destination is copied to.
+                ExportDestinationForm destinationForm = new(job.FilePaths[0], ArchiveExtractor.GetUniquePath(job.FilePaths[0]));
+                using (destinationForm)
+                {
+                    if (destinationForm.ShowDialog(this) != DialogResult.OK)
+                    {
+                        return;
+                    }
+                    if (Directory.Exists(destinationForm.Destination))
+                    {
+                        await SaveEntryAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
+                    }
+                    else
+                    {
+                        await CopyEntryAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
+                    }
+                }
+                return;
+            }
+            FolderBrowserDialog folderBrowserDialog2 = new()
+            {
+                Description = Localizer.A(StringCache.CachedString724(), StringCache.CachedString725()),
+                UseDescriptionForTitle = true,
+                SelectedPath = GetWorkingFolder()
+            };
+            using (folderBrowserDialog2)
+            {
+                if (folderBrowserDialog2.ShowDialog(this) != DialogResult.OK)
+                {
+                    return;
+                }
+                job.DestinationDir = folderBrowserDialog2.SelectedPath;
+                // Only the multi-file folder-browser path sets this flag, so Explorer opens
+                // afterwards only in that case.
+                flag = true;
+            }
+        }
+        if (!(await TryOpenAllAsync(job.FilePaths)))
+        {
+            return;
+        }
+        await RunWithProgressAsync((job.FilePaths.Length == 1) ? Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()) : Localizer.A(StringCache.CachedString726(), StringCache.CachedString727()), job.RunAsync);
+        // These conditions are checked after the long-running job, and the folder opens only when
+        // the form is initialized and a destination was chosen.
+        if (isInitialized && flag && job.DestinationDir != null)
+        {
+            OpenFolderInExplorer(job.DestinationDir);
+        }
+    }
+
+    private async Task CopyEntryAsync(string sourcePath, string destination, bool refreshAfter)
+    {
+        AddFileJob job = new()
+        {
+            Form = this,
+            FilePath = sourcePath,
+            EntryPath = destination
+        };
+        if (hasOpenArchive || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
+        {
+            return;
+        }
+        // The password is looked up only after the source opened successfully.
+        job.Password = archiveSource.A(job.FilePath);
+        await RunWithProgressAsync(Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
+        if (isInitialized && refreshAfter)
+        {
+            OpenFolderInExplorer(job.EntryPath);
+        }
+    }
+
+    private async Task SaveEntryAsync(string sourcePath, string outputDir, bool refreshAfter)
+    {
+        EntryContext job = new()
+        {
+            FilePath = sourcePath,
+            OutputDir = outputDir,
+            Form = this
+        };
+        if (hasOpenArchive || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
+        {
+            return;
+        }
+        job.Password = archiveSource.A(job.FilePath);
+        await RunWithProgressAsync(Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
+        if (isInitialized && refreshAfter)
+        {
+            OpenFolderInExplorer(job.OutputDir);
+        }
+    }
+}

@@ -1,0 +1,387 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using App.Compressor;
+using App.Text;
+using Jalrinix.Core;
+
+namespace ArchiveBrowser;
+
+internal sealed partial class MainForm2 : Form
+{
+    private async void OnKeyDownAsync(object sender, KeyEventArgs e)
+    {
+        // Shortcuts are ignored while a job or a listing is running, so that no second operation
+        // starts over the first.
+        if (hasOpenArchive || isBusy)
+        {
+            return;
+        }
+        Func<Task> action = null;
+        switch (e.KeyData)
+        {
+        case Keys.Control | Keys.O:
+            action = RefreshAsync;
+            break;
+        case Keys.Control | Keys.N:
+            action = CloseArchiveAsync;
+            break;
+        case Keys.Control | Keys.E:
+            if (copyButton.Enabled)
+            {
+                action = SearchAsync;
+            }
+            break;
+        case Keys.Control | Keys.T:
+            if (refreshButton.Enabled)
+            {
+                action = ValidateAsync;
+            }
+            break;
+        case Keys.Alt | Keys.Up:
+            action = OpenSelectedAsync;
+            break;
+        case Keys.Alt | Keys.Left:
+            action = GoUpAsync;
+            break;
+        case Keys.F5:
+            action = ExtractSelectedAsync;
+            break;
+        case Keys.Return:
+            if (entryGrid.Focused && GetSelectedEntries().Count == 1)
+            {
+                action = OpenSelectedAsync2;
+            }
+            break;
+        }
+        if (action != null)
+        {
+            // The key is marked handled before awaiting so that the grid or text box does not also
+            // act on it, for example Return moving the selection.
+            e.Handled = (e.SuppressKeyPress = true);
+            await action();
+        }
+    }
+
+    private async Task LoadArchiveAsync(string path)
+    {
+        ArchiveContext context = new ArchiveContext();
+        context.ArchiveFilePath = Path.GetFullPath(path);
+        // A false result means the user declined, and it is reported as a cancellation so that
+        // OpenPathAsync treats it like a cancelled open.
+        if (!await archiveSource.A(this, context.ArchiveFilePath))
+        {
+            throw new OperationCanceledException();
+        }
+        context.InnerPath = archiveSource.A(context.ArchiveFilePath);
+        // The manifest is read on a worker thread, and form state is only replaced after it
+        // succeeds, so a failed read leaves the previous view intact.
+        ArchiveManifest manifest = await Task.Run(() => context.ReadManifest());
+        PushHistory();
+        archivePath = context.ArchiveFilePath;
+        currentFolder = null;
+        archiveManifest = manifest;
+        currentDirectory2 = StringCache.ax();
+        base.Text = Path.GetFileName(context.ArchiveFilePath) + StringCache.CachedString730();
+        hintLabel.Text = Path.GetFileName(context.ArchiveFilePath);
+        folderTree.A(context.ArchiveFilePath, manifest, StringCache.ax());
+        NavigateTo(StringCache.ax());
+    }
+
+    private async Task LoadDirectoryAsync(string path)
+    {
+        if (hasOpenArchive)
+        {
+            return;
+        }
+        // Each load takes a new generation number so that older loads still in flight can tell
+        // they are stale.
+        closeCount++;
+        int generation = closeCount;
+        isBusy = true;
+        UpdateButtonStates();
+        statusLabel.Text = Localizer.A(StringCache.CachedString731(), StringCache.CachedString732());
+        try
+        {
+            ListingLoader loader = new ListingLoader
+            {
+                ArchivePath4 = ((path.Length == 0) ? StringCache.ax() : Path.GetFullPath(path))
+            };
+            List<ArchiveEntry2> entries = await Task.Run(() => loader.LoadEntries());
+            // The generation counter discards results from a load that a newer load or close has
+            // superseded, and skips them if the form was disposed while the background listing
+            // ran.
+            if (generation != closeCount || base.IsDisposed)
+            {
+                return;
+            }
+            PushHistory();
+            currentFolder = loader.ArchivePath4;
+            archivePath = null;
+            archiveManifest = null;
+            currentDirectory2 = StringCache.ax();
+            hintLabel.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) : Path.GetFileName(Path.TrimEndingDirectorySeparator(loader.ArchivePath4)));
+            if (hintLabel.Text.Length == 0)
+            {
+                hintLabel.Text = loader.ArchivePath4;
+            }
+            pathBox.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) : loader.ArchivePath4);
+            base.Text = hintLabel.Text + StringCache.CachedString730();
+            folderTree.B(loader.ArchivePath4);
+            ShowEntries(entries);
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)
+        {
+            if (!base.IsDisposed && !base.Disposing && generation == closeCount)
+            {
+                ShowError(ex.Message, Localizer.A(StringCache.CachedString412(), StringCache.CachedString413()));
+            }
+        }
+        finally
+        {
+            // Only the latest load clears the busy flag; an older load finishing late must not
+            // re-enable the buttons while a newer one is still running.
+            if (generation == closeCount && !base.IsDisposed && !base.Disposing)
+            {
+                isBusy = false;
+                UpdateButtonStates();
+            }
+        }
+    }
+
+    private async Task OpenPathAsync(string path)
+    {
+        if (hasOpenArchive)
+        {
+            return;
+        }
+        hasOpenArchive = true;
+        UpdateButtonStates();
+        statusLabel.ForeColor = Palette.fB;
+        statusLabel.Text = Localizer.A(StringCache.CachedString733(), StringCache.CachedString734());
+        Exception failure = null;
+        bool cancelled = false;
+        long startBytes = MemoryMonitor.AllocatedBytes;
+        try
+        {
+            await LoadArchiveAsync(path);
+            statusLabel.Text = Localizer.A(StringCache.CachedString735(), StringCache.CachedString736());
+        }
+        catch (OperationCanceledException)
+        {
+            cancelled = true;
+            statusLabel.Text = Localizer.A(StringCache.CachedString737(), StringCache.CachedString738());
+        }
+        catch (Exception ex) when (!(ex is OutOfMemoryException))
+        {
+            failure = ex;
+            statusLabel.Text = Localizer.A(StringCache.CachedString739(), StringCache.CachedString740());
+        }
+        finally
+        {
+            // The cleanup runs in finally so that memory is also reclaimed after a failure or
+            // cancellation, and it runs off the UI thread so that the form stays responsive.
+            if (MemoryMonitor.ExceedsThreshold(startBytes))
+            {
+                await Task.Run(MemoryMonitor.CollectMemory);
+            }
+            hasOpenArchive = false;
+            UpdateButtonStates();
+        }
+        // If the very first open is cancelled, nothing has been shown yet, so the window closes
+        // instead of staying empty.
+        if (cancelled && currentFolder == null && archivePath == null)
+        {
+            Close();
+            return;
+        }
+        if (failure != null)
+        {
+            ShowError(failure.Message, Localizer.A(StringCache.au(), StringCache.aV()));
+        }
+    }
+
+    private async Task OpenEntryAsync(ArchiveEntry2 entry)
+    {
+        if (hasOpenArchive || isBusy)
+        {
+            return;
+        }
+        if (archivePath != null)
+        {
+            if (!entry.IsDirectory)
+            {
+                statusLabel.Text = Localizer.A(StringCache.CachedString741(), StringCache.CachedString742());
+                return;
+            }
+            PushHistory();
+            NavigateTo(entry.ArchivePath);
+        }
+        else if (entry.IsDirectory)
+        {
+            await LoadDirectoryAsync(entry.FullPath);
+        }
+        else if (entry.IsArchive)
+        {
+            await RenameEntryAsync(entry.FullPath);
+        }
+        else
+        {
+            statusLabel.Text = Localizer.A(StringCache.CachedString743(), StringCache.CachedString744());
+        }
+    }
+
+    private async Task RefreshAsync()
+    {
+        if (hasOpenArchive || isBusy)
+        {
+            return;
+        }
+        // History is paused so that reloading the same location does not push a duplicate entry.
+        isHistoryPaused = true;
+        try
+        {
+            if (archivePath != null)
+            {
+                // The folder inside the archive is saved first because reloading the archive
+                // resets navigation to its root.
+                string savedPath = currentDirectory2;
+                await RenameEntryAsync(archivePath);
+                NavigateTo(savedPath);
+            }
+            else
+            {
+                await LoadDirectoryAsync(currentFolder ?? StringCache.ax());
+            }
+        }
+        finally
+        {
+            isHistoryPaused = false;
+        }
+    }
+
+    private async Task RunWithProgressAsync(string title, Func<IProgress<ProgressReport>, Task> work)
+    {
+        // The handler is created before the busy check so that the outer finally always has a
+        // source object to dispose, even on early return.
+        CancelHandler handler = new CancelHandler
+        {
+            Owner = this
+        };
+        if (hasOpenArchive)
+        {
+            return;
+        }
+        // Any earlier progress window is closed before a new one replaces it, and one that is
+        // still running is first marked as finished.
+        ProgressForm previous = archiveSession;
+        if (previous != null && !previous.IsDisposed)
+        {
+            if (!previous.IsFinished)
+            {
+                previous.FinishWithResult(Localizer.A(StringCache.CachedString745(), StringCache.CachedString746()), false);
+            }
+            previous.Close();
+            previous.Dispose();
+        }
+        hasOpenArchive = true;
+        isInitialized = false;
+        filterText = title;
+        currentDirectory = Localizer.A(StringCache.CachedString541(), StringCache.CachedString542());
+        handler.CancelSource = new CancellationTokenSource();
+        try
+        {
+            cancellationSource = handler.CancelSource;
+            navigationState = new ProgressReporter();
+            elapsedTimer.Restart();
+            statusLabel.Text = title + StringCache.CachedString505();
+            statusLabel.ForeColor = Palette.fB;
+            UpdateButtonStates();
+            Exception failure = null;
+            bool cancelled = false;
+            long startBytes = MemoryMonitor.AllocatedBytes;
+            try
+            {
+                archiveSession = new ProgressForm(title);
+                // The window asks this form whether cancelling is still possible, instead of
+                // keeping its own copy of the state.
+                archiveSession.CancellationAvailable = IsOperationPending;
+                archiveSession.CancellationRequested += handler.OnCancelClicked;
+                archiveSession.ShowWithOwner(this);
+                archiveSession.AppendLog(title);
+                refreshTimer.Start();
+                await work(navigationState);
+                // This is set only after the work completes, and the finally block uses it to
+                // choose the success or failure colour and result.
+                isInitialized = true;
+                archiveSession.SetCancelling();
+                UpdateStatus();
+            }
+            catch (OperationCanceledException) when (handler.CancelSource.IsCancellationRequested)
+            {
+                cancelled = true;
+                currentDirectory = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
+            }
+            catch (Exception ex) when (!(ex is OutOfMemoryException))
+            {
+                refreshTimer.Stop();
+                failure = ex;
+                currentDirectory = ex.Message;
+                if (archiveSession != null && !archiveSession.IsDisposed)
+                {
+                    archiveSession.AppendLog(Localizer.A(StringCache.CachedString747(), StringCache.CachedString748()) + ex.Message);
+                }
+            }
+            finally
+            {
+                refreshTimer.Stop();
+                elapsedTimer.Stop();
+                // Clearing the reporter before the timer could fire again stops late progress
+                // updates from reaching a finished job.
+                navigationState = null;
+                if (MemoryMonitor.ExceedsThreshold(startBytes))
+                {
+                    statusLabel.Text = Localizer.A(StringCache.CachedString749(), StringCache.CachedString750());
+                    if (archiveSession != null && !archiveSession.IsDisposed)
+                    {
+                        archiveSession.AppendLog(Localizer.A(StringCache.CachedString749(), StringCache.CachedString750()));
+                    }
+                    await Task.Run(MemoryMonitor.CollectMemory);
+                }
+                // The shared source is cleared before the outer finally disposes it, so that
+                // nothing can cancel a disposed source.
+                cancellationSource = null;
+                hasOpenArchive = false;
+                statusLabel.Text = currentDirectory;
+                // The colour shows cancelled, succeeded or failed, because currentDirectory holds
+                // either a status message or the exception text.
+                statusLabel.ForeColor = (cancelled ? Palette.fB : (isInitialized ? Palette.fd : Palette.fE));
+                if (archiveSession != null && !archiveSession.IsDisposed)
+                {
+                    if (cancelled)
+                    {
+                        archiveSession.FinishWithError(currentDirectory);
+                    }
+                    else
+                    {
+                        archiveSession.FinishWithResult(currentDirectory, isInitialized);
+                    }
+                }
+                UpdateButtonStates();
+            }
+            if (failure != null)
+            {
+                // The error dialog is shown only after all cleanup, so that the busy state and
+                // buttons are already restored while it is open.
+                ShowError(failure.Message, title);
+            }
+        }
+        finally
+        {
+            handler.CancelSource?.Dispose();
+        }
+    }
+}

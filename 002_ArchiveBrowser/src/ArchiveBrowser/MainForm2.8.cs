@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using App.Compressor;
+
+namespace ArchiveBrowser;
+
+internal sealed partial class MainForm2
+{
+    /// <summary>
+    /// Unlocks every path in order and stops at the first one that fails, so later paths are not
+    /// tried. Returns true only when all of them succeed.
+    /// </summary>
+    private async Task<bool> TryOpenAllAsync(IEnumerable<string> paths)
+    {
+        var previousText = statusLabel.Text;
+        // hasOpenArchive acts as the busy flag here. It is saved and restored instead of being
+        // cleared, so a caller that was already busy stays busy afterwards.
+        var wasBusy = hasOpenArchive;
+        hasOpenArchive = true;
+        var completed = false;
+
+        UpdateButtonStates();
+        statusLabel.Text = Localizer.A(Resources.StringCache.CachedString733(), Resources.StringCache.CachedString734());
+        statusLabel.ForeColor = Palette.fB;
+
+        try
+        {
+            foreach (var path in paths)
+            {
+                if (!await archiveSource.A(this, path).ConfigureAwait(true)) return false;
+            }
+            // completed is set only on full success. The finally block uses it to choose between
+            // restoring the old status text and showing the failure text.
+            return completed = true;
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            ShowError(exception.Message, Localizer.A(Resources.StringCache.au(), Resources.StringCache.aV()));
+            return false;
+        }
+        finally
+        {
+            hasOpenArchive = wasBusy;
+            if (completed)
+                statusLabel.Text = previousText;
+            else if (statusLabel.ForeColor != Palette.fE)
+                statusLabel.Text = Localizer.A(Resources.StringCache.CachedString537(), Resources.StringCache.CachedString538());
+            UpdateButtonStates();
+        }
+    }
+
+    private async Task ImportFilesAsync(string[] files, string folder)
+    {
+        // Nothing to do while busy, with no archive open, or with an empty file list.
+        if (hasOpenArchive || archivePath == null || archiveManifest == null || files.Length == 0) return;
+
+        var path = archivePath;
+        // The archive must be unlocked before its entries can be touched.
+        if (!await TryOpenAllAsync(new SingleItemList<string>(path))) return;
+
+        var password = archiveSource.A(path);
+        var prefix = folder.Length == 0
+            ? Resources.StringCache.ax()
+            : folder.Trim('/') + Resources.StringCache.bQ();
+        var targets = files.Select(file => prefix + file).ToArray();
+
+        // Matching ignores case, so "A.txt" counts as a conflict with an existing "a.txt".
+        var existing = new HashSet<string>(
+            archiveManifest.Entries.Select(entry => entry.FullPath),
+            StringComparer.OrdinalIgnoreCase);
+        var conflicts = targets.Where(existing.Contains).ToArray();
+        if (conflicts.Length > 0)
+        {
+            var list = string.Join(
+                Environment.NewLine,
+                conflicts.Take(6).Select(conflict => "/" + conflict));
+            if (conflicts.Length > 6)
+                list += Environment.NewLine + Localizer.A(
+                    Resources.StringCache.CachedString751() + (conflicts.Length - 6),
+                    Resources.StringCache.CachedString752() + (conflicts.Length - 6) + Resources.StringCache.CachedString753());
+            var answer = MessageBox.Show(this,
+                Localizer.A(Resources.StringCache.CachedString754(), Resources.StringCache.CachedString755())
+                + Environment.NewLine + Environment.NewLine + list + Environment.NewLine + Environment.NewLine + Localizer.A(Resources.StringCache.CachedString756(), Resources.StringCache.CachedString757())
+                , Localizer.A(Resources.StringCache.CachedString758(), Resources.StringCache.CachedString759()), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+            if (answer != DialogResult.Yes) return;
+        }
+
+        await RunWithProgressAsync(Localizer.A(Resources.StringCache.CachedString760(), Resources.StringCache.CachedString761()), async progress =>
+        {
+            for (int i = 0; i < targets.Length; i++)
+            {
+                // files[i] and targets[i] line up because targets was built from files in the same
+                // order.
+                progress.Report(new ProgressReport(i, targets.Length, files[i]));
+                archiveManifest.Delete(targets[i]);
+            }
+        });
+    }
+
+    private async Task OpenPathAsync(string path)
+    {
+        if (hasOpenArchive) return;
+        bool result = await TryOpenAllAsync(new SingleItemList<string>(path));
+        if (!result) return;
+
+        var password = archiveSource.A(path);
+        await RunWithProgressAsync(Localizer.A(Resources.StringCache.CachedString422(), Resources.StringCache.CachedString423()), async progress =>
+        {
+            archiveManifest.Extract(password, path);
+        });
+    }
+
+    private async Task OpenFilesAsync(string[] paths)
+    {
+        if (hasOpenArchive || paths.Length == 0)
+            return;
+        if (!await TryOpenAllAsync(paths)) return;
+
+        await RunWithProgressAsync(Localizer.A(Resources.StringCache.CachedString762(), Resources.StringCache.CachedString763()), async progress =>
+        {
+            for (int i = 0; i < paths.Length; i++)
+                archiveManifest.Delete("/" + paths[i]);
+        });
+    }
+
+    private async Task OpenSelectedAsync()
+    {
+        if (hasOpenArchive) return;
+        var paths = GetExtractablePaths();
+        // With nothing extractable selected, the open archive itself is used.
+        if (paths.Length == 0 && archivePath != null)
+            paths = new[] { archivePath };
+        if (paths.Length == 1)
+            await OpenPathAsync(paths[0]).ConfigureAwait(true);
+        else if (paths.Length > 1)
+            await OpenFilesAsync(paths).ConfigureAwait(true);
+    }
+}

@@ -1,0 +1,3 @@
+global using System.IO.Compression;
+global using Jalrinix.Core;
+global using static ArchiveCli.CompressionBenchmark;
