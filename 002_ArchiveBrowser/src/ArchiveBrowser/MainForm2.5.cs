@@ -187,11 +187,11 @@ internal sealed partial class MainForm2 : Form
         // not exist yet.
         if (Directory.Exists(dialog.Destination))
         {
-            await SaveEntryAsync(path, dialog.Destination, dialog.OpenWhenDone);
+            await CopyEntryAsync(path, dialog.Destination, dialog.OpenWhenDone);
         }
         else
         {
-            await CopyEntryAsync(path, dialog.Destination, dialog.OpenWhenDone);
+            await SaveEntryAsync(path, dialog.Destination, dialog.OpenWhenDone);
         }
     }
 

@@ -42,13 +42,13 @@ internal sealed partial class MainForm2 : Form
             }
             break;
         case Keys.Alt | Keys.Up:
-            action = OpenSelectedAsync;
-            break;
-        case Keys.Alt | Keys.Left:
             action = GoUpAsync;
             break;
+        case Keys.Alt | Keys.Left:
+            action = GoBackAsync;
+            break;
         case Keys.F5:
-            action = ExtractSelectedAsync;
+            action = ReloadAsync;
             break;
         case Keys.Return:
             if (entryGrid.Focused && GetSelectedEntries().Count == 1)
@@ -87,7 +87,7 @@ internal sealed partial class MainForm2 : Form
         currentDirectory2 = StringCache.ax();
         base.Text = Path.GetFileName(context.ArchiveFilePath) + StringCache.CachedString730();
         hintLabel.Text = Path.GetFileName(context.ArchiveFilePath);
-        folderTree.A(context.ArchiveFilePath, manifest, StringCache.ax());
+        folderTree.LoadArchive(context.ArchiveFilePath, manifest, StringCache.ax());
         NavigateTo(StringCache.ax());
     }
 
@@ -130,7 +130,7 @@ internal sealed partial class MainForm2 : Form
             }
             pathBox.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) : loader.ArchivePath4);
             base.Text = hintLabel.Text + StringCache.CachedString730();
-            folderTree.B(loader.ArchivePath4);
+            folderTree.NavigateTo(loader.ArchivePath4);
             ShowEntries(entries);
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)

@@ -93,9 +93,9 @@ internal sealed partial class MainForm2 : Form
         // default load.
         string? selectedArchive = GetSelectedArchivePath();
         if (selectedArchive != null)
-            folderTree.Load(selectedArchive);
+            folderTree.SetRootPath(selectedArchive);
         else
-            folderTree.Load();
+            folderTree.LoadDefaultRoots();
         // This runs after BuildLayout, which hides the sidebar. The saved preference therefore
         // decides visibility, and moving this line above BuildLayout would let the hide win.
         folderTree.Visible = archiveFormats.Sidebar;
@@ -115,7 +115,7 @@ internal sealed partial class MainForm2 : Form
         pathBox.KeyDown += OnPathBoxKeyDown;
         entryGrid.CellDoubleClick += OnCellDoubleClick;
         entryGrid.SelectionChanged += OnSelectionChanged;
-        entryGrid.CellMouseDown += OnCellMouseDown;
+        entryGrid.CellMouseDown += OnCellMouseClick;
         // Both the form and the grid accept drops, and each gets the same enter and drop handlers.
         // A drop lands the same way whether it is released over the grid or elsewhere on the
         // window.
@@ -264,7 +264,7 @@ internal sealed partial class MainForm2 : Form
         folderTree.Visible = false;
         // The sidebar event hands back a path, and the async lambda awaits the open on the UI
         // thread.
-        folderTree.DirectoryRequested += async path => await OpenPathAsync(path);
+        folderTree.DirectoryRequested += async path => await LoadDirectoryAsync(path);
         folderTree.ArchiveFolderRequested += HandlePath;
         // The Fill grid is added before the Left-docked sidebar. The sidebar, added later, is laid
         // out first and takes its 220-pixel strip, and the grid fills what remains. Swapping the

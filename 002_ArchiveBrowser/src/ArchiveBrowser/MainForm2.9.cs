@@ -1,0 +1,366 @@
+using App.Compressor;
+using App.Text;
+using Jalrinix.Core;
+
+namespace ArchiveBrowser;
+
+/// <summary>
+/// Main Form — listing, navigation, selection and the window's own handlers.
+/// </summary>
+internal sealed partial class MainForm2 : Form
+{
+    private int sortColumn;
+    private bool sortDescending;
+
+    /// <summary>
+    /// The launch request is acted on once the window is on screen, so a password prompt or an
+    /// error has an owner to sit on.
+    /// </summary>
+    private async void OnShown(object? sender, EventArgs e) => await OpenLaunchRequestAsync(launchOptions);
+
+    private sealed partial class EntryFilter
+    {
+        /// <summary>
+        /// The folder inside the archive with its trailing '/', or empty at the root.
+        /// </summary>
+        public string FolderPrefix = string.Empty;
+    }
+
+    private sealed class ListingLoader
+    {
+        /// <summary>
+        /// A disk folder, or empty for the list of drives.
+        /// </summary>
+        public string ArchivePath4;
+
+        internal List<ArchiveEntry2> LoadEntries() => ListEntries(ArchivePath4);
+    }
+
+    private sealed class ArchiveContext
+    {
+        public string ArchiveFilePath;
+
+        /// <summary>
+        /// The password, null for a plain archive.
+        /// </summary>
+        public string? InnerPath;
+
+        internal ArchiveManifest ReadManifest()
+        {
+            using ArchiveReader reader = ArchiveOps.OpenArchive(ArchiveFilePath, InnerPath);
+            return reader.Manifest;
+        }
+    }
+
+    private static string DescribeFileType(string name, bool isDirectory)
+    {
+        // The type column shows the extension without its dot; folders and names without one
+        // leave it empty.
+        string extension = isDirectory ? string.Empty : Path.GetExtension(name);
+        return extension.Length > 1 ? extension.Substring(1).ToUpperInvariant() : StringCache.ax();
+    }
+
+    private static ArchiveEntry2 CreateDriveEntry(DriveInfo drive) =>
+        new(drive.Name, drive.RootDirectory.FullName, null, true, drive.TotalSize, drive.DriveFormat, true);
+
+    private void ShowEntries(List<ArchiveEntry2> entries)
+    {
+        currentEntries = sortColumn > 0 ? SortEntries(entries) : entries;
+        // The virtual grid is emptied first so every row is rebuilt for the new list.
+        entryGrid.RowCount = 0;
+        entryGrid.RowCount = currentEntries.Count;
+        pathLabel.Text = pathBox.Text;
+        UpdateButtonStates();
+    }
+
+    private void OnCellValueNeeded(DataGridViewCellValueEventArgs e, Image folder, Image archive, Image file, Image drive)
+    {
+        if (e.RowIndex < 0 || e.RowIndex >= currentEntries.Count)
+            return;
+        ArchiveEntry2 entry = currentEntries[e.RowIndex];
+        e.Value = e.ColumnIndex switch
+        {
+            0 => entry.IsDrive ? drive : entry.IsDirectory ? folder : entry.IsArchive ? archive : file,
+            1 => entry.Name,
+            2 => entry.IsDirectory && !entry.IsDrive ? StringCache.ax() : Palette.FormatFileSize(entry.Length),
+            _ => entry.Type
+        };
+    }
+
+    private void OnColumnHeaderClick(DataGridViewCellMouseEventArgs e)
+    {
+        if (e.ColumnIndex < 1 || currentEntries.Count == 0 && sortColumn == e.ColumnIndex)
+            return;
+        // A second click on the same column reverses the order.
+        sortDescending = sortColumn == e.ColumnIndex && !sortDescending;
+        sortColumn = e.ColumnIndex;
+        foreach (DataGridViewColumn column in entryGrid.Columns)
+            column.HeaderCell.SortGlyphDirection = column.Index != sortColumn ? SortOrder.None : sortDescending ? SortOrder.Descending : SortOrder.Ascending;
+        currentEntries = SortEntries(currentEntries);
+        entryGrid.Invalidate();
+    }
+
+    /// <summary>
+    /// Folders stay ahead of files in either direction; the clicked column orders each group.
+    /// </summary>
+    private List<ArchiveEntry2> SortEntries(List<ArchiveEntry2> entries)
+    {
+        var folders = entries.OrderBy(entry => !entry.IsDirectory);
+        var sorted = sortColumn switch
+        {
+            2 => sortDescending ? folders.ThenByDescending(entry => entry.Length) : folders.ThenBy(entry => entry.Length),
+            3 => sortDescending ? folders.ThenByDescending(entry => entry.Type, StringComparer.CurrentCultureIgnoreCase) : folders.ThenBy(entry => entry.Type, StringComparer.CurrentCultureIgnoreCase),
+            _ => folders
+        };
+        return (sortColumn == 1 && sortDescending
+            ? sorted.ThenByDescending(entry => entry.Name, StringComparer.CurrentCultureIgnoreCase)
+            : sorted.ThenBy(entry => entry.Name, StringComparer.CurrentCultureIgnoreCase)).ToList();
+    }
+
+    private void PushHistory()
+    {
+        if (isHistoryPaused || currentFolder == null && archivePath == null)
+            return;
+        folderHistory.Push(new ArchiveLocation(currentFolder, archivePath, currentDirectory2));
+    }
+
+    /// <summary>
+    /// Lists one folder of the open archive: its direct children, folders first.
+    /// </summary>
+    private void NavigateTo(string folder)
+    {
+        if (archiveManifest == null)
+            return;
+        folder = folder.Trim('/');
+        currentDirectory2 = folder;
+        EntryFilter filter = new() { FolderPrefix = folder.Length == 0 ? StringCache.ax() : folder + '/' };
+        List<ArchiveEntry2> entries = archiveManifest.Entries.Where(filter.IsDirectChild).Select(filter.ToListItem)
+            .OrderBy(entry => !entry.IsDirectory).ThenBy(entry => entry.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+        pathBox.Text = folder.Length == 0 ? archivePath : archivePath + '/' + folder;
+        folderTree.SelectPath(folder);
+        ShowEntries(entries);
+    }
+
+    /// <summary>
+    /// A folder picked in the sidebar tree of the open archive.
+    /// </summary>
+    private void HandlePath(string folder)
+    {
+        if (hasOpenArchive || isBusy || archivePath == null)
+            return;
+        PushHistory();
+        NavigateTo(folder);
+    }
+
+    private void UpdateButtonStates()
+    {
+        bool idle = !hasOpenArchive && !isBusy;
+        bool hasArchive = archivePath != null || GetExtractablePaths().Length > 0;
+        openButton.Enabled = backButton2.Enabled = closeButton.Enabled = browseButton.Enabled = idle;
+        copyButton.Enabled = refreshButton.Enabled = idle && hasArchive;
+        backButton.Enabled = idle && folderHistory.Count > 0;
+        cancelButton.Enabled = idle && (archivePath != null || !string.IsNullOrEmpty(currentFolder));
+        extractButton.Enabled = idle;
+    }
+
+    private List<ArchiveEntry2> GetSelectedEntries() =>
+        entryGrid.SelectedRows.Cast<DataGridViewRow>().Where(IsValidRow).OrderBy(row => row.Index).Select(GetEntryForRow).ToList();
+
+    /// <summary>
+    /// The disk paths of the selected rows; rows inside an archive and drives are not files to add.
+    /// </summary>
+    private string[] GetSelectedPaths() => archivePath != null
+        ? []
+        : GetSelectedEntries().Where(entry => !entry.IsDrive).Select(entry => entry.FullPath).ToArray();
+
+    private string[] GetExtractablePaths() => archivePath != null
+        ? []
+        : GetSelectedEntries().Where(entry => entry.IsArchive).Select(entry => entry.FullPath).ToArray();
+
+    private void ShowError(string message, string title)
+    {
+        if (!IsDisposed)
+            MessageBox.Show(this, message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+    }
+
+    /// <summary>
+    /// Keys 1 and 2 of the test and extract buttons: verify, and extract to a chosen place.
+    /// </summary>
+    private Task ValidateAsync() => OpenSelectedAsync();
+
+    private Task SearchAsync() => ExtractSelectedAsync();
+
+    private void ShowContextMenu(Control control, Point position)
+    {
+        if (hasOpenArchive || isBusy)
+            return;
+        string[] archives = GetExtractablePaths();
+        ContextMenuBuilder builder = new()
+        {
+            Owner = this,
+            SelectedPaths = GetSelectedPaths(),
+            SelectedEntries = GetSelectedEntries(),
+            ArchivePaths = archives.Length == 0 && archivePath != null ? [archivePath] : archives
+        };
+        contextMenu.Items.Clear();
+        void Add(string text, Func<Task> operation) =>
+            contextMenu.Items.Add(text, null, new ContextItemHandler { Operation = operation, Owner = this }.OnRequested);
+        if (builder.SelectedEntries.Count == 1 && builder.SelectedEntries[0].IsDirectory)
+            Add(Localizer.A(StringCache.CachedString716(), StringCache.CachedString717()), builder.ExtractFirstEntryAsync);
+        if (archives.Length == 1)
+            Add(Localizer.A(StringCache.CachedString716(), StringCache.CachedString717()), builder.ExtractFirstArchiveAsync);
+        if (builder.SelectedPaths.Length > 0)
+        {
+            Add(Localizer.A(StringCache.aZ(), StringCache.az()), builder.ExtractSelectedAsync);
+            Add(Localizer.A(StringCache.BE(), StringCache.Be()), builder.ExtractSelectedFlatAsync);
+        }
+        if (builder.ArchivePaths.Length > 0)
+        {
+            Add(Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()), builder.ExtractHereAsync);
+            Add(Localizer.A(StringCache.CachedString726(), StringCache.CachedString727()), builder.ExtractFolderAsync);
+            Add(Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()), builder.ExtractAllAsync);
+        }
+        if (contextMenu.Items.Count > 0)
+            contextMenu.Items.Add(new ToolStripSeparator());
+        Add(StringCache.CachedString552(), builder.OpenOutputFolder);
+        Add(Localizer.A(StringCache.CachedString429(), StringCache.CachedString430()), builder.OpenArchiveFolder);
+        contextMenu.Show(control, position);
+    }
+
+    private void ShowOptionsDialog()
+    {
+        using Form window = new();
+        Palette.ApplyFormTheme(window);
+        window.Text = Localizer.Translate(StringCache.CachedString354(), StringCache.CachedString355());
+        window.FormBorderStyle = FormBorderStyle.FixedDialog;
+        window.MaximizeBox = window.MinimizeBox = window.ShowInTaskbar = false;
+        window.AutoSize = true;
+        window.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+        MainLayout layout = new()
+        {
+            Window = window,
+            Owner = this,
+            PendingTask = ShellIntegration.RunInstallerAsync(),
+            RootLayout = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Padding = new Padding(20) },
+            ContentLayout = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill },
+            ButtonFlow = new FlowLayoutPanel { AutoSize = true, WrapContents = true },
+            StatusLabel = Palette.CreateLabel(StringCache.ax(), true),
+            ActionButton = Palette.CreateThemedButton(StringCache.ax(), true),
+            UpdateButton = Palette.CreateThemedButton(Localizer.A(StringCache.CachedString443(), StringCache.CachedString444())),
+            SidebarCheckBox = new CheckBox { AutoSize = true, Text = Localizer.A(StringCache.CachedString491(), StringCache.CachedString492()), Checked = archiveFormats.Sidebar },
+            CompactCheckBox = new CheckBox { AutoSize = true, Text = Localizer.A(StringCache.CachedString445(), StringCache.CachedString446()), Checked = archiveFormats.Compact }
+        };
+        Button about = Palette.CreateThemedButton(Localizer.Get(StringCache.CachedString0(), StringCache.CachedString1()));
+        Button close = Palette.CreateThemedButton(Localizer.Pick(StringCache.CloseText(), StringCache.CloseTextSecondary()));
+        layout.SidebarCheckBox.CheckedChanged += layout.OnSidebarToggled;
+        layout.CompactCheckBox.CheckedChanged += layout.OnCompactToggled;
+        layout.ActionButton.Click += layout.OnRunClicked;
+        layout.UpdateButton.Click += layout.OnRefreshClicked;
+        about.Click += layout.OnSettingsClicked;
+        close.Click += layout.OnCloseClicked;
+        layout.ButtonFlow.Controls.AddRange(new Control[] { layout.ActionButton, layout.UpdateButton, about, close });
+        layout.ContentLayout.Controls.AddRange(new Control[] { layout.SidebarCheckBox, layout.CompactCheckBox, layout.StatusLabel, layout.ButtonFlow });
+        layout.RootLayout.Controls.Add(layout.ContentLayout);
+        window.Controls.Add(layout.RootLayout);
+        window.CancelButton = close;
+        layout.RootLayout.SizeChanged += layout.OnWrapWidthChanged;
+        layout.RootLayout.Layout += layout.OnLayoutChanged;
+        window.Load += layout.OnLoadedAsync;
+        layout.ApplyMaxSize();
+        layout.RefreshStatus();
+        window.ShowDialog(this);
+    }
+
+    private void RememberClickPoint(object? sender, MouseEventArgs e) =>
+        contextMenuPoint = e.Button == MouseButtons.Left ? e.Location : null;
+
+    private void UpdateDragEffect(object? sender, DragEventArgs e) =>
+        e.Effect = !hasOpenArchive && !isBusy && !dragActive && e.Data != null && !DragDropHelper.IsArchiveExport(e.Data) && e.Data.GetDataPresent(DataFormats.FileDrop)
+            ? DragDropEffects.Copy
+            : DragDropEffects.None;
+
+    /// <summary>
+    /// The header band's right column is 195 pixels wide; the options button fills it at the
+    /// height its font needs.
+    /// </summary>
+    private void ResizeButton() => browseButton.Size = new Size(195, browseButton.Font.Height + 12);
+
+    /// <summary>
+    /// The status-bar button is found by its name and kept inside the 38-pixel bar.
+    /// </summary>
+    private void UpdateButtonHeight()
+    {
+        if (Controls.Find(StringCache.CachedString383(), true).FirstOrDefault() is Button button)
+            button.Height = Math.Min(34, button.Font.Height + 10);
+    }
+
+    /// <summary>
+    /// Runs a toolbar or address-bar action; an error it lets through is shown, not lost.
+    /// </summary>
+    private async void Run(Func<Task> action)
+    {
+        try
+        {
+            await action();
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            ShowError(ex.Message, StringCache.bJ());
+        }
+    }
+
+    private void OnOpenClicked(object? sender, EventArgs e) => Run(CloseArchiveAsync);
+
+    private void OnSecondaryBackClicked(object? sender, EventArgs e) => Run(RefreshAsync);
+
+    private void OnCopyClicked(object? sender, EventArgs e) => Run(SearchAsync);
+
+    private void OnRefreshClicked(object? sender, EventArgs e) => Run(ValidateAsync);
+
+    private void OnBackClicked(object? sender, EventArgs e) => Run(GoBackAsync);
+
+    private void OnCancelClicked(object? sender, EventArgs e) => Run(GoUpAsync);
+
+    private void OnExtractClicked(object? sender, EventArgs e) => Run(OpenTypedPathAsync);
+
+    private void OnOwnerClick(object? sender, EventArgs e) => SupportLauncher.OpenSupportPage(this);
+
+    private void OnPathBoxKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.KeyCode != Keys.Return)
+            return;
+        e.Handled = e.SuppressKeyPress = true;
+        Run(OpenTypedPathAsync);
+    }
+
+    private void OnCellDoubleClick(object? sender, DataGridViewCellEventArgs e)
+    {
+        if (e.RowIndex >= 0 && e.RowIndex < currentEntries.Count)
+            Run(() => OpenEntryAsync(currentEntries[e.RowIndex]));
+    }
+
+    /// <summary>
+    /// Goes to the address typed in the path box: a folder of the open archive, an archive file,
+    /// a disk folder, or the drives for an empty box or the drives' own label.
+    /// </summary>
+    private async Task OpenTypedPathAsync()
+    {
+        if (hasOpenArchive || isBusy)
+            return;
+        string text = pathBox.Text.Trim();
+        if (archivePath != null && archiveManifest != null && (text == archivePath || text.StartsWith(archivePath + '/', StringComparison.Ordinal)))
+        {
+            string folder = text.Substring(archivePath.Length).Trim('/');
+            if (folder.Length == 0 || archiveManifest.Entries.Any(entry => entry.IsDirectory && entry.Path == folder))
+            {
+                PushHistory();
+                NavigateTo(folder);
+                return;
+            }
+        }
+        if (File.Exists(text))
+            await RenameEntryAsync(text);
+        else
+            await LoadDirectoryAsync(text == Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) ? StringCache.ax() : text);
+    }
+}
