@@ -18,6 +18,335 @@ public static class ArchiveOps
     public static bool IsArchiveFile(string path) => ArchiveFormat.IsProtectedArchive(path);
 
     /// <summary>
+    /// Writes a new archive of the sources (files or folders, each named after its last component) to a
+    /// temporary name beside <paramref name="archivePath"/> and moves it into place once complete.
+    /// </summary>
+    public static ArchiveStatistics Create(
+        string archivePath,
+        IEnumerable<string> sources,
+        CompressionProfile profile,
+        IProgress<ArchiveProgress>? progress = null,
+        string? password = null,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(archivePath);
+        var stopwatch = Stopwatch.StartNew();
+        var fullPath = Path.GetFullPath(archivePath);
+        // An existing file is never replaced, as extraction never replaces its outputs.
+        if (File.Exists(fullPath) || Directory.Exists(fullPath))
+            throw new IOException(CultureHelper.Localize(StringTable.GetString59() + fullPath, StringTable.GetString60() + fullPath));
+        var files = CollectCandidates(sources, progress, cancellationToken);
+        var manifest = new ArchiveManifest
+        {
+            Version = 4,
+            Profile = profile switch
+            {
+                CompressionProfile.Fast => StringTable.GetString83(),
+                CompressionProfile.Small => StringTable.GetString85(),
+                _ => StringTable.GetString84(),
+            },
+            Entries = files.Select(static file => new ArchiveEntry { Path = file.Relative, IsDirectory = file.IsDirectory }).ToList(),
+        };
+        return WriteArchive(fullPath, password, false, manifest, files.Zip(manifest.Entries).ToList(), profile,
+            progress, stopwatch, null, null, cancellationToken);
+    }
+
+    /// <summary>
+    /// Adds the sources under <paramref name="targetDirectory"/> (the root when empty) of an existing archive.
+    /// Kept blocks are copied as stored; the original is replaced only once the new archive is complete.
+    /// </summary>
+    public static ArchiveStatistics Add(
+        string archivePath,
+        IEnumerable<string> sources,
+        string targetDirectory,
+        bool overwrite,
+        IProgress<ArchiveProgress>? progress,
+        string? password,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(archivePath);
+        var stopwatch = Stopwatch.StartNew();
+        var fullPath = Path.GetFullPath(archivePath);
+        var reader = OpenArchive(fullPath, password);
+        try
+        {
+            // Sets the decode budget that re-encoding a block whose base is dropped reads under.
+            reader.VerifyAll(cancellationToken);
+            var original = reader.ReadWholeArchive(cancellationToken);
+            var existing = reader.Manifest;
+            var target = CanonicalEntryPath(existing, targetDirectory);
+            var files = CollectCandidates(sources, progress, cancellationToken);
+            var added = new ArchiveManifest
+            {
+                Entries = files.Select(static file => new ArchiveEntry { Path = file.Relative, IsDirectory = file.IsDirectory }).ToList(),
+            };
+            var plan = PlanEntries(existing, added, target, overwrite, cancellationToken);
+            var kept = CollectBlockIndices(plan.Values.Where(static item => !item.Added));
+            var indexMap = new Dictionary<int, int>();
+            foreach (var index in kept) indexMap.Add(index, indexMap.Count);
+            var manifest = new ArchiveManifest
+            {
+                Version = 4,
+                Profile = existing.Profile,
+                Entries = plan.Values.Select(static item => item.Entry).OrderBy(static entry => entry.Path, StringComparer.Ordinal).ToList(),
+            };
+            foreach (var item in plan.Values.Where(static item => !item.Added))
+                item.Entry.Blocks = item.Entry.Blocks.Select(index => indexMap[index]).ToList();
+            var profile = existing.Profile == StringTable.GetString83() ? CompressionProfile.Fast
+                : existing.Profile == StringTable.GetString85() ? CompressionProfile.Small
+                : CompressionProfile.Balanced;
+            // Every added path is in the plan under its final spelling; the lookup ignores case.
+            var work = files.Select(file => (file,
+                plan[target.Length == 0 ? file.Relative : target + StringTable.GetString334() + file.Relative].Entry)).ToList();
+            var keptBytes = kept.Sum(index => (long)existing.Blocks[index].OriginalLength);
+            // Progress of the added files counts on from the bytes copied over.
+            var shifted = progress == null ? null : new ProgressAdapter(value => progress.Report(value with
+            {
+                BytesCompleted = value.BytesCompleted + keptBytes,
+                TotalBytes = value.TotalBytes + keptBytes,
+            }));
+            return WriteArchive(fullPath, reader.IsPasswordProtected ? password : null, true, manifest, work, profile,
+                shifted, stopwatch,
+                output => CopyBlocks(reader, existing, kept, indexMap, manifest, output, profile, cancellationToken),
+                () =>
+                {
+                    reader.Dispose();
+                    // The original is replaced only when it is still the file that was read.
+                    using var current = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    if (!StreamIO.ComputeSha256(current, cancellationToken).AsSpan().SequenceEqual(original))
+                        throw new IOException(CultureHelper.Localize(StringTable.GetString44(), StringTable.GetString45()));
+                },
+                cancellationToken);
+        }
+        finally
+        {
+            reader.Dispose();
+        }
+    }
+
+    private static ArchiveStatistics WriteArchive(
+        string fullPath,
+        string? password,
+        bool replace,
+        ArchiveManifest manifest,
+        List<(SourceFile Source, ArchiveEntry Entry)> work,
+        CompressionProfile profile,
+        IProgress<ArchiveProgress>? progress,
+        Stopwatch stopwatch,
+        Action<Stream>? copy,
+        Action? beforeMove,
+        CancellationToken cancellation)
+    {
+        if (manifest.Entries.Count == 0)
+            throw new ArgumentException(CultureHelper.Localize(StringTable.GetString55(), StringTable.GetString56()));
+        var temporary = Path.Combine(Path.GetDirectoryName(fullPath)!,
+            StringTable.GetString421() + Guid.NewGuid().ToString(StringTable.GetString293()) + StringTable.GetString294());
+        long reused;
+        try
+        {
+            using (var output = ArchiveFormat.CreateArchive(temporary, password))
+            {
+                StreamIO.WriteAll(output, ArchiveMagic, cancellation);
+                copy?.Invoke(output);
+                reused = WriteFiles(output, manifest, work, profile, progress, cancellation);
+                var total = work.Sum(static item => item.Entry.Length);
+                progress?.Report(new ArchiveProgress(total, total, ArchiveOperationPhase.Finalizing));
+                var index = BlockCompressor.BrotliCompress(ManifestSerializer.Serialize(manifest), 9);
+                StreamIO.WriteAll(output, index, cancellation);
+                StreamIO.WriteAll(output, IndexMagic, cancellation);
+                Span<byte> length = stackalloc byte[8];
+                System.Buffers.Binary.BinaryPrimitives.WriteInt64LittleEndian(length, index.Length);
+                output.Write(length);
+                cancellation.ThrowIfCancellationRequested();
+                ArchiveFormat.FinalizeStream(output);
+            }
+            beforeMove?.Invoke();
+            cancellation.ThrowIfCancellationRequested();
+            File.Move(temporary, fullPath, replace);
+        }
+        catch
+        {
+            try { File.Delete(temporary); } catch { }
+            throw;
+        }
+        var files = manifest.Entries.Where(static entry => !entry.IsDirectory).ToList();
+        var originalBytes = files.Sum(static entry => entry.Length);
+        progress?.Report(new ArchiveProgress(originalBytes, originalBytes, ArchiveOperationPhase.Completed));
+        return new ArchiveStatistics(originalBytes, new FileInfo(fullPath).Length, files.Count,
+            manifest.Entries.Count - files.Count, manifest.Blocks.Count, reused, stopwatch.ElapsedMilliseconds);
+    }
+
+    /// <summary>
+    /// Compresses the files into blocks appended to <paramref name="output"/> and fills their entries. Chunks
+    /// whose content is already stored reuse that block; near copies of a recent block are stored as its XOR
+    /// delta; files smaller than one read share a block with others of their kind; large files go to the
+    /// native stream compressor. Blocks are encoded in the background and written in queue order, so offsets
+    /// stay contiguous. Returns the bytes served by existing blocks.
+    /// </summary>
+    private static long WriteFiles(
+        Stream output,
+        ArchiveManifest manifest,
+        List<(SourceFile Source, ArchiveEntry Entry)> work,
+        CompressionProfile profile,
+        IProgress<ArchiveProgress>? progress,
+        CancellationToken cancellation)
+    {
+        var files = work.Where(static item => !item.Source.IsDirectory).ToList();
+        var targets = new Queue<ArchiveEntry>(files.Select(static item => item.Entry));
+        long total = files.Sum(static item => item.Source.Length), completed = 0, reused = 0;
+        var known = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        for (var i = 0; i < manifest.Blocks.Count; i++) known.TryAdd(manifest.Blocks[i].Sha256, i);
+        var pending = new Queue<PendingBlock>();
+        var waiting = new Dictionary<int, PendingBlock>();
+        var delta = new DeltaCompressor();
+        var packs = new Dictionary<string, (MemoryStream Data, List<ArchiveEntry> Members)>();
+        var smallFiles = new Dictionary<string, ArchiveEntry>(StringComparer.Ordinal);
+        var duplicates = new List<(ArchiveEntry Copy, ArchiveEntry Source)>();
+        var throttle = Stopwatch.StartNew();
+        var native = Environment.GetEnvironmentVariable(StringTable.GetString162()) != StringTable.GetString62()
+            && ZstdNative.IsAvailable;
+        try
+        {
+            foreach (var opened in BoundedFiles(files.Select(static item => item.Source), cancellation))
+            {
+                var entry = targets.Dequeue();
+                var path = entry.Path;
+                entry.Length = 0;
+                if (native && StreamCompression.ProbeCompressibility(opened.File, cancellation))
+                {
+                    // Large blocks are written directly, so everything queued goes first.
+                    while (pending.Count > 0) WriteNext();
+                    foreach (var pair in StreamCompression.CompressStream(opened.File, profile, cancellation))
+                    {
+                        var first = Append(entry, pair.First, -1);
+                        if (pair.Second is { } second) Append(entry, second, second.UsesPrefix ? first : -1);
+                    }
+                    continue;
+                }
+                foreach (var chunk in ContentChunker.Chunk(opened.File, cancellation))
+                {
+                    entry.Length += chunk.Length;
+                    // Only a file's last chunk is shorter than one read, so a first chunk that short
+                    // is the whole file.
+                    if (entry.Blocks.Count > 0 || chunk.Length >= ContentChunker.ReadBufferSize)
+                    {
+                        entry.Blocks.Add(Store(chunk, [(chunk.Length, path)]));
+                        continue;
+                    }
+                    var digest = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(chunk));
+                    if (smallFiles.TryGetValue(digest, out var source))
+                    {
+                        duplicates.Add((entry, source));
+                        reused += chunk.Length;
+                        Advance(chunk.Length, path);
+                        continue;
+                    }
+                    smallFiles.Add(digest, entry);
+                    var bucket = ArchiveFilter(path);
+                    if (!packs.TryGetValue(bucket, out var pack)) packs.Add(bucket, pack = (new MemoryStream(), []));
+                    if (pack.Data.Length + chunk.Length > ContentChunker.MaxChunkSize) Flush(pack);
+                    entry.BlockOffset = (int)pack.Data.Length;
+                    pack.Data.Write(chunk);
+                    pack.Members.Add(entry);
+                }
+            }
+            foreach (var pack in packs.Values) Flush(pack);
+            while (pending.Count > 0) WriteNext();
+            foreach (var (copy, source) in duplicates)
+            {
+                copy.Blocks = [.. source.Blocks];
+                copy.BlockOffset = source.BlockOffset;
+            }
+            return reused;
+        }
+        finally
+        {
+            // Encodings still queued after a failure are awaited so none outlives the call.
+            foreach (var block in pending)
+                try { block.encoding.GetAwaiter().GetResult(); } catch { }
+        }
+
+        void Flush((MemoryStream Data, List<ArchiveEntry> Members) pack)
+        {
+            if (pack.Members.Count == 0) return;
+            var index = Store(pack.Data.ToArray(), pack.Members.Select(static member => (member.Length, member.Path)).ToList());
+            foreach (var member in pack.Members) member.Blocks.Add(index);
+            pack.Data.SetLength(0);
+            pack.Members.Clear();
+        }
+
+        int Store(byte[] data, List<(long, string)> reports)
+        {
+            var digest = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data));
+            if (known.TryGetValue(digest, out var index))
+            {
+                reused += data.Length;
+                // A block still being encoded takes the report over until it is written.
+                if (waiting.TryGetValue(index, out var queued)) (queued.deferredReports ??= []).AddRange(reports);
+                else foreach (var (bytes, path) in reports) Advance(bytes, path);
+                return index;
+            }
+            index = manifest.Blocks.Count;
+            var block = new BlockDescriptor { OriginalLength = data.Length, Sha256 = digest };
+            var payload = data;
+            // Only blocks without a base become references, so bases stay one level deep.
+            if (delta.FindDelta(data) is { } patch)
+                (block.BaseBlock, block.BaseShift, payload) = (patch.Block, patch.Shift, patch.Residual);
+            else delta.AddReference(index, data);
+            manifest.Blocks.Add(block);
+            known.Add(digest, index);
+            var encoded = new PendingBlock(index, payload, Task.Run(() => BlockCompressor.Compress(payload, profile)))
+            {
+                deferredReports = reports,
+            };
+            pending.Enqueue(encoded);
+            waiting.Add(index, encoded);
+            if (pending.Count > Math.Max(2, Environment.ProcessorCount * 2)) WriteNext();
+            return index;
+        }
+
+        void WriteNext()
+        {
+            var next = pending.Peek();
+            var (stored, codec, transform) = next.encoding.GetAwaiter().GetResult();
+            pending.Dequeue();
+            waiting.Remove(next.blockIndex);
+            var block = manifest.Blocks[next.blockIndex];
+            (block.Offset, block.StoredLength, block.Codec, block.Transform) = (output.Position, stored.Length, codec, transform);
+            StreamIO.WriteAll(output, stored, cancellation);
+            foreach (var (bytes, path) in next.deferredReports ?? []) Advance(bytes, path);
+        }
+
+        int Append(ArchiveEntry entry, StreamCompression.CompressedBlock compressed, int baseBlock)
+        {
+            var index = manifest.Blocks.Count;
+            manifest.Blocks.Add(new BlockDescriptor
+            {
+                Offset = output.Position,
+                StoredLength = compressed.Payload.Length,
+                OriginalLength = compressed.Length,
+                Codec = compressed.Codec,
+                Transform = StringTable.GetString91(),
+                Sha256 = compressed.Digest,
+                BaseBlock = baseBlock,
+            });
+            StreamIO.WriteAll(output, compressed.Payload, cancellation);
+            entry.Blocks.Add(index);
+            entry.Length += compressed.Length;
+            Advance(compressed.Length, entry.Path);
+            return index;
+        }
+
+        void Advance(long bytes, string path)
+        {
+            completed += bytes;
+            if (progress == null || throttle.ElapsedMilliseconds < 100) return;
+            progress.Report(new ArchiveProgress(completed, total, ArchiveOperationPhase.Compressing, path));
+            throttle.Restart();
+        }
+    }
+
+    /// <summary>
     /// Streams regular files without buffering payloads. Each yielded file holds its handle open until the
     /// caller advances the enumeration; the sequence must not be enumerated concurrently.
     /// </summary>

@@ -11,7 +11,7 @@ namespace Archiving
     // use; a missing or outdated library leaves the bindings unavailable instead of throwing at startup.
     internal static class ZstdNative
     {
-        private const uint MinimumVersion = 10600u;
+        private const uint MinimumVersion = 10504u;
 
         private const uint FrameMagic = 4247762216u;
 
@@ -186,8 +186,9 @@ namespace Archiving
                 // the folder that holds it.
                 handle = NativeLibrary.Load(path, typeof(ZstdNative).Assembly, DllImportSearchPath.UseDllDirectoryForDependencies | DllImportSearchPath.System32);
                 NativeBindings bindings = new(handle);
-                // Version2 is encoded as major*10000 + minor*100 + patch, so MinimumVersion 10600
-                // means 1.6.0; version 1.5.9 is 10509 and is refused.
+                // Version2 is encoded as major*10000 + minor*100 + patch, so MinimumVersion 10504
+                // means 1.5.4, the oldest release checked to hold every export both bindings take;
+                // version 1.5.2 is 10502 and is refused.
                 if (bindings.Version2 < MinimumVersion)
                 {
                     // The handle is freed on the version failure path since no bindings will keep
