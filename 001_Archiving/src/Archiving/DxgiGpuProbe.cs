@@ -9,7 +9,7 @@ internal sealed class DxgiGpuProbe : ICatalog
     private const uint SoftwareAdapterFlag = 2;
     private const int MaxDevices = 1024;
     private const int DxgiErrorNotFound = unchecked((int)0x887a0002);
-    private const int HipErrorNoDevice = 100;
+    private const int CudaErrorNoDevice = 100;
 
     public IReadOnlyList<GpuAdapterInfo> GetEntries()
     {
@@ -55,25 +55,25 @@ internal sealed class DxgiGpuProbe : ICatalog
 
     public GpuProbeResult GetHeader()
     {
-        if (!OperatingSystem.IsWindows()) return EmptyResult(GpuProbeStatus.UnsupportedPlatform, null, CultureHelper.Localize("ROCm AMD richiede Windows.", "AMD ROCm on Windows requires Windows."));
+        if (!OperatingSystem.IsWindows()) return EmptyResult(GpuProbeStatus.UnsupportedPlatform, null, CultureHelper.Localize("Il driver CUDA è interrogato solo su Windows.", "The CUDA driver is probed on Windows only."));
         NativeLibraryHandle library = new();
         int? runtimeVersion = null;
         try
         {
-            // Only System32 is searched for the HIP runtime; if it is not found there, the result
+            // Only System32 is searched for the CUDA driver library; if it is not found there, the result
             // is DriverMissing rather than an exception.
-            if (!NativeLibrary.TryLoad("amdhip64.dll", typeof(DxgiGpuProbe).Assembly, DllImportSearchPath.System32, out library.Handle)) return EmptyResult(GpuProbeStatus.DriverMissing, null, CultureHelper.Localize("ROCm/HIP AMD non disponibile: amdhip64.dll non trovato.", "AMD ROCm/HIP is unavailable: amdhip64.dll was not found."));
-            var setup = GetExport<SetupProc>("hipGetDeviceCount", ref library);
-            var getRuntimeVersion = GetExport<GetCountProc>("hipRuntimeGetVersion", ref library);
-            var getCount = GetExport<CountProc>("hipGetDevice", ref library);
-            var getDevice = GetExport<GetOutputProc>("hipGetDeviceProperties", ref library);
-            var getName = GetExport<GetNameProc>("hipDeviceGetName", ref library);
+            if (!NativeLibrary.TryLoad("nvcuda.dll", typeof(DxgiGpuProbe).Assembly, DllImportSearchPath.System32, out library.Handle)) return EmptyResult(GpuProbeStatus.DriverMissing, null, CultureHelper.Localize("Driver CUDA non disponibile: nvcuda.dll non trovato.", "The CUDA driver is unavailable: nvcuda.dll was not found."));
+            var setup = GetExport<SetupProc>("cuInit", ref library);
+            var getRuntimeVersion = GetExport<GetCountProc>("cuDriverGetVersion", ref library);
+            var getCount = GetExport<CountProc>("cuDeviceGetCount", ref library);
+            var getDevice = GetExport<GetOutputProc>("cuDeviceGet", ref library);
+            var getName = GetExport<GetNameProc>("cuDeviceGetName", ref library);
             SecondaryVTable table;
-            table.Query = GetExport<QueryProc>("hipDeviceGetAttribute", ref library);
-            var getTotalMemory = GetExport<GetMemoryProc>("hipDeviceTotalMem", ref library);
+            table.Query = GetExport<QueryProc>("cuDeviceGetAttribute", ref library);
+            var getTotalMemory = GetExport<GetMemoryProc>("cuDeviceTotalMem_v2", ref library);
             // This export is optional: if it is absent, pci stays null and each device is reported
-            // without a bus id.
-            var pci = NativeLibrary.TryGetExport(library.Handle, "hipDeviceGetPCIBusId", out var pciExport) ? Marshal.GetDelegateForFunctionPointer<GetDriverInfoProc>(pciExport) : null;
+            // without a LUID.
+            var pci = NativeLibrary.TryGetExport(library.Handle, "cuDeviceGetLuid", out var pciExport) ? Marshal.GetDelegateForFunctionPointer<GetDriverInfoProc>(pciExport) : null;
 
             // The runtime version is kept only when the call succeeds and yields a positive value;
             // otherwise it stays null in every result.
@@ -81,12 +81,12 @@ internal sealed class DxgiGpuProbe : ICatalog
             var hr = setup(0);
             // This result code is reported as NoDevices, not Failed, and the version read above is
             // kept.
-            if (hr == HipErrorNoDevice) return EmptyResult(GpuProbeStatus.NoDevices, runtimeVersion, CultureHelper.Localize("ROCm non segnala dispositivi.", "ROCm reports no devices."));
-            Check(hr, "hipGetDeviceCount");
-            Check(getCount(out var count), "hipGetDevice");
+            if (hr == CudaErrorNoDevice) return EmptyResult(GpuProbeStatus.NoDevices, runtimeVersion, CultureHelper.Localize("CUDA non segnala dispositivi.", "CUDA reports no devices."));
+            Check(hr, "cuInit");
+            Check(getCount(out var count), "cuDeviceGetCount");
             // A count outside 0..MaxDevices is rejected before it can drive the loop.
-            if (count < 0 || count > MaxDevices) throw new InvalidOperationException(CultureHelper.Localize("ROCm ha riportato un conteggio dispositivi non valido.", "ROCm returned an invalid device count."));
-            if (count == 0) return EmptyResult(GpuProbeStatus.NoDevices, runtimeVersion, CultureHelper.Localize("ROCm non segnala dispositivi.", "ROCm reports no devices."));
+            if (count < 0 || count > MaxDevices) throw new InvalidOperationException(CultureHelper.Localize("CUDA ha riportato un conteggio dispositivi non valido.", "CUDA returned an invalid device count."));
+            if (count == 0) return EmptyResult(GpuProbeStatus.NoDevices, runtimeVersion, CultureHelper.Localize("CUDA non segnala dispositivi.", "CUDA reports no devices."));
             var devices = new List<GpuOutput>();
             var warnings = new List<string>();
             OutputHandle handle = default;
@@ -96,9 +96,9 @@ internal sealed class DxgiGpuProbe : ICatalog
                 // the remaining devices are still read.
                 try
                 {
-                    Check(getDevice(out handle.Value, device), "hipGetDeviceProperties");
+                    Check(getDevice(out handle.Value, device), "cuDeviceGet");
                     var nameBuffer = new byte[256];
-                    Check(getName(nameBuffer, nameBuffer.Length, handle.Value), "hipDeviceGetName");
+                    Check(getName(nameBuffer, nameBuffer.Length, handle.Value), "cuDeviceGetName");
                     // If the 256-byte buffer holds no NUL terminator, the whole buffer is decoded.
                     var index = Array.IndexOf(nameBuffer, (byte)0);
                     var deviceName = System.Text.Encoding.UTF8.GetString(nameBuffer, 0, index < 0 ? nameBuffer.Length : index);
@@ -106,13 +106,13 @@ internal sealed class DxgiGpuProbe : ICatalog
                     var multiProcessorCount = GetAttribute(76, ref table, ref handle);
                     var gcnArch = GetAttribute(16, ref table, ref handle);
                     var isIntegrated = GetAttribute(20, ref table, ref handle);
-                    Check(getTotalMemory(out var totalMemory, handle.Value), "hipDeviceTotalMem");
+                    Check(getTotalMemory(out var totalMemory, handle.Value), "cuDeviceTotalMem_v2");
                     string? pciBusId = null;
                     if (pci is not null)
                     {
                         var idBuffer = new byte[8];
                         // A successful call that leaves all eight bytes at zero is treated as
-                        // giving no bus id.
+                        // giving no LUID.
                         if (pci(idBuffer, out var pciLength, handle.Value) == 0 && idBuffer.Any(static value => value != 0))
                         {
                             pciBusId = FormatLuid(BinaryPrimitives.ReadUInt32LittleEndian(idBuffer), BinaryPrimitives.ReadUInt32LittleEndian(idBuffer.AsSpan(4)));
@@ -122,7 +122,7 @@ internal sealed class DxgiGpuProbe : ICatalog
                 }
                 catch (Exception exception) when (exception is not OutOfMemoryException)
                 {
-                    warnings.Add(CultureHelper.Localize($"Proprietà device AMD {device} non lette: {exception.Message}", $"AMD device property {device} could not be read: {exception.Message}"));
+                    warnings.Add(CultureHelper.Localize($"Proprietà del dispositivo CUDA {device} non lette: {exception.Message}", $"CUDA device {device} properties could not be read: {exception.Message}"));
                 }
             }
             // The status is Succeeded when at least one device was read, even if others failed;
@@ -158,7 +158,7 @@ internal sealed class DxgiGpuProbe : ICatalog
     /// </summary>
     private static int GetAttribute(int attribute, ref SecondaryVTable table, ref OutputHandle device)
     {
-        Check(table.Query(out var value, attribute, device.Value), "hipDeviceGetAttribute");
+        Check(table.Query(out var value, attribute, device.Value), "cuDeviceGetAttribute");
         return value;
     }
 

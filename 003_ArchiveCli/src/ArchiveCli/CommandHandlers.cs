@@ -11,6 +11,30 @@ namespace ArchiveCli {
 
 		private static string Usage => Localizer.A(Text.StringTable.GetString70() + typeof(ArchiveFacade).Assembly.GetName().Version?.ToString(2) + Text.StringTable.GetString71(), Text.StringTable.GetString72() + typeof(ArchiveFacade).Assembly.GetName().Version?.ToString(2) + Text.StringTable.GetString73());
 
+		private static int Main(string[] args) {
+			CultureHelper.SetCulture();
+			try {
+				Require(args.Length > 0, Usage);
+				Action<string[]> run = args[0] switch {
+					var command when command == Text.StringTable.GetString74() => CreateArchive,
+					var command when command == Text.StringTable.GetString75() => ExtractArchive,
+					var command when command == Text.StringTable.GetString76() => VerifyArchive,
+					var command when command == Text.StringTable.GetString77() => ListArchive,
+					var command when command == Text.StringTable.GetString78() => ShowHardware,
+					var command when command == Text.StringTable.GetString79() => RunBenchmarkCommand,
+					_ => throw new CommandException(Localizer.A(Text.StringTable.GetString80() + args[0] + Text.StringTable.GetString53(), Text.StringTable.GetString81() + args[0] + Text.StringTable.GetString53())),
+				};
+				run(args[1..]);
+				return 0;
+			} catch (CommandException exception) {
+				Console.Error.WriteLine(exception.Message);
+				return 2;
+			} catch (Exception exception) when (exception is not OutOfMemoryException) {
+				Console.Error.WriteLine(exception.Message);
+				return 1;
+			}
+		}
+
 		private static void ShowHardware(string[] args) {
 			// Only no arguments, or the single JSON switch, is accepted.
 			Require(args.Length == 0 || args.Length == 1 && args[0] == Text.StringTable.GetString93(), Localizer.A(Text.StringTable.GetString94(), Text.StringTable.GetString95()));
@@ -30,10 +54,9 @@ namespace ArchiveCli {
 				Console.WriteLine(header + Localizer.A(Text.StringTable.GetString106() + FormatGigabytes(adapter.DedicatedMemoryBytes) + Text.StringTable.GetString107() + FormatGigabytes(adapter.SharedMemoryBytes) + Text.StringTable.GetString108(), Text.StringTable.GetString109() + FormatGigabytes(adapter.DedicatedMemoryBytes) + Text.StringTable.GetString110() + FormatGigabytes(adapter.SharedMemoryBytes) + Text.StringTable.GetString108()));
 			}
 			var cudaStatus = info.Cuda.Status switch {
-				GpuProbeStatus.DriverLibraryMissing => Localizer.A(Text.StringTable.GetString111(), Text.StringTable.GetString112()),
-				GpuProbeStatus.NoDevice => Localizer.A(Text.StringTable.GetString113(), Text.StringTable.GetString114()),
-				GpuProbeStatus.AccessDenied => Localizer.A(Text.StringTable.GetString115(), Text.StringTable.GetString116()),
-				GpuProbeStatus.DriverError => Localizer.A(Text.StringTable.GetString117(), Text.StringTable.GetString118()),
+				GpuProbeStatus.DriverMissing => Localizer.A(Text.StringTable.GetString111(), Text.StringTable.GetString112()),
+				GpuProbeStatus.NoDevices => Localizer.A(Text.StringTable.GetString113(), Text.StringTable.GetString114()),
+				GpuProbeStatus.Failed => Localizer.A(Text.StringTable.GetString117(), Text.StringTable.GetString118()),
 				_ => Localizer.A(Text.StringTable.GetString119(), Text.StringTable.GetString120())
 			};
 			Console.WriteLine(Text.StringTable.GetString121() + cudaStatus);
@@ -54,7 +77,7 @@ namespace ArchiveCli {
 
 		private static void CreateArchive(string[] args) {
 			var paths = new List<string>();
-			var profile = CompressionProfile.Maximum;
+			var profile = CompressionProfile.Small;
 			var password = new PasswordOption();
 			for (var i = 0; i < args.Length; i++) {
 				// The password option is tried first at every position so it can appear anywhere;
@@ -67,8 +90,8 @@ namespace ArchiveCli {
 					Require(++i < args.Length, Localizer.A(Text.StringTable.GetString130(), Text.StringTable.GetString131()));
 					profile = args[i].ToLowerInvariant() switch {
 						var name when name == Text.StringTable.GetString132() => CompressionProfile.Fast,
-						var name when name == Text.StringTable.GetString133() => CompressionProfile.Maximum,
-						var name when name == Text.StringTable.GetString134() => CompressionProfile.Store,
+						var name when name == Text.StringTable.GetString133() => CompressionProfile.Small,
+						var name when name == Text.StringTable.GetString134() => CompressionProfile.Balanced,
 						_ => throw new CommandException(Localizer.A(Text.StringTable.GetString135(), Text.StringTable.GetString136())),
 					};
 				} else {
