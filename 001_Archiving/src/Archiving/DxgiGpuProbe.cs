@@ -125,9 +125,9 @@ internal sealed class DxgiGpuProbe : ICatalog
                     warnings.Add(CultureHelper.Localize($"Proprietà device AMD {device} non lette: {exception.Message}", $"AMD device property {device} could not be read: {exception.Message}"));
                 }
             }
-            // The status is Succeeded when at least one device was read, even if others failed;
+            // The status is Available when at least one device was read, even if others failed;
             // warnings are joined with spaces, or null when there are none.
-            return new GpuProbeResult(devices.Count > 0 ? GpuProbeStatus.Succeeded : GpuProbeStatus.Failed, runtimeVersion, Array.AsReadOnly(devices.ToArray()), warnings.Count == 0 ? null : string.Join(" ", warnings));
+            return new GpuProbeResult(devices.Count > 0 ? GpuProbeStatus.Available : GpuProbeStatus.Failed, runtimeVersion, Array.AsReadOnly(devices.ToArray()), warnings.Count == 0 ? null : string.Join(" ", warnings));
         }
         catch (Exception exception) when (exception is not OutOfMemoryException) { return EmptyResult(GpuProbeStatus.Failed, runtimeVersion, exception.Message); }
         finally { if (library.Handle != 0) NativeLibrary.Free(library.Handle); }

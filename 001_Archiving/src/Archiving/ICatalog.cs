@@ -10,6 +10,6 @@ namespace Archiving
     {
         IReadOnlyList<GpuAdapterInfo> GetEntries();
 
-        CatalogHeader GetHeader();
+        GpuProbeResult GetHeader();
     }
 }
