@@ -268,7 +268,11 @@ internal sealed class EncryptingStream : Stream
         Write(buffer.AsSpan(offset, count));
     }
 
+#if NET
     public override void Write(ReadOnlySpan<byte> buffer)
+#else
+    public void Write(ReadOnlySpan<byte> buffer)
+#endif
     {
         ThrowIfUnwritable();
         // Checked before buffering, so an oversized write leaves the stream untouched.
@@ -535,7 +539,11 @@ internal sealed class DecryptingStream : Stream
         return Read(buffer.AsSpan(offset, count));
     }
 
+#if NET
     public override int Read(Span<byte> buffer)
+#else
+    public int Read(Span<byte> buffer)
+#endif
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         int read = 0;

@@ -91,7 +91,11 @@ internal static class ContentChunker
         }
     }
 
+#if NET
     [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.AggressiveOptimization)]
+#else
+    [MethodImpl(MethodImplOptions.NoInlining)]
+#endif
     private static int FindBoundary(ReadOnlySpan<byte> data, ref ulong rolling)
     {
         ulong current = rolling;
