@@ -15,14 +15,12 @@ namespace App.Text
 		/// </summary>
 		internal static byte[] EncodedBytes; // UTF8
 		/// <summary>
-		/// There is one slot per accessor, indexed 0 through 384. Both arrays must be assigned
-		/// before any accessor runs, and this one must have at least 385 elements. A null array
-		/// throws NullReferenceException and a shorter one throws IndexOutOfRangeException. A null
-		/// slot means the entry has not been decoded yet. The slots hold strings already decoded
-		/// from the byte block. Once a slot is filled it is never refreshed: a later change to
-		/// EncodedBytes does not show through that accessor unless the slot is set back to null.
+		/// There is one slot per accessor, indexed 0 through 384. It is filled at start with each
+		/// accessor's name (SlotNames; slot 50 holds a font family), so every accessor returns its
+		/// slot and none decodes. A null slot would mean the entry has not been decoded yet. Once a
+		/// slot is filled it is never refreshed.
 		/// </summary>
-		internal static string[] Entries; // UTF8 Strings
+		internal static string[] Entries = SlotNames(); // UTF8 Strings
 		/// <summary>
 		/// Decodes one slice of EncodedBytes and stores the result in Entries[index] before
 		/// returning it, so the next call through the same accessor finds a non-null slot and skips
