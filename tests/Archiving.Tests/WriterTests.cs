@@ -88,4 +88,21 @@ public sealed class WriterTests : IDisposable
             ArchiveOps.Create(Path.Combine(Root, "c.ace"), [tree], CompressionProfile.Fast, cancellationToken: new CancellationToken(true)));
         Assert.Equal(2, Directory.GetFiles(Root).Length);
     }
+
+    [Fact]
+    public void LargeFileTakesTheNativeStreamPathAndRoundTrips()
+    {
+        Assert.True(ZstdNative.IsAvailable, ZstdNative.UnavailableReason);
+        var data = new byte[StreamCompression.LargeFileThreshold + 12345];
+        for (var i = 0; i < data.Length; i++) data[i] = (byte)(i % 251 * (i / 4_000_000 + 1));
+        var file = Path.Combine(Root, "big.bin");
+        File.WriteAllBytes(file, data);
+        var archive = Path.Combine(Root, "x.ace");
+        ArchiveOps.Create(archive, [file], CompressionProfile.Fast);
+
+        using var reader = ArchiveOps.OpenArchive(archive);
+        Assert.Equal(["zstd-large", "zstd-prefix", "zstd-large"], reader.Manifest.Blocks.Select(block => block.Codec));
+        reader.ExtractAll(Path.Combine(Root, "out"));
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(Root, "out", "big.bin")));
+    }
 }
