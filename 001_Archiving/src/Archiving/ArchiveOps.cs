@@ -141,7 +141,7 @@ public static class ArchiveOps
             throw new ArgumentException(CultureHelper.Localize(StringTable.GetString55(), StringTable.GetString56()));
         var temporary = Path.Combine(Path.GetDirectoryName(fullPath)!,
             StringTable.GetString421() + Guid.NewGuid().ToString(StringTable.GetString293()) + StringTable.GetString294());
-        long reused;
+        long reused, total = 0;
         try
         {
             using (var output = ArchiveFormat.CreateArchive(temporary, password))
@@ -149,7 +149,7 @@ public static class ArchiveOps
                 StreamIO.WriteAll(output, ArchiveMagic, cancellation);
                 copy?.Invoke(output);
                 reused = WriteFiles(output, manifest, work, profile, progress, cancellation);
-                var total = work.Sum(static item => item.Entry.Length);
+                total = work.Sum(static item => item.Entry.Length);
                 progress?.Report(new ArchiveProgress(total, total, ArchiveOperationPhase.Finalizing));
                 var index = BlockCompressor.BrotliCompress(ManifestSerializer.Serialize(manifest), 9);
                 StreamIO.WriteAll(output, index, cancellation);
@@ -171,7 +171,7 @@ public static class ArchiveOps
         }
         var files = manifest.Entries.Where(static entry => !entry.IsDirectory).ToList();
         var originalBytes = files.Sum(static entry => entry.Length);
-        progress?.Report(new ArchiveProgress(originalBytes, originalBytes, ArchiveOperationPhase.Completed));
+        progress?.Report(new ArchiveProgress(total, total, ArchiveOperationPhase.Completed));
         return new ArchiveStatistics(originalBytes, new FileInfo(fullPath).Length, files.Count,
             manifest.Entries.Count - files.Count, manifest.Blocks.Count, reused, stopwatch.ElapsedMilliseconds);
     }
