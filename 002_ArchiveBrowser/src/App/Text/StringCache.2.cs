@@ -263,6 +263,10 @@ namespace App.Text
 		public static string CachedString440() => "CachedString440";
 		public static string CachedString441() => "CachedString441";
 		public static string CachedString442() => "CachedString442";
+		public static string CachedString443() => "CachedString443";
+		public static string CachedString444() => "CachedString444";
+		public static string CachedString445() => "CachedString445";
+		public static string CachedString446() => "CachedString446";
 		public static string CachedString459() => "CachedString459";
 		public static string CachedString460() => "CachedString460";
 		public static string CachedString473() => "CachedString473";
