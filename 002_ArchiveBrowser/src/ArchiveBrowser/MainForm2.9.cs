@@ -69,6 +69,8 @@ internal sealed partial class MainForm2 : Form
         // The virtual grid is emptied first so every row is rebuilt for the new list.
         entryGrid.RowCount = 0;
         entryGrid.RowCount = currentEntries.Count;
+        // The status bar shows how many entries are listed and where.
+        statusLabel.Text = currentEntries.Count.ToString(StringCache.BT());
         pathLabel.Text = pathBox.Text;
         UpdateButtonStates();
     }
@@ -321,7 +323,7 @@ internal sealed partial class MainForm2 : Form
 
     private void OnCancelClicked(object? sender, EventArgs e) => Run(GoUpAsync);
 
-    private void OnExtractClicked(object? sender, EventArgs e) => Run(OpenTypedPathAsync);
+    private void OnExtractClicked(object? sender, EventArgs e) => Run(ReloadAsync);
 
     private void OnOwnerClick(object? sender, EventArgs e) => SupportLauncher.OpenSupportPage(this);
 
