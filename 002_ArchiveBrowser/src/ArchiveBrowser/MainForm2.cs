@@ -355,6 +355,8 @@ internal sealed partial class MainForm2 : Form
             ForeColor = Palette.TextPrimary,
             SelectionBackColor = Palette.SelectionBackground,
             SelectionForeColor = Palette.TextMuted,
+            // Mono paints cell text with this style's own Font as well.
+            Font = entryGrid.Font,
             Padding = new Padding(6, 0, 6, 0)
         };
         entryGrid.RowTemplate.Height = 36;
