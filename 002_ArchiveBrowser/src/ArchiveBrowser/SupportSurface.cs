@@ -203,8 +203,4 @@ internal sealed class AboutBanner : Control {
     /// </summary>
     private Font CreateTitleFont() => new(Font.FontFamily, Math.Max(16f, Font.SizeInPoints * 1.6f), FontStyle.Bold);
     protected override void Dispose(bool disposing) { if (disposing) artwork?.Dispose(); base.Dispose(disposing); }
-    /// <summary>Mono's Windows Forms has no LogicalToDeviceUnits, and a method naming it does not compile there; it keeps logical pixels.</summary>
-    private new int LogicalToDeviceUnits(int value) => Type.GetType("Mono.Runtime") is null ? DeviceUnits(value) : value;
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private int DeviceUnits(int value) => base.LogicalToDeviceUnits(value);
 }

@@ -465,6 +465,14 @@ namespace App.Text
 		public static string CachedString693() => "CachedString693";
 		public static string CachedString694() => "CachedString694";
 		public static string CachedString695() => "/";
+		public static string CachedString696() => "CachedString696";
+		public static string CachedString697() => "CachedString697";
+		public static string CachedString698() => "CachedString698";
+		public static string CachedString699() => "CachedString699";
+		public static string CachedString700() => "CachedString700";
+		public static string CachedString701() => "CachedString701";
+		public static string CachedString702() => "CachedString702";
+		public static string CachedString703() => "CachedString703";
 		public static string CachedString704() => "CachedString704";
 		public static string CachedString705() => "CachedString705";
 		public static string CachedString706() => "CachedString706";
