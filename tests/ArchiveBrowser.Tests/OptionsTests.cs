@@ -4,6 +4,9 @@ using App.Text;
 using Archiving;
 using ArchiveBrowser;
 
+// Mono's Windows Forms crashes when windows are built on two test threads at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class OptionsTests
 {
     // layout.json lives under LocalApplicationData, which Mono takes from XDG_DATA_HOME.
