@@ -263,6 +263,12 @@ namespace App.Text
 		public static string CachedString440() => "CachedString440";
 		public static string CachedString441() => "CachedString441";
 		public static string CachedString442() => "CachedString442";
+		public static string CachedString443() => "CachedString443";
+		public static string CachedString444() => "CachedString444";
+		public static string CachedString445() => "CachedString445";
+		public static string CachedString446() => "CachedString446";
+		public static string CachedString447() => "CachedString447";
+		public static string CachedString448() => "CachedString448";
 		public static string CachedString459() => "CachedString459";
 		public static string CachedString460() => "CachedString460";
 		public static string CachedString473() => "CachedString473";
@@ -465,14 +471,6 @@ namespace App.Text
 		public static string CachedString693() => "CachedString693";
 		public static string CachedString694() => "CachedString694";
 		public static string CachedString695() => "/";
-		public static string CachedString696() => "CachedString696";
-		public static string CachedString697() => "CachedString697";
-		public static string CachedString698() => "CachedString698";
-		public static string CachedString699() => "CachedString699";
-		public static string CachedString700() => "CachedString700";
-		public static string CachedString701() => "CachedString701";
-		public static string CachedString702() => "CachedString702";
-		public static string CachedString703() => "CachedString703";
 		public static string CachedString704() => "CachedString704";
 		public static string CachedString705() => "CachedString705";
 		public static string CachedString706() => "CachedString706";
