@@ -73,6 +73,8 @@ public class OptionsTests
         WinFormsSetup.Initialize();
         MainForm2 form = new();
         form.Show();
+        // The header's button stays off while the first listing loads.
+        for (int i = 0; i < 400 && !((Button)Field(form, "browseButton")).Enabled; i++) { Application.DoEvents(); Thread.Sleep(25); }
         return form;
     }
 
