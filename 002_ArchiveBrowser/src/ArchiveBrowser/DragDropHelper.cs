@@ -27,7 +27,9 @@ internal static class DragDropHelper
 
         global::System.Windows.Forms.DataObject dataObject = new global::System.Windows.Forms.DataObject();
 
-        dataObject.SetFileDropList(files);
+        // Stored as a string array, as .NET's SetFileDropList does; Mono's keeps the StringCollection,
+        // which neither its drag to other windows nor a drop handler reads.
+        dataObject.SetData(global::System.Windows.Forms.DataFormats.FileDrop, true, global::System.Linq.Enumerable.ToArray(global::System.Linq.Enumerable.Cast<string>(files)));
 
         // Extra clipboard format set alongside the file list, holding the 4-byte value 1.
         dataObject.SetData(StringCache.CachedString76(), false, new global::System.IO.MemoryStream(global::System.BitConverter.GetBytes(1)));
@@ -52,6 +54,12 @@ internal static class DragDropHelper
         // Throws unless the calling thread is STA with OLE initialized; DoDragDrop needs that.
         global::System.Windows.Forms.Application.OleRequired();
 
+        if (global::System.Type.GetType("Mono.Runtime") != null)
+        {
+            // Mono has no COM drag and drop: the entries are staged first and go out as a plain file list.
+            using DragExportCache staged = await global::System.Threading.Tasks.Task.Run(() => DragExportCache.Create(archivePath, files, outputFolder, null, password));
+            return owner.DoDragDrop(staged.ToDataObject(), global::System.Windows.Forms.DragDropEffects.Copy);
+        }
 
         ArchiveDataObject dataObject = CreateDropSource(owner, archivePath, files, outputFolder, password);
 

@@ -100,7 +100,7 @@ internal sealed partial class MainForm2 : Form
                     // the re-entry guards on other handlers see the drag as active while it is
                     // awaited.
                     hasOpenArchive = true;
-                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ArchiveEntry2 entry) => entry.Path), currentDirectory2, archiveSource.A(archivePath));
+                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ArchiveEntry2 entry) => entry.ArchivePath), currentDirectory2, archiveSource.A(archivePath));
                     UpdateButtonStates();
                     await dragTask;
                 }
@@ -109,13 +109,14 @@ internal sealed partial class MainForm2 : Form
                     // Outside an archive, only directory entries are offered as a file-drop list.
                     // If there are none, it returns early, and the finally block still resets both
                     // flags.
-                    StringCollection stringCollection = [.. entries.Where((ArchiveEntry2 entry) => entry.IsDirectory).Select((ArchiveEntry2 entry) => entry.ArchivePath)];
+                    StringCollection stringCollection = [.. entries.Where((ArchiveEntry2 entry) => entry.IsDirectory).Select((ArchiveEntry2 entry) => entry.FullPath)];
                     if (stringCollection.Count == 0)
                     {
                         return;
                     }
                     DataObject data = new();
-                    data.SetFileDropList(stringCollection);
+                    // A string array, as .NET's SetFileDropList stores it (Mono's keeps the collection, which its drag does not carry).
+                    data.SetData(DataFormats.FileDrop, true, stringCollection.Cast<string>().ToArray());
                     _ = entryGrid.DoDragDrop(data, DragDropEffects.Copy);
                 }
             }
