@@ -21,6 +21,9 @@ internal static class ShellIntegration
     private const string IntegrationRegistryPath = @"Software\JALRINIX\ExplorerIntegration";
     private const string PreferenceRegistryPath = @"Software\JALRINIX\ExplorerIntegrationPreference";
 
+    // Mono serves the registry on every system (under ~/.mono/registry) but stores no REG_NONE values.
+    private static readonly bool OnMono = Type.GetType("Mono.Runtime") is not null;
+
     private static readonly SafeTaskRunner _explorerCoordinator = new(() =>
         ScheduleInstall(ShouldInstallExplorerHost, () => ReconcileExplorerIntegration(), PrepareExplorerHost));
 
@@ -252,7 +255,7 @@ internal static class ShellIntegration
     }
 
     private static bool ShouldInstallExplorerHost() =>
-        OperatingSystem.IsWindows() &&
+        (OperatingSystem.IsWindows() || OnMono) &&
         RuntimeInformation.OSArchitecture == Architecture.X64 &&
         !AutoInstallGuard.AutoInstallDisabled &&
         string.Equals(
@@ -655,7 +658,7 @@ internal static class ShellIntegration
             controlKey.SetValue(
                 StringCache.CachedString613(),
                 Array.Empty<byte>(),
-                RegistryValueKind.None);
+                OnMono ? RegistryValueKind.Binary : RegistryValueKind.None);
         }
 
         if (!string.IsNullOrEmpty(previousExecutablePath))
