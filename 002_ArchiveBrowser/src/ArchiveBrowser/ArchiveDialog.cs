@@ -84,7 +84,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         => profileBox.SelectedIndex switch
         {
             0 => CompressionProfile.Fast,
-            2 => CompressionProfile.Maximum,
+            2 => CompressionProfile.Small,
             _ => CompressionProfile.Balanced
         };
     internal string[] Sources
@@ -362,8 +362,8 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         }
         // The logical pixel values are scaled to the monitor DPI, so the row heights and the
         // client size grow by the same device amount.
-        int passwordHeight = passwordCheck.Checked ? LogicalToDeviceUnits(120) : 0;
-        int filesHeight = filesExpanded ? LogicalToDeviceUnits(170) : 0;
+        int passwordHeight = passwordCheck.Checked ? this.LogicalToDevice(120) : 0;
+        int filesHeight = filesExpanded ? this.LogicalToDevice(170) : 0;
         // Row 5 holds the password panel and row 7 the file list. Both start at height 0 in the
         // constructor, which keeps them hidden until expanded.
         mainLayout.RowStyles[5].Height = passwordHeight;

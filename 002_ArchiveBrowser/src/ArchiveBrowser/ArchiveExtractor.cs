@@ -181,9 +181,9 @@ internal static class ArchiveExtractor
 
                 ArchiveProgress copy;
 
-                copy = value.Copy();
+                copy = value with { };
 
-                copy.Phase = ArchiveOperationPhase.Completed;
+                copy = copy with { Phase = ArchiveOperationPhase.Completed };
 
                 destination.Report(copy);
             }

@@ -29,7 +29,7 @@ namespace ArchiveBrowser {
             Application.Idle += OnIdle;
         }
         private CancellationToken OperationCancellationToken => cancellationSource?.Token ?? CancellationToken.None;
-        internal static bool IsSupportedAction(LaunchOptions options) => options.Action is LaunchAction.Add or LaunchAction.Test or LaunchAction.Extract or LaunchAction.ExtractHere or LaunchAction.ExtractTo or LaunchAction.Verify;
+        internal static bool IsSupportedAction(LaunchOptions options) => options.Action is LaunchAction.Add or LaunchAction.Compress or LaunchAction.ExtractFolder or LaunchAction.ExtractHere or LaunchAction.ExtractTo or LaunchAction.Verify;
         /// <summary>
         /// Starts the work once, on the first idle message after the message loop is running. The
         /// flag and the unsubscribe both stop a second run, because Idle fires repeatedly. Making
@@ -44,7 +44,7 @@ namespace ArchiveBrowser {
                 SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
             try {
                 switch (launchOptions.Action) {
-                    case LaunchAction.Add or LaunchAction.Test:
+                    case LaunchAction.Add or LaunchAction.Compress:
                         await CompressAsync();
                         break;
                     case LaunchAction.Verify:
@@ -153,7 +153,7 @@ namespace ArchiveBrowser {
             }, focus);
         }
         private async Task CompressAsync() {
-            CompressJob operation = new CompressJob { owner = this, profile = CompressionProfile.Standard };
+            CompressJob operation = new CompressJob { owner = this, profile = CompressionProfile.Balanced };
             string[] sources = launchOptions.Paths;
             operation.password = null;
             // Test mode never shows dialogs. The output path comes only from the sources, using

@@ -511,7 +511,7 @@ internal sealed class DragExportCache : IDisposable
                 _completed = value;
                 // The completion report is sent to the caller as Finishing; the real report is
                 // held back for FlushCompleted.
-                target?.Report(value with { Phase = ArchiveOperationPhase.Finishing });
+                target?.Report(value with { Phase = ArchiveOperationPhase.Finalizing });
                 return;
             }
 

@@ -152,9 +152,9 @@ internal sealed class HardwareReportForm : Form
 		text.AppendLine(report.Cuda.Status switch
 		{
 			GpuProbeStatus.Available => Localizer.Pick(StringCache.CachedString244(), StringCache.CachedString245()),
-			GpuProbeStatus.DriverUnavailable => Localizer.Pick(StringCache.CachedString246(), StringCache.CachedString247()),
-			GpuProbeStatus.DriverLoadFailed => Localizer.Pick(StringCache.CachedString248(), StringCache.CachedString249()),
-			GpuProbeStatus.InsufficientDriver => Localizer.Pick(StringCache.CachedString250(), StringCache.CachedString251()),
+			GpuProbeStatus.DriverMissing => Localizer.Pick(StringCache.CachedString246(), StringCache.CachedString247()),
+			GpuProbeStatus.Failed => Localizer.Pick(StringCache.CachedString248(), StringCache.CachedString249()),
+			GpuProbeStatus.UnsupportedPlatform => Localizer.Pick(StringCache.CachedString250(), StringCache.CachedString251()),
 			_ => Localizer.Pick(StringCache.CachedString252(), StringCache.CachedString253()),
 		});
 		// The driver version is read as major*1000 + minor*10, so 12040 prints as 12 and 4.

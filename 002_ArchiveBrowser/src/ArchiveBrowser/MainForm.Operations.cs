@@ -259,7 +259,7 @@ internal sealed partial class MainForm2 : Form
     /// A job that extracts each archive beside itself, one after another, with progress summed
     /// across all of them.
     /// </summary>
-    private sealed class ExtractionJobs
+    private sealed partial class ExtractionJobs
     {
         public MainForm2 Form;
         public string[] FilePaths;

@@ -15,7 +15,7 @@ internal sealed partial class MainForm2 : Form
     private static string? FindArchivePath(LaunchOptions options)
     {
         bool canOpen = options.Paths.Length != 0 &&
-                       options.Action is LaunchAction.OpenFile or LaunchAction.Test;
+                       options.Action is LaunchAction.Open or LaunchAction.Compress;
 
         // Only the first path is considered, and only when it exists and has the archive
         // extension, compared without regard to case.
@@ -42,13 +42,13 @@ internal sealed partial class MainForm2 : Form
 
         string phaseText = report.Phase switch
         {
-            ArchiveOperationPhase.Scanning =>
+            ArchiveOperationPhase.Preparing =>
                 Localizer.A(StringCache.CachedString473(), StringCache.CachedString474()),
-            ArchiveOperationPhase.Analyzing =>
+            ArchiveOperationPhase.Verifying =>
                 Localizer.A(StringCache.BE(), StringCache.Be()),
-            ArchiveOperationPhase.Processing =>
+            ArchiveOperationPhase.Extracting =>
                 Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()),
-            ArchiveOperationPhase.Writing =>
+            ArchiveOperationPhase.Compressing =>
                 Localizer.A(StringCache.DT(), StringCache.Dt()),
             ArchiveOperationPhase.Finalizing =>
                 Localizer.A(StringCache.CachedString477(), StringCache.CachedString478()),
@@ -61,7 +61,7 @@ internal sealed partial class MainForm2 : Form
         {
             status = Localizer.A(StringCache.CachedString486(), StringCache.CachedString487());
         }
-        else if (report.Phase != ArchiveOperationPhase.Scanning || report.TotalBytes != 0)
+        else if (report.Phase != ArchiveOperationPhase.Preparing || report.TotalBytes != 0)
         {
             status = phaseText + StringCache.CachedString479() +
                      Math.Min(report.Percentage, 99.9).ToString(StringCache.CachedString480()) +

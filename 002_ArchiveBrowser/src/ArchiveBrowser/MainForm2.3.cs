@@ -50,8 +50,8 @@ internal sealed partial class MainForm2 : Form
                 throw new IOException(Localizer.Get(StringCache.CachedString693(), StringCache.CachedString694()));
             }
 
-            // Only Decompressing is replaced; every other phase passes through unchanged.
-            var phase = progress.Phase == ArchiveOperationPhase.Decompressing
+            // Only Extracting is replaced; every other phase passes through unchanged.
+            var phase = progress.Phase == ArchiveOperationPhase.Extracting
                 ? fallbackPhase
                 : progress.Phase;
             // A null step path reports the archive name alone.

@@ -148,7 +148,7 @@ namespace ArchiveBrowser
             internal void OnSidebarToggled(object sender, EventArgs e)
             {
                 Owner.folderTree.Visible = (Owner.archiveFormats.Sidebar = SidebarCheckBox.Checked);
-                Owner.archiveFormats.a();
+                Owner.archiveFormats.Save();
             }
 
             internal void OnCompactToggled(object sender, EventArgs e)
@@ -161,7 +161,7 @@ namespace ArchiveBrowser
                 // existing rows at the old height.
                 Owner.entryGrid.RowCount = 0;
                 Owner.entryGrid.RowCount = Owner.currentEntries.Count;
-                Owner.archiveFormats.a();
+                Owner.archiveFormats.Save();
             }
 
             /// <summary>

@@ -15,10 +15,10 @@ internal sealed partial class MainForm2 : Form
     private sealed partial class ExtractionJobs
     {
         /// <summary>
-        /// Extracts each archive in FilePaths in order, reporting progress across all of them as
+        /// Verifies each archive in FilePaths in order, reporting progress across all of them as
         /// one running total, and stops at the first cancellation or failure.
         /// </summary>
-        public async Task RunAsync(IProgress<ArchiveProgress> progress)
+        public async Task VerifyAsync(IProgress<ArchiveProgress> progress)
         {
             // SizeProvider is filled with GetSizes only when it is null, so a provider set
             // beforehand is kept. sizes is indexed in step with FilePaths, so it must have at
@@ -208,7 +208,7 @@ internal sealed partial class MainForm2 : Form
         }
 
         job.OutputPath = null;
-        job.Profile = CompressionProfile.Normal;
+        job.Profile = CompressionProfile.Balanced;
         // The command-line path skips the dialog and derives the output from the inputs, so an
         // empty list has nothing to build from.
         if (useCommandLine)

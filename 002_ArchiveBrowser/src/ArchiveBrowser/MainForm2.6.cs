@@ -100,7 +100,7 @@ internal sealed partial class MainForm2 : Form
                     // the re-entry guards on other handlers see the drag as active while it is
                     // awaited.
                     hasOpenArchive = true;
-                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ArchiveEntry2 entry) => entry.Path), currentDirectory2, archiveSource.A(archivePath));
+                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ArchiveEntry2 entry) => entry.ArchivePath), currentDirectory2, archiveSource.A(archivePath));
                     UpdateButtonStates();
                     await dragTask;
                 }

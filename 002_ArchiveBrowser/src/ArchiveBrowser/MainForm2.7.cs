@@ -71,7 +71,7 @@ internal sealed partial class MainForm2 : Form
         ArchiveContext context = new ArchiveContext();
         context.ArchiveFilePath = Path.GetFullPath(path);
         // A false result means the user declined, and it is reported as a cancellation so that
-        // OpenPathAsync treats it like a cancelled open.
+        // RenameEntryAsync treats it like a cancelled open.
         if (!await archiveSource.A(this, context.ArchiveFilePath))
         {
             throw new OperationCanceledException();
@@ -87,7 +87,7 @@ internal sealed partial class MainForm2 : Form
         currentDirectory2 = StringCache.ax();
         base.Text = Path.GetFileName(context.ArchiveFilePath) + StringCache.CachedString730();
         hintLabel.Text = Path.GetFileName(context.ArchiveFilePath);
-        folderTree.A(context.ArchiveFilePath, manifest, StringCache.ax());
+        folderTree.LoadArchive(context.ArchiveFilePath, manifest, StringCache.ax());
         NavigateTo(StringCache.ax());
     }
 
@@ -130,7 +130,7 @@ internal sealed partial class MainForm2 : Form
             }
             pathBox.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) : loader.ArchivePath4);
             base.Text = hintLabel.Text + StringCache.CachedString730();
-            folderTree.B(loader.ArchivePath4);
+            folderTree.NavigateTo(loader.ArchivePath4);
             ShowEntries(entries);
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)
@@ -152,7 +152,7 @@ internal sealed partial class MainForm2 : Form
         }
     }
 
-    private async Task OpenPathAsync(string path)
+    private async Task RenameEntryAsync(string path)
     {
         if (hasOpenArchive)
         {
@@ -234,7 +234,7 @@ internal sealed partial class MainForm2 : Form
         }
     }
 
-    private async Task RefreshAsync()
+    private async Task ReloadAsync()
     {
         if (hasOpenArchive || isBusy)
         {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using App.Compressor;
+using App.Text;
 
 namespace ArchiveBrowser;
 
@@ -23,7 +24,7 @@ internal sealed partial class MainForm2
         var completed = false;
 
         UpdateButtonStates();
-        statusLabel.Text = Localizer.A(Resources.StringCache.CachedString733(), Resources.StringCache.CachedString734());
+        statusLabel.Text = Localizer.A(StringCache.CachedString733(), StringCache.CachedString734());
         statusLabel.ForeColor = Palette.fB;
 
         try
@@ -38,7 +39,7 @@ internal sealed partial class MainForm2
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            ShowError(exception.Message, Localizer.A(Resources.StringCache.au(), Resources.StringCache.aV()));
+            ShowError(exception.Message, Localizer.A(StringCache.au(), StringCache.aV()));
             return false;
         }
         finally
@@ -47,7 +48,7 @@ internal sealed partial class MainForm2
             if (completed)
                 statusLabel.Text = previousText;
             else if (statusLabel.ForeColor != Palette.fE)
-                statusLabel.Text = Localizer.A(Resources.StringCache.CachedString537(), Resources.StringCache.CachedString538());
+                statusLabel.Text = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
             UpdateButtonStates();
         }
     }
@@ -63,13 +64,13 @@ internal sealed partial class MainForm2
 
         var password = archiveSource.A(path);
         var prefix = folder.Length == 0
-            ? Resources.StringCache.ax()
-            : folder.Trim('/') + Resources.StringCache.bQ();
+            ? StringCache.ax()
+            : folder.Trim('/') + StringCache.bQ();
         var targets = files.Select(file => prefix + file).ToArray();
 
         // Matching ignores case, so "A.txt" counts as a conflict with an existing "a.txt".
         var existing = new HashSet<string>(
-            archiveManifest.Entries.Select(entry => entry.FullPath),
+            archiveManifest.Entries.Select(entry => entry.Path),
             StringComparer.OrdinalIgnoreCase);
         var conflicts = targets.Where(existing.Contains).ToArray();
         if (conflicts.Length > 0)
@@ -79,25 +80,17 @@ internal sealed partial class MainForm2
                 conflicts.Take(6).Select(conflict => "/" + conflict));
             if (conflicts.Length > 6)
                 list += Environment.NewLine + Localizer.A(
-                    Resources.StringCache.CachedString751() + (conflicts.Length - 6),
-                    Resources.StringCache.CachedString752() + (conflicts.Length - 6) + Resources.StringCache.CachedString753());
+                    StringCache.CachedString751() + (conflicts.Length - 6),
+                    StringCache.CachedString752() + (conflicts.Length - 6) + StringCache.CachedString753());
             var answer = MessageBox.Show(this,
-                Localizer.A(Resources.StringCache.CachedString754(), Resources.StringCache.CachedString755())
-                + Environment.NewLine + Environment.NewLine + list + Environment.NewLine + Environment.NewLine + Localizer.A(Resources.StringCache.CachedString756(), Resources.StringCache.CachedString757())
-                , Localizer.A(Resources.StringCache.CachedString758(), Resources.StringCache.CachedString759()), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+                Localizer.A(StringCache.CachedString754(), StringCache.CachedString755())
+                + Environment.NewLine + Environment.NewLine + list + Environment.NewLine + Environment.NewLine + Localizer.A(StringCache.CachedString756(), StringCache.CachedString757())
+                , Localizer.A(StringCache.CachedString758(), StringCache.CachedString759()), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
             if (answer != DialogResult.Yes) return;
         }
 
-        await RunWithProgressAsync(Localizer.A(Resources.StringCache.CachedString760(), Resources.StringCache.CachedString761()), async progress =>
-        {
-            for (int i = 0; i < targets.Length; i++)
-            {
-                // files[i] and targets[i] line up because targets was built from files in the same
-                // order.
-                progress.Report(new ProgressReport(i, targets.Length, files[i]));
-                archiveManifest.Delete(targets[i]);
-            }
-        });
+        await RunWithProgressAsync(Localizer.A(StringCache.CachedString760(), StringCache.CachedString761()),
+            new ExtractContext { ArchivePath2 = path, Filters = files, FolderPath = folder, OverwriteExisting = true, Password = password, Owner = this }.RunAsync);
     }
 
     private async Task OpenPathAsync(string path)
@@ -107,10 +100,8 @@ internal sealed partial class MainForm2
         if (!result) return;
 
         var password = archiveSource.A(path);
-        await RunWithProgressAsync(Localizer.A(Resources.StringCache.CachedString422(), Resources.StringCache.CachedString423()), async progress =>
-        {
-            archiveManifest.Extract(password, path);
-        });
+        await RunWithProgressAsync(Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()),
+            new AddDirectoryJob { Form = this, DirectoryPath = path, Password = password }.RunAsync);
     }
 
     private async Task OpenFilesAsync(string[] paths)
@@ -119,11 +110,8 @@ internal sealed partial class MainForm2
             return;
         if (!await TryOpenAllAsync(paths)) return;
 
-        await RunWithProgressAsync(Localizer.A(Resources.StringCache.CachedString762(), Resources.StringCache.CachedString763()), async progress =>
-        {
-            for (int i = 0; i < paths.Length; i++)
-                archiveManifest.Delete("/" + paths[i]);
-        });
+        await RunWithProgressAsync(Localizer.A(StringCache.CachedString762(), StringCache.CachedString763()),
+            new ExtractionJobs { Form = this, FilePaths = paths }.VerifyAsync);
     }
 
     private async Task OpenSelectedAsync()

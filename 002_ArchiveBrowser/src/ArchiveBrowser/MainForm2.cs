@@ -93,9 +93,9 @@ internal sealed partial class MainForm2 : Form
         // default load.
         string? selectedArchive = GetSelectedArchivePath();
         if (selectedArchive != null)
-            folderTree.Load(selectedArchive);
+            folderTree.SetRootPath(selectedArchive);
         else
-            folderTree.Load();
+            folderTree.LoadDefaultRoots();
         // This runs after BuildLayout, which hides the sidebar. The saved preference therefore
         // decides visibility, and moving this line above BuildLayout would let the hide win.
         folderTree.Visible = archiveFormats.Sidebar;
@@ -203,13 +203,13 @@ internal sealed partial class MainForm2 : Form
         // These handlers only fire when the font or DPI changes. The direct call below sizes the
         // button once at startup.
         browseButton.FontChanged += (_, _) => ResizeButton();
-        browseButton.DpiChangedAfterParent += (_, _) => ResizeButton();
+        browseButton.OnDpiChangedAfterParent((_, _) => ResizeButton());
         firstLink.FontChanged += (_, _) => ResizeButton();
         secondLink.FontChanged += (_, _) => ResizeButton();
-        firstLink.DpiChangedAfterParent += (_, _) => ResizeButton();
-        secondLink.DpiChangedAfterParent += (_, _) => ResizeButton();
+        firstLink.OnDpiChangedAfterParent((_, _) => ResizeButton());
+        secondLink.OnDpiChangedAfterParent((_, _) => ResizeButton());
         info.FontChanged += (_, _) => ResizeButton();
-        info.DpiChangedAfterParent += (_, _) => ResizeButton();
+        info.OnDpiChangedAfterParent((_, _) => ResizeButton());
         ResizeButton();
 
         var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(18, 12, 12, 10), Margin = Padding.Empty };
@@ -298,7 +298,7 @@ internal sealed partial class MainForm2 : Form
         hintTips.SetToolTip(actionButton, Localizer.Translate(StringCache.CachedString388(), StringCache.CachedString389()));
         actionButton.Click += OnOwnerClick;
         actionButton.FontChanged += (_, _) => UpdateButtonHeight();
-        actionButton.DpiChangedAfterParent += (_, _) => UpdateButtonHeight();
+        actionButton.OnDpiChangedAfterParent((_, _) => UpdateButtonHeight());
         buttonPanel.Controls.Add(statusLabel, 0, 0);
         buttonPanel.Controls.Add(pathLabel, 1, 0);
         buttonPanel.Controls.Add(actionButton, 2, 0);

@@ -23,7 +23,7 @@ internal static class MemoryMonitor
 		// The large object heap is compacted by the next blocking collection only, after which the
 		// setting resets.
 		GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
-		GC.Collect(GC.MaxGeneration, GCCollectionMode.Aggressive, blocking: true, compacting: true);
+		GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced, blocking: true, compacting: true);
 		GC.WaitForPendingFinalizers();
 	}
 }

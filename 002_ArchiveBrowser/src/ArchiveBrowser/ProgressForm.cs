@@ -263,7 +263,6 @@ internal sealed class ProgressForm : Form
 		string text = update?.Phase switch
 		{
 			ArchiveOperationPhase.Preparing => Localizer.A(StringCache.CachedString514(), StringCache.CachedString515()),
-			ArchiveOperationPhase.ScanningInputs => Localizer.A(StringCache.BE(), StringCache.Be()),
 			ArchiveOperationPhase.Compressing => Localizer.A(StringCache.CachedString516(), StringCache.CachedString517()),
 			ArchiveOperationPhase.Finalizing => Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()),
 			ArchiveOperationPhase.Extracting => Localizer.A(StringCache.CachedString477(), StringCache.CachedString478()),
@@ -300,7 +299,7 @@ internal sealed class ProgressForm : Form
 		// Only after 2 seconds and partial progress is the rate stable enough to extrapolate; both
 		// bounds keep the ratio finite.
 		if (update != null && update.BytesCompleted > 0L && update.BytesCompleted < update.TotalBytes &&
-			elapsed.TotalSeconds >= 2.0 && update.Phase is ArchiveOperationPhase.ScanningInputs or ArchiveOperationPhase.Compressing or ArchiveOperationPhase.Finalizing)
+			elapsed.TotalSeconds >= 2.0 && update.Phase is ArchiveOperationPhase.Preparing or ArchiveOperationPhase.Compressing or ArchiveOperationPhase.Finalizing)
 		{
 			// Remaining time scales elapsed time by the bytes left per byte done: 30 s elapsed
 			// with 25 of 100 MB done gives 30 × (4 − 1) = 90 s.
@@ -450,8 +449,8 @@ internal sealed class ProgressForm : Form
 		}
 		// The log row height and the window grow by the same DPI-scaled amount so the other rows
 		// keep their size.
-		layout.RowStyles[5].Height = logVisible ? LogicalToDeviceUnits(180) : 0;
-		ClientSize = new Size(ClientSize.Width, baseClientHeight + (logVisible ? LogicalToDeviceUnits(180) : 0));
+		layout.RowStyles[5].Height = logVisible ? this.LogicalToDevice(180) : 0;
+		ClientSize = new Size(ClientSize.Width, baseClientHeight + (logVisible ? this.LogicalToDevice(180) : 0));
 		logButton.Text = logVisible ? Localizer.A(StringCache.Bv(), StringCache.BW()) : Localizer.A(StringCache.BN(), StringCache.Bn());
 		CenterOnOwner();
 	}

@@ -161,10 +161,10 @@ internal sealed class AboutBanner : Control {
     {
         // Height follows the artwork's aspect ratio at 320 logical pixels wide; for a 640x228
         // image that gives 114 at 100% scaling.
-        int w = LogicalToDeviceUnits(320), h = artwork is null ? LogicalToDeviceUnits(114) : (int)Math.Ceiling((double)w * artwork.Height / artwork.Width);
+        int w = this.LogicalToDevice(320), h = artwork is null ? this.LogicalToDevice(114) : (int)Math.Ceiling((double)w * artwork.Height / artwork.Width);
         // Text mode grows the size to fit the subtitle width and both text lines plus a 4-pixel
         // gap.
-        if (SystemInformation.HighContrast || artwork is null) { using Font title = CreateTitleFont(); w = Math.Max(w, TextRenderer.MeasureText(StringCache.CachedString570(), Font).Width); h = Math.Max(h, TextRenderer.MeasureText(StringCache.bJ(), title).Height + TextRenderer.MeasureText(StringCache.CachedString570(), Font).Height + LogicalToDeviceUnits(4)); }
+        if (SystemInformation.HighContrast || artwork is null) { using Font title = CreateTitleFont(); w = Math.Max(w, TextRenderer.MeasureText(StringCache.CachedString570(), Font).Width); h = Math.Max(h, TextRenderer.MeasureText(StringCache.bJ(), title).Height + TextRenderer.MeasureText(StringCache.CachedString570(), Font).Height + this.LogicalToDevice(4)); }
         return new Size(w, h);
     }
     /// <summary>
@@ -176,7 +176,7 @@ internal sealed class AboutBanner : Control {
         base.OnPaint(e); if (Width <= 0 || Height <= 0) return;
         if (SystemInformation.HighContrast || artwork is null)
         {
-            using Font title = CreateTitleFont(); int titleHeight = TextRenderer.MeasureText(StringCache.bJ(), title).Height; int subtitleHeight = TextRenderer.MeasureText(StringCache.CachedString570(), Font).Height; int gap = LogicalToDeviceUnits(4); int y = Math.Max(0, (Height - titleHeight - gap - subtitleHeight) / 2); Color color = SystemInformation.HighContrast ? SystemColors.ControlText : ForeColor;
+            using Font title = CreateTitleFont(); int titleHeight = TextRenderer.MeasureText(StringCache.bJ(), title).Height; int subtitleHeight = TextRenderer.MeasureText(StringCache.CachedString570(), Font).Height; int gap = this.LogicalToDevice(4); int y = Math.Max(0, (Height - titleHeight - gap - subtitleHeight) / 2); Color color = SystemInformation.HighContrast ? SystemColors.ControlText : ForeColor;
             TextRenderer.DrawText(e.Graphics, StringCache.bJ(), title, new Rectangle(0, y, Width, titleHeight), color, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
             TextRenderer.DrawText(e.Graphics, StringCache.CachedString570(), Font, new Rectangle(0, y + titleHeight + gap, Width, subtitleHeight), color, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding);
         }

@@ -277,7 +277,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
         // Extraction and the progress window must run on the owner's UI thread; a shell call
         // arriving on another thread is marshalled there and waits.
         if (ownerForm?.InvokeRequired == true)
-            return ownerForm.Invoke(GetExportCache);
+            return (DragExportCache)ownerForm.Invoke(GetExportCache);
         if (exportCache != null) return exportCache;
         // A reentrant request made while the message pump in WaitForTask is running waits for the
         // same task instead of starting a second extraction.

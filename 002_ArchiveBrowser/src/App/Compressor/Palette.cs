@@ -10,7 +10,7 @@ using App.Text;
 
 namespace App.Compressor;
 
-internal static class Palette
+internal static partial class Palette
 {
     /// <summary>
     /// Static fields initialize in textual order, so these two flags must stay above every color
