@@ -347,6 +347,8 @@ internal sealed partial class MainForm2 : Form
             ForeColor = Palette.AccentBlue,
             SelectionBackColor = Palette.AppBackground,
             SelectionForeColor = Palette.AccentBlue,
+            // Mono paints header text with this style's own Font and does not inherit the grid's.
+            Font = entryGrid.Font,
             Padding = new Padding(6, 0, 6, 0)
         };
         entryGrid.DefaultCellStyle = new DataGridViewCellStyle
