@@ -42,13 +42,13 @@ internal sealed partial class MainForm2 : Form
             }
             break;
         case Keys.Alt | Keys.Up:
-            action = OpenSelectedAsync;
-            break;
-        case Keys.Alt | Keys.Left:
             action = GoUpAsync;
             break;
+        case Keys.Alt | Keys.Left:
+            action = GoBackAsync;
+            break;
         case Keys.F5:
-            action = ExtractSelectedAsync;
+            action = ReloadAsync;
             break;
         case Keys.Return:
             if (entryGrid.Focused && GetSelectedEntries().Count == 1)

@@ -62,11 +62,19 @@ internal sealed partial class MainForm2
         // The archive must be unlocked before its entries can be touched.
         if (!await TryOpenAllAsync(new SingleItemList<string>(path))) return;
 
-        var password = archiveSource.A(path);
-        var prefix = folder.Length == 0
-            ? StringCache.ax()
-            : folder.Trim('/') + StringCache.bQ();
-        var targets = files.Select(file => prefix + file).ToArray();
+        var context = new ExtractContext
+        {
+            OutputPrefix = folder.Length == 0
+                ? StringCache.ax()
+                : folder.Trim('/') + StringCache.bQ(),
+            ArchivePath2 = path,
+            Filters = files,
+            FolderPath = folder.Trim('/'),
+            Password = archiveSource.A(path),
+            Owner = this
+        };
+        // Each file lands under its own name in the folder, as the add job writes it.
+        var targets = files.Select(context.BuildOutputPath).ToArray();
 
         // Matching ignores case, so "A.txt" counts as a conflict with an existing "a.txt".
         var existing = new HashSet<string>(
@@ -87,10 +95,10 @@ internal sealed partial class MainForm2
                 + Environment.NewLine + Environment.NewLine + list + Environment.NewLine + Environment.NewLine + Localizer.A(StringCache.CachedString756(), StringCache.CachedString757())
                 , Localizer.A(StringCache.CachedString758(), StringCache.CachedString759()), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
             if (answer != DialogResult.Yes) return;
+            context.OverwriteExisting = true;
         }
 
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString760(), StringCache.CachedString761()),
-            new ExtractContext { ArchivePath2 = path, Filters = files, FolderPath = folder, OverwriteExisting = true, Password = password, Owner = this }.RunAsync);
+        await RunWithProgressAsync(Localizer.A(StringCache.CachedString760(), StringCache.CachedString761()), context.RunAsync);
     }
 
     private async Task OpenPathAsync(string path)
@@ -99,9 +107,8 @@ internal sealed partial class MainForm2
         bool result = await TryOpenAllAsync(new SingleItemList<string>(path));
         if (!result) return;
 
-        var password = archiveSource.A(path);
         await RunWithProgressAsync(Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()),
-            new AddDirectoryJob { Form = this, DirectoryPath = path, Password = password }.RunAsync);
+            new AddDirectoryJob { Form = this, DirectoryPath = path, Password = archiveSource.A(path) }.RunAsync);
     }
 
     private async Task OpenFilesAsync(string[] paths)

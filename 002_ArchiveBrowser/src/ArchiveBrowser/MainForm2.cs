@@ -115,7 +115,7 @@ internal sealed partial class MainForm2 : Form
         pathBox.KeyDown += OnPathBoxKeyDown;
         entryGrid.CellDoubleClick += OnCellDoubleClick;
         entryGrid.SelectionChanged += OnSelectionChanged;
-        entryGrid.CellMouseDown += OnCellMouseDown;
+        entryGrid.CellMouseDown += OnCellMouseClick;
         // Both the form and the grid accept drops, and each gets the same enter and drop handlers.
         // A drop lands the same way whether it is released over the grid or elsewhere on the
         // window.
@@ -264,7 +264,7 @@ internal sealed partial class MainForm2 : Form
         folderTree.Visible = false;
         // The sidebar event hands back a path, and the async lambda awaits the open on the UI
         // thread.
-        folderTree.DirectoryRequested += async path => await OpenPathAsync(path);
+        folderTree.DirectoryRequested += async path => await LoadDirectoryAsync(path);
         folderTree.ArchiveFolderRequested += HandlePath;
         // The Fill grid is added before the Left-docked sidebar. The sidebar, added later, is laid
         // out first and takes its 220-pixel strip, and the grid fills what remains. Swapping the
@@ -357,6 +357,8 @@ internal sealed partial class MainForm2 : Form
             ForeColor = Palette.TextPrimary,
             SelectionBackColor = Palette.SelectionBackground,
             SelectionForeColor = Palette.TextMuted,
+            // Mono paints cell text with this style's own Font as well.
+            Font = entryGrid.Font,
             Padding = new Padding(6, 0, 6, 0)
         };
         entryGrid.RowTemplate.Height = 36;
