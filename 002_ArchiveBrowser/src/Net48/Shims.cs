@@ -49,6 +49,12 @@ internal static class Net48Shims
             : path.Length >= 3 && path[1] == ':' && path[2] is '\\' or '/' || path.StartsWith(@"\\", StringComparison.Ordinal) || path.StartsWith("//", StringComparison.Ordinal);
     }
 
+    extension(Environment)
+    {
+        /// <summary>The program's own file: the entry .exe, which under Mono is the one mono runs, not mono itself.</summary>
+        public static string? ProcessPath => System.Reflection.Assembly.GetEntryAssembly()?.Location;
+    }
+
     extension(GC)
     {
         /// <summary>net48 counts allocations only through AppDomain monitoring, which Mono does not implement; the bytes in use stand in.</summary>
