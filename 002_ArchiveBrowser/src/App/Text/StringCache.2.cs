@@ -78,7 +78,7 @@ namespace App.Text
 		public static string CachedString55() => "CachedString55";
 		public static string CachedString56() => "CachedString56";
 		public static string CachedString57() => "CachedString57";
-		public static string CachedString58() => ".sacar";
+		public static string CachedString58() => ".ace";
 		public static string CachedString59() => "CachedString59";
 		public static string CachedString60() => "CachedString60";
 		public static string CachedString61() => " (";
@@ -407,10 +407,10 @@ namespace App.Text
 		public static string CachedString608() => @"Software\Classes\CLSID\" + ShellIntegration.ShellExtensionClassId;
 		public static string CachedString609() => @"Software\Classes\JALRINIX.Archive";
 		public static string CachedString610() => @"Software\Classes\Applications\ArchiveBrowser.exe";
-		public static string CachedString611() => @"Software\Classes\.sacar";
+		public static string CachedString611() => @"Software\Classes\.ace";
 		public static string CachedString612() => "OwnsDefault";
 		public static string CachedString613() => "JALRINIX.Archive";
-		public static string CachedString614() => @"Software\Classes\.sacar\OpenWithProgids";
+		public static string CachedString614() => @"Software\Classes\.ace\OpenWithProgids";
 		public static string CachedString615() => @"Software\Classes\CLSID\" + ShellIntegration.ShellExtensionClassId + @"\InprocServer32";
 		public static string CachedString616() => "ThreadingModel";
 		public static string CachedString617() => "Apartment";
@@ -483,8 +483,8 @@ namespace App.Text
 		public static string CachedString715() => "CachedString715";
 		public static string CachedString716() => "CachedString716";
 		public static string CachedString717() => "CachedString717";
-		public static string CachedString718() => "CachedString718|*.sacar";
-		public static string CachedString719() => "CachedString719|*.sacar";
+		public static string CachedString718() => "CachedString718|*.ace";
+		public static string CachedString719() => "CachedString719|*.ace";
 		public static string CachedString720() => "CachedString720";
 		public static string CachedString721() => "CachedString721";
 		public static string CachedString722() => "CachedString722";
@@ -558,7 +558,7 @@ namespace App.Text
 		public static string BV() => "BV";
 		public static string BW() => "BW";
 		public static string BX() => "BX";
-		public static string BY() => "BY|*.sacar";
+		public static string BY() => "BY|*.ace";
 		public static string BZ() => "BZ";
 		public static string Ba() => "Ba";
 		public static string Bb() => "Bb";
@@ -583,8 +583,8 @@ namespace App.Text
 		public static string Bu() => "Bu";
 		public static string Bv() => "Bv";
 		public static string Bw() => "Bw";
-		public static string Bx() => "Bx|*.sacar";
-		public static string By() => "sacar";
+		public static string Bx() => "Bx|*.ace";
+		public static string By() => "ace";
 		public static string Bz() => "Bz";
 		public static string CloseText() => "CloseText";
 		public static string CloseTextSecondary() => "CloseTextSecondary";
@@ -607,7 +607,7 @@ namespace App.Text
 		public static string WebsiteLinkName() => "WebsiteLinkName";
 		public static string Z() => "Segoe UI";
 		public static string aC() => "aC";
-		public static string aD() => ".sacar";
+		public static string aD() => ".ace";
 		public static string aE() => "aE";
 		public static string aF() => ")";
 		public static string aI() => "N";
