@@ -8,7 +8,7 @@ namespace ArchiveCli;
 // The library's members under the names the handlers call them by.
 internal static class LibraryNames {
 	extension(ArchiveOps) {
-		public static ArchiveStatistics A(string archivePath, IEnumerable<string> sources, CompressionProfile profile, IProgress<ArchiveProgress> progress = null, string password = null) => throw new NotImplementedException(); // until the library's writer lands: ArchiveOps.Create(archivePath, sources, profile, progress, password)
+		public static ArchiveStatistics A(string archivePath, IEnumerable<string> sources, CompressionProfile profile, IProgress<ArchiveProgress> progress = null, string password = null) => ArchiveOps.Create(archivePath, sources, profile, progress, password);
 		public static ArchiveReader A(string path, string password) => ArchiveOps.OpenArchive(path, password);
 		public static bool A(string path) => ArchiveOps.IsArchiveFile(path);
 	}

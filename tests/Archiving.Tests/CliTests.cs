@@ -8,12 +8,13 @@ public class CliTests
     // Starts the console program as a user does; English culture, so each message is its English id.
     internal static (int Code, string Out, string Err) Run(params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ArchiveCli.dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment["LANG"] = "en_US.UTF-8";
         start.Environment["CLI_TEST_PASSWORD"] = "secret";
         using var process = Process.Start(start)!;
+        process.StandardInput.Close();
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEnd();
         process.WaitForExit();
@@ -61,5 +62,40 @@ public class CliTests
         finally { File.Delete(plain); }
     }
 
-    private static (int, string, string) Trim((int Code, string Out, string Err) result) => (result.Code, result.Out, result.Err.TrimEnd());
+    [Fact]
+    public void CreateListVerifyExtractRoundTrip()
+    {
+        var work = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var source = Directory.CreateDirectory(Path.Combine(work, "src")).FullName;
+            File.WriteAllText(Path.Combine(source, "a.txt"), string.Concat(Enumerable.Repeat("archive ", 5000)));
+            var archive = Path.Combine(work, "a.ace");
+            Assert.Equal(0, Run("create", archive, source, "--profile", "FAST", "--password-env", "CLI_TEST_PASSWORD").Code);
+            Assert.Contains("src/a.txt", Run("list", archive, "--password-env", "CLI_TEST_PASSWORD").Out);
+            Assert.Equal((0, "GetString168", ""), Trim(Run("verify", archive, "--password-env", "CLI_TEST_PASSWORD")));
+            Assert.Equal(0, Run("extract", archive, Path.Combine(work, "out"), "--password-env", "CLI_TEST_PASSWORD").Code);
+            Assert.Equal(File.ReadAllText(Path.Combine(source, "a.txt")), File.ReadAllText(Path.Combine(work, "out", "src", "a.txt")));
+            Assert.Equal(2, Run("list", archive).Code); // encrypted, and no console to prompt on
+        }
+        finally { Directory.Delete(work, true); }
+    }
+
+    [Fact]
+    public void BenchmarkWritesAReportOfEveryMethod()
+    {
+        var work = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var source = Directory.CreateDirectory(Path.Combine(work, "src")).FullName;
+            File.WriteAllText(Path.Combine(source, "a.txt"), "benchmark me");
+            var report = Path.Combine(work, "report.json");
+            Assert.Equal(0, Run("benchmark", source, "--output", report).Code);
+            var methods = System.Text.Json.JsonDocument.Parse(File.ReadAllText(report)).RootElement.GetProperty("Methods");
+            Assert.Equal(Enum.GetValues<Jalrinix.Core.CompressionProfile>().Length + 3, methods.GetArrayLength());
+        }
+        finally { Directory.Delete(work, true); }
+    }
+
+    private static (int, string, string) Trim((int Code, string Out, string Err) result) => (result.Code, result.Out.TrimEnd(), result.Err.TrimEnd());
 }
