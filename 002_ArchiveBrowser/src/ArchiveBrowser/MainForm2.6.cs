@@ -219,11 +219,11 @@ internal sealed partial class MainForm2 : Form
                     }
                     if (Directory.Exists(destinationForm.Destination))
                     {
-                        await SaveEntryAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
+                        await CopyEntryAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
                     }
                     else
                     {
-                        await CopyEntryAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
+                        await SaveEntryAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
                     }
                 }
                 return;
