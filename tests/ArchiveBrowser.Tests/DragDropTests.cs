@@ -106,7 +106,7 @@ public class DragDropTests : IDisposable
     {
         string source = Path.Combine(folder, "src");
         foreach (string name in names) MakeFile(Path.Combine("src", name));
-        string archive = Path.Combine(folder, "a.sacar");
+        string archive = Path.Combine(folder, "a.ace");
         ArchiveOps.Create(archive, Directory.EnumerateFileSystemEntries(source), CompressionProfile.Balanced, null, null, default);
         Directory.Delete(source, true);
         return archive;
