@@ -71,7 +71,7 @@ internal sealed partial class MainForm2 : Form
         ArchiveContext context = new ArchiveContext();
         context.ArchiveFilePath = Path.GetFullPath(path);
         // A false result means the user declined, and it is reported as a cancellation so that
-        // OpenPathAsync treats it like a cancelled open.
+        // RenameEntryAsync treats it like a cancelled open.
         if (!await archiveSource.A(this, context.ArchiveFilePath))
         {
             throw new OperationCanceledException();
@@ -152,7 +152,7 @@ internal sealed partial class MainForm2 : Form
         }
     }
 
-    private async Task OpenPathAsync(string path)
+    private async Task RenameEntryAsync(string path)
     {
         if (hasOpenArchive)
         {
@@ -234,7 +234,7 @@ internal sealed partial class MainForm2 : Form
         }
     }
 
-    private async Task RefreshAsync()
+    private async Task ReloadAsync()
     {
         if (hasOpenArchive || isBusy)
         {

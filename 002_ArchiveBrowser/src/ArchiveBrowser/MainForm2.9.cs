@@ -229,50 +229,6 @@ internal sealed partial class MainForm2 : Form
         contextMenu.Show(control, position);
     }
 
-    private void ShowOptionsDialog()
-    {
-        using Form window = new();
-        Palette.ApplyFormTheme(window);
-        window.Text = Localizer.Translate(StringCache.CachedString354(), StringCache.CachedString355());
-        window.FormBorderStyle = FormBorderStyle.FixedDialog;
-        window.MaximizeBox = window.MinimizeBox = window.ShowInTaskbar = false;
-        window.AutoSize = true;
-        window.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        MainLayout layout = new()
-        {
-            Window = window,
-            Owner = this,
-            PendingTask = ShellIntegration.RunInstallerAsync(),
-            RootLayout = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Padding = new Padding(20) },
-            ContentLayout = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Dock = DockStyle.Fill },
-            ButtonFlow = new FlowLayoutPanel { AutoSize = true, WrapContents = true },
-            StatusLabel = Palette.CreateLabel(StringCache.ax(), true),
-            ActionButton = Palette.CreateThemedButton(StringCache.ax(), true),
-            UpdateButton = Palette.CreateThemedButton(Localizer.A(StringCache.CachedString443(), StringCache.CachedString444())),
-            SidebarCheckBox = new CheckBox { AutoSize = true, Text = Localizer.A(StringCache.CachedString491(), StringCache.CachedString492()), Checked = archiveFormats.Sidebar },
-            CompactCheckBox = new CheckBox { AutoSize = true, Text = Localizer.A(StringCache.CachedString445(), StringCache.CachedString446()), Checked = archiveFormats.Compact }
-        };
-        Button about = Palette.CreateThemedButton(Localizer.Get(StringCache.CachedString0(), StringCache.CachedString1()));
-        Button close = Palette.CreateThemedButton(Localizer.Pick(StringCache.CloseText(), StringCache.CloseTextSecondary()));
-        layout.SidebarCheckBox.CheckedChanged += layout.OnSidebarToggled;
-        layout.CompactCheckBox.CheckedChanged += layout.OnCompactToggled;
-        layout.ActionButton.Click += layout.OnRunClicked;
-        layout.UpdateButton.Click += layout.OnRefreshClicked;
-        about.Click += layout.OnSettingsClicked;
-        close.Click += layout.OnCloseClicked;
-        layout.ButtonFlow.Controls.AddRange(new Control[] { layout.ActionButton, layout.UpdateButton, about, close });
-        layout.ContentLayout.Controls.AddRange(new Control[] { layout.SidebarCheckBox, layout.CompactCheckBox, layout.StatusLabel, layout.ButtonFlow });
-        layout.RootLayout.Controls.Add(layout.ContentLayout);
-        window.Controls.Add(layout.RootLayout);
-        window.CancelButton = close;
-        layout.RootLayout.SizeChanged += layout.OnWrapWidthChanged;
-        layout.RootLayout.Layout += layout.OnLayoutChanged;
-        window.Load += layout.OnLoadedAsync;
-        layout.ApplyMaxSize();
-        layout.RefreshStatus();
-        window.ShowDialog(this);
-    }
-
     private void RememberClickPoint(object? sender, MouseEventArgs e) =>
         contextMenuPoint = e.Button == MouseButtons.Left ? e.Location : null;
 
@@ -324,8 +280,6 @@ internal sealed partial class MainForm2 : Form
     private void OnCancelClicked(object? sender, EventArgs e) => Run(GoUpAsync);
 
     private void OnExtractClicked(object? sender, EventArgs e) => Run(ReloadAsync);
-
-    private void OnOwnerClick(object? sender, EventArgs e) => SupportLauncher.OpenSupportPage(this);
 
     private void OnPathBoxKeyDown(object? sender, KeyEventArgs e)
     {
