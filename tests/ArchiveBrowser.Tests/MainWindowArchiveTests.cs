@@ -7,8 +7,8 @@ public class MainWindowArchiveTests
     public void OpensAnArchiveGivenOnTheCommandLineAndAsksForTheProtectedOnesPassword()
     {
         string folder = NewFolder("d/f.txt", "r.txt");
-        string plain = NewArchive(folder, "plain.sacar", null, "d", "r.txt");
-        string locked = NewArchive(folder, "locked.sacar", "right", "d", "r.txt");
+        string plain = NewArchive(folder, "plain.ace", null, "d", "r.txt");
+        string locked = NewArchive(folder, "locked.ace", "right", "d", "r.txt");
         using (MainForm2 form = Start(plain))
             Pump(() => Names(form).SequenceEqual(["d", "r.txt"]));
 
@@ -30,7 +30,7 @@ public class MainWindowArchiveTests
     public void ListsTheDirectChildrenOfEachArchiveFolderAndMovesUpAndBack()
     {
         string folder = NewFolder("a/x.txt", "a/b/y.txt", "ab/z.txt", "a.txt");
-        string archive = NewArchive(folder, "tree.sacar", null, "a", "ab", "a.txt");
+        string archive = NewArchive(folder, "tree.ace", null, "a", "ab", "a.txt");
         using MainForm2 form = Start(archive);
         Pump(() => Names(form).SequenceEqual(["a", "ab", "a.txt"]));
         TextBox address = All(form).OfType<TextBox>().First();

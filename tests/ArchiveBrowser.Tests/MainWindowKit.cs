@@ -3,9 +3,6 @@ using ArchiveBrowser;
 using Archiving;
 using Jalrinix.Core;
 
-// Windows Forms wants one thread: the window tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 /// <summary>Starts the main window as Program does and works it as a user would: rows, buttons, keys, dialogs.</summary>
 internal static class MainWindowKit
 {
