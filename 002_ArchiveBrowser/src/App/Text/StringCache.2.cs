@@ -632,7 +632,7 @@ namespace App.Text
 		public static string bF() => "bF";
 		public static string bG() => "bG";
 		public static string bH() => "bH";
-		public static string bI() => ")";
+		public static string bI() => ").sacar";
 		public static string bJ() => "bJ";
 		public static string bQ() => "/";
 		public static string ba() => "ba";
