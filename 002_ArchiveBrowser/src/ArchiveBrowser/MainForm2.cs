@@ -93,9 +93,9 @@ internal sealed partial class MainForm2 : Form
         // default load.
         string? selectedArchive = GetSelectedArchivePath();
         if (selectedArchive != null)
-            folderTree.Load(selectedArchive);
+            folderTree.SetRootPath(selectedArchive);
         else
-            folderTree.Load();
+            folderTree.LoadDefaultRoots();
         // This runs after BuildLayout, which hides the sidebar. The saved preference therefore
         // decides visibility, and moving this line above BuildLayout would let the hide win.
         folderTree.Visible = archiveFormats.Sidebar;
@@ -115,7 +115,7 @@ internal sealed partial class MainForm2 : Form
         pathBox.KeyDown += OnPathBoxKeyDown;
         entryGrid.CellDoubleClick += OnCellDoubleClick;
         entryGrid.SelectionChanged += OnSelectionChanged;
-        entryGrid.CellMouseDown += OnCellMouseDown;
+        entryGrid.CellMouseDown += OnCellMouseClick;
         // Both the form and the grid accept drops, and each gets the same enter and drop handlers.
         // A drop lands the same way whether it is released over the grid or elsewhere on the
         // window.
@@ -203,13 +203,13 @@ internal sealed partial class MainForm2 : Form
         // These handlers only fire when the font or DPI changes. The direct call below sizes the
         // button once at startup.
         browseButton.FontChanged += (_, _) => ResizeButton();
-        browseButton.DpiChangedAfterParent += (_, _) => ResizeButton();
+        browseButton.OnDpiChangedAfterParent((_, _) => ResizeButton());
         firstLink.FontChanged += (_, _) => ResizeButton();
         secondLink.FontChanged += (_, _) => ResizeButton();
-        firstLink.DpiChangedAfterParent += (_, _) => ResizeButton();
-        secondLink.DpiChangedAfterParent += (_, _) => ResizeButton();
+        firstLink.OnDpiChangedAfterParent((_, _) => ResizeButton());
+        secondLink.OnDpiChangedAfterParent((_, _) => ResizeButton());
         info.FontChanged += (_, _) => ResizeButton();
-        info.DpiChangedAfterParent += (_, _) => ResizeButton();
+        info.OnDpiChangedAfterParent((_, _) => ResizeButton());
         ResizeButton();
 
         var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(18, 12, 12, 10), Margin = Padding.Empty };
@@ -264,7 +264,7 @@ internal sealed partial class MainForm2 : Form
         folderTree.Visible = false;
         // The sidebar event hands back a path, and the async lambda awaits the open on the UI
         // thread.
-        folderTree.DirectoryRequested += async path => await OpenPathAsync(path);
+        folderTree.DirectoryRequested += async path => await LoadDirectoryAsync(path);
         folderTree.ArchiveFolderRequested += HandlePath;
         // The Fill grid is added before the Left-docked sidebar. The sidebar, added later, is laid
         // out first and takes its 220-pixel strip, and the grid fills what remains. Swapping the
@@ -298,7 +298,7 @@ internal sealed partial class MainForm2 : Form
         hintTips.SetToolTip(actionButton, Localizer.Translate(StringCache.CachedString388(), StringCache.CachedString389()));
         actionButton.Click += OnOwnerClick;
         actionButton.FontChanged += (_, _) => UpdateButtonHeight();
-        actionButton.DpiChangedAfterParent += (_, _) => UpdateButtonHeight();
+        actionButton.OnDpiChangedAfterParent((_, _) => UpdateButtonHeight());
         buttonPanel.Controls.Add(statusLabel, 0, 0);
         buttonPanel.Controls.Add(pathLabel, 1, 0);
         buttonPanel.Controls.Add(actionButton, 2, 0);
@@ -347,6 +347,8 @@ internal sealed partial class MainForm2 : Form
             ForeColor = Palette.AccentBlue,
             SelectionBackColor = Palette.AppBackground,
             SelectionForeColor = Palette.AccentBlue,
+            // Mono paints header text with this style's own Font and does not inherit the grid's.
+            Font = entryGrid.Font,
             Padding = new Padding(6, 0, 6, 0)
         };
         entryGrid.DefaultCellStyle = new DataGridViewCellStyle
@@ -355,6 +357,8 @@ internal sealed partial class MainForm2 : Form
             ForeColor = Palette.TextPrimary,
             SelectionBackColor = Palette.SelectionBackground,
             SelectionForeColor = Palette.TextMuted,
+            // Mono paints cell text with this style's own Font as well.
+            Font = entryGrid.Font,
             Padding = new Padding(6, 0, 6, 0)
         };
         entryGrid.RowTemplate.Height = 36;
