@@ -636,7 +636,7 @@ namespace App.Text
 		public static string bF() => "bF";
 		public static string bG() => "bG";
 		public static string bH() => "bH";
-		public static string bI() => ").sacar";
+		public static string bI() => ").ace";
 		public static string bJ() => "bJ";
 		public static string bQ() => "/";
 		public static string ba() => "ba";
