@@ -267,6 +267,8 @@ namespace App.Text
 		public static string CachedString444() => "CachedString444";
 		public static string CachedString445() => "CachedString445";
 		public static string CachedString446() => "CachedString446";
+		public static string CachedString447() => "CachedString447";
+		public static string CachedString448() => "CachedString448";
 		public static string CachedString459() => "CachedString459";
 		public static string CachedString460() => "CachedString460";
 		public static string CachedString473() => "CachedString473";
