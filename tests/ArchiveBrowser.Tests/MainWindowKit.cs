@@ -38,7 +38,16 @@ internal static class MainWindowKit
 
     internal static void Pump(Func<bool> done)
     {
-        for (int i = 0; i < 1500 && !done(); i++) { Application.DoEvents(); Thread.Sleep(20); }
+        DateTime deadline = DateTime.UtcNow.AddSeconds(30);
+        // A dialog nobody answers holds the wait in its own loop: past the deadline it is closed and the wait fails.
+        using var guard = new System.Windows.Forms.Timer { Interval = 500 };
+        guard.Tick += (sender, e) =>
+        {
+            if (DateTime.UtcNow > deadline)
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(form => form is not MainForm2 and not ProgressForm).ToArray()) dialog.DialogResult = DialogResult.Cancel;
+        };
+        guard.Start();
+        while (!done() && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(20); }
         Assert.True(done());
     }
 

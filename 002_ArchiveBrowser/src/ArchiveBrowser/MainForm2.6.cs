@@ -209,7 +209,8 @@ internal sealed partial class MainForm2 : Form
             if (job.FilePaths.Length == 1)
             {
                 // For a single file, the dialog suggests a unique path next to the source. An
-                // existing directory is saved into, and any other destination is copied to.
+                // existing directory takes the contents directly, and a new destination is
+                // extracted through the extractor's temporary folder.
                 ExportDestinationForm destinationForm = new(job.FilePaths[0], ArchiveExtractor.GetUniquePath(job.FilePaths[0]));
                 using (destinationForm)
                 {

@@ -186,7 +186,7 @@ internal sealed partial class MainForm2 : Form
     }
 
     /// <summary>
-    /// Keys 1 and 2 of the test and extract buttons: verify, and extract to a chosen place.
+    /// Ctrl+T and Ctrl+E, offered while the test and extract buttons are: verify, and extract to a chosen place.
     /// </summary>
     private Task ValidateAsync() => OpenSelectedAsync();
 
