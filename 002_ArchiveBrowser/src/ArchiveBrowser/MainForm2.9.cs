@@ -91,7 +91,7 @@ internal sealed partial class MainForm2 : Form
 
     private void OnColumnHeaderClick(DataGridViewCellMouseEventArgs e)
     {
-        if (e.ColumnIndex < 1 || currentEntries.Count == 0 && sortColumn == e.ColumnIndex)
+        if (e.ColumnIndex < 1)
             return;
         // A second click on the same column reverses the order.
         sortDescending = sortColumn == e.ColumnIndex && !sortDescending;
