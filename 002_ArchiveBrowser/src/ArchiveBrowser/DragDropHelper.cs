@@ -14,6 +14,9 @@ internal static class DragDropHelper
     /// </summary>
     private static readonly string ExportFormat = $"{StringCache.CachedString77()}{(global::System.Environment.ProcessId)}{StringCache.CachedString78()}";
 
+    /// <summary>Under Mono, the staged export last handed to a drop target.</summary>
+    private static DragExportCache? handedOff;
+
     internal static global::System.Windows.Forms.DataObject CreateDataObject(global::System.Collections.Generic.IEnumerable<string> paths)
     {
         global::System.Collections.Specialized.StringCollection files = new global::System.Collections.Specialized.StringCollection();
@@ -57,7 +60,11 @@ internal static class DragDropHelper
         if (global::System.Type.GetType("Mono.Runtime") != null)
         {
             // Mono has no COM drag and drop: the entries are staged first and go out as a plain file list.
-            using DragExportCache staged = await global::System.Threading.Tasks.Task.Run(() => DragExportCache.Create(archivePath, files, outputFolder, null, password));
+            // The drop target copies the files after DoDragDrop returns, so the session is released when
+            // the next drag starts (a protected archive's files are deleted then; the purge at start
+            // removes what an exit leaves).
+            DragExportCache staged = await global::System.Threading.Tasks.Task.Run(() => DragExportCache.Create(archivePath, files, outputFolder, null, password));
+            global::System.Threading.Interlocked.Exchange(ref handedOff, staged)?.Dispose();
             return owner.DoDragDrop(staged.ToDataObject(), global::System.Windows.Forms.DragDropEffects.Copy);
         }
 
