@@ -14,6 +14,8 @@ public class HardwareTests
         Assert.Equal((0, ""), (code, error));
         Assert.Contains(Environment.NewLine + Report.ActiveBackend + Environment.NewLine + Report.AccelerationDetail + Environment.NewLine, output.Replace("GetString99", Environment.NewLine));
         Assert.Contains(Report.Cuda.Detail ?? "", output);
+        // The "available" line only for a driver that is available.
+        Assert.Equal(Report.Cuda.Status == Jalrinix.Core.GpuProbeStatus.Available, output.Contains("GetString121GetString120"));
         Assert.All(Report.Diagnostics, line => Assert.Contains(line, output));
     }
 

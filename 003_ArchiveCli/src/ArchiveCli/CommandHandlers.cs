@@ -56,6 +56,7 @@ namespace ArchiveCli {
 			var cudaStatus = info.Cuda.Status switch {
 				GpuProbeStatus.DriverMissing => Localizer.A(Text.StringTable.GetString111(), Text.StringTable.GetString112()),
 				GpuProbeStatus.NoDevices => Localizer.A(Text.StringTable.GetString113(), Text.StringTable.GetString114()),
+				GpuProbeStatus.UnsupportedPlatform => Localizer.A(Text.StringTable.GetString115(), Text.StringTable.GetString116()),
 				GpuProbeStatus.Failed => Localizer.A(Text.StringTable.GetString117(), Text.StringTable.GetString118()),
 				_ => Localizer.A(Text.StringTable.GetString119(), Text.StringTable.GetString120())
 			};

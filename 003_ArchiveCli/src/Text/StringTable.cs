@@ -104,6 +104,8 @@ internal static class StringTable {
   internal static string GetString112() => nameof(GetString112);
   internal static string GetString113() => nameof(GetString113);
   internal static string GetString114() => nameof(GetString114);
+  internal static string GetString115() => nameof(GetString115);
+  internal static string GetString116() => nameof(GetString116);
   internal static string GetString117() => nameof(GetString117);
   internal static string GetString118() => nameof(GetString118);
   internal static string GetString119() => nameof(GetString119);
