@@ -57,7 +57,7 @@ internal static class DragDropHelper
         // Throws unless the calling thread is STA with OLE initialized; DoDragDrop needs that.
         global::System.Windows.Forms.Application.OleRequired();
 
-        if (global::System.Type.GetType("Mono.Runtime") != null)
+        if (Net48Shims.OnMono)
         {
             // Mono has no COM drag and drop: the entries are staged first and go out as a plain file list.
             // The drop target copies the files after DoDragDrop returns, so the session is released when

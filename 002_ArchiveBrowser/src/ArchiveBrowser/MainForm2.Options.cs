@@ -52,7 +52,7 @@ internal sealed partial class MainForm2 : Form
         layout.RootLayout.Layout += layout.OnLayoutChanged;
         window.Load += layout.OnLoadedAsync;
         // Mono's Windows Forms has no DpiChanged event, and a method naming it does not compile there.
-        if (Type.GetType("Mono.Runtime") is null) WatchDpi(layout);
+        if (!Net48Shims.OnMono) WatchDpi(layout);
         layout.ApplyMaxSize();
         layout.RefreshStatus();
         window.ShowDialog(this);

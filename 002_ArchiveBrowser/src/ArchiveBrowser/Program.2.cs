@@ -21,9 +21,6 @@ internal static class ShellIntegration
     private const string IntegrationRegistryPath = @"Software\JALRINIX\ExplorerIntegration";
     private const string PreferenceRegistryPath = @"Software\JALRINIX\ExplorerIntegrationPreference";
 
-    // Mono serves the registry on every system (under ~/.mono/registry) but stores no REG_NONE values.
-    private static readonly bool OnMono = Type.GetType("Mono.Runtime") is not null;
-
     private static readonly SafeTaskRunner _explorerCoordinator = new(() =>
         ScheduleInstall(ShouldInstallExplorerHost, () => ReconcileExplorerIntegration(), PrepareExplorerHost));
 
@@ -255,7 +252,7 @@ internal static class ShellIntegration
     }
 
     private static bool ShouldInstallExplorerHost() =>
-        (OperatingSystem.IsWindows() || OnMono) &&
+        (OperatingSystem.IsWindows() || Net48Shims.OnMono) &&
         RuntimeInformation.OSArchitecture == Architecture.X64 &&
         !AutoInstallGuard.AutoInstallDisabled &&
         string.Equals(
@@ -653,12 +650,13 @@ internal static class ShellIntegration
             }
         }
 
+        // Mono serves the registry on every system (under ~/.mono/registry) but stores no REG_NONE values.
         using (var controlKey = Registry.CurrentUser.CreateSubKey(StringCache.CachedString614()))
         {
             controlKey.SetValue(
                 StringCache.CachedString613(),
                 Array.Empty<byte>(),
-                OnMono ? RegistryValueKind.Binary : RegistryValueKind.None);
+                Net48Shims.OnMono ? RegistryValueKind.Binary : RegistryValueKind.None);
         }
 
         if (!string.IsNullOrEmpty(previousExecutablePath))

@@ -12,7 +12,8 @@ internal enum HighDpiMode { SystemAware }
 /// </summary>
 internal static class Net48Shims
 {
-    private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+    /// <summary>True under Mono, whose Windows Forms and registry differ from .NET Framework's.</summary>
+    internal static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
 
     extension(Application)
     {
