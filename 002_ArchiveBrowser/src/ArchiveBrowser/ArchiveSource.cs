@@ -50,6 +50,8 @@ internal sealed class ArchiveSource : IDisposable
             string password;
             using (PasswordForm form = new(Path.GetFileName(fullPath)))
             {
+                if (owner == null)
+                    form.StartPosition = FormStartPosition.CenterScreen;
                 if (form.ShowDialog(owner) != DialogResult.OK)
                     return false;
                 password = form.Password;

@@ -188,9 +188,9 @@ namespace App.Text
 		public static string CachedString292() => "--path";
 		public static string CachedString293() => "CachedString293";
 		public static string CachedString294() => "CachedString294";
-		public static string CachedString327() => "refresh";
-		public static string CachedString328() => "up";
-		public static string CachedString329() => "open";
+		public static string CachedString327() => "verify";
+		public static string CachedString328() => "open";
+		public static string CachedString329() => "new";
 		public static string CachedString342() => "CachedString342";
 		public static string CachedString343() => "CachedString343";
 		public static string CachedString344() => "CachedString344";
@@ -207,11 +207,11 @@ namespace App.Text
 		public static string CachedString355() => "CachedString355";
 		public static string CachedString356() => "CachedString356";
 		public static string CachedString357() => "settings";
-		public static string CachedString358() => "copy";
+		public static string CachedString358() => "extract";
 		public static string CachedString359() => "more";
 		public static string CachedString360() => "back";
-		public static string CachedString361() => "cancel";
-		public static string CachedString362() => "extract";
+		public static string CachedString361() => "up";
+		public static string CachedString362() => "refresh";
 		public static string CachedString363() => "CachedString363";
 		public static string CachedString364() => "CachedString364";
 		public static string CachedString365() => "CachedString365";
