@@ -26,5 +26,7 @@ public class CliPathRulesTests
     {
         var root = Path.GetTempPath();
         Assert.Equal(Path.Combine(root, "a", "COM10", ".b c"), PathGuard.ResolveWithin(root, "a/COM10/.b c"));
+        // A relative root, or one with parent components, is taken from the current folder like the entry.
+        Assert.Equal(Path.GetFullPath(Path.Combine("x", "a")), PathGuard.ResolveWithin(Path.Combine("x", "..", "x"), "a"));
     }
 }

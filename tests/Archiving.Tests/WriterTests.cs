@@ -90,6 +90,14 @@ public sealed class WriterTests : IDisposable
     }
 
     [Fact]
+    public void DeltaFilterRefusesToEncodeWhatItsDecoderWouldRefuse()
+    {
+        var input = new byte[(1 << 20) + 1];
+        Assert.Throws<InvalidDataException>(() => DeltaFilterCodec.Decode(input, "fp-sub-4-1-0"));
+        Assert.Throws<ArgumentOutOfRangeException>(() => DeltaFilterCodec.Encode(input, "fp-sub-4-1-0"));
+    }
+
+    [Fact]
     public void LargeFileTakesTheNativeStreamPathAndRoundTrips()
     {
         Assert.True(ZstdNative.IsAvailable, ZstdNative.UnavailableReason);

@@ -125,6 +125,8 @@ internal static class DeltaFilterCodec
 	{
 		if (!TryParseId(id, out FilterParameters cand))
 			throw new InvalidDataException();
+		if (input.Length > MaxSniffLength)
+			throw new ArgumentOutOfRangeException(StringTable.GetString254());
 
 		return Apply(input, cand);
 	}

@@ -54,9 +54,10 @@ internal static class PathGuard
 		// The path is normalised with GetFullPath so that any remaining "..", or a rooted result,
 		// is caught by the prefix check below.
 		string resolved = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
-		// TrimEndingDirectorySeparator keeps the separator of a filesystem root such as "/" or "C:\",
-		// so one is appended only where it is missing.
-		string rootFull = Path.TrimEndingDirectorySeparator(root);
+		// The root is normalised the same way, so a relative root or one with ".." compares like the
+		// result. TrimEndingDirectorySeparator keeps the separator of a filesystem root such as "/"
+		// or "C:\", so one is appended only where it is missing.
+		string rootFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
 		if (!Path.EndsInDirectorySeparator(rootFull))
 			rootFull += Path.DirectorySeparatorChar;
 		// Comparing against root plus a separator stops a sibling such as "/data2" from passing
