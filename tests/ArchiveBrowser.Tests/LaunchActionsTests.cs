@@ -51,6 +51,15 @@ public sealed class LaunchActionsTests : IDisposable
     }
 
     [Fact]
+    public void ExtractionReportsCompletionOnceAndOnlyWithTheFolderInPlace()
+    {
+        string target = Path.Combine(root, "out");
+        List<bool> completions = [];
+        ArchiveExtractor.ExtractArchive(Archive(null), target, new Recorder(report => { if (report.IsCompleted) completions.Add(Directory.Exists(target)); }));
+        Assert.Equal([true], completions);
+    }
+
+    [Fact]
     public void ExtractToPutsTheFilesWhereTheDestinationFormSays()
     {
         string target = Path.Combine(root, "chosen");
@@ -74,6 +83,11 @@ public sealed class LaunchActionsTests : IDisposable
     {
         string archive = Archive(null);
         Assert.StartsWith("pack.ace", Run(null, archive).Texts[0]);
+    }
+
+    private sealed class Recorder(Action<ArchiveProgress> report) : IProgress<ArchiveProgress>
+    {
+        public void Report(ArchiveProgress value) => report(value);
     }
 
     private string Archive(string? password)

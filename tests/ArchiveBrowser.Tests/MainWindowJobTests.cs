@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Reflection;
 using Archiving;
+using Jalrinix.Core;
 using ArchiveBrowser;
 using static MainWindowKit;
 
@@ -95,6 +96,21 @@ public class MainWindowJobTests
         Assert.Single(errors);
         Assert.Equal(expected, Status(form).Text);
         Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void ProgressWindowNamesEachPhaseAndShowsCancellingOnlyOnceItIs()
+    {
+        Localizer.a(null);
+        using ProgressForm progress = new("op");
+        string Title(ArchiveOperationPhase phase)
+        {
+            progress.UpdateProgress(new ArchiveProgress(1, 10, phase), TimeSpan.Zero, "op");
+            return progress.AccessibleDescription;
+        }
+        string[] working = [Title(ArchiveOperationPhase.Extracting), Title(ArchiveOperationPhase.Verifying)];
+        progress.SetCancelling();
+        Assert.DoesNotContain(Title(ArchiveOperationPhase.Extracting), working);
     }
 
     private static string Read(string archive, string entry)

@@ -157,7 +157,7 @@ internal static class ArchiveExtractor
     }
 
     /// <summary>
-    /// Holds back the archive's own completed report: a copy marked Completed goes out at once, and
+    /// Holds back the archive's own completed report: a copy marked Finalizing goes out at once, and
     /// the original is sent by FlushPending after the move.
     /// </summary>
     private sealed class ProgressForwarder : global::System.IProgress<ArchiveProgress>
@@ -183,7 +183,7 @@ internal static class ArchiveExtractor
 
                 copy = value with { };
 
-                copy = copy with { Phase = ArchiveOperationPhase.Completed };
+                copy = copy with { Phase = ArchiveOperationPhase.Finalizing };
 
                 destination.Report(copy);
             }

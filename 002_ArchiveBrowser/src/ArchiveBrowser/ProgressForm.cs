@@ -265,8 +265,8 @@ internal sealed class ProgressForm : Form
 			ArchiveOperationPhase.Preparing => Localizer.A(StringCache.CachedString514(), StringCache.CachedString515()),
 			ArchiveOperationPhase.Compressing => Localizer.A(StringCache.CachedString516(), StringCache.CachedString517()),
 			ArchiveOperationPhase.Finalizing => Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()),
-			ArchiveOperationPhase.Extracting => Localizer.A(StringCache.CachedString477(), StringCache.CachedString478()),
-			ArchiveOperationPhase.Verifying => Localizer.A(StringCache.CachedString477(), StringCache.CachedString478()),
+			ArchiveOperationPhase.Extracting => Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()),
+			ArchiveOperationPhase.Verifying => Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()),
 			_ => operationTitle
 		};
 		// Cancellation states override the phase text so a late progress update cannot hide that

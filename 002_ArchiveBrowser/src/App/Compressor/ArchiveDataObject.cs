@@ -350,7 +350,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
 
         void OnProgressTimerTick(object? sender, EventArgs e)
         {
-            progressForm.UpdateProgress(Volatile.Read(ref latestProgress), stopwatch.Elapsed,
+            if (!progressForm.IsDisposed) progressForm.UpdateProgress(Volatile.Read(ref latestProgress), stopwatch.Elapsed,
                 Localizer.Get(StringCache.CachedString667(), StringCache.CachedString668()));
         }
 
