@@ -10,7 +10,7 @@ internal static class LibraryNames {
 	extension(ArchiveOps) {
 		public static ArchiveStatistics A(string archivePath, IEnumerable<string> sources, CompressionProfile profile, IProgress<ArchiveProgress> progress = null, string password = null) => ArchiveOps.Create(archivePath, sources, profile, progress, password);
 		public static ArchiveReader A(string path, string password) => ArchiveOps.OpenArchive(path, password);
-		public static bool A(string path) => ArchiveOps.IsArchiveFile(path);
+		public static bool A(string path) => ArchiveOps.IsProtectedArchive(path);
 	}
 	extension(ArchiveReader archive) {
 		public void A(string targetDirectory, long maxDecodedBytes) => archive.ExtractAll(targetDirectory, maxDecodedBytes);

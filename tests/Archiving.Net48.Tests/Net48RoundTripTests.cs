@@ -40,7 +40,7 @@ public sealed class Net48RoundTripTests : IDisposable
 
         ArchiveOps.Create(archive, [tree], CompressionProfile.Balanced, null, password);
 
-        Assert.Equal(password != null, ArchiveOps.IsArchiveFile(archive));
+        Assert.Equal(password != null, ArchiveOps.IsProtectedArchive(archive));
         using (var reader = ArchiveOps.OpenArchive(archive, password))
         {
             // zstd loads from the output folder under Mono; text goes to Brotli.

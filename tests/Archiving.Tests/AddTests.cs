@@ -30,7 +30,7 @@ public sealed class AddTests : IDisposable
         var stats = ArchiveOps.Add(archive, [Path.Combine(writer.Root, "new", "docs")], "in/a", false, null, "secret", default);
 
         Assert.Equal((9, 6), (stats.Files, stats.Directories));
-        Assert.True(ArchiveOps.IsArchiveFile(archive));
+        Assert.True(ArchiveOps.IsProtectedArchive(archive));
         using var reader = ArchiveOps.OpenArchive(archive, "secret");
         reader.Verify();
         var output = Path.Combine(writer.Root, "out");

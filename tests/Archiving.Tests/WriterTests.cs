@@ -49,7 +49,7 @@ public sealed class WriterTests : IDisposable
 
         Assert.Equal((7, 4), (stats.Files, stats.Directories));
         Assert.True(stats.ReusedBytes >= 300_005);
-        Assert.Equal(password != null, ArchiveOps.IsArchiveFile(archive));
+        Assert.Equal(password != null, ArchiveOps.IsProtectedArchive(archive));
         Assert.Equal(new FileInfo(archive).Length, stats.ArchiveBytes);
         using var reader = ArchiveOps.OpenArchive(archive, password);
         Assert.Contains(reader.Manifest.Blocks, block => block.BaseBlock >= 0);

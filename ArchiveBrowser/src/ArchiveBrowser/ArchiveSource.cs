@@ -43,7 +43,7 @@ internal sealed class ArchiveSource : IDisposable
     internal async Task<bool> A(IWin32Window? owner, string path)
     {
         string fullPath = Path.GetFullPath(path);
-        if (A(fullPath) != null || !ArchiveOps.IsArchiveFile(fullPath))
+        if (A(fullPath) != null || !ArchiveOps.IsProtectedArchive(fullPath))
             return true;
         while (true)
         {

@@ -15,7 +15,7 @@ public static class ArchiveOps
     public const int KilobyteSize = 1024;
     public static ArchiveReader OpenArchive(string path, string? password = null) => new(path, password);
 
-    public static bool IsArchiveFile(string path) => ArchiveFormat.IsProtectedArchive(path);
+    public static bool IsProtectedArchive(string path) => ArchiveFormat.IsProtectedArchive(path);
 
     /// <summary>
     /// Writes a new archive of the sources (files or folders, each named after its last component) to a
