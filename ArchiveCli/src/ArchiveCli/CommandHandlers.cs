@@ -38,7 +38,7 @@ namespace ArchiveCli {
 		private static void ShowHardware(string[] args) {
 			// Only no arguments, or the single JSON switch, is accepted.
 			Require(args.Length == 0 || args.Length == 1 && args[0] == Text.StringTable.GetString93(), Localizer.A(Text.StringTable.GetString94(), Text.StringTable.GetString95()));
-			var info = HardwareProbe.A().GetAwaiter().GetResult();
+			var info = HardwareProbe.CollectAsync().GetAwaiter().GetResult();
 			if (args.Length == 1) {
 				var options = new JsonSerializerOptions { WriteIndented = true };
 				// Enum values are written by name rather than number in the JSON output.
@@ -107,7 +107,7 @@ namespace ArchiveCli {
 			Require(paths.Count >= 2, Localizer.A(Text.StringTable.GetString140(), Text.StringTable.GetString141()));
 			// The password is read only after all arguments are valid, and with confirm: true a
 			// prompted password must be typed twice.
-			var stats = ArchiveFacade.A(paths[0], paths.Skip(1), profile, null, password.GetPasswordValue(confirm: true));
+			var stats = ArchiveFacade.Create(paths[0], paths.Skip(1), profile, null, password.GetPasswordValue(confirm: true));
 			Console.WriteLine(Localizer.A(Text.StringTable.GetString142() + Path.GetFullPath(paths[0]), Text.StringTable.GetString143() + Path.GetFullPath(paths[0])));
 			Console.WriteLine(Localizer.A($"{stats.Files}{Text.StringTable.GetString18()}{stats.Directories}{Text.StringTable.GetString144()}{stats.UniqueBlocks}{Text.StringTable.GetString145()}", $"{stats.Files}{Text.StringTable.GetString21()}{stats.Directories}{Text.StringTable.GetString146()}{stats.UniqueBlocks}{Text.StringTable.GetString147()}"));
 			Console.WriteLine(Localizer.A($"{Text.StringTable.GetString148()}{stats.OriginalBytes.ToString(Text.StringTable.GetString19())}{Text.StringTable.GetString149()}{stats.ArchiveBytes.ToString(Text.StringTable.GetString19())}{Text.StringTable.GetString150()}{(stats.ElapsedMilliseconds / 1000.0).ToString(Text.StringTable.GetString60())}{Text.StringTable.GetString151()}", $"{Text.StringTable.GetString152()}{stats.OriginalBytes.ToString(Text.StringTable.GetString19())}{Text.StringTable.GetString153()}{stats.ArchiveBytes.ToString(Text.StringTable.GetString19())}{Text.StringTable.GetString150()}{(stats.ElapsedMilliseconds / 1000.0).ToString(Text.StringTable.GetString60())}{Text.StringTable.GetString151()}"));
@@ -121,7 +121,7 @@ namespace ArchiveCli {
 			var (paths, maximumSize, password) = ParseArguments(args);
 			Require(paths.Count == 2, Localizer.A(Text.StringTable.GetString161(), Text.StringTable.GetString162()));
 			using var archive = OpenArchive(paths[0], password);
-			archive.A(paths[1], maximumSize);
+			archive.ExtractAll(paths[1], maximumSize);
 			Console.WriteLine(Localizer.A(Text.StringTable.GetString163() + Path.GetFullPath(paths[1]), Text.StringTable.GetString164() + Path.GetFullPath(paths[1])));
 		}
 
@@ -129,7 +129,7 @@ namespace ArchiveCli {
 			var (paths, maximumSize, password) = ParseArguments(args);
 			Require(paths.Count == 1, Localizer.A(Text.StringTable.GetString165(), Text.StringTable.GetString166()));
 			using var archive = OpenArchive(paths[0], password);
-			archive.A(maximumSize);
+			archive.Verify(maximumSize);
 			Console.WriteLine(Localizer.A(Text.StringTable.GetString167(), Text.StringTable.GetString168()));
 		}
 
@@ -150,10 +150,10 @@ namespace ArchiveCli {
 
 		/// <summary>
 		/// An explicit password option wins; otherwise the user is prompted only when
-		/// ArchiveFacade.A(path) reports that the archive needs one, so unencrypted archives open
+		/// ArchiveFacade.IsProtectedArchive(path) reports that the archive needs one, so unencrypted archives open
 		/// without a prompt. No confirmation is asked when opening.
 		/// </summary>
-		private static ArchiveHandle OpenArchive(string path, PasswordOption passwordOption) { var password = passwordOption.GetPasswordValue(false); if (password is null && ArchiveFacade.A(path)) password = PromptPassword(false); return ArchiveFacade.A(path, password); }
+		private static ArchiveHandle OpenArchive(string path, PasswordOption passwordOption) { var password = passwordOption.GetPasswordValue(false); if (password is null && ArchiveFacade.IsProtectedArchive(path)) password = PromptPassword(false); return ArchiveFacade.OpenArchive(path, password); }
 
 		private static (List<string> Paths, long MaximumSize, PasswordOption Password) ParseArguments(string[] args, bool includeMaximumSize = true) {
 			var paths = new List<string>();

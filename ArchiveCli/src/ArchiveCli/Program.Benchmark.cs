@@ -123,7 +123,7 @@ internal static class CompressionBenchmark {
         // the run aborts the benchmark instead of skewing results.
         Verify(original, TakeSnapshot(root));
         var compression = Stopwatch.StartNew();
-        ArchiveFacade.A(
+        ArchiveFacade.Create(
           archive,
           [root],
           profile
@@ -134,8 +134,8 @@ internal static class CompressionBenchmark {
         compression.Restart();
         // Timing covers opening the archive and extraction; disposal happens inside the measured
         // span.
-        using (var extracted = ArchiveFacade.A(archive, null))
-          extracted.A(
+        using (var extracted = ArchiveFacade.OpenArchive(archive, null))
+          extracted.ExtractAll(
             extractionDirectory,
             long.MaxValue
           );
