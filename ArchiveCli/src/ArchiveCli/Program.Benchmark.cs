@@ -15,7 +15,7 @@ internal static class CompressionBenchmark {
     var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
     if (!Directory.Exists(root))
       throw new DirectoryNotFoundException(
-        Localizer.A(
+        Localizer.Localize(
           StringTable.GetString4() + root,
           StringTable.GetString5() + root
         )
@@ -25,7 +25,7 @@ internal static class CompressionBenchmark {
     // archives would be empty.
     if (Path.GetPathRoot(root) == root)
       throw new ArgumentException(
-        Localizer.A(StringTable.GetString6(), StringTable.GetString7())
+        Localizer.Localize(StringTable.GetString6(), StringTable.GetString7())
       );
     // Archives store entries under this folder name, so extraction yields
     // extractionDirectory/expectedRoot and that subfolder is compared with the original.
@@ -37,7 +37,7 @@ internal static class CompressionBenchmark {
       // after all the timing work.
       if (File.Exists(full) || Directory.Exists(full)) {
         throw new IOException(
-          Localizer.A(
+          Localizer.Localize(
             StringTable.GetString8() + full,
             StringTable.GetString9() + full
           )
@@ -48,7 +48,7 @@ internal static class CompressionBenchmark {
       // final verify would fail.
       if (IsInside(root, full)) {
         throw new ArgumentException(
-          Localizer.A(StringTable.GetString10(), StringTable.GetString11())
+          Localizer.Localize(StringTable.GetString10(), StringTable.GetString11())
         );
       }
     }
@@ -67,14 +67,14 @@ internal static class CompressionBenchmark {
     // copies would become part of the tree being verified.
     if (IsInside(root, workDirectory))
       throw new ArgumentException(
-        Localizer.A(StringTable.GetString14(), StringTable.GetString15())
+        Localizer.Localize(StringTable.GetString14(), StringTable.GetString15())
       );
 
     Directory.CreateDirectory(workDirectory);
     var methodResults = new List<BenchmarkResult>();
     try {
       Console.WriteLine(
-        Localizer.A(
+        Localizer.Localize(
           StringTable.GetString16()
           + root
           + StringTable.GetString17()
@@ -93,20 +93,20 @@ internal static class CompressionBenchmark {
       );
 
       Console.WriteLine(
-        Localizer.A(StringTable.GetString22(), StringTable.GetString23())
+        Localizer.Localize(StringTable.GetString22(), StringTable.GetString23())
       );
       Console.WriteLine(
-        $"{Localizer.A(StringTable.GetString24(), StringTable.GetString25()),-18}"
+        $"{Localizer.Localize(StringTable.GetString24(), StringTable.GetString25()),-18}"
         + StringTable.GetString26()
-        + $"{Localizer.A(StringTable.GetString27(), StringTable.GetString28()),14}"
+        + $"{Localizer.Localize(StringTable.GetString27(), StringTable.GetString28()),14}"
         + StringTable.GetString26()
-        + $"{Localizer.A(StringTable.GetString29(), StringTable.GetString30()),12}"
+        + $"{Localizer.Localize(StringTable.GetString29(), StringTable.GetString30()),12}"
         + StringTable.GetString26()
-        + $"{Localizer.A(StringTable.GetString31(), StringTable.GetString31()),11}"
+        + $"{Localizer.Localize(StringTable.GetString31(), StringTable.GetString31()),11}"
         + StringTable.GetString26()
-        + $"{Localizer.A(StringTable.GetString32(), StringTable.GetString33()),11}"
+        + $"{Localizer.Localize(StringTable.GetString32(), StringTable.GetString33()),11}"
         + StringTable.GetString26()
-        + $"{Localizer.A(StringTable.GetString34(), StringTable.GetString35()),10}"
+        + $"{Localizer.Localize(StringTable.GetString34(), StringTable.GetString35()),10}"
       );
 
       foreach (var profile in Enum.GetValues<CompressionProfile>()) {
@@ -276,7 +276,7 @@ internal static class CompressionBenchmark {
       }
 
       Console.WriteLine(
-        Localizer.A(StringTable.GetString56(), StringTable.GetString57())
+        Localizer.Localize(StringTable.GetString56(), StringTable.GetString57())
       );
     } finally {
       // The work directory is deleted only when it sits directly under the temp path and carries
@@ -367,7 +367,7 @@ internal static class CompressionBenchmark {
     var attributes = File.GetAttributes(root);
     if ((attributes & FileAttributes.ReparsePoint) != 0)
       throw new IOException(
-        Localizer.A(StringTable.GetString63(), StringTable.GetString64())
+        Localizer.Localize(StringTable.GetString63(), StringTable.GetString64())
       );
 
     var files = new SortedDictionary<string, FileEntry>(
@@ -384,7 +384,7 @@ internal static class CompressionBenchmark {
         var attribute = File.GetAttributes(path);
         if ((attribute & FileAttributes.ReparsePoint) != 0)
           throw new IOException(
-            Localizer.A(
+            Localizer.Localize(
               StringTable.GetString65() + path,
               StringTable.GetString66() + path
             )
@@ -429,7 +429,7 @@ internal static class CompressionBenchmark {
       )
     )
       throw new InvalidDataException(
-        Localizer.A(StringTable.GetString67(), StringTable.GetString68())
+        Localizer.Localize(StringTable.GetString67(), StringTable.GetString68())
       );
   }
 
