@@ -158,7 +158,7 @@ namespace ArchiveCli {
 		private static (List<string> Paths, long MaximumSize, PasswordOption Password) ParseArguments(string[] args, bool includeMaximumSize = true) {
 			var paths = new List<string>();
 			// Default extraction limit is 100 GiB: 107374182400 = 100 × 1024³.
-			var maximumSize = 107374182400L;
+			var maximumSize = ArchiveHandle.DefaultByteLimit;
 			var password = new PasswordOption();
 			for (var i = 0; i < args.Length; i++) {
 				if (password.TryParseOption(args, ref i)) continue;
