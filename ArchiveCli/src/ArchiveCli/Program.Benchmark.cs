@@ -122,16 +122,16 @@ internal static class CompressionBenchmark {
         // Each round trip starts by re-hashing the source tree, so a change to the folder during
         // the run aborts the benchmark instead of skewing results.
         Verify(original, TakeSnapshot(root));
-        var compression = Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
         ArchiveFacade.Create(
           archive,
           [root],
           profile
         );
-        compression.Stop();
-        var compressionMilliseconds = compression.Elapsed.TotalMilliseconds;
+        stopwatch.Stop();
+        var compressionMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
 
-        compression.Restart();
+        stopwatch.Restart();
         // Timing covers opening the archive and extraction; disposal happens inside the measured
         // span.
         using (var extracted = ArchiveFacade.OpenArchive(archive, null))
@@ -139,7 +139,7 @@ internal static class CompressionBenchmark {
             extractionDirectory,
             long.MaxValue
           );
-        compression.Stop();
+        stopwatch.Stop();
         Verify(
           original,
           TakeSnapshot(Path.Combine(extractionDirectory, expectedRoot))
@@ -154,7 +154,7 @@ internal static class CompressionBenchmark {
             ? null
             : (double) new FileInfo(archive).Length / uncompressed,
           compressionMilliseconds,
-          compression.Elapsed.TotalMilliseconds,
+          stopwatch.Elapsed.TotalMilliseconds,
           true
         );
         methodResults.Add(br);
@@ -181,16 +181,16 @@ internal static class CompressionBenchmark {
         );
 
         Verify(original, TakeSnapshot(root));
-        var compression = Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
         // Entries are written from the snapshot, so the ZIP holds exactly the hashed files and
         // directories, in ordinal path order.
         CreateZip(root, expectedRoot, archive, level, original);
-        compression.Stop();
-        var compressionMilliseconds = compression.Elapsed.TotalMilliseconds;
+        stopwatch.Stop();
+        var compressionMilliseconds = stopwatch.Elapsed.TotalMilliseconds;
 
-        compression.Restart();
+        stopwatch.Restart();
         ZipFile.ExtractToDirectory(archive, extractionDirectory);
-        compression.Stop();
+        stopwatch.Stop();
         Verify(
           original,
           TakeSnapshot(Path.Combine(extractionDirectory, expectedRoot))
@@ -203,7 +203,7 @@ internal static class CompressionBenchmark {
             ? null
             : (double) new FileInfo(archive).Length / uncompressed,
           compressionMilliseconds,
-          compression.Elapsed.TotalMilliseconds,
+          stopwatch.Elapsed.TotalMilliseconds,
           true
         );
         methodResults.Add(br);
