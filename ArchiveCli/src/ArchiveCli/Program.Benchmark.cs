@@ -147,7 +147,7 @@ internal static class CompressionBenchmark {
 
         // Fraction of original, e.g. a 250-byte archive from 1,000 bytes gives 0.25, shown by
         // PrintResult as 25 percent.
-        var br = new BenchmarkResult(
+        var result = new BenchmarkResult(
           $"{StringTable.GetString39()}{profile}",
           new FileInfo(archive).Length,
           uncompressed == 0
@@ -157,8 +157,8 @@ internal static class CompressionBenchmark {
           stopwatch.Elapsed.TotalMilliseconds,
           true
         );
-        methodResults.Add(br);
-        PrintResult(br);
+        methodResults.Add(result);
+        PrintResult(result);
       }
 
       (string Method, CompressionLevel Level)[]
@@ -196,7 +196,7 @@ internal static class CompressionBenchmark {
           TakeSnapshot(Path.Combine(extractionDirectory, expectedRoot))
         );
 
-        var br = new BenchmarkResult(
+        var result = new BenchmarkResult(
           method,
           new FileInfo(archive).Length,
           uncompressed == 0
@@ -206,8 +206,8 @@ internal static class CompressionBenchmark {
           stopwatch.Elapsed.TotalMilliseconds,
           true
         );
-        methodResults.Add(br);
-        PrintResult(br);
+        methodResults.Add(result);
+        PrintResult(result);
       }
 
       // The source tree is checked once more after all methods, so the report is only written if
@@ -292,24 +292,24 @@ internal static class CompressionBenchmark {
     }
   }
 
-  private static void PrintResult(BenchmarkResult br) {
+  private static void PrintResult(BenchmarkResult result) {
     // A null fraction (empty tree) prints a placeholder instead of a percentage.
-    var ratio = br.FractionOfOriginal is { } f
-      ? (100 * f).ToString(
+    var ratio = result.FractionOfOriginal is { } fraction
+      ? (100 * fraction).ToString(
         StringTable.GetString58()
       )
       : StringTable.GetString59();
     Console.WriteLine(
-      $"{br.Method,-18}" +
+      $"{result.Method,-18}" +
       StringTable.GetString26() +
-      $"{br.ArchiveBytes.ToString(StringTable.GetString19()),14}" +
+      $"{result.ArchiveBytes.ToString(StringTable.GetString19()),14}" +
       StringTable.GetString26() +
       $"{ratio,12}" +
       StringTable.GetString26() +
-      $"{(br.CompressionMilliseconds
+      $"{(result.CompressionMilliseconds
         / 1000).ToString(StringTable.GetString60()),11}" +
       StringTable.GetString26() +
-      $"{(br.ExtractionMilliseconds
+      $"{(result.ExtractionMilliseconds
         / 1000).ToString(StringTable.GetString60()),11}" +
       StringTable.GetString26() +
       $"{StringTable.GetString61(),10}"
