@@ -168,9 +168,7 @@ internal static class CompressionBenchmark {
           (StringTable.GetString42(), CompressionLevel.SmallestSize),
         ];
 
-      foreach (var zipMethod in zipMethods) {
-        var (method, level) = zipMethod;
-
+      foreach (var (method, level) in zipMethods) {
         var archive = Path.Combine(
           workDirectory,
           method.Replace(' ', '-') + StringTable.GetString43()
