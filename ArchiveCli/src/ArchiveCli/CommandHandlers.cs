@@ -144,8 +144,7 @@ namespace ArchiveCli {
 			foreach (var entry in manifest.Entries) {
 				Console.WriteLine((entry.IsDirectory ? Text.StringTable.GetString174() : entry.Length.ToString(System.Globalization.CultureInfo.InvariantCulture)).PadLeft(14) + Text.StringTable.GetString124() + entry.Path);
 			}
-			var summary = Localizer.Localize($"{manifest.Entries.Count(x => !x.IsDirectory)}{Text.StringTable.GetString18()}{manifest.Blocks.Count}{Text.StringTable.GetString145()}", $"{manifest.Entries.Count(x => !x.IsDirectory)}{Text.StringTable.GetString21()}{manifest.Blocks.Count}{Text.StringTable.GetString147()}");
-			Console.WriteLine(summary);
+			Console.WriteLine(Localizer.Localize($"{manifest.Entries.Count(x => !x.IsDirectory)}{Text.StringTable.GetString18()}{manifest.Blocks.Count}{Text.StringTable.GetString145()}", $"{manifest.Entries.Count(x => !x.IsDirectory)}{Text.StringTable.GetString21()}{manifest.Blocks.Count}{Text.StringTable.GetString147()}"));
 		}
 
 		/// <summary>
