@@ -4,14 +4,14 @@ using Jalrinix.Core;
 
 namespace Archiving;
 
-internal sealed class DxgiGpuProbe : ICatalog
+internal sealed class DxgiGpuProbe : IGpuProbe
 {
     private const uint SoftwareAdapterFlag = 2;
     private const int MaxDevices = 1024;
     private const int DxgiErrorNotFound = unchecked((int)0x887a0002);
     private const int CudaErrorNoDevice = 100;
 
-    public IReadOnlyList<GpuAdapterInfo> GetEntries()
+    public IReadOnlyList<GpuAdapterInfo> GetAdapters()
     {
         if (!OperatingSystem.IsWindows()) return Array.Empty<GpuAdapterInfo>();
         var iid = new Guid("770aae78-f26f-4dba-a829-253c83d1b387");
@@ -53,43 +53,43 @@ internal sealed class DxgiGpuProbe : ICatalog
         finally { if (factory != 0) Marshal.Release(factory); }
     }
 
-    public GpuProbeResult GetHeader()
+    public GpuProbeResult ProbeCuda()
     {
         if (!OperatingSystem.IsWindows()) return EmptyResult(GpuProbeStatus.UnsupportedPlatform, null, CultureHelper.Localize("Il driver CUDA è interrogato solo su Windows.", "The CUDA driver is probed on Windows only."));
         NativeLibraryHandle library = new();
-        int? runtimeVersion = null;
+        int? driverVersion = null;
         try
         {
             // Only System32 is searched for the CUDA driver library; if it is not found there, the result
             // is DriverMissing rather than an exception.
             if (!NativeLibrary.TryLoad("nvcuda.dll", typeof(DxgiGpuProbe).Assembly, DllImportSearchPath.System32, out library.Handle)) return EmptyResult(GpuProbeStatus.DriverMissing, null, CultureHelper.Localize("Driver CUDA non disponibile: nvcuda.dll non trovato.", "The CUDA driver is unavailable: nvcuda.dll was not found."));
-            var setup = GetExport<SetupProc>("cuInit", ref library);
-            var getRuntimeVersion = GetExport<GetCountProc>("cuDriverGetVersion", ref library);
-            var getCount = GetExport<CountProc>("cuDeviceGetCount", ref library);
-            var getDevice = GetExport<GetOutputProc>("cuDeviceGet", ref library);
+            var initialize = GetExport<InitProc>("cuInit", ref library);
+            var getDriverVersion = GetExport<GetVersionProc>("cuDriverGetVersion", ref library);
+            var getCount = GetExport<GetCountProc>("cuDeviceGetCount", ref library);
+            var getDevice = GetExport<GetDeviceProc>("cuDeviceGet", ref library);
             var getName = GetExport<GetNameProc>("cuDeviceGetName", ref library);
-            SecondaryVTable table;
-            table.Query = GetExport<QueryProc>("cuDeviceGetAttribute", ref library);
+            AttributeQuery attributes;
+            attributes.Query = GetExport<GetAttributeProc>("cuDeviceGetAttribute", ref library);
             var getTotalMemory = GetExport<GetMemoryProc>("cuDeviceTotalMem_v2", ref library);
-            // This export is optional: if it is absent, pci stays null and each device is reported
+            // This export is optional: if it is absent, getLuid stays null and each device is reported
             // without a LUID.
-            var pci = NativeLibrary.TryGetExport(library.Handle, "cuDeviceGetLuid", out var pciExport) ? Marshal.GetDelegateForFunctionPointer<GetDriverInfoProc>(pciExport) : null;
+            var getLuid = NativeLibrary.TryGetExport(library.Handle, "cuDeviceGetLuid", out var luidExport) ? Marshal.GetDelegateForFunctionPointer<GetLuidProc>(luidExport) : null;
 
-            // The runtime version is kept only when the call succeeds and yields a positive value;
+            // The driver version is kept only when the call succeeds and yields a positive value;
             // otherwise it stays null in every result.
-            if (getRuntimeVersion(out var version) == 0 && version > 0) runtimeVersion = version;
-            var hr = setup(0);
+            if (getDriverVersion(out var version) == 0 && version > 0) driverVersion = version;
+            var initResult = initialize(0);
             // This result code is reported as NoDevices, not Failed, and the version read above is
             // kept.
-            if (hr == CudaErrorNoDevice) return EmptyResult(GpuProbeStatus.NoDevices, runtimeVersion, CultureHelper.Localize("CUDA non segnala dispositivi.", "CUDA reports no devices."));
-            Check(hr, "cuInit");
+            if (initResult == CudaErrorNoDevice) return EmptyResult(GpuProbeStatus.NoDevices, driverVersion, CultureHelper.Localize("CUDA non segnala dispositivi.", "CUDA reports no devices."));
+            Check(initResult, "cuInit");
             Check(getCount(out var count), "cuDeviceGetCount");
             // A count outside 0..MaxDevices is rejected before it can drive the loop.
             if (count < 0 || count > MaxDevices) throw new InvalidOperationException(CultureHelper.Localize("CUDA ha riportato un conteggio dispositivi non valido.", "CUDA returned an invalid device count."));
-            if (count == 0) return EmptyResult(GpuProbeStatus.NoDevices, runtimeVersion, CultureHelper.Localize("CUDA non segnala dispositivi.", "CUDA reports no devices."));
-            var devices = new List<GpuOutput>();
+            if (count == 0) return EmptyResult(GpuProbeStatus.NoDevices, driverVersion, CultureHelper.Localize("CUDA non segnala dispositivi.", "CUDA reports no devices."));
+            var devices = new List<GpuDevice>();
             var warnings = new List<string>();
-            OutputHandle handle = default;
+            DeviceHandle handle = default;
             for (var device = 0; device < count; device++)
             {
                 // Each device has its own try, so a failure on one device becomes a warning and
@@ -102,23 +102,23 @@ internal sealed class DxgiGpuProbe : ICatalog
                     // If the 256-byte buffer holds no NUL terminator, the whole buffer is decoded.
                     var index = Array.IndexOf(nameBuffer, (byte)0);
                     var deviceName = System.Text.Encoding.UTF8.GetString(nameBuffer, 0, index < 0 ? nameBuffer.Length : index);
-                    var totalGlobalMemBytes = GetAttribute(75, ref table, ref handle);
-                    var multiProcessorCount = GetAttribute(76, ref table, ref handle);
-                    var gcnArch = GetAttribute(16, ref table, ref handle);
-                    var isIntegrated = GetAttribute(20, ref table, ref handle);
+                    var computeCapabilityMajor = GetAttribute(75, ref attributes, ref handle);
+                    var computeCapabilityMinor = GetAttribute(76, ref attributes, ref handle);
+                    var multiprocessorCount = GetAttribute(16, ref attributes, ref handle);
+                    var computeMode = GetAttribute(20, ref attributes, ref handle);
                     Check(getTotalMemory(out var totalMemory, handle.Value), "cuDeviceTotalMem_v2");
-                    string? pciBusId = null;
-                    if (pci is not null)
+                    string? luid = null;
+                    if (getLuid is not null)
                     {
-                        var idBuffer = new byte[8];
+                        var luidBuffer = new byte[8];
                         // A successful call that leaves all eight bytes at zero is treated as
                         // giving no LUID.
-                        if (pci(idBuffer, out var pciLength, handle.Value) == 0 && idBuffer.Any(static value => value != 0))
+                        if (getLuid(luidBuffer, out var nodeMask, handle.Value) == 0 && luidBuffer.Any(static value => value != 0))
                         {
-                            pciBusId = FormatLuid(BinaryPrimitives.ReadUInt32LittleEndian(idBuffer), BinaryPrimitives.ReadUInt32LittleEndian(idBuffer.AsSpan(4)));
+                            luid = FormatLuid(BinaryPrimitives.ReadUInt32LittleEndian(luidBuffer), BinaryPrimitives.ReadUInt32LittleEndian(luidBuffer.AsSpan(4)));
                         }
                     }
-                    devices.Add(new GpuOutput(device, deviceName, pciBusId, totalGlobalMemBytes, multiProcessorCount, (ulong)totalMemory, gcnArch, isIntegrated == 2));
+                    devices.Add(new GpuDevice(device, deviceName, luid, computeCapabilityMajor, computeCapabilityMinor, (ulong)totalMemory, multiprocessorCount, computeMode == 2));
                 }
                 catch (Exception exception) when (exception is not OutOfMemoryException)
                 {
@@ -127,13 +127,13 @@ internal sealed class DxgiGpuProbe : ICatalog
             }
             // The status is Available when at least one device was read, even if others failed;
             // warnings are joined with spaces, or null when there are none.
-            return new GpuProbeResult(devices.Count > 0 ? GpuProbeStatus.Available : GpuProbeStatus.Failed, runtimeVersion, Array.AsReadOnly(devices.ToArray()), warnings.Count == 0 ? null : string.Join(" ", warnings));
+            return new GpuProbeResult(devices.Count > 0 ? GpuProbeStatus.Available : GpuProbeStatus.Failed, driverVersion, Array.AsReadOnly(devices.ToArray()), warnings.Count == 0 ? null : string.Join(" ", warnings));
         }
-        catch (Exception exception) when (exception is not OutOfMemoryException) { return EmptyResult(GpuProbeStatus.Failed, runtimeVersion, exception.Message); }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { return EmptyResult(GpuProbeStatus.Failed, driverVersion, exception.Message); }
         finally { if (library.Handle != 0) NativeLibrary.Free(library.Handle); }
     }
 
-    private static GpuProbeResult EmptyResult(GpuProbeStatus status, int? runtimeVersion, string message) => new(status, runtimeVersion, Array.AsReadOnly(Array.Empty<GpuOutput>()), message);
+    private static GpuProbeResult EmptyResult(GpuProbeStatus status, int? driverVersion, string message) => new(status, driverVersion, Array.AsReadOnly(Array.Empty<GpuDevice>()), message);
     private static void Check(int result, string function) { if (result != 0) throw new InvalidOperationException(CultureHelper.Localize($"{function} fallito ({result}).", $"{function} failed ({result}).")); }
     /// <summary>
     /// The high part comes first; for example high 0x1 and low 0x2A give "000000010000002a".
@@ -156,9 +156,9 @@ internal sealed class DxgiGpuProbe : ICatalog
     /// Any nonzero result from the attribute query throws, and the caller's per-device catch turns
     /// it into a warning.
     /// </summary>
-    private static int GetAttribute(int attribute, ref SecondaryVTable table, ref OutputHandle device)
+    private static int GetAttribute(int attribute, ref AttributeQuery attributes, ref DeviceHandle device)
     {
-        Check(table.Query(out var value, attribute, device.Value), "cuDeviceGetAttribute");
+        Check(attributes.Query(out var value, attribute, device.Value), "cuDeviceGetAttribute");
         return value;
     }
 
@@ -195,35 +195,35 @@ internal sealed class DxgiGpuProbe : ICatalog
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct SecondaryVTable
+    private struct AttributeQuery
     {
-        public QueryProc Query;
+        public GetAttributeProc Query;
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct OutputHandle
+    private struct DeviceHandle
     {
         public int Value;
     }
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int EnumAdaptersProc(nint p0, uint p1, out nint p2);
+    private delegate int EnumAdaptersProc(nint factory, uint index, out nint adapter);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetAdapterDescProc(nint p0, out AdapterDescription p1);
+    private delegate int GetAdapterDescProc(nint adapter, out AdapterDescription description);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int SetupProc(uint p0);
+    private delegate int InitProc(uint flags);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetCountProc(out int p0);
+    private delegate int GetVersionProc(out int version);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int CountProc(out int p0);
+    private delegate int GetCountProc(out int count);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetOutputProc(out int p0, int p1);
+    private delegate int GetDeviceProc(out int device, int ordinal);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetNameProc([Out] byte[] p0, int p1, int p2);
+    private delegate int GetNameProc([Out] byte[] name, int length, int device);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int QueryProc(out int p0, int p1, int p2);
+    private delegate int GetAttributeProc(out int value, int attribute, int device);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetMemoryProc(out nuint p0, int p1);
+    private delegate int GetMemoryProc(out nuint bytes, int device);
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private delegate int GetDriverInfoProc([Out] byte[] p0, out uint p1, int p2);
+    private delegate int GetLuidProc([Out] byte[] luid, out uint nodeMask, int device);
 }

@@ -6,11 +6,11 @@ namespace Archiving;
 public sealed record GpuProbeResult(
     GpuProbeStatus Status,
     int? DriverApiVersion,
-    IReadOnlyList<GpuOutput> Devices,
+    IReadOnlyList<GpuDevice> Devices,
     string? Detail);
 
 /// <summary>One device reported by the GPU driver probe.</summary>
-public sealed record GpuOutput(
+public sealed record GpuDevice(
     int Ordinal,
     string Name,
     string? Luid,

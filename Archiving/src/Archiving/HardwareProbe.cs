@@ -21,12 +21,12 @@ public static class HardwareProbe
     /// </summary>
     public static Task<HardwareReport> CollectAsync() => Task.Run(() =>
     {
-        ICatalog catalog = new DxgiGpuProbe();
+        IGpuProbe probe = new DxgiGpuProbe();
         var diagnostics = new List<string>();
         IReadOnlyList<GpuAdapterInfo> adapters;
-        try { adapters = catalog.GetEntries(); }
+        try { adapters = probe.GetAdapters(); }
         catch (Exception exception) when (exception is not OutOfMemoryException) { adapters = Array.Empty<GpuAdapterInfo>(); diagnostics.Add(exception.Message); }
         if (ZstdNative.UnavailableReason is { } reason) diagnostics.Add(reason);
-        return new HardwareReport(ZstdNative.IsAvailable ? StringTable.GetString90() : StringTable.GetString89(), ZstdNative.Version, adapters, catalog.GetHeader(), diagnostics.AsReadOnly());
+        return new HardwareReport(ZstdNative.IsAvailable ? StringTable.GetString90() : StringTable.GetString89(), ZstdNative.Version, adapters, probe.ProbeCuda(), diagnostics.AsReadOnly());
     });
 }

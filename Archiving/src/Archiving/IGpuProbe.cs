@@ -6,10 +6,10 @@ namespace Archiving
     /// The returned list is read-only through this interface, so callers cannot add or remove
     /// entries.
     /// </summary>
-    internal interface ICatalog
+    internal interface IGpuProbe
     {
-        IReadOnlyList<GpuAdapterInfo> GetEntries();
+        IReadOnlyList<GpuAdapterInfo> GetAdapters();
 
-        GpuProbeResult GetHeader();
+        GpuProbeResult ProbeCuda();
     }
 }
