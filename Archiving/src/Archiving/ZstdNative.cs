@@ -186,10 +186,10 @@ namespace Archiving
                 // the folder that holds it.
                 handle = NativeLibrary.Load(path, typeof(ZstdNative).Assembly, DllImportSearchPath.UseDllDirectoryForDependencies | DllImportSearchPath.System32);
                 NativeBindings bindings = new(handle);
-                // Version2 is encoded as major*10000 + minor*100 + patch, so MinimumVersion 10504
+                // VersionNumber is encoded as major*10000 + minor*100 + patch, so MinimumVersion 10504
                 // means 1.5.4, the oldest release checked to hold every export both bindings take;
                 // version 1.5.2 is 10502 and is refused.
-                if (bindings.Version2 < MinimumVersion)
+                if (bindings.VersionNumber < MinimumVersion)
                 {
                     // The handle is freed on the version failure path since no bindings will keep
                     // it alive.
@@ -245,7 +245,7 @@ namespace Archiving
         private sealed class NativeBindings
         {
             internal readonly nint LibraryHandle;
-            internal readonly uint Version2;
+            internal readonly uint VersionNumber;
             internal readonly int MinLevel;
             internal readonly int MaxLevel;
             internal readonly CompressBoundDelegate CompressBound;
@@ -260,7 +260,7 @@ namespace Archiving
             /// Splits the encoded version, e.g. 10600 gives 1, 6 and 0.
             /// </summary>
             internal string DisplayVersion =>
-                $"{Version2 / 10000u}{StringTable.GetString266()}{(Version2 / 100u) % 100u}{StringTable.GetString266()}{Version2 % 100u}";
+                $"{VersionNumber / 10000u}{StringTable.GetString266()}{(VersionNumber / 100u) % 100u}{StringTable.GetString266()}{VersionNumber % 100u}";
 
             /// <summary>
             /// Any missing export throws EntryPointNotFoundException out of this constructor, which
@@ -269,7 +269,7 @@ namespace Archiving
             internal NativeBindings(nint handle)
             {
                 LibraryHandle = handle;
-                Version2 = GetExport<VersionDelegate>(StringTable.GetString529())();
+                VersionNumber = GetExport<VersionDelegate>(StringTable.GetString529())();
                 MinLevel = GetExport<LevelBoundDelegate>(StringTable.GetString530())();
                 MaxLevel = GetExport<LevelBoundDelegate>(StringTable.GetString531())();
                 CompressBound = GetExport<CompressBoundDelegate>(StringTable.GetString452());
@@ -289,27 +289,27 @@ namespace Archiving
         private delegate int LevelBoundDelegate();
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate nuint CompressDelegate(nint p0, nuint p1, nint p2, nuint p3, int p4);
+        private delegate nuint CompressDelegate(nint destination, nuint destinationSize, nint source, nuint sourceSize, int level);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate nuint FrameCompressedSizeDelegate(nint p0, nuint p1);
+        private delegate nuint FrameCompressedSizeDelegate(nint source, nuint size);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate uint IsErrorDelegate(nuint p0);
+        private delegate uint IsErrorDelegate(nuint code);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate uint VersionDelegate();
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate nuint CompressBoundDelegate(nuint p0);
+        private delegate nuint CompressBoundDelegate(nuint size);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate nuint DecompressDelegate(nint p0, nuint p1, nint p2, nuint p3);
+        private delegate nuint DecompressDelegate(nint destination, nuint destinationSize, nint source, nuint sourceSize);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate ulong FrameContentSizeDelegate(nint p0, nuint p1);
+        private delegate ulong FrameContentSizeDelegate(nint source, nuint size);
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate nint ErrorNameDelegate(nuint p0);
+        private delegate nint ErrorNameDelegate(nuint code);
     }
 }
