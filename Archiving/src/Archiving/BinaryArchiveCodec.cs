@@ -106,11 +106,10 @@ static class ManifestSerializer
             Number(ms, (uint)((block.BaseShift << 1) ^ (block.BaseShift >> 31)));
             expectedOffset = checked(expectedOffset + block.StoredLength); MetadataLimit(ms);
         }
-        // The stream is named compressed but holds the uncompressed varint payload. The header is
-        // the 8-byte magic, then the 32-byte SHA-256 of that payload, then the payload from offset
-        // 40.
-        var compressed = ms.ToArray(); var output = new byte[HeaderLength + compressed.Length];
-        Magic.CopyTo(output, 0); SHA256.HashData(compressed).CopyTo(output, 8); compressed.CopyTo(output, HeaderLength);
+        // The header is the 8-byte magic, then the 32-byte SHA-256 of the uncompressed varint
+        // payload, then the payload from offset 40.
+        var payload = ms.ToArray(); var output = new byte[HeaderLength + payload.Length];
+        Magic.CopyTo(output, 0); SHA256.HashData(payload).CopyTo(output, 8); payload.CopyTo(output, HeaderLength);
         return output;
     }
     internal static ArchiveManifest Deserialize(byte[] data)
@@ -118,24 +117,24 @@ static class ManifestSerializer
         // 43 is the 40-byte header plus at least one profile byte and the entry and block counts,
         // which take one byte each at minimum.
         if (data.Length < 43 || data.Length > MaximumLength || !HasMagic(data)) throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString142(), StringTable.GetString143()));
-        var compressed = data.AsSpan(HeaderLength);
+        var payload = data.AsSpan(HeaderLength);
         // The SHA-256 over the payload is compared in fixed time before any parsing, so corrupted
         // bytes fail here rather than as confusing format errors.
-        if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(compressed), data.AsSpan(8, 32))) throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString144(), StringTable.GetString145()));
-        var r = new SpanReader(compressed);
+        if (!CryptographicOperations.FixedTimeEquals(SHA256.HashData(payload), data.AsSpan(8, 32))) throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString144(), StringTable.GetString145()));
+        var reader = new SpanReader(payload);
         var result = new ArchiveManifest
         {
             Version = 4,
-            Profile = r.ReadByte() switch { 0 => StringTable.GetString83(), 1 => StringTable.GetString84(), 2 => StringTable.GetString85(), _ => throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString146(), StringTable.GetString147())) }
+            Profile = reader.ReadByte() switch { 0 => StringTable.GetString83(), 1 => StringTable.GetString84(), 2 => StringTable.GetString85(), _ => throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString146(), StringTable.GetString147())) }
         };
-        int entryCount = r.ReadVarintInt(200_000), blockCount = r.ReadVarintInt(1_000_000);
+        int entryCount = reader.ReadVarintInt(200_000), blockCount = reader.ReadVarintInt(1_000_000);
         if (entryCount == 0) throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString148(), StringTable.GetString149()));
         var previous = Array.Empty<byte>(); int retainedPathBytes = 0; long totalChildren = 0;
         for (int i = 0; i < entryCount; i++)
         {
             // The shared prefix can never exceed the previous path's length, and shared + added is
             // capped at MaximumPathBytes, matching the writer's per-path limit.
-            int shared = r.ReadVarintInt(previous.Length), added = r.ReadVarintInt(MaximumPathBytes - shared);
+            int shared = reader.ReadVarintInt(previous.Length), added = reader.ReadVarintInt(MaximumPathBytes - shared);
             int pathLength = shared + added;
             // Total decoded path bytes across all entries are capped at MaximumLength, mirroring
             // the check in Serialize, so a small manifest cannot expand into huge prefix-copied
@@ -144,42 +143,42 @@ static class ManifestSerializer
             retainedPathBytes += pathLength;
             var path = new byte[pathLength];
             previous.AsSpan(0, shared).CopyTo(path);
-            r.ReadBytes(added).CopyTo(path.AsSpan(shared));
+            reader.ReadBytes(added).CopyTo(path.AsSpan(shared));
             string value;
             try { value = strict.GetString(path); }
             catch (DecoderFallbackException ex) { throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString150(), StringTable.GetString151()), ex); }
             previous = path;
-            byte kind = r.ReadByte(); if (kind > 1) throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString152(), StringTable.GetString153()));
+            byte kind = reader.ReadByte(); if (kind > 1) throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString152(), StringTable.GetString153()));
             var entry = new ArchiveEntry { Path = value, IsDirectory = kind == 1 };
             if (!entry.IsDirectory)
             {
-                entry.Length = checked((long)r.ReadVarint(long.MaxValue)); entry.BlockOffset = r.ReadVarintInt(MaximumLength);
-                int blocksInFile = r.ReadVarintInt(4_000_000); totalChildren += blocksInFile;
+                entry.Length = checked((long)reader.ReadVarint(long.MaxValue)); entry.BlockOffset = reader.ReadVarintInt(MaximumLength);
+                int blocksInFile = reader.ReadVarintInt(4_000_000); totalChildren += blocksInFile;
                 // blocksInFile > Remaining works because each block index takes at least one byte;
                 // a count the remaining input cannot hold is rejected before the loop. The running
                 // total caps block references across all entries at four million.
-                if (totalChildren > 4_000_000 || blocksInFile > r.Remaining) throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString154(), StringTable.GetString155()));
+                if (totalChildren > 4_000_000 || blocksInFile > reader.Remaining) throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString154(), StringTable.GetString155()));
                 // Each index must name an existing block (0 to blockCount - 1). With zero blocks
                 // the bound is 0, so index 0 is still accepted here.
-                for (int b = 0; b < blocksInFile; b++) entry.Blocks.Add(r.ReadVarintInt(Math.Max(0, blockCount - 1)));
+                for (int b = 0; b < blocksInFile; b++) entry.Blocks.Add(reader.ReadVarintInt(Math.Max(0, blockCount - 1)));
             }
             result.Entries.Add(entry);
         }
         long expectedOffset = 8;
         for (int i = 0; i < blockCount; i++)
         {
-            var block = new BlockDescriptor { Offset = expectedOffset, OriginalLength = r.ReadVarintInt(MaximumLength), StoredLength = r.ReadVarintInt(MaximumLength), Codec = r.ReadString(32), Transform = r.ReadString(64), Sha256 = Convert.ToHexString(r.ReadBytes(32)) };
+            var block = new BlockDescriptor { Offset = expectedOffset, OriginalLength = reader.ReadVarintInt(MaximumLength), StoredLength = reader.ReadVarintInt(MaximumLength), Codec = reader.ReadString(32), Transform = reader.ReadString(64), Sha256 = Convert.ToHexString(reader.ReadBytes(32)) };
             // The base block is stored as a backward distance, where 0 means none (-1 in memory).
             // Bounding it by i keeps a base at or before the current block, e.g. block 5 with
             // distance 2 gives base 3.
-            int baseBlock = r.ReadVarintInt(i); block.BaseBlock = baseBlock == 0 ? -1 : i - baseBlock;
+            int baseBlock = reader.ReadVarintInt(i); block.BaseBlock = baseBlock == 0 ? -1 : i - baseBlock;
             // Zigzag decoding maps 0,1,2,3 back to 0,-1,1,-2, matching the encoding in Serialize.
-            uint zigzag = checked((uint)r.ReadVarint(uint.MaxValue)); block.BaseShift = (int)((zigzag >> 1) ^ (uint)-(int)(zigzag & 1));
+            uint zigzag = checked((uint)reader.ReadVarint(uint.MaxValue)); block.BaseShift = (int)((zigzag >> 1) ^ (uint)-(int)(zigzag & 1));
             result.Blocks.Add(block);
             expectedOffset = checked(expectedOffset + block.StoredLength);
         }
         // Trailing bytes are rejected, so only a byte-exact encoding is accepted.
-        if (r.Remaining != 0) throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString156(), StringTable.GetString157()));
+        if (reader.Remaining != 0) throw new InvalidDataException(CultureHelper.Localize(StringTable.GetString156(), StringTable.GetString157()));
         return result;
     }
 
@@ -207,7 +206,7 @@ static class BlockCompressor
         // Zstandard is used only if the native library loads and the environment variable does not
         // disable it. The second variable can turn off the byte-filter search.
         bool native = Environment.GetEnvironmentVariable(StringTable.GetString162()) != StringTable.GetString62() && ZstdNative.IsAvailable;
-        (byte[] Compressed, string Transform)? filtered = Environment.GetEnvironmentVariable(StringTable.GetString163()) == StringTable.GetString62() ? null : DeltaFilterCodec.EncodeBest(input);
+        (byte[] Payload, string Transform)? filtered = Environment.GetEnvironmentVariable(StringTable.GetString163()) == StringTable.GetString62() ? null : DeltaFilterCodec.EncodeBest(input);
         // Incompressible-looking large input (near 8 bits/byte entropy, and zstd level 1 saving
         // under 0.5% on the sample) skips the costly Brotli search and goes straight to zstd level
         // 3, falling back to stored.
@@ -227,12 +226,12 @@ static class BlockCompressor
             CompressionProfile.Small => 8,
             _ => 5
         };
-        var quick = BrotliCompress(filtered.Value.Compressed, quickLevel);
+        var quick = BrotliCompress(filtered.Value.Payload, quickLevel);
         var codec = StringTable.GetString89();
         if (native)
         {
             int zstdLevel = profile switch { CompressionProfile.Fast => 3, CompressionProfile.Small => 9, _ => 5 };
-            var byteZstd = ZstdNative.Compress(filtered.Value.Compressed, zstdLevel);
+            var byteZstd = ZstdNative.Compress(filtered.Value.Payload, zstdLevel);
             if (byteZstd.Length < quick.Length) { quick = byteZstd; codec = StringTable.GetString90(); }
         }
         var medium = CompressBuiltIn(input, CompressionProfile.Balanced, 4);
@@ -266,7 +265,7 @@ static class BlockCompressor
             int[] matrixStrides = [2, 4, 8];
             foreach (int stride in matrixStrides)
             {
-                if (Deinterleave(sample, stride) >= originalBits - .12) continue;
+                if (LaneEntropy(sample, stride) >= originalBits - .12) continue;
                 int length = BrotliCompress(TransposeCandidate(sample, stride), 4).Length;
                 if (length + 8 < best) { best = length; selected = $"{StringTable.GetString165()}{stride}"; }
             }
@@ -275,8 +274,8 @@ static class BlockCompressor
         // only and let ChooseStored decide.
         if (selected == StringTable.GetString91() && baseline.Length >= sample.Length * .99)
         {
-            var best0 = sample == input ? baseline : BrotliCompress(input, 4);
-            return ChooseStored(input, best0, StringTable.GetString91());
+            var plain = sample == input ? baseline : BrotliCompress(input, 4);
+            return ChooseStored(input, plain, StringTable.GetString91());
         }
         byte[] compressed;
         if (selected == StringTable.GetString91()) compressed = BrotliCompress(input, level.Value);
@@ -390,7 +389,7 @@ static class BlockCompressor
         return result;
     }
 
-    static double Deinterleave(byte[] data, int lanes)
+    static double LaneEntropy(byte[] data, int lanes)
     {
         // Trailing bytes that do not fill a whole row are ignored in the estimate.
         int rows = data.Length / lanes;

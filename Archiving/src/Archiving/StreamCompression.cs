@@ -20,20 +20,20 @@ internal static class StreamCompression
 	/// Returns false (not worth it) when a delta-filtered sample beats plain compression in at
 	/// least two of the three samples, and also for files under LargeFileThreshold.
 	/// </summary>
-	internal static bool ProbeCompressibility(FileStream frame, CancellationToken ct = default)
+	internal static bool ProbeCompressibility(FileStream file, CancellationToken ct = default)
 	{
-		if (frame.Length < LargeFileThreshold)
+		if (file.Length < LargeFileThreshold)
 		{
 			return false;
 		}
-		long position = frame.Position;
+		long position = file.Position;
 		int hits = 0;
 		byte[] sample = new byte[1048576];
 		try
 		{
 			// Never negative here, because the file is at least LargeFileThreshold bytes and the
 			// sample is 1 MiB.
-			long lastOffset = frame.Length - sample.Length;
+			long lastOffset = file.Length - sample.Length;
 			foreach (long offset in new long[3]
 			{
 				0L,
@@ -44,9 +44,9 @@ internal static class StreamCompression
 				ct.ThrowIfCancellationRequested();
 				// Rounds each offset down to a multiple of 8, e.g. 33554435 becomes 33554432, so
 				// the sample starts on an 8-byte boundary.
-				frame.Position = offset - offset % 8;
-				StreamIO.ReadExactly(frame, sample, ct);
-				(byte[] Payload, string Codec)? filtered = DeltaFilterCodec.EncodeBest(sample);
+				file.Position = offset - offset % 8;
+				StreamIO.ReadExactly(file, sample, ct);
+				(byte[] Payload, string Transform)? filtered = DeltaFilterCodec.EncodeBest(sample);
 				if (filtered.HasValue)
 				{
 					int filteredSize = BlockCompressor.BrotliCompress(filtered.Value.Payload, 4).Length;
@@ -70,7 +70,7 @@ internal static class StreamCompression
 		finally
 		{
 			// Restores the caller's position even on cancellation or a read failure.
-			frame.Position = position;
+			file.Position = position;
 		}
 	}
 
@@ -78,7 +78,7 @@ internal static class StreamCompression
 	/// Yields pairs in file order: the queue is drained first-in first-out, so results come back in
 	/// read order whatever order the tasks finish in.
 	/// </summary>
-	internal static IEnumerable<BlockPair> CompressStream(FileStream frame, CompressionProfile profile, CancellationToken ct = default)
+	internal static IEnumerable<BlockPair> CompressStream(FileStream file, CompressionProfile profile, CancellationToken ct = default)
 	{
 		GCMemoryInfo memoryInfo = GC.GetGCMemoryInfo();
 		// One worker per 6 GiB of available memory, clamped to 1..4, e.g. 16 GiB gives 2.
@@ -92,18 +92,18 @@ internal static class StreamCompression
 			_ => 9,
 		};
 		Queue<Task<BlockPair>> pending = new Queue<Task<BlockPair>>();
-		long length = frame.Length;
+		long length = file.Length;
 		try
 		{
 			byte[]? chunk;
-			while ((chunk = ReadChunk(frame, length, ct)) != null)
+			while ((chunk = ReadChunk(file, length, ct)) != null)
 			{
 				// Copied into locals so each task captures its own pair rather than the loop
 				// variable.
 				byte[] first = chunk;
 				// The second chunk is compressed with the first as its prefix, so decoding it
 				// needs the first chunk's plain bytes.
-				byte[]? second = ReadChunk(frame, length, ct);
+				byte[]? second = ReadChunk(file, length, ct);
 				pending.Enqueue(Task.Run(() => new BlockPair(
 					CompressChunk(first, null, level, ct),
 					second == null ? null : CompressChunk(second, first, level, ct))));
@@ -141,19 +141,19 @@ internal static class StreamCompression
 		}
 	}
 
-	private static byte[]? ReadChunk(FileStream frame, long length, CancellationToken ct)
+	private static byte[]? ReadChunk(FileStream file, long length, CancellationToken ct)
 	{
 		ct.ThrowIfCancellationRequested();
 		// Chunks are at most 32 MiB, which keeps both data and prefix under
 		// NativeCodec.MaxDataSize.
-		int size = (int)Math.Min(MaxReadChunkSize, length - frame.Position);
+		int size = (int)Math.Min(MaxReadChunkSize, length - file.Position);
 		// A null result marks end of file; reads continue from the stream's current position.
 		if (size == 0)
 		{
 			return null;
 		}
 		byte[] buffer = new byte[size];
-		StreamIO.ReadExactly(frame, buffer, ct);
+		StreamIO.ReadExactly(file, buffer, ct);
 		return buffer;
 	}
 
