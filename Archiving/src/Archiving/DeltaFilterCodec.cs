@@ -49,21 +49,21 @@ internal static class DeltaFilterCodec
 
 		double rawEntropy = Entropy(sample);
 
-		List<(FilterParameters C, double E)> judged = new();
+		List<(FilterParameters Candidate, double Entropy)> judged = new();
 		foreach (int width in new[] { 4, 8 })
 		{
-			// Stride is computed once per width and shared by every operation and lag at that
+			// The phase is computed once per width and shared by every operation and lag at that
 			// width, so all candidates of one width use the same phase.
-			int stride = Stride(sample, width);
+			int phase = BestPhase(sample, width);
 			foreach (Operation op in Enum.GetValues<Operation>())
 				foreach (int lag in new[] { 1, 2, 4 })
 				{
-					FilterParameters c = new(width, lag, op, stride);
-					double e = FilteredEntropy(sample, c);
+					FilterParameters candidate = new(width, lag, op, phase);
+					double entropy = FilteredEntropy(sample, candidate);
 					// A candidate must lower the estimated entropy by more than 0.2 bits per byte
 					// to be considered at all.
-					if (e < rawEntropy - 0.2)
-						judged.Add((c, e));
+					if (entropy < rawEntropy - 0.2)
+						judged.Add((candidate, entropy));
 				}
 		}
 
@@ -87,7 +87,7 @@ internal static class DeltaFilterCodec
 			int best = baseline;
 			// Ties on entropy go to the smaller width, then the smaller lag, so the choice is
 			// deterministic for equal estimates.
-			foreach ((var cand, double _) in judged.OrderBy(f => f.E).ThenBy(f => f.C.Width).ThenBy(f => f.C.Lag).Take(3))
+			foreach ((var cand, double _) in judged.OrderBy(f => f.Entropy).ThenBy(f => f.Candidate.Width).ThenBy(f => f.Candidate.Lag).Take(3))
 			{
 				Apply(sample, scratchSpan, cand);
 				int length = CompressedLength(scratchSpan);
@@ -248,7 +248,7 @@ internal static class DeltaFilterCodec
 		else
 			return false;
 
-		// Every field is a single digit. Phase must lie in [0, Width) to match what Stride can
+		// Every field is a single digit. Phase must lie in [0, Width) to match what BestPhase can
 		// produce.
 		int width = parts[2][0] - '0', lag = parts[3][0] - '0', phase = parts[4][0] - '0';
 		if (phase < 0 || phase >= width)
@@ -279,7 +279,7 @@ internal static class DeltaFilterCodec
 	}
 
 	// Picks the word alignment whose second differences have the smallest mean zigzag bit cost.
-	static int Stride(ReadOnlySpan<byte> sample, int width)
+	static int BestPhase(ReadOnlySpan<byte> sample, int width)
 	{
 		int best = 0;
 		double bestCost = double.MaxValue;
