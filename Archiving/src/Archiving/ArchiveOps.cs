@@ -71,8 +71,8 @@ public static class ArchiveOps
         try
         {
             // Sets the decode budget that re-encoding a block whose base is dropped reads under.
-            reader.VerifyAll(cancellationToken);
-            var original = reader.ReadWholeArchive(cancellationToken);
+            reader.ResetDecodingBudget(cancellationToken);
+            var originalHash = reader.ComputeArchiveSha256(cancellationToken);
             var existing = reader.Manifest;
             var target = CanonicalEntryPath(existing, targetDirectory);
             var files = CollectCandidates(sources, progress, cancellationToken);
@@ -113,7 +113,7 @@ public static class ArchiveOps
                     reader.Dispose();
                     // The original is replaced only when it is still the file that was read.
                     using var current = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                    if (!StreamIO.ComputeSha256(current, cancellationToken).AsSpan().SequenceEqual(original))
+                    if (!StreamIO.ComputeSha256(current, cancellationToken).AsSpan().SequenceEqual(originalHash))
                         throw new IOException(CultureHelper.Localize(StringTable.GetString44(), StringTable.GetString45()));
                 },
                 cancellationToken);
@@ -242,7 +242,7 @@ public static class ArchiveOps
                         continue;
                     }
                     smallFiles.Add(digest, entry);
-                    var bucket = ArchiveFilter(path);
+                    var bucket = PackBucket(path);
                     if (!packs.TryGetValue(bucket, out var pack)) packs.Add(bucket, pack = (new MemoryStream(), []));
                     if (pack.Data.Length + chunk.Length > ContentChunker.MaxChunkSize) Flush(pack);
                     entry.BlockOffset = (int)pack.Data.Length;
@@ -413,7 +413,7 @@ public static class ArchiveOps
         }
     }
 
-    private static string ArchiveFilter(string path)
+    private static string PackBucket(string path)
     {
         var extension = Path.GetExtension(path).ToLowerInvariant();
         return extension == StringTable.GetString307() || extension == StringTable.GetString308()
@@ -443,7 +443,7 @@ public static class ArchiveOps
         // Comparison ignores case, so two sources whose relative names differ only by case are
         // rejected as duplicates.
         var relatives = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var stack = new Stack<(DirectoryInfo Item1, string Item2)>();
+        var stack = new Stack<(DirectoryInfo Directory, string Relative)>();
         var stopwatch = Stopwatch.StartNew();
         long totalFiles = 0, totalBytes = 0;
         string? currentPath = null;

@@ -374,14 +374,14 @@ public sealed class ArchiveReader : IDisposable
                 if (materializationConcurrency > 1 && CanMaterializeInBackground(prepared.Entry))
                 {
                     // Blocks are decoded and hash-checked here; the background task only writes them.
-                    var blockBases = GetOutputBlockBases(prepared.Entry, cancellationToken);
+                    var outputBlocks = DecodeOutputBlocks(prepared.Entry, cancellationToken);
                     var task = Task.Run(() =>
                     {
                         using (prepared)
                         {
                             using (prepared.Output)
                             {
-                                foreach (var block in blockBases)
+                                foreach (var block in outputBlocks)
                                 {
                                     StreamIO.WriteAll(prepared.Output, block.Span, cancellationToken);
                                 }
@@ -489,7 +489,7 @@ public sealed class ArchiveReader : IDisposable
         return true;
     }
 
-    private ReadOnlyMemory<byte>[] GetOutputBlockBases(ArchiveEntry entry, CancellationToken cancellationToken)
+    private ReadOnlyMemory<byte>[] DecodeOutputBlocks(ArchiveEntry entry, CancellationToken cancellationToken)
     {
         var result = new ReadOnlyMemory<byte>[entry.Blocks.Count];
         // No hash object is created for version 4, so entry hashes are not checked there. Block
@@ -745,8 +745,8 @@ public sealed class ArchiveReader : IDisposable
             // The base is decoded first, through the same cache. Validation allows only bases that
             // have no base of their own, so the recursion is at most one level deep.
             var basis = block.BaseBlock < 0 ? null : GetDecodedBlock(block.BaseBlock, cancellationToken);
-            var fallback = DecodeBlock(blockIndex, stored, basis, cancellationToken);
-            return AddToBlockCache(blockIndex, fallback);
+            var decoded = DecodeBlock(blockIndex, stored, basis, cancellationToken);
+            return AddToBlockCache(blockIndex, decoded);
         }
         catch
         {
@@ -989,13 +989,13 @@ public sealed class ArchiveReader : IDisposable
         }
     }
 
-    internal void VerifyAll(CancellationToken cancellationToken)
+    internal void ResetDecodingBudget(CancellationToken cancellationToken)
     {
         // Only the size budget is checked and reset here. No block is decoded.
         PrepareDecoding(DefaultByteLimit, null, cancellationToken);
     }
 
-    internal byte[] ReadWholeArchive(CancellationToken cancellationToken)
+    internal byte[] ComputeArchiveSha256(CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         // This hashes the raw archive file from the start. It needs the underlying file stream,
@@ -1078,7 +1078,7 @@ public sealed class ArchiveReader : IDisposable
 
         var selectedDecodedBytes = 0L;
 
-        foreach (var block in selectedBlocks is null ? (IEnumerable<BlockDescriptor>)manifest.Blocks : selectedBlocks.Select(GetBlockDescriptor))
+        foreach (var block in selectedBlocks is null ? manifest.Blocks : selectedBlocks.Select(GetBlockDescriptor))
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (block.OriginalLength > maxDecodedBytes - selectedDecodedBytes)
