@@ -195,7 +195,7 @@ internal static class ArchiveFormat
     /// </summary>
     internal static void BuildChunkAad(ReadOnlySpan<byte> header, uint index, int length, Span<byte> aad)
     {
-        header[..80].CopyTo(aad);
+        header[..AuthenticatedHeaderSize].CopyTo(aad);
         aad[64..72].Clear();
         BinaryPrimitives.WriteUInt32LittleEndian(aad[80..], index);
         BinaryPrimitives.WriteUInt32LittleEndian(aad[84..], (uint)length);

@@ -22,7 +22,7 @@ internal sealed class DeltaCompressor
 
         var offsetVotes = new Dictionary<(int, int), int>();
         var bestVotes = 0;
-        (int, int) bestOffset = default;
+        (int Block, int Shift) bestOffset = default;
         foreach (var (hash, position) in ComputeRollingHashes(data))
         {
             if (anchors.TryGetValue(hash, out var location))
@@ -50,10 +50,10 @@ internal sealed class DeltaCompressor
             return null;
         }
 
-        var reference = references[bestOffset.Item1];
+        var reference = references[bestOffset.Block];
         // Clips to the range where both arrays exist; e.g. shift -100 starts at data index 100.
-        var start = Math.Max(0, -bestOffset.Item2);
-        var end = Math.Min(data.Length, reference.Length - bestOffset.Item2);
+        var start = Math.Max(0, -bestOffset.Shift);
+        var end = Math.Min(data.Length, reference.Length - bestOffset.Shift);
         if (end - start < 16384)
         {
             return null;
@@ -63,7 +63,7 @@ internal sealed class DeltaCompressor
         var zeroCount = 0;
         for (var i = start; i < end; i++)
         {
-            residual[i] ^= reference[i + bestOffset.Item2];
+            residual[i] ^= reference[i + bestOffset.Shift];
             if (residual[i] == 0)
             {
                 zeroCount++;
@@ -75,7 +75,7 @@ internal sealed class DeltaCompressor
         {
             return null;
         }
-        return new DeltaCompressor.DeltaPatch(bestOffset.Item1, bestOffset.Item2, residual);
+        return new DeltaCompressor.DeltaPatch(bestOffset.Block, bestOffset.Shift, residual);
     }
 
     internal void AddReference(int id, byte[] data)

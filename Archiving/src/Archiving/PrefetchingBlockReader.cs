@@ -21,7 +21,7 @@ internal sealed class PrefetchingBlockReader : IDisposable
     private readonly IReadOnlyList<BlockDescriptor> blocks;
     private readonly Func<int, bool> precertify;
     private readonly Func<int, byte[]> read;
-    private readonly Func<int, byte[], byte[]> transform;
+    private readonly Func<int, byte[], byte[]> decode;
     private readonly CancellationToken cancellation;
     private readonly int maxActive;
     private readonly long maxReservedBytes;
@@ -64,7 +64,7 @@ internal sealed class PrefetchingBlockReader : IDisposable
         blocks = allBlocks;
         precertify = shouldPrecertify;
         read = readCompressedBlock;
-        transform = decompressBlock;
+        decode = decompressBlock;
         cancellation = token;
         maxActive = pipelineCredits;
         maxReservedBytes = decodedAhead;
@@ -256,7 +256,7 @@ internal sealed class PrefetchingBlockReader : IDisposable
         try
         {
             cancellation.ThrowIfCancellationRequested();
-            decoded = transform(queueIndex, payload);
+            decoded = decode(queueIndex, payload);
             // A decoded length that differs from OriginalLength is treated as corrupt data, not
             // returned.
             if (decoded is null || decoded.Length != expectedLength)
