@@ -535,15 +535,14 @@ public static class ArchiveOps
 
     private static string CanonicalEntryPath(ArchiveManifest manifest, string directory)
     {
-        var target = directory;
         // An empty directory selects the archive root and skips the entry lookup.
-        if (target.Length == 0) return StringTable.GetString111();
-        PathGuard.ValidateRelativePath(target);
+        if (directory.Length == 0) return StringTable.GetString111();
+        PathGuard.ValidateRelativePath(directory);
         var entry = manifest.Entries.FirstOrDefault(item =>
-            item.Path.Equals(target, StringComparison.OrdinalIgnoreCase));
+            item.Path.Equals(directory, StringComparison.OrdinalIgnoreCase));
         if (entry == null || !entry.IsDirectory)
-            throw new DirectoryNotFoundException(CultureHelper.Localize(StringTable.GetString353() + target,
-                StringTable.GetString354() + target));
+            throw new DirectoryNotFoundException(CultureHelper.Localize(StringTable.GetString353() + directory,
+                StringTable.GetString354() + directory));
         // Return stored spelling so extraction roots match entry paths exactly on case-sensitive systems.
         return entry.Path;
     }

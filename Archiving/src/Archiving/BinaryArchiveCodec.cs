@@ -348,7 +348,7 @@ static class BlockCompressor
         // Window log 22 means a 4 MB window.
         if (!BrotliEncoder.TryCompress(input, output, out int written, level, 22))
             throw new InvalidOperationException(CultureHelper.Localize(StringTable.GetString170(), StringTable.GetString171()));
-        return output[..written].ToArray();
+        return output[..written];
     }
 
     static byte[] Delta(byte[] input, int stride)
