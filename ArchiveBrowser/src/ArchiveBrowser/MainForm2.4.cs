@@ -262,10 +262,10 @@ namespace ArchiveBrowser
                 }
             }
 
-            internal void OnSettingsClicked(object sender, EventArgs e)
+            internal void OnAboutClicked(object sender, EventArgs e)
             {
-                using MainForm settingsForm = new MainForm();
-                settingsForm.ShowDialog(Window);
+                using AboutForm aboutForm = new AboutForm();
+                aboutForm.ShowDialog(Window);
             }
 
             internal void OnCloseClicked(object sender, EventArgs e)

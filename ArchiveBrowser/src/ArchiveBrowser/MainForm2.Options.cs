@@ -45,7 +45,7 @@ internal sealed partial class MainForm2 : Form
         layout.CompactCheckBox.CheckedChanged += layout.OnCompactToggled;
         layout.ActionButton.Click += layout.OnRunClicked;
         layout.UpdateButton.Click += layout.OnRefreshClicked;
-        about.Click += layout.OnSettingsClicked;
+        about.Click += layout.OnAboutClicked;
         support.Click += (_, _) => SupportLauncher.OpenSupportPage(window);
         close.Click += layout.OnCloseClicked;
         layout.RootLayout.SizeChanged += layout.OnWrapWidthChanged;

@@ -10,9 +10,9 @@ namespace ArchiveBrowser;
 /// About dialog: title, version line, a scrolling about tab, three text tabs, and a footer with
 /// links and one button that both accepts and cancels.
 /// </summary>
-internal sealed class MainForm : Form
+internal sealed class AboutForm : Form
 {
-    internal MainForm()
+    internal AboutForm()
     {
         Palette.Apply(this);
         Text = Localizer.Get(StringCache.CachedString0(), StringCache.CachedString1());
