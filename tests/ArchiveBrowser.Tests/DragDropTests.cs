@@ -13,7 +13,7 @@ public class DragDropTests : IDisposable
     public void DroppedArchiveOpens()
     {
         string archive = MakeArchive("a.txt");
-        using MainForm2 form = OpenWindow(folder);
+        using MainForm form = OpenWindow(folder);
         Drop(form, archive);
         WaitFor(() => Field(form, "archivePath") as string == archive && Grid(form).RowCount == 1);
     }
@@ -22,7 +22,7 @@ public class DragDropTests : IDisposable
     public void FilesDroppedOnAnOpenArchiveAreAdded()
     {
         string archive = MakeArchive("a.txt");
-        using MainForm2 form = OpenWindow(archive);
+        using MainForm form = OpenWindow(archive);
         WaitFor(() => Field(form, "archivePath") as string == archive && Grid(form).RowCount == 1);
         Drop(form, MakeFile("b.txt"));
         WaitFor(() => Grid(form).RowCount == 2);
@@ -34,7 +34,7 @@ public class DragDropTests : IDisposable
     public void FilesDroppedWithNoArchiveOpenMakeANewOne()
     {
         string[] files = [MakeFile("a.txt"), MakeFile("b.txt")];
-        using MainForm2 form = OpenWindow(folder);
+        using MainForm form = OpenWindow(folder);
         string? output = null;
         // The drop asks for the new archive's name in a modal dialog; the timer accepts what it offers.
         using System.Windows.Forms.Timer accept = new() { Interval = 50 };
@@ -112,18 +112,18 @@ public class DragDropTests : IDisposable
         return archive;
     }
 
-    private static MainForm2 OpenWindow(string path)
+    private static MainForm OpenWindow(string path)
     {
         Localizer.a(null);
         WinFormsSetup.Initialize();
-        MainForm2 form = new(LaunchOptions.A([path]));
+        MainForm form = new(LaunchOptions.A([path]));
         form.Show();
         WaitFor(() => Grid(form).RowCount > 0);
         return form;
     }
 
     // Through the window's own handlers, as a drag from the file manager reaches them.
-    private static void Drop(MainForm2 form, params string[] files)
+    private static void Drop(MainForm form, params string[] files)
     {
         DragEventArgs args = new(new DataObject(DataFormats.FileDrop, files), 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.None);
         typeof(Control).GetMethod("OnDragEnter", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [args]);
@@ -131,9 +131,9 @@ public class DragDropTests : IDisposable
         typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [args]);
     }
 
-    private static object? Field(MainForm2 form, string name) => typeof(MainForm2).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+    private static object? Field(MainForm form, string name) => typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
 
-    private static DataGridView Grid(MainForm2 form) => (DataGridView)Field(form, "entryGrid")!;
+    private static DataGridView Grid(MainForm form) => (DataGridView)Field(form, "entryGrid")!;
 
     private static void WaitFor(Func<bool> done)
     {

@@ -144,12 +144,12 @@ public sealed class LaunchActionsTests : IDisposable
                 if (seen.Add(form))
                 {
                     form.FormClosing += (_, _) => domain.SetData("texts", All(form).Select(c => c.Text).Prepend(form.Text).ToArray());
-                    if (form is ProgressForm or MainForm2) continue;
+                    if (form is ProgressForm or MainForm) continue;
                     if (text != null) All(form).OfType<TextBox>().First().Text = text;
                     foreach (CheckBox box in All(form).OfType<CheckBox>()) box.Checked = false;
                     form.AcceptButton.PerformClick();
                 }
-                else if (form is ProgressForm { IsFinished: true } || form is MainForm2 && form.Text.Contains(StringCache.aD()))
+                else if (form is ProgressForm { IsFinished: true } || form is MainForm && form.Text.Contains(StringCache.aD()))
                     form.Close();
             }
         };

@@ -9,7 +9,7 @@ public class MainWindowArchiveTests
         string folder = NewFolder("d/f.txt", "r.txt");
         string plain = NewArchive(folder, "plain.ace", null, "d", "r.txt");
         string locked = NewArchive(folder, "locked.ace", "right", "d", "r.txt");
-        using (MainForm2 form = Start(plain))
+        using (MainForm form = Start(plain))
             Pump(() => Names(form).SequenceEqual(["d", "r.txt"]));
 
         string? refusal = null;
@@ -17,7 +17,7 @@ public class MainWindowArchiveTests
             password => { Assert.IsType<PasswordForm>(password); Type(password, 0, "wrong"); Close(password, DialogResult.OK); },
             message => { refusal = (string?)message.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(message); Close(message, DialogResult.OK); },
             password => { Type(password, 0, "right"); Close(password, DialogResult.OK); });
-        using (MainForm2 form = Start(locked))
+        using (MainForm form = Start(locked))
         {
             Pump(() => Names(form).SequenceEqual(["d", "r.txt"]));
             Assert.Equal(3, dialogs.Count);
@@ -31,7 +31,7 @@ public class MainWindowArchiveTests
     {
         string folder = NewFolder("a/x.txt", "a/b/y.txt", "ab/z.txt", "a.txt");
         string archive = NewArchive(folder, "tree.ace", null, "a", "ab", "a.txt");
-        using MainForm2 form = Start(archive);
+        using MainForm form = Start(archive);
         Pump(() => Names(form).SequenceEqual(["a", "ab", "a.txt"]));
         TextBox address = All(form).OfType<TextBox>().First();
         address.Text = archive + "/a";

@@ -12,7 +12,7 @@ public class MainWindowJobTests
     {
         string folder = NewFolder("f1.txt", "sub/f2.txt");
         string archive = Path.Combine(folder, "new.ace");
-        using MainForm2 form = Start(folder);
+        using MainForm form = Start(folder);
         Select(form, "f1.txt", "sub");
         Answer(dialog =>
         {
@@ -36,7 +36,7 @@ public class MainWindowJobTests
     {
         string folder = NewFolder("d/f.txt", "in/f.txt", "in/new.txt");
         string archive = NewArchive(folder, "a.ace", null, "d");
-        using MainForm2 form = Start(archive);
+        using MainForm form = Start(archive);
         Pump(() => Names(form).SequenceEqual(["d"]));
         DataGridView grid = Grid(form);
         Point onFolder = grid.PointToScreen(grid.GetRowDisplayRectangle(0, false).Location + new Size(5, 5));
@@ -44,7 +44,7 @@ public class MainWindowJobTests
         {
             if (answer is DialogResult result) Answer(question => Close(question, result));
             DragEventArgs drop = new(new DataObject(DataFormats.FileDrop, new[] { Path.Combine(folder, "in", file) }), 0, onFolder.X, onFolder.Y, DragDropEffects.Copy, DragDropEffects.Copy);
-            typeof(MainForm2).GetMethod("HandleDropAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [grid, drop]);
+            typeof(MainForm).GetMethod("HandleDropAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [grid, drop]);
             Pump(() => Button(form, "CachedString347").Enabled);
         }
         File.WriteAllText(Path.Combine(folder, "in/f.txt"), "replaced");
@@ -62,7 +62,7 @@ public class MainWindowJobTests
     {
         string folder = NewFolder("src/a.txt", "src/b/c.txt", "old/keep.txt");
         NewArchive(folder, "x.ace", null, "src");
-        using MainForm2 form = Start(folder);
+        using MainForm form = Start(folder);
         foreach (string target in new[] { "new", "old" })
         {
             Select(form, "x.ace");
@@ -81,7 +81,7 @@ public class MainWindowJobTests
         string folder = NewFolder("f.txt");
         File.WriteAllBytes(Path.Combine(folder, "big.bin"), Enumerable.Range(0, 200000).Select(i => (byte)(i * 7919 >> 3)).ToArray());
         string archive = NewArchive(folder, "v.ace", null, "f.txt", "big.bin");
-        using MainForm2 form = Start(folder);
+        using MainForm form = Start(folder);
         Select(form, "v.ace");
         Run(form, "CachedString351");
         Assert.Equal("hmv.ace", Status(form).Text);

@@ -25,13 +25,13 @@ internal static class MainWindowKit
         return archive;
     }
 
-    internal static MainForm2 Start(params string[] args)
+    internal static MainForm Start(params string[] args)
     {
         Localizer.a(null);
         WinFormsSetup.Initialize();
         // As inside Application.Run: awaits in the window resume on this thread.
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        MainForm2 form = new(LaunchOptions.A(args));
+        MainForm form = new(LaunchOptions.A(args));
         form.Show();
         return form;
     }
@@ -44,7 +44,7 @@ internal static class MainWindowKit
         guard.Tick += (sender, e) =>
         {
             if (DateTime.UtcNow > deadline)
-                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(form => form is not MainForm2 and not ProgressForm).ToArray()) dialog.DialogResult = DialogResult.Cancel;
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(form => form is not MainForm and not ProgressForm).ToArray()) dialog.DialogResult = DialogResult.Cancel;
         };
         guard.Start();
         while (!done() && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(20); }
@@ -83,7 +83,7 @@ internal static class MainWindowKit
     internal static void Key(Control control, Keys keys)
         => typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [new KeyEventArgs(keys)]);
 
-    internal static Label Status(Form form) => (Label)typeof(MainForm2).GetField("statusLabel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+    internal static Label Status(Form form) => (Label)typeof(MainForm).GetField("statusLabel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
 
     /// <summary>Answers the dialogs the window opens, in order: each step gets the next modal form.</summary>
     internal static List<Form> Answer(params Action<Form>[] steps)
@@ -92,7 +92,7 @@ internal static class MainWindowKit
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         timer.Tick += (sender, e) =>
         {
-            Form? dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible && form is not MainForm2 and not ProgressForm && !seen.Contains(form));
+            Form? dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Visible && form is not MainForm and not ProgressForm && !seen.Contains(form));
             if (dialog == null) return;
             seen.Add(dialog);
             if (seen.Count == steps.Length) timer.Dispose();

@@ -15,7 +15,7 @@ public class OptionsTests
     public void OptionsFromTheHeaderSaveSidebarAndCompactRowsForTheNextStartAndOpenAbout()
     {
         File.Delete(UserPreferences.Filename);
-        using (MainForm2 form = Start())
+        using (MainForm form = Start())
         {
             Control tree = Find<FileSystemView>(form).Single();
             DataGridView grid = Find<DataGridView>(form).Single();
@@ -31,7 +31,7 @@ public class OptionsTests
             });
             Assert.Equal(4, tabs);
         }
-        using MainForm2 restarted = Start();
+        using MainForm restarted = Start();
         Assert.True(Find<FileSystemView>(restarted).Single().Visible);
         Assert.Equal(28, Find<DataGridView>(restarted).Single().RowTemplate.Height);
     }
@@ -40,7 +40,7 @@ public class OptionsTests
     public void StatusBarButtonShowsAndCopiesTheLibrarysHardwareReport()
     {
         HardwareReport expected = HardwareProbe.CollectAsync().GetAwaiter().GetResult();
-        using MainForm2 form = Start();
+        using MainForm form = Start();
         Button button = Find<Button>(form).Single(b => b.Name == StringCache.CachedString383());
         string copied = OnDialog(button.PerformClick, report =>
         {
@@ -64,11 +64,11 @@ public class OptionsTests
         Assert.False(UserPreferences.Load().Sidebar);
     }
 
-    private static MainForm2 Start()
+    private static MainForm Start()
     {
         Localizer.a(null);
         WinFormsSetup.Initialize();
-        MainForm2 form = new();
+        MainForm form = new();
         form.Show();
         // The header's button stays off while the first listing loads.
         for (int i = 0; i < 400 && !((Button)Field(form, "browseButton")).Enabled; i++) { Application.DoEvents(); Thread.Sleep(25); }

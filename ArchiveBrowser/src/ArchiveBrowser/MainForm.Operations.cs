@@ -6,7 +6,7 @@ namespace ArchiveBrowser;
 /// <summary>
 /// Main Form — async action orchestration, UI tasks, and file-system operation wrappers.
 /// </summary>
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     /// <summary>
     /// A job that builds an archive on a worker thread, then reports the size ratio, block reuse
@@ -18,7 +18,7 @@ internal sealed partial class MainForm2 : Form
         public string[] InputFiles;
         public Jalrinix.Core.CompressionProfile Profile;
         public string OutputPath;
-        public MainForm2 OwnerForm;
+        public MainForm OwnerForm;
 
         internal async Task RunAsync(IProgress<ArchiveProgress> ag)
         {
@@ -39,7 +39,7 @@ internal sealed partial class MainForm2 : Form
             // originals take the fixed text instead, which avoids dividing by zero. For 1000 bytes
             // packed into 250, the ratio is 25.
             string ai = 0 >= ah.OriginalBytes ? StringCache.ax() : Localizer.A($"{StringCache.CachedString479()}" + (100.0 * ah.ArchiveBytes / ah.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.hE()}", $"{StringCache.CachedString479()}" + (100.0 * ah.ArchiveBytes / ah.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.he()}");
-            MainForm2 aj = OwnerForm;
+            MainForm aj = OwnerForm;
             aj.currentDirectory = Localizer.A($"{StringCache.hF()}" + Path.GetFileName(ArchivePath3) + $"{StringCache.CachedString479()}" + Palette.A(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.A(ah.ArchiveBytes) + ai, $"{StringCache.hG()}" + Path.GetFileName(ArchivePath3) + $"{StringCache.CachedString479()}" + Palette.A(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.A(ah.ArchiveBytes) + ai);
             OwnerForm.archiveSession?.AppendLog(OwnerForm.currentDirectory);
             OwnerForm.archiveSession?.AppendLog(Localizer.A(ah.Files.ToString(StringCache.BT()) + $"{StringCache.hC()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hg()}" + Palette.A(ah.ReusedBytes) + $"{StringCache.hH()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}", ah.Files.ToString(StringCache.BT()) + $"{StringCache.hD()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hI()}" + Palette.A(ah.ReusedBytes) + $"{StringCache.hi()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}"));
@@ -61,7 +61,7 @@ internal sealed partial class MainForm2 : Form
 
     private sealed class AddFileJob
     {
-        public MainForm2 Form;
+        public MainForm Form;
         public string FilePath;
         public string Password;
         public string EntryPath;
@@ -103,7 +103,7 @@ internal sealed partial class MainForm2 : Form
         public string FilePath;
         public string OutputDir;
         public string Password;
-        public MainForm2 Form;
+        public MainForm Form;
 
         internal async Task RunAsync(IProgress<ArchiveProgress> ag)
         {
@@ -130,7 +130,7 @@ internal sealed partial class MainForm2 : Form
 
     private sealed class AddDirectoryJob
     {
-        public MainForm2 Form;
+        public MainForm Form;
         public string DirectoryPath;
         public string Password;
 
@@ -168,7 +168,7 @@ internal sealed partial class MainForm2 : Form
     /// </summary>
     private sealed class ExtractSelectedJob
     {
-        public MainForm2 Form;
+        public MainForm Form;
         public string[] FilePaths;
         public Jalrinix.Desktop.LaunchAction Launch;
         public string DestinationDir;
@@ -182,7 +182,7 @@ internal sealed partial class MainForm2 : Form
             long[] ah = await Task.Run(CachedSizes ??= new Func<long[]>(GetSizes))
                 .ConfigureAwait(true);
 
-            long ai = MainForm2.SumSizes(ah);
+            long ai = MainForm.SumSizes(ah);
             long aj = 0;
 
             for (int ak = 0; ak < FilePaths.Length; ak++)
@@ -200,7 +200,7 @@ internal sealed partial class MainForm2 : Form
                 al.OutputPath = Launch switch
                 {
                     Jalrinix.Desktop.LaunchAction.ExtractHere => Path.GetDirectoryName(Path.GetFullPath(al.SourcePath)),
-                    Jalrinix.Desktop.LaunchAction.ExtractTo => MainForm2.GetUniquePath(Path.Combine(DestinationDir, MainForm2.GetArchiveDisplayName(al.SourcePath))),
+                    Jalrinix.Desktop.LaunchAction.ExtractTo => MainForm.GetUniquePath(Path.Combine(DestinationDir, MainForm.GetArchiveDisplayName(al.SourcePath))),
                     _ => ArchiveExtractor.GetUniquePath(al.SourcePath),
                 };
 
@@ -261,7 +261,7 @@ internal sealed partial class MainForm2 : Form
     /// </summary>
     private sealed partial class ExtractionJobs
     {
-        public MainForm2 Form;
+        public MainForm Form;
         public string[] FilePaths;
         public Func<long[]> SizeProvider;
 
@@ -270,7 +270,7 @@ internal sealed partial class MainForm2 : Form
             long[] ah = await Task.Run(SizeProvider ??= new Func<long[]>(GetSizes))
                 .ConfigureAwait(true);
 
-            long ai = MainForm2.SumSizes(ah);
+            long ai = MainForm.SumSizes(ah);
             long aj = 0;
             for (int ak = 0; ak < FilePaths.Length; ak++)
             {

@@ -7,7 +7,7 @@ namespace ArchiveBrowser;
 /// <summary>
 /// Main Form — listing, navigation, selection and the window's own handlers.
 /// </summary>
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private int sortColumn;
     private bool sortDescending;

@@ -10,7 +10,7 @@ using Jalrinix.Desktop;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private sealed partial class ExtractionJobs
     {
@@ -77,7 +77,7 @@ internal sealed partial class MainForm2 : Form
     private sealed class CancelHandler
     {
         public System.Threading.CancellationTokenSource CancelSource;
-        public MainForm2 Owner;
+        public MainForm Owner;
 
         /// <summary>
         /// Updates the status text before cancelling, so the user sees a response even while

@@ -11,7 +11,7 @@ using Jalrinix.Desktop;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private async Task GoBackAsync()
     {

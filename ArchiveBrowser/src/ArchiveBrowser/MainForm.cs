@@ -12,7 +12,7 @@ using Jalrinix.Core;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private CancellationTokenSource? cancellationSource;
     private readonly LaunchOptions launchOptions;
@@ -75,7 +75,7 @@ internal sealed partial class MainForm2 : Form
     private string currentDirectory = StringCache.CachedString99();
     private readonly ArchiveSource archiveSource = new ArchiveSource();
 
-    public MainForm2(LaunchOptions? request = null)
+    public MainForm(LaunchOptions? request = null)
     {
         // A null request falls back to a plain browse with no paths, so launchOptions is never
         // null after construction.

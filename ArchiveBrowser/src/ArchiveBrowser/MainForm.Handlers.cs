@@ -5,7 +5,7 @@ using Jalrinix.Desktop;
 
 namespace ArchiveBrowser
 {
-    internal sealed partial class MainForm2 : Form
+    internal sealed partial class MainForm : Form
     {
         private sealed partial class EntryFilter
         {
@@ -29,7 +29,7 @@ namespace ArchiveBrowser
 
         private sealed class ContextMenuBuilder
         {
-            public MainForm2 Owner;
+            public MainForm Owner;
 
             public string[] SelectedPaths;
 
@@ -91,7 +91,7 @@ namespace ArchiveBrowser
         {
             public Func<Task> Operation;
 
-            public MainForm2 Owner;
+            public MainForm Owner;
 
             internal async void OnRequested(object sender, EventArgs e)
             {
@@ -120,7 +120,7 @@ namespace ArchiveBrowser
 
             public TableLayoutPanel ContentLayout;
 
-            public MainForm2 Owner;
+            public MainForm Owner;
 
             public CheckBox CompactCheckBox;
 
@@ -304,7 +304,7 @@ namespace ArchiveBrowser
 
             public string Password;
 
-            public MainForm2 Owner;
+            public MainForm Owner;
 
             internal string BuildOutputPath(string path)
             {

@@ -4,7 +4,7 @@ using App.Text;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     /// <summary>
     /// The options window that MainLayout's handlers imply: the sidebar and compact-row check boxes,

@@ -10,7 +10,7 @@ using Jalrinix.Core;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private async void OnKeyDownAsync(object sender, KeyEventArgs e)
     {

@@ -6,7 +6,7 @@ using Jalrinix.Core;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     /// <summary>
     /// Maps the progress of one archive step into the overall progress, relabelling the decompression phase

@@ -8,7 +8,7 @@ using Jalrinix.Core;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private string? GetSelectedArchivePath() => FindArchivePath(launchOptions);
 

@@ -8,7 +8,7 @@ using App.Text;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2
+internal sealed partial class MainForm
 {
     /// <summary>
     /// Unlocks every path in order and stops at the first one that fails, so later paths are not
