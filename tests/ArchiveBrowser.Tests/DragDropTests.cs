@@ -114,7 +114,7 @@ public class DragDropTests : IDisposable
 
     private static MainForm OpenWindow(string path)
     {
-        Localizer.a(null);
+        Localizer.SetCulture(null);
         WinFormsSetup.Initialize();
         MainForm form = new(LaunchOptions.A([path]));
         form.Show();

@@ -136,7 +136,7 @@ public sealed class LaunchActionsTests : IDisposable
         var text = (string?)domain.GetData("text");
         var seen = new HashSet<Form>();
         domain.SetData("texts", Array.Empty<string>());
-        domain.SetData("success", Localizer.A(StringCache.CachedString541(), StringCache.CachedString542()));
+        domain.SetData("success", Localizer.Localize(StringCache.CachedString541(), StringCache.CachedString542()));
         EventHandler idle = (_, _) =>
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())

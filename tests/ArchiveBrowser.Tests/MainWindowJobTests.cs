@@ -101,7 +101,7 @@ public class MainWindowJobTests
     [Fact]
     public void ProgressWindowNamesEachPhaseAndShowsCancellingOnlyOnceItIs()
     {
-        Localizer.a(null);
+        Localizer.SetCulture(null);
         using ProgressForm progress = new("op");
         string Title(ArchiveOperationPhase phase)
         {

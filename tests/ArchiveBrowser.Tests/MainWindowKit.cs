@@ -27,7 +27,7 @@ internal static class MainWindowKit
 
     internal static MainForm Start(params string[] args)
     {
-        Localizer.a(null);
+        Localizer.SetCulture(null);
         WinFormsSetup.Initialize();
         // As inside Application.Run: awaits in the window resume on this thread.
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());

@@ -11,7 +11,7 @@ public class MainWindowTests
         try
         {
             // As Program.Main starts the window.
-            Localizer.a(null);
+            Localizer.SetCulture(null);
             WinFormsSetup.Initialize();
             using MainForm form = new(LaunchOptions.A([folder]));
             form.Show();

@@ -26,7 +26,7 @@ public class OptionsTests
                 boxes[0].Checked = boxes[1].Checked = true;
                 Assert.True(tree.Visible);
                 Assert.Equal(28, grid.RowTemplate.Height);
-                Button about = Find<Button>(options).Single(b => b.Text == Localizer.Get(StringCache.CachedString0(), StringCache.CachedString1()));
+                Button about = Find<Button>(options).Single(b => b.Text == Localizer.Localize(StringCache.CachedString0(), StringCache.CachedString1()));
                 return OnDialog(about.PerformClick, window => Find<TabControl>(window).Single().TabCount);
             });
             Assert.Equal(4, tabs);
@@ -44,7 +44,7 @@ public class OptionsTests
         Button button = Find<Button>(form).Single(b => b.Name == StringCache.CachedString383());
         string copied = OnDialog(button.PerformClick, report =>
         {
-            Button copy = Find<Button>(report).Single(b => b.Text == Localizer.Pick(StringCache.CachedString216(), StringCache.CachedString217()));
+            Button copy = Find<Button>(report).Single(b => b.Text == Localizer.Localize(StringCache.CachedString216(), StringCache.CachedString217()));
             for (int i = 0; i < 400 && !copy.Enabled; i++) { Application.DoEvents(); Thread.Sleep(25); }
             copy.PerformClick();
             return Clipboard.GetText();
@@ -66,7 +66,7 @@ public class OptionsTests
 
     private static MainForm Start()
     {
-        Localizer.a(null);
+        Localizer.SetCulture(null);
         WinFormsSetup.Initialize();
         MainForm form = new();
         form.Show();

@@ -15,7 +15,7 @@ internal sealed class AboutForm : Form
     internal AboutForm()
     {
         Palette.Apply(this);
-        Text = Localizer.Get(StringCache.CachedString0(), StringCache.CachedString1());
+        Text = Localizer.Localize(StringCache.CachedString0(), StringCache.CachedString1());
         ClientSize = new Size(660, 570);
         MinimumSize = new Size(580, 500);
         MaximizeBox = false;
@@ -49,7 +49,7 @@ internal sealed class AboutForm : Form
         // Drops the build metadata after '+', so "1.2.3+abc" is shown as "1.2.3".
         string version = Application.ProductVersion.Split('+')[0];
 
-        Label versionLabel = Palette.CreateLabel(Localizer.Get(Application.ProductName + StringCache.CachedString3() + version + StringCache.CachedString4(),
+        Label versionLabel = Palette.CreateLabel(Localizer.Localize(Application.ProductName + StringCache.CachedString3() + version + StringCache.CachedString4(),
             Application.ProductName + StringCache.CachedString5() + version + StringCache.CachedString4()), true);
 
         versionLabel.Margin = new Padding(0, 0, 0, 18);
@@ -63,14 +63,14 @@ internal sealed class AboutForm : Form
 
         tabs.TabPages.Add(CreateAboutTab());
 
-        tabs.TabPages.Add(CreateTextTab(Localizer.Get(StringCache.CachedString6(), StringCache.CachedString7()),
-            StringCache.CachedString8(), Localizer.Get(StringCache.CachedString9(), StringCache.CachedString10())));
+        tabs.TabPages.Add(CreateTextTab(Localizer.Localize(StringCache.CachedString6(), StringCache.CachedString7()),
+            StringCache.CachedString8(), Localizer.Localize(StringCache.CachedString9(), StringCache.CachedString10())));
 
-        tabs.TabPages.Add(CreateTextTab(Localizer.Get(StringCache.CachedString11(), StringCache.CachedString12()),
-            StringCache.CachedString13(), Localizer.Get(StringCache.CachedString14(), StringCache.CachedString15())));
+        tabs.TabPages.Add(CreateTextTab(Localizer.Localize(StringCache.CachedString11(), StringCache.CachedString12()),
+            StringCache.CachedString13(), Localizer.Localize(StringCache.CachedString14(), StringCache.CachedString15())));
 
         tabs.TabPages.Add(CreateTextTab(StringCache.CachedString16(), StringCache.CachedString17(),
-            Localizer.Get(StringCache.CachedString18(), StringCache.CachedString19())));
+            Localizer.Localize(StringCache.CachedString18(), StringCache.CachedString19())));
 
         layout.Controls.Add(tabs, 0, 2);
 
@@ -110,7 +110,7 @@ internal sealed class AboutForm : Form
 
         footer.Controls.Add(links, 0, 0);
 
-        Button closeButton = Palette.CreateButton(Localizer.Get(StringCache.CachedString22(), StringCache.CachedString23()), true);
+        Button closeButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString22(), StringCache.CachedString23()), true);
 
         closeButton.DialogResult = DialogResult.OK;
 
@@ -136,7 +136,7 @@ internal sealed class AboutForm : Form
         // Holds the content layout and the wrapped label so the resize handler can reach them
         // after this method returns.
         TabContentUpdater updater = new();
-        TabPage page = CreateTabPage(Localizer.Get(StringCache.CachedString24(), StringCache.CachedString25()));
+        TabPage page = CreateTabPage(Localizer.Localize(StringCache.CachedString24(), StringCache.CachedString25()));
 
 
         Panel scrollPanel = new()
@@ -178,7 +178,7 @@ internal sealed class AboutForm : Form
 
         updater.ContentLayout.Controls.Add(heading, 0, 0);
 
-        Label subtitle = Palette.CreateLabel(Localizer.Get(StringCache.CachedString27(), StringCache.CachedString28()), true);
+        Label subtitle = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString27(), StringCache.CachedString28()), true);
 
         subtitle.Margin = new Padding(0, 0, 0, 12);
 
@@ -193,20 +193,20 @@ internal sealed class AboutForm : Form
             ForeColor = Palette.AccentColor,
             Dock = DockStyle.Top,
             Margin = new Padding(0, 0, 0, 16),
-            AccessibleName = Localizer.Get(StringCache.CachedString30(), StringCache.CachedString31())
+            AccessibleName = Localizer.Localize(StringCache.CachedString30(), StringCache.CachedString31())
         };
 
         TextBox info = infoBox;
 
         updater.ContentLayout.Controls.Add(info, 0, 2);
 
-        Label notice = Palette.CreateLabel(Localizer.Get(StringCache.CachedString32(), StringCache.CachedString33()), false);
+        Label notice = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString32(), StringCache.CachedString33()), false);
 
         notice.Margin = new Padding(0, 0, 0, 16);
 
         updater.ContentLayout.Controls.Add(notice, 0, 3);
 
-        updater.WrappedLabel = Palette.CreateLabel(Localizer.Get(StringCache.CachedString34(), StringCache.CachedString35()), true);
+        updater.WrappedLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString34(), StringCache.CachedString35()), true);
 
         updater.WrappedLabel.Dock = DockStyle.Top;
 

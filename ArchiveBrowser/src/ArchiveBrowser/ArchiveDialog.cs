@@ -14,7 +14,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
     outputPathBox = new()
     {
         Dock = System.Windows.Forms.DockStyle.Fill,
-        PlaceholderText = Localizer.A(StringCache.aw(), StringCache.aX())
+        PlaceholderText = Localizer.Localize(StringCache.aw(), StringCache.aX())
     };
     private readonly System.Windows.Forms.ComboBox
     profileBox = new()
@@ -47,7 +47,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
     private readonly System.Windows.Forms.CheckBox
     passwordCheck = new()
     {
-        Text = Localizer.A(StringCache.aY(), StringCache.ay()),
+        Text = Localizer.Localize(StringCache.aY(), StringCache.ay()),
         AutoSize = true
     };
     private readonly System.Windows.Forms.TextBox
@@ -102,7 +102,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         // sourcePaths holding no duplicates.
         sourcePaths = [.. sources.Select(System.IO.Path.GetFullPath).Distinct(System.StringComparer.OrdinalIgnoreCase)];
         Palette.A(this);
-        Text = Localizer.A(StringCache.aZ(), StringCache.az());
+        Text = Localizer.Localize(StringCache.aZ(), StringCache.az());
         FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
         ShowInTaskbar = false;
@@ -118,11 +118,11 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         mainLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 0));
         mainLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100));
         Controls.Add(mainLayout);
-        System.Windows.Forms.Label title = Palette.a(Localizer.A(StringCache.BA(), StringCache.Ba()), false);
+        System.Windows.Forms.Label title = Palette.a(Localizer.Localize(StringCache.BA(), StringCache.Ba()), false);
         title.Font = new System.Drawing.Font(Font.FontFamily, 16, System.Drawing.FontStyle.Bold);
         title.ForeColor = Palette.fD;
         mainLayout.Controls.Add(title, 0, 0);
-        mainLayout.Controls.Add(Palette.a(Localizer.A(StringCache.BB(), StringCache.Bb()), false), 0, 1);
+        mainLayout.Controls.Add(Palette.a(Localizer.Localize(StringCache.BB(), StringCache.Bb()), false), 0, 1);
         System.Windows.Forms.TableLayoutPanel outputRow = new()
         {
             Dock = System.Windows.Forms.DockStyle.Fill,
@@ -135,8 +135,8 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         outputPathBox.Margin = new System.Windows.Forms.Padding(0, 2, 10, 0);
         outputPathBox.BackColor = Palette.Fz;
         outputPathBox.ForeColor = Palette.fa;
-        outputPathBox.AccessibleName = Localizer.A(StringCache.BC(), StringCache.Bc());
-        System.Windows.Forms.Button browse = Palette.A(Localizer.A(StringCache.BD(), StringCache.Bd()), false);
+        outputPathBox.AccessibleName = Localizer.Localize(StringCache.BC(), StringCache.Bc());
+        System.Windows.Forms.Button browse = Palette.A(Localizer.Localize(StringCache.BD(), StringCache.Bd()), false);
         browse.Dock = System.Windows.Forms.DockStyle.Top;
         browse.Margin = System.Windows.Forms.Padding.Empty;
         browse.Click += (_, _) => BrowseOutput();
@@ -152,15 +152,15 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         };
         formatRow.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 28));
         formatRow.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100));
-        formatRow.Controls.Add(Palette.a(Localizer.A(StringCache.BE(), StringCache.Be()), false), 0, 0);
-        profileBox.Items.AddRange([Localizer.A(StringCache.BF(), StringCache.Bf()), Localizer.A(StringCache.BG(), StringCache.Bg()), Localizer.A(StringCache.BH(), StringCache.Bh())]);
+        formatRow.Controls.Add(Palette.a(Localizer.Localize(StringCache.BE(), StringCache.Be()), false), 0, 0);
+        profileBox.Items.AddRange([Localizer.Localize(StringCache.BF(), StringCache.Bf()), Localizer.Localize(StringCache.BG(), StringCache.Bg()), Localizer.Localize(StringCache.BH(), StringCache.Bh())]);
         // Index 1 selects the middle item, which maps to Balanced in Profile.
         profileBox.SelectedIndex = 1;
         profileBox.Margin = System.Windows.Forms.Padding.Empty;
         profileBox.BackColor = Palette.Fz;
         profileBox.ForeColor = Palette.fa;
         profileBox.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-        profileBox.AccessibleName = Localizer.A(StringCache.BI(), StringCache.Bi());
+        profileBox.AccessibleName = Localizer.Localize(StringCache.BI(), StringCache.Bi());
         formatRow.Controls.Add(profileBox, 0, 1);
         mainLayout.Controls.Add(formatRow, 0, 3);
         passwordCheck.ForeColor = Palette.fa;
@@ -180,18 +180,18 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
             pwd.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, size));
         }
         pwd.Controls.Add(Palette.a(StringCache.aT(), false), 0, 0);
-        pwd.Controls.Add(Palette.a(Localizer.A(StringCache.BJ(), StringCache.Bj()), false), 1, 0);
+        pwd.Controls.Add(Palette.a(Localizer.Localize(StringCache.BJ(), StringCache.Bj()), false), 1, 0);
         passwordBox.BackColor = confirmBox.BackColor = Palette.FZ;
         passwordBox.ForeColor = confirmBox.ForeColor = Palette.fa;
         passwordBox.Margin = new System.Windows.Forms.Padding(0, 2, 12, 0);
         confirmBox.Margin = new System.Windows.Forms.Padding(0, 2, 0, 0);
-        passwordBox.AccessibleName = Localizer.A(StringCache.BK(), StringCache.Bk());
-        confirmBox.AccessibleName = Localizer.A(StringCache.BL(), StringCache.Bl());
+        passwordBox.AccessibleName = Localizer.Localize(StringCache.BK(), StringCache.Bk());
+        confirmBox.AccessibleName = Localizer.Localize(StringCache.BL(), StringCache.Bl());
         pwd.Controls.Add(passwordBox, 0, 1);
         pwd.Controls.Add(confirmBox, 1, 1);
         System.Windows.Forms.CheckBox show = new()
         {
-            Text = Localizer.A(StringCache.at(), StringCache.aU()),
+            Text = Localizer.Localize(StringCache.at(), StringCache.aU()),
             AutoSize = true,
             ForeColor = Palette.fB,
             Margin = new System.Windows.Forms.Padding(0, 1, 0, 0)
@@ -201,7 +201,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
             passwordBox.UseSystemPasswordChar = confirmBox.UseSystemPasswordChar = !show.Checked;
         pwd.Controls.Add(show, 0, 2);
         pwd.SetColumnSpan(show, 2);
-        System.Windows.Forms.Label match = Palette.a(Localizer.A(StringCache.BM(), StringCache.Bm()), true);
+        System.Windows.Forms.Label match = Palette.a(Localizer.Localize(StringCache.BM(), StringCache.Bm()), true);
         match.AutoSize = false;
         match.Dock = System.Windows.Forms.DockStyle.Fill;
         match.AutoEllipsis = true;
@@ -238,7 +238,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         filesHeader.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 116));
         filesLabel.Dock = System.Windows.Forms.DockStyle.Fill;
         filesHeader.Controls.Add(filesLabel, 0, 0);
-        toggleFilesButton = Palette.A(Localizer.A(StringCache.BN(), StringCache.Bn()), false);
+        toggleFilesButton = Palette.A(Localizer.Localize(StringCache.BN(), StringCache.Bn()), false);
         toggleFilesButton.MinimumSize = new System.Drawing.Size(0, 30);
         toggleFilesButton.Padding = new System.Windows.Forms.Padding(8, 0, 8, 0);
         toggleFilesButton.Margin = System.Windows.Forms.Padding.Empty;
@@ -258,7 +258,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         filesList.ForeColor = Palette.fa;
         filesList.SelectionMode = System.Windows.Forms.SelectionMode.MultiExtended;
         filesList.HorizontalScrollbar = true;
-        filesList.AccessibleName = Localizer.A(StringCache.BO(), StringCache.Bo());
+        filesList.AccessibleName = Localizer.Localize(StringCache.BO(), StringCache.Bo());
         filesPanel.Controls.Add(filesList, 0, 0);
         System.Windows.Forms.FlowLayoutPanel listButtons = new()
         {
@@ -267,9 +267,9 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
             Padding = new System.Windows.Forms.Padding(0, 3, 0, 0),
             Margin = System.Windows.Forms.Padding.Empty
         };
-        System.Windows.Forms.Button add = Palette.A(Localizer.A(StringCache.BP(), StringCache.Bp()), false);
-        System.Windows.Forms.Button addFolder = Palette.A(Localizer.A(StringCache.BQ(), StringCache.Bq()), false);
-        System.Windows.Forms.Button remove = Palette.A(Localizer.A(StringCache.BR(), StringCache.Br()), false);
+        System.Windows.Forms.Button add = Palette.A(Localizer.Localize(StringCache.BP(), StringCache.Bp()), false);
+        System.Windows.Forms.Button addFolder = Palette.A(Localizer.Localize(StringCache.BQ(), StringCache.Bq()), false);
+        System.Windows.Forms.Button remove = Palette.A(Localizer.Localize(StringCache.BR(), StringCache.Br()), false);
         add.Click += (_, _) => AddFiles();
         addFolder.Click += (_, _) => AddFolder();
         remove.Click += (_, _) =>
@@ -294,8 +294,8 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
             Padding = new System.Windows.Forms.Padding(0, 16, 0, 0),
             Margin = System.Windows.Forms.Padding.Empty
         };
-        System.Windows.Forms.Button compress = Palette.A(Localizer.A(StringCache.BS(), StringCache.Bs()), true);
-        System.Windows.Forms.Button cancel = Palette.A(Localizer.A(StringCache.av(), StringCache.aW()), false);
+        System.Windows.Forms.Button compress = Palette.A(Localizer.Localize(StringCache.BS(), StringCache.Bs()), true);
+        System.Windows.Forms.Button cancel = Palette.A(Localizer.Localize(StringCache.av(), StringCache.aW()), false);
         cancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
         compress.Click += (_, _) => Confirm();
         buttons.Controls.AddRange(new System.Windows.Forms.Control[] { compress, cancel });
@@ -310,7 +310,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         // like "C:\data\" give "data" instead of an empty name.
         string baseName = sourcePaths.Count == 1
             ? System.IO.Path.GetFileName(System.IO.Path.TrimEndingDirectorySeparator(sourcePaths[0]))
-            : Localizer.A(StringCache.aC(), StringCache.ac());
+            : Localizer.Localize(StringCache.aC(), StringCache.ac());
         // The extension is stripped only for files whose dot is not the first character, so a
         // folder named "v1.2" or a file named ".config" keeps its whole name.
         if (sourcePaths.Count == 1 && System.IO.File.Exists(sourcePaths[0]) && baseName.LastIndexOf('.') > 0)
@@ -320,7 +320,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         // A drive root such as "C:\" has no file name, so the generic name is used instead.
         if (string.IsNullOrWhiteSpace(baseName))
         {
-            baseName = Localizer.A(StringCache.aC(), StringCache.ac());
+            baseName = Localizer.Localize(StringCache.aC(), StringCache.ac());
         }
         outputPathBox.Text = UniquePath(System.IO.Path.Combine(output, baseName + StringCache.aD()));
         RefreshSources();
@@ -339,8 +339,8 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         filesList.Items.Clear();
         filesList.Items.AddRange([.. sourcePaths.Cast<object>()]);
         filesLabel.Text = sourcePaths.Count == 1
-            ? Localizer.A(StringCache.Bu(), StringCache.BV())
-            : Localizer.A(
+            ? Localizer.Localize(StringCache.Bu(), StringCache.BV())
+            : Localizer.Localize(
                 sourcePaths.Count.ToString(StringCache.BT()) + StringCache.Bt(),
                 sourcePaths.Count.ToString(StringCache.BT()) + StringCache.BU());
     }
@@ -349,8 +349,8 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         filesExpanded = !filesExpanded;
         UpdateLayout();
         toggleFilesButton.Text = filesExpanded
-            ? Localizer.A(StringCache.Bv(), StringCache.BW())
-            : Localizer.A(StringCache.BN(), StringCache.Bn());
+            ? Localizer.Localize(StringCache.Bv(), StringCache.BW())
+            : Localizer.Localize(StringCache.BN(), StringCache.Bn());
     }
     private void UpdateLayout()
     {
@@ -377,8 +377,8 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
     {
         using System.Windows.Forms.SaveFileDialog dialog = new()
         {
-            Title = Localizer.A(StringCache.Bw(), StringCache.BX()),
-            Filter = Localizer.A(StringCache.Bx(), StringCache.BY()),
+            Title = Localizer.Localize(StringCache.Bw(), StringCache.BX()),
+            Filter = Localizer.Localize(StringCache.Bx(), StringCache.BY()),
             DefaultExt = StringCache.By(),
             AddExtension = true,
             OverwritePrompt = false
@@ -401,7 +401,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
     {
         using System.Windows.Forms.OpenFileDialog dialog = new()
         {
-            Title = Localizer.A(StringCache.BZ(), StringCache.Bz()),
+            Title = Localizer.Localize(StringCache.BZ(), StringCache.Bz()),
             Multiselect = true,
             CheckFileExists = true
         };
@@ -414,7 +414,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
     {
         using System.Windows.Forms.FolderBrowserDialog dialog = new()
         {
-            Description = Localizer.A(StringCache.bA(), StringCache.ba()),
+            Description = Localizer.Localize(StringCache.bA(), StringCache.ba()),
             UseDescriptionForTitle = true
         };
         if (dialog.ShowDialog(this) == System.Windows.Forms.DialogResult.OK)
@@ -442,12 +442,12 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         {
             if (sourcePaths.Count == 0)
             {
-                throw new System.IO.IOException(Localizer.A(StringCache.bB(), StringCache.bb()));
+                throw new System.IO.IOException(Localizer.Localize(StringCache.bB(), StringCache.bb()));
             }
 
             if (string.IsNullOrWhiteSpace(outputPathBox.Text))
             {
-                throw new System.IO.IOException(Localizer.A(StringCache.bC(), StringCache.bc()));
+                throw new System.IO.IOException(Localizer.Localize(StringCache.bC(), StringCache.bc()));
             }
 
             // The extension is added to the text box before OutputPath is read, so the existence
@@ -463,21 +463,21 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
             string output = OutputPath;
             if (System.IO.File.Exists(output) || System.IO.Directory.Exists(output))
             {
-                throw new System.IO.IOException(Localizer.A(StringCache.bD(), StringCache.bd()));
+                throw new System.IO.IOException(Localizer.Localize(StringCache.bD(), StringCache.bd()));
             }
 
             // GetDirectoryName returns null for a root path. Directory.Exists(null) is false, so
             // that case is reported here as a missing folder.
             if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(output)))
             {
-                throw new System.IO.IOException(Localizer.A(StringCache.bE(), StringCache.be()));
+                throw new System.IO.IOException(Localizer.Localize(StringCache.bE(), StringCache.be()));
             }
 
             // Sources are checked again on confirm because a file may have been deleted or moved
             // while the dialog was open.
             if (sourcePaths.Any(static item => !System.IO.File.Exists(item) && !System.IO.Directory.Exists(item)))
             {
-                throw new System.IO.IOException(Localizer.A(StringCache.bF(), StringCache.bf()));
+                throw new System.IO.IOException(Localizer.Localize(StringCache.bF(), StringCache.bf()));
             }
 
             if (passwordCheck.Checked)
@@ -487,7 +487,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
                     // Focus is moved before throwing so the user lands on the field to fix after
                     // closing the message box.
                     passwordBox.Focus();
-                    throw new System.IO.IOException(Localizer.A(StringCache.bG(), StringCache.bg()));
+                    throw new System.IO.IOException(Localizer.Localize(StringCache.bG(), StringCache.bg()));
                 }
 
                 // An ordinal comparison is used so that passwords differing only in case or
@@ -495,7 +495,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
                 if (!string.Equals(passwordBox.Text, confirmBox.Text, System.StringComparison.Ordinal))
                 {
                     confirmBox.Focus();
-                    throw new System.IO.IOException(Localizer.A(StringCache.bH(), StringCache.bh()));
+                    throw new System.IO.IOException(Localizer.Localize(StringCache.bH(), StringCache.bh()));
                 }
             }
 
@@ -506,7 +506,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         }
         catch (Exception exception) when (exception is System.IO.IOException or System.UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            System.Windows.Forms.MessageBox.Show(this, exception.Message, Localizer.A(StringCache.BS(), StringCache.Bs()), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            System.Windows.Forms.MessageBox.Show(this, exception.Message, Localizer.Localize(StringCache.BS(), StringCache.Bs()), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
         }
     }
     /// <summary>

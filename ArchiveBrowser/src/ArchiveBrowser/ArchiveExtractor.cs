@@ -16,7 +16,7 @@ internal static class ArchiveExtractor
     {
         if (paths.Length == 0)
         {
-            throw new global::System.ArgumentException(Localizer.Get(StringCache.CachedString54(), StringCache.CachedString55()));
+            throw new global::System.ArgumentException(Localizer.Localize(StringCache.CachedString54(), StringCache.CachedString55()));
         }
 
         string firstPath = global::System.IO.Path.TrimEndingDirectorySeparator(global::System.IO.Path.GetFullPath(paths[0]));
@@ -27,7 +27,7 @@ internal static class ArchiveExtractor
         folder ??= global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.MyDocuments);
 
 
-        string name = paths.Length == 1 ? global::System.IO.Path.GetFileName(firstPath) : Localizer.Get(StringCache.CachedString56(), StringCache.CachedString57());
+        string name = paths.Length == 1 ? global::System.IO.Path.GetFileName(firstPath) : Localizer.Localize(StringCache.CachedString56(), StringCache.CachedString57());
 
         // Strips the extension only from an existing file whose name has a dot after the first
         // character, so ".config" keeps its name.
@@ -38,7 +38,7 @@ internal static class ArchiveExtractor
 
         if (string.IsNullOrWhiteSpace(name))
         {
-            name = Localizer.Get(StringCache.CachedString56(), StringCache.CachedString57());
+            name = Localizer.Localize(StringCache.CachedString56(), StringCache.CachedString57());
         }
 
         return ArchiveDialog.UniquePath(global::System.IO.Path.Combine(folder, name + StringCache.CachedString58()));
@@ -52,7 +52,7 @@ internal static class ArchiveExtractor
 
         if (string.IsNullOrWhiteSpace(name))
         {
-            name = Localizer.Get(StringCache.CachedString59(), StringCache.CachedString60());
+            name = Localizer.Localize(StringCache.CachedString59(), StringCache.CachedString60());
         }
 
         string candidate = global::System.IO.Path.Combine(folder, name);
@@ -77,7 +77,7 @@ internal static class ArchiveExtractor
 
         string targetPath = global::System.IO.Path.TrimEndingDirectorySeparator(global::System.IO.Path.GetFullPath(outputPath));
 
-        string parentFolder = global::System.IO.Path.GetDirectoryName(targetPath) ?? throw new global::System.IO.IOException(Localizer.Get(StringCache.CachedString63(), StringCache.CachedString64()));
+        string parentFolder = global::System.IO.Path.GetDirectoryName(targetPath) ?? throw new global::System.IO.IOException(Localizer.Localize(StringCache.CachedString63(), StringCache.CachedString64()));
 
         // Checked before anything is created, and again after extraction, in case a link appeared
         // along the path while the archive was unpacking.
@@ -85,7 +85,7 @@ internal static class ArchiveExtractor
 
         if (global::System.IO.File.Exists(targetPath) || global::System.IO.Directory.Exists(targetPath))
         {
-            throw new global::System.IO.IOException(Localizer.Get(StringCache.CachedString65(), StringCache.CachedString66()));
+            throw new global::System.IO.IOException(Localizer.Localize(StringCache.CachedString65(), StringCache.CachedString66()));
         }
 
         global::System.IO.Directory.CreateDirectory(parentFolder);
@@ -148,7 +148,7 @@ internal static class ArchiveExtractor
 
                     (global::System.IO.File.GetAttributes(fullTempPath) & global::System.IO.FileAttributes.ReparsePoint) != 0)
                 {
-                    throw new global::System.IO.IOException(Localizer.Get(StringCache.CachedString69(), StringCache.CachedString70()));
+                    throw new global::System.IO.IOException(Localizer.Localize(StringCache.CachedString69(), StringCache.CachedString70()));
                 }
 
                 global::System.IO.Directory.Delete(fullTempPath, true);
@@ -214,7 +214,7 @@ internal static class ArchiveExtractor
             {
                 if ((global::System.IO.File.GetAttributes(current) & global::System.IO.FileAttributes.ReparsePoint) != 0)
                 {
-                    throw new global::System.IO.IOException(Localizer.Get(StringCache.CachedString71(), StringCache.CachedString72()));
+                    throw new global::System.IO.IOException(Localizer.Localize(StringCache.CachedString71(), StringCache.CachedString72()));
                 }
             }
             catch (global::System.IO.FileNotFoundException) { }

@@ -23,7 +23,7 @@ namespace ArchiveBrowser {
 
         internal ArchiveLaunchContext(LaunchOptions options) {
             ArgumentNullException.ThrowIfNull(options, StringCache.CachedString641());
-            if (!IsSupportedAction(options)) throw new ArgumentException(Localizer.A(StringCache.CachedString642(), StringCache.CachedString643()), StringCache.CachedString641());
+            if (!IsSupportedAction(options)) throw new ArgumentException(Localizer.Localize(StringCache.CachedString642(), StringCache.CachedString643()), StringCache.CachedString641());
             launchOptions = options;
             progressTimer.Tick += OnTimerTick;
             Application.Idle += OnIdle;
@@ -65,7 +65,7 @@ namespace ArchiveBrowser {
             // Passwords are collected for every archive before any progress window opens.
             // Declining any one of them quits the whole run.
             if (!await CheckPasswordsAsync(paths)) { ExitThread(); return; }
-            await RunOperationAsync(paths.Length == 1 ? Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()) : Localizer.A(StringCache.CachedString762(), StringCache.CachedString763()), async progress => {
+            await RunOperationAsync(paths.Length == 1 ? Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()) : Localizer.Localize(StringCache.CachedString762(), StringCache.CachedString763()), async progress => {
                 // Sizes are the sums of entry lengths read from each manifest, so the total is
                 // uncompressed bytes. It is measured up front, off the UI thread, so that one bar
                 // can span all archives.
@@ -76,7 +76,7 @@ namespace ArchiveBrowser {
                     OperationCancellationToken.ThrowIfCancellationRequested();
                     string path = paths[i];
                     var reporter = new OffsetProgressReporter(progress, before, total, sizes[i], ArchiveOperationPhase.Verifying, Path.GetFileName(path));
-                    progressForm.AppendLog(Localizer.A(StringCache.hO() + (i + 1) + StringCache.bQ() + paths.Length + StringCache.ho() + path, StringCache.hP() + (i + 1) + StringCache.bQ() + paths.Length + StringCache.ho() + path));
+                    progressForm.AppendLog(Localizer.Localize(StringCache.hO() + (i + 1) + StringCache.bQ() + paths.Length + StringCache.ho() + path, StringCache.hP() + (i + 1) + StringCache.bQ() + paths.Length + StringCache.ho() + path));
                     await Task.Run(() => {
                         OperationCancellationToken.ThrowIfCancellationRequested();
                         using ArchiveHandle archive = ArchiveOpener.A(path, passwordSource.A(path));
@@ -88,8 +88,8 @@ namespace ArchiveBrowser {
                 }
                 progress.Report(new ArchiveProgress(total, total, ArchiveOperationPhase.Completed, null, 0L, 0L));
                 resultMessage = paths.Length != 1
-                    ? Localizer.A(paths.Length.ToString(StringCache.BT()) + StringCache.hr(), paths.Length.ToString(StringCache.BT()) + StringCache.hS())
-                    : Localizer.A(StringCache.hM() + Path.GetFileName(paths[0]), StringCache.hm() + Path.GetFileName(paths[0]));
+                    ? Localizer.Localize(paths.Length.ToString(StringCache.BT()) + StringCache.hr(), paths.Length.ToString(StringCache.BT()) + StringCache.hS())
+                    : Localizer.Localize(StringCache.hM() + Path.GetFileName(paths[0]), StringCache.hm() + Path.GetFileName(paths[0]));
             }, null);
         }
         private async Task ExtractAsync() {
@@ -103,7 +103,7 @@ namespace ArchiveBrowser {
                     destination = dialog.Destination;
                     open = dialog.OpenWhenDone;
                 } else {
-                    using System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog { Description = Localizer.A(StringCache.CachedString724(), StringCache.CachedString725()), UseDescriptionForTitle = true, SelectedPath = GetInitialDirectory() };
+                    using System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog { Description = Localizer.Localize(StringCache.CachedString724(), StringCache.CachedString725()), UseDescriptionForTitle = true, SelectedPath = GetInitialDirectory() };
                     if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) { ExitThread(); return; }
                     destination = dialog.SelectedPath;
                     open = true;
@@ -113,7 +113,7 @@ namespace ArchiveBrowser {
             // archives, a folder choice always opens it.
             string focus = open ? destination : null;
             if (!await CheckPasswordsAsync(sources)) { ExitThread(); return; }
-            await RunOperationAsync(sources.Length == 1 ? Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()) : Localizer.A(StringCache.CachedString726(), StringCache.CachedString727()), async progress => {
+            await RunOperationAsync(sources.Length == 1 ? Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()) : Localizer.Localize(StringCache.CachedString726(), StringCache.CachedString727()), async progress => {
                 long[] sizes = await Task.Run(() => GetArchiveSizes(sources));
                 long total = Sum(sizes);
                 long before = 0;
@@ -130,8 +130,8 @@ namespace ArchiveBrowser {
                         LaunchAction.ExtractTo => MakeUniquePath(Path.Combine(destination, GetArchiveFolderName(source))),
                         _ => ArchiveExtractor.GetUniquePath(source)
                     };
-                    progressForm.AppendLog(Localizer.A(StringCache.hO() + (i + 1) + StringCache.bQ() + sources.Length + StringCache.ho() + source, StringCache.hP() + (i + 1) + StringCache.bQ() + sources.Length + StringCache.ho() + source));
-                    progressForm.AppendLog(Localizer.A(StringCache.hL(), StringCache.hl()) + target);
+                    progressForm.AppendLog(Localizer.Localize(StringCache.hO() + (i + 1) + StringCache.bQ() + sources.Length + StringCache.ho() + source, StringCache.hP() + (i + 1) + StringCache.bQ() + sources.Length + StringCache.ho() + source));
+                    progressForm.AppendLog(Localizer.Localize(StringCache.hL(), StringCache.hl()) + target);
                     await Task.Run(() => {
                         OperationCancellationToken.ThrowIfCancellationRequested();
                         // With ExtractTo and one archive, an existing chosen folder takes the
@@ -148,8 +148,8 @@ namespace ArchiveBrowser {
                 }
                 progress.Report(new ArchiveProgress(total, total, ArchiveOperationPhase.Completed, null, 0L, 0L));
                 resultMessage = sources.Length != 1
-                    ? Localizer.A(sources.Length.ToString(StringCache.BT()) + StringCache.hp(), sources.Length.ToString(StringCache.BT()) + StringCache.hQ())
-                    : Localizer.A(StringCache.hq(), StringCache.hR());
+                    ? Localizer.Localize(sources.Length.ToString(StringCache.BT()) + StringCache.hp(), sources.Length.ToString(StringCache.BT()) + StringCache.hQ())
+                    : Localizer.Localize(StringCache.hq(), StringCache.hR());
             }, focus);
         }
         private async Task CompressAsync() {
@@ -163,7 +163,7 @@ namespace ArchiveBrowser {
                 // Add started with no selection asks for files first. The archive dialog may then
                 // change the source list.
                 if (sources.Length == 0) {
-                    using OpenFileDialog dialog = new OpenFileDialog { Title = Localizer.A(StringCache.CachedString714(), StringCache.CachedString715()), Multiselect = true, CheckFileExists = true, InitialDirectory = GetInitialDirectory() };
+                    using OpenFileDialog dialog = new OpenFileDialog { Title = Localizer.Localize(StringCache.CachedString714(), StringCache.CachedString715()), Multiselect = true, CheckFileExists = true, InitialDirectory = GetInitialDirectory() };
                     if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) { ExitThread(); return; }
                     sources = dialog.FileNames;
                 }
@@ -177,11 +177,11 @@ namespace ArchiveBrowser {
             // Copies the array so that later changes to the dialog's or launch options' array
             // cannot alter the job.
             operation.sources = sources.ToArray();
-            await RunOperationAsync(Localizer.A(StringCache.BE(), StringCache.Be()), operation.ExecuteAsync, null);
+            await RunOperationAsync(Localizer.Localize(StringCache.BE(), StringCache.Be()), operation.ExecuteAsync, null);
         }
         private async Task RunOperationAsync(string title, Func<IProgress<ArchiveProgress>, Task> operation, string folderToOpen = null) {
             operationTitle = title;
-            resultMessage = Localizer.A(StringCache.CachedString541(), StringCache.CachedString542());
+            resultMessage = Localizer.Localize(StringCache.CachedString541(), StringCache.CachedString542());
             using CancellationTokenSource cancellation = new CancellationTokenSource();
             cancellationSource = cancellation;
             progressSink = new LatestProgressSink();
@@ -208,11 +208,11 @@ namespace ArchiveBrowser {
                     UpdateProgressView();
                 } catch (OperationCanceledException) when (cancellation.IsCancellationRequested) {
                     cancelled = true;
-                    resultMessage = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
+                    resultMessage = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
                 } catch (Exception exception) when (exception is not OutOfMemoryException) {
                     progressTimer.Stop();
                     resultMessage = exception.Message;
-                    progressForm.AppendLog(Localizer.A(StringCache.CachedString747(), StringCache.CachedString748()) + resultMessage);
+                    progressForm.AppendLog(Localizer.Localize(StringCache.CachedString747(), StringCache.CachedString748()) + resultMessage);
                 }
             } finally {
                 progressTimer.Stop();
@@ -221,7 +221,7 @@ namespace ArchiveBrowser {
                 // Checks allocation growth against the count taken before the operation. A
                 // collection runs on a worker thread only if that growth crossed the threshold.
                 if (MemoryMonitor.ExceedsThreshold(allocatedBefore)) {
-                    progressForm.AppendLog(Localizer.A(StringCache.CachedString749(), StringCache.CachedString750()));
+                    progressForm.AppendLog(Localizer.Localize(StringCache.CachedString749(), StringCache.CachedString750()));
                     await Task.Run(() => MemoryMonitor.CollectMemory());
                 }
             }
@@ -261,14 +261,14 @@ namespace ArchiveBrowser {
                 string fullPath = Path.GetFullPath(path);
                 if (Directory.Exists(fullPath)) Process.Start(new ProcessStartInfo(fullPath) { UseShellExecute = true });
             } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or Win32Exception) {
-                progressForm.AppendLog(Localizer.A(StringCache.CachedString644(), StringCache.CachedString645()) + exception.Message);
+                progressForm.AppendLog(Localizer.Localize(StringCache.CachedString644(), StringCache.CachedString645()) + exception.Message);
             }
         }
         private static string GetArchiveFolderName(string path) {
             string name = Path.GetFileNameWithoutExtension(path);
             // Names that are blank or match either of the two cached reserved values fall back to
             // a localized default folder name.
-            if (string.IsNullOrWhiteSpace(name) || name == StringCache.Cx() || name == StringCache.CachedString490()) return Localizer.A(StringCache.ad(), StringCache.aE());
+            if (string.IsNullOrWhiteSpace(name) || name == StringCache.Cx() || name == StringCache.CachedString490()) return Localizer.Localize(StringCache.ad(), StringCache.aE());
             return name;
         }
         /// <summary>
@@ -354,7 +354,7 @@ namespace ArchiveBrowser {
                 // must equal this archive's byte count and BytesCompleted must lie from 0 to that
                 // count. Anything else throws IOException instead of moving the shared bar
                 // backwards or past its end.
-                if (value.TotalBytes != partLength || value.BytesCompleted < 0L || value.BytesCompleted > partLength) throw new System.IO.IOException(Localizer.A(StringCache.CachedString693(), StringCache.CachedString694()));
+                if (value.TotalBytes != partLength || value.BytesCompleted < 0L || value.BytesCompleted > partLength) throw new System.IO.IOException(Localizer.Localize(StringCache.CachedString693(), StringCache.CachedString694()));
                 // Rebases one archive's progress onto the whole run. With archives of 40 and 60
                 // bytes, the second reporter has offset 40 and total 100, so a report of 30/60
                 // becomes 70/100. A completed part is relabelled with the caller's phase, and the
@@ -375,10 +375,10 @@ namespace ArchiveBrowser {
                 ArchiveStatistics statistics = await Task.Run(() => ArchiveOpener.A(outputPath, sources, profile, progress, password, owner.OperationCancellationToken));
                 // The ratio is skipped when the original size is zero, which avoids a division by
                 // zero. For example, 25 bytes out of 100 gives 25.
-                string reduction = statistics.OriginalBytes > 0L ? Localizer.A(StringCache.CachedString479() + (100d * statistics.ArchiveBytes / statistics.OriginalBytes).ToString(StringCache.hd()) + StringCache.hE(), StringCache.CachedString479() + (100d * statistics.ArchiveBytes / statistics.OriginalBytes).ToString(StringCache.hd()) + StringCache.he()) : StringCache.ax();
-                owner.resultMessage = Localizer.A(StringCache.hF() + Path.GetFileName(outputPath) + StringCache.CachedString479() + Palette.A(statistics.OriginalBytes) + StringCache.hf() + Palette.A(statistics.ArchiveBytes) + reduction, StringCache.hG() + Path.GetFileName(outputPath) + StringCache.CachedString479() + Palette.A(statistics.OriginalBytes) + StringCache.hf() + Palette.A(statistics.ArchiveBytes) + reduction);
-                owner.progressForm.AppendLog(Localizer.A(StringCache.hs(), StringCache.hT()) + outputPath);
-                owner.progressForm.AppendLog(Localizer.A(statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + statistics.UniqueBlocks.ToString(StringCache.BT()) + StringCache.hg() + Palette.A(statistics.ReusedBytes) + StringCache.hH() + (statistics.ElapsedMilliseconds / 1000d).ToString(StringCache.hd()) + StringCache.hh(), statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + statistics.UniqueBlocks.ToString(StringCache.BT()) + StringCache.hI() + Palette.A(statistics.ReusedBytes) + StringCache.hi() + (statistics.ElapsedMilliseconds / 1000d).ToString(StringCache.hd()) + StringCache.hh()));
+                string reduction = statistics.OriginalBytes > 0L ? Localizer.Localize(StringCache.CachedString479() + (100d * statistics.ArchiveBytes / statistics.OriginalBytes).ToString(StringCache.hd()) + StringCache.hE(), StringCache.CachedString479() + (100d * statistics.ArchiveBytes / statistics.OriginalBytes).ToString(StringCache.hd()) + StringCache.he()) : StringCache.ax();
+                owner.resultMessage = Localizer.Localize(StringCache.hF() + Path.GetFileName(outputPath) + StringCache.CachedString479() + Palette.A(statistics.OriginalBytes) + StringCache.hf() + Palette.A(statistics.ArchiveBytes) + reduction, StringCache.hG() + Path.GetFileName(outputPath) + StringCache.CachedString479() + Palette.A(statistics.OriginalBytes) + StringCache.hf() + Palette.A(statistics.ArchiveBytes) + reduction);
+                owner.progressForm.AppendLog(Localizer.Localize(StringCache.hs(), StringCache.hT()) + outputPath);
+                owner.progressForm.AppendLog(Localizer.Localize(statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + statistics.UniqueBlocks.ToString(StringCache.BT()) + StringCache.hg() + Palette.A(statistics.ReusedBytes) + StringCache.hH() + (statistics.ElapsedMilliseconds / 1000d).ToString(StringCache.hd()) + StringCache.hh(), statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + statistics.UniqueBlocks.ToString(StringCache.BT()) + StringCache.hI() + Palette.A(statistics.ReusedBytes) + StringCache.hi() + (statistics.ElapsedMilliseconds / 1000d).ToString(StringCache.hd()) + StringCache.hh()));
             }
         }
     }

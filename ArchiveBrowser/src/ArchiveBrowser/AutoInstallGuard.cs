@@ -87,7 +87,7 @@ internal static class AutoInstallGuard
 			// would no longer match; this throws instead of recording it.
 			if (text != stamp)
 			{
-				throw new IOException(Localizer.Pick(StringCache.CachedString283(), StringCache.CachedString284()));
+				throw new IOException(Localizer.Localize(StringCache.CachedString283(), StringCache.CachedString284()));
 			}
 			using global::Microsoft.Win32.RegistryKey registryKey = global::Microsoft.Win32.Registry.CurrentUser.CreateSubKey(StringCache.CachedString282());
 			registryKey.SetValue(GetPathKey(path), stamp, global::Microsoft.Win32.RegistryValueKind.String);
@@ -186,7 +186,7 @@ internal static class AutoInstallGuard
 						num++;
 						continue;
 					}
-					throw new ArgumentException(Localizer.Pick(StringCache.CachedString293(), StringCache.CachedString294()));
+					throw new ArgumentException(Localizer.Localize(StringCache.CachedString293(), StringCache.CachedString294()));
 				}
 				num++;
 			}

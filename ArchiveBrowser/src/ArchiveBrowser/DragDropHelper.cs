@@ -25,7 +25,7 @@ internal static class DragDropHelper
 
         if (files.Count == 0)
         {
-            throw new global::System.ArgumentException(Localizer.Get(StringCache.CachedString73(), StringCache.CachedString74()), StringCache.CachedString75());
+            throw new global::System.ArgumentException(Localizer.Localize(StringCache.CachedString73(), StringCache.CachedString74()), StringCache.CachedString75());
         }
 
         global::System.Windows.Forms.DataObject dataObject = new global::System.Windows.Forms.DataObject();

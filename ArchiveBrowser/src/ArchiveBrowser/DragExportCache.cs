@@ -129,7 +129,7 @@ internal sealed class DragExportCache : IDisposable
                     EnsureSafeExistingPath(dropPath);
                     if (!File.Exists(dropPath) && !Directory.Exists(dropPath))
                     {
-                        throw new IOException(Localizer.Get("dragExport.error.incomplete", "The exported files are incomplete."));
+                        throw new IOException(Localizer.Localize("dragExport.error.incomplete", "The exported files are incomplete."));
                     }
                 }
 
@@ -172,7 +172,7 @@ internal sealed class DragExportCache : IDisposable
             EnsureSafeExistingPath(dropPath);
             if (!File.Exists(dropPath) && !Directory.Exists(dropPath))
             {
-                throw new IOException(Localizer.Get("dragExport.error.update", "The exported files are no longer available."));
+                throw new IOException(Localizer.Localize("dragExport.error.update", "The exported files are no longer available."));
             }
         }
 
@@ -279,7 +279,7 @@ internal sealed class DragExportCache : IDisposable
             if (!entries.TryGetValue(containingDirectory, out ArchiveEntry? container) ||
                 !container.IsDirectory)
             {
-                throw new InvalidDataException(Localizer.Get("dragExport.error.select", "The selected folder is not in the archive."));
+                throw new InvalidDataException(Localizer.Localize("dragExport.error.select", "The selected folder is not in the archive."));
             }
 
             parentPrefix = container.Path + '/';
@@ -295,7 +295,7 @@ internal sealed class DragExportCache : IDisposable
                 !entry.Path.StartsWith(parentPrefix ?? string.Empty, StringComparison.OrdinalIgnoreCase) ||
                 entry.Path.AsSpan((parentPrefix ?? string.Empty).Length).Contains('/'))
             {
-                throw new InvalidDataException(Localizer.Get("dragExport.error.selection", "The selection is not valid for this folder."));
+                throw new InvalidDataException(Localizer.Localize("dragExport.error.selection", "The selection is not valid for this folder."));
             }
 
             // Duplicates are compared case-insensitively, and the first spelling the manifest
@@ -308,7 +308,7 @@ internal sealed class DragExportCache : IDisposable
 
         if (ordered.Count == 0)
         {
-            throw new ArgumentException(Localizer.Get("dragExport.error.empty", "Nothing is selected."), nameof(entryPaths));
+            throw new ArgumentException(Localizer.Localize("dragExport.error.empty", "Nothing is selected."), nameof(entryPaths));
         }
 
         return [.. ordered];
@@ -321,7 +321,7 @@ internal sealed class DragExportCache : IDisposable
         // "extract".
         if (!full.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(contentRoot)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
-            throw new InvalidDataException(Localizer.Get("dragExport.error.destination", "The entry path leaves the export folder."));
+            throw new InvalidDataException(Localizer.Localize("dragExport.error.destination", "The entry path leaves the export folder."));
         }
 
         return full;
@@ -339,7 +339,7 @@ internal sealed class DragExportCache : IDisposable
             {
                 if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
                 {
-                    throw new IOException(Localizer.Get("dragExport.error.link", "Links are not allowed in the export path."));
+                    throw new IOException(Localizer.Localize("dragExport.error.link", "Links are not allowed in the export path."));
                 }
             }
             catch (FileNotFoundException)

@@ -5,7 +5,7 @@ namespace ArchiveBrowser;
 internal sealed class ExportDestinationForm : Form
 {
     private readonly TextBox _outputBox = new TextBox { Dock = DockStyle.Fill };
-    private readonly CheckBox _openWhenDone = new CheckBox { Text = Localizer.Get("Open destination when finished", "作業完了後に出力先を開く — 完成后打开目标位置"), AutoSize = true, Checked = true };
+    private readonly CheckBox _openWhenDone = new CheckBox { Text = Localizer.Localize("Open destination when finished", "作業完了後に出力先を開く — 完成后打开目标位置"), AutoSize = true, Checked = true };
 
     /// <summary>
     /// Resolved on each read; GetFullPath can throw on malformed text, so callers catch
@@ -17,7 +17,7 @@ internal sealed class ExportDestinationForm : Form
     internal ExportDestinationForm(string sourcePath, string suggestedPath)
     {
         Palette.Apply(this);
-        Text = Localizer.Get("Encrypt copy", "暗号化コピー — 加密副本");
+        Text = Localizer.Localize("Encrypt copy", "暗号化コピー — 加密副本");
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; ShowInTaskbar = false; ClientSize = new Size(650, 290);
 
         var page = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, Padding = new Padding(24), BackColor = Palette.Background };
@@ -27,16 +27,16 @@ internal sealed class ExportDestinationForm : Form
         page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         Controls.Add(page);
 
-        Label title = Palette.Label(Localizer.Get("Encrypted output", "暗号化出力 — 加密输出"), false); title.Font = new Font(Font.FontFamily, 16, FontStyle.Bold); title.ForeColor = Palette.AccentStrong;
+        Label title = Palette.Label(Localizer.Localize("Encrypted output", "暗号化出力 — 加密输出"), false); title.Font = new Font(Font.FontFamily, 16, FontStyle.Bold); title.ForeColor = Palette.AccentStrong;
         page.Controls.Add(title, 0, 0);
         Label source = Palette.Label(Path.GetFileName(sourcePath), true); source.AutoSize = false; source.Dock = DockStyle.Fill; source.AutoEllipsis = true;
         page.Controls.Add(source, 0, 1);
-        page.Controls.Add(Palette.Label(Localizer.Get("Destination", "出力先 — 目标位置"), false), 0, 2);
+        page.Controls.Add(Palette.Label(Localizer.Localize("Destination", "出力先 — 目标位置"), false), 0, 2);
 
         var row = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
         row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 112));
-        _outputBox.Text = suggestedPath; _outputBox.Margin = new Padding(0, 2, 10, 0); _outputBox.BackColor = Palette.Background; _outputBox.ForeColor = Palette.Foreground; _outputBox.AccessibleName = Localizer.Get("Destination", "出力先 — 目标位置");
-        Button browse = Palette.Button(Localizer.Get("Browse…", "参照 — 浏览"), false); browse.Margin = Padding.Empty; browse.Dock = DockStyle.Top; browse.Click += Browse;
+        _outputBox.Text = suggestedPath; _outputBox.Margin = new Padding(0, 2, 10, 0); _outputBox.BackColor = Palette.Background; _outputBox.ForeColor = Palette.Foreground; _outputBox.AccessibleName = Localizer.Localize("Destination", "出力先 — 目标位置");
+        Button browse = Palette.Button(Localizer.Localize("Browse…", "参照 — 浏览"), false); browse.Margin = Padding.Empty; browse.Dock = DockStyle.Top; browse.Click += Browse;
         row.Controls.Add(_outputBox, 0, 0); row.Controls.Add(browse, 1, 0);
         page.Controls.Add(row, 0, 3);
 
@@ -44,7 +44,7 @@ internal sealed class ExportDestinationForm : Form
         page.Controls.Add(_openWhenDone, 0, 4);
 
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, 15, 0, 0), Margin = Padding.Empty };
-        Button save = Palette.Button(Localizer.Get("Save", "保存 — 保存"), true); Button cancel = Palette.Button(Localizer.Get("Cancel", "取消 — 取消"), false); cancel.DialogResult = DialogResult.Cancel;
+        Button save = Palette.Button(Localizer.Localize("Save", "保存 — 保存"), true); Button cancel = Palette.Button(Localizer.Localize("Cancel", "取消 — 取消"), false); cancel.DialogResult = DialogResult.Cancel;
         actions.Controls.AddRange(new Control[] { save, cancel });
         save.Click += (_, _) => Save(); page.Controls.Add(actions, 0, 5); AcceptButton = save; CancelButton = cancel; Shown += (_, _) => { _outputBox.Focus(); _outputBox.SelectAll(); };
     }
@@ -54,23 +54,23 @@ internal sealed class ExportDestinationForm : Form
         try
         {
             if (string.IsNullOrWhiteSpace(_outputBox.Text))
-                throw new IOException(Localizer.Get("Choose a destination", "出力先を選択 — 请选择保存位置。"));
+                throw new IOException(Localizer.Localize("Choose a destination", "出力先を選択 — 请选择保存位置。"));
             // Only an existing file is refused; an existing folder is accepted as the destination.
             if (File.Exists(Destination))
-                throw new IOException(Localizer.Get("The destination must not already exist", "上書き不可 — 目标文件已经存在。"));
+                throw new IOException(Localizer.Localize("The destination must not already exist", "上書き不可 — 目标文件已经存在。"));
             // Save sets the result itself because the save button has no DialogResult; that lets
             // validation keep the dialog open when it fails.
             DialogResult = DialogResult.OK; Close();
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            MessageBox.Show(this, exception.Message, Localizer.Get("Encrypted output", "暗号化出力 — 加密输出"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, exception.Message, Localizer.Localize("Encrypted output", "暗号化出力 — 加密输出"), MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }
 
     private void Browse(object? sender, EventArgs e)
     {
-        using var folder = new FolderBrowserDialog { Description = Localizer.Get("Destination", "出力先 — 目标位置"), UseDescriptionForTitle = true };
+        using var folder = new FolderBrowserDialog { Description = Localizer.Localize("Destination", "出力先 — 目标位置"), UseDescriptionForTitle = true };
         // Malformed text in the box must not stop the folder picker from opening, so the
         // exceptions are swallowed and the dialog starts without a preselected path.
         try { if (Directory.Exists(Destination)) folder.SelectedPath = Destination; }

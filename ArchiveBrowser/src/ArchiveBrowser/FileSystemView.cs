@@ -54,7 +54,7 @@ internal sealed class FileSystemView : TreeView
         icons.Add(Palette.RenderIcon(StringCache.CachedString400(), 18, Palette.AccentHoverColor));
         AfterSelect += SelectNode;
         BeforeExpand += ExpandNode;
-        AccessibleName = Localizer.A(StringCache.CachedString491(), StringCache.CachedString492());
+        AccessibleName = Localizer.Localize(StringCache.CachedString491(), StringCache.CachedString492());
     }
 
     protected override CreateParams CreateParams
@@ -210,7 +210,7 @@ internal sealed class FileSystemView : TreeView
             string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
             if (Directory.Exists(documents))
             {
-                Nodes.Add(CreateNode(Localizer.A(StringCache.CachedString494(), StringCache.CachedString495()), documents, 0));
+                Nodes.Add(CreateNode(Localizer.Localize(StringCache.CachedString494(), StringCache.CachedString495()), documents, 0));
             }
             string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             if (Directory.Exists(desktop))
@@ -220,9 +220,9 @@ internal sealed class FileSystemView : TreeView
             string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), StringCache.CachedString497());
             if (Directory.Exists(downloads))
             {
-                Nodes.Add(CreateNode(Localizer.A(StringCache.CachedString498(), StringCache.CachedString497()), downloads, 0));
+                Nodes.Add(CreateNode(Localizer.Localize(StringCache.CachedString498(), StringCache.CachedString497()), downloads, 0));
             }
-            TreeNode computer = new(Localizer.A(StringCache.CachedString499(), StringCache.CachedString500())) { Name = StringCache.CachedString400(), Tag = new NodeTag(string.Empty, false, 2) };
+            TreeNode computer = new(Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500())) { Name = StringCache.CachedString400(), Tag = new NodeTag(string.Empty, false, 2) };
             Nodes.Add(computer);
             foreach (DriveInfo drive in DriveInfo.GetDrives())
             {
@@ -240,7 +240,7 @@ internal sealed class FileSystemView : TreeView
     private TreeNode CreateNode(string text, string path, int target = 0)
     {
         TreeNode node = new(text) { Tag = new NodeTag(path, false, target) };
-        node.Nodes.Add(new TreeNode(Localizer.A(StringCache.CachedString501(), StringCache.CachedString502())) { Tag = placeholder });
+        node.Nodes.Add(new TreeNode(Localizer.Localize(StringCache.CachedString501(), StringCache.CachedString502())) { Tag = placeholder });
         // TryAdd keeps the first node registered for a path, so a folder reachable twice maps to
         // the earlier node.
         nodes.TryAdd(Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)), node);
@@ -255,7 +255,7 @@ internal sealed class FileSystemView : TreeView
     private async Task LoadChildren(TreeNode node, string path)
     {
         int generation = this.generation;
-        node.Nodes[0].Text = Localizer.A(StringCache.CachedString501(), StringCache.CachedString502());
+        node.Nodes[0].Text = Localizer.Localize(StringCache.CachedString501(), StringCache.CachedString502());
         // Clearing the placeholder tag means a second expand during the listing no longer matches
         // the check in ExpandNode, so only one load runs per node.
         node.Nodes[0].Tag = null;
@@ -288,7 +288,7 @@ internal sealed class FileSystemView : TreeView
             if (!IsDisposed && generation == this.generation && node.TreeView == this)
             {
                 node.Nodes.Clear();
-                node.Nodes.Add(new TreeNode(Localizer.A(StringCache.CachedString767(), StringCache.CachedString768())) { ForeColor = Palette.MutedTextColor });
+                node.Nodes.Add(new TreeNode(Localizer.Localize(StringCache.CachedString767(), StringCache.CachedString768())) { ForeColor = Palette.MutedTextColor });
             }
         }
     }

@@ -26,14 +26,14 @@ internal sealed class HardwareReportForm : Form
 			DetectUrls = false,
 			ScrollBars = RichTextBoxScrollBars.Vertical,
 			Margin = new Padding(0, 0, 0, 18),
-			AccessibleName = Localizer.Pick(StringCache.CachedString212(), StringCache.CachedString213()),
-			Text = Localizer.Pick(StringCache.CachedString214(), StringCache.CachedString215()),
+			AccessibleName = Localizer.Localize(StringCache.CachedString212(), StringCache.CachedString213()),
+			Text = Localizer.Localize(StringCache.CachedString214(), StringCache.CachedString215()),
 			TabStop = true
 		};
-		copyButton = Palette.CreateButton(Localizer.Pick(StringCache.CachedString216(), StringCache.CachedString217()), false);
-		statusLabel = Palette.CreateLabel(Localizer.Pick(StringCache.CachedString218(), StringCache.CachedString219()), true);
+		copyButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString216(), StringCache.CachedString217()), false);
+		statusLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString218(), StringCache.CachedString219()), true);
 		Palette.StyleForm(this);
-		Text = Localizer.Pick(StringCache.CachedString220(), StringCache.CachedString221());
+		Text = Localizer.Localize(StringCache.CachedString220(), StringCache.CachedString221());
 		ClientSize = new(740, 550);
 		MinimumSize = new(580, 420);
 		MaximizeBox = false;
@@ -52,7 +52,7 @@ internal sealed class HardwareReportForm : Form
 		layout.RowStyles.Add(new(SizeType.AutoSize));
 		layout.RowStyles.Add(new(SizeType.Percent, 100));
 		layout.RowStyles.Add(new(SizeType.AutoSize));
-		Label title = Palette.CreateLabel(Localizer.Pick(StringCache.CachedString222(), StringCache.CachedString223()), false);
+		Label title = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString222(), StringCache.CachedString223()), false);
 		title.Font = new(Font.FontFamily, 18, FontStyle.Bold);
 		title.ForeColor = Palette.AccentForeground;
 		title.Margin = new(0, 0, 0, 8);
@@ -76,7 +76,7 @@ internal sealed class HardwareReportForm : Form
 			WrapContents = false,
 			Margin = Padding.Empty
 		};
-		Button closeButton = Palette.CreateButton(Localizer.Pick(StringCache.CloseText(), StringCache.CloseTextSecondary()), true);
+		Button closeButton = Palette.CreateButton(Localizer.Localize(StringCache.CloseText(), StringCache.CloseTextSecondary()), true);
 		closeButton.DialogResult = DialogResult.OK;
 		closeButton.Margin = Padding.Empty;
 		// Stays off until a report has loaded, so the placeholder text is never copied.
@@ -116,8 +116,8 @@ internal sealed class HardwareReportForm : Form
 		{
 			if (!base.IsDisposed && !base.Disposing)
 			{
-				statusLabel.Text = Localizer.Pick(StringCache.CachedString677(), StringCache.CachedString678());
-				reportBox.Text = Localizer.Pick(StringCache.CachedString679(), StringCache.CachedString680()) + ex.Message;
+				statusLabel.Text = Localizer.Localize(StringCache.CachedString677(), StringCache.CachedString678());
+				reportBox.Text = Localizer.Localize(StringCache.CachedString679(), StringCache.CachedString680()) + ex.Message;
 			}
 		}
 	}
@@ -129,38 +129,38 @@ internal sealed class HardwareReportForm : Form
 	internal static string BuildReportText(HardwareReport report)
 	{
 		global::System.Text.StringBuilder text = new();
-		text.AppendLine(Localizer.Pick(StringCache.CachedString224(), StringCache.CachedString225()));
-		text.AppendLine(Localizer.Pick(StringCache.CachedString226(), StringCache.CachedString227()) + report.ActiveBackend);
+		text.AppendLine(Localizer.Localize(StringCache.CachedString224(), StringCache.CachedString225()));
+		text.AppendLine(Localizer.Localize(StringCache.CachedString226(), StringCache.CachedString227()) + report.ActiveBackend);
 		text.AppendLine(report.AccelerationDetail);
 		text.AppendLine();
-		text.AppendLine(Localizer.Pick(StringCache.CachedString228(), StringCache.CachedString229()));
+		text.AppendLine(Localizer.Localize(StringCache.CachedString228(), StringCache.CachedString229()));
 		// With no adapters one line is still written, and its wording depends on whether
 		// diagnostics were collected.
 		if (report.Adapters.Count == 0)
 		{
-			text.AppendLine((report.Diagnostics.Count == 0) ? Localizer.Pick(StringCache.CachedString232(), StringCache.CachedString233()) : Localizer.Pick(StringCache.CachedString230(), StringCache.CachedString231()));
+			text.AppendLine((report.Diagnostics.Count == 0) ? Localizer.Localize(StringCache.CachedString232(), StringCache.CachedString233()) : Localizer.Localize(StringCache.CachedString230(), StringCache.CachedString231()));
 		}
 		foreach (AdapterInfo adapter in report.Adapters)
 		{
 			text.AppendLine(adapter.Name);
-			text.AppendLine(Localizer.Pick(StringCache.CachedString234(), StringCache.CachedString235()) + adapter.Vendor + (adapter.IsSoftware ? Localizer.Pick(StringCache.CachedString236(), StringCache.CachedString237()) : StringCache.CachedString99()));
-			text.AppendLine(Localizer.Pick(StringCache.CachedString238(), StringCache.CachedString239()) + FormatBytes(adapter.DedicatedMemoryBytes));
-			text.AppendLine(Localizer.Pick(StringCache.CachedString240(), StringCache.CachedString241()) + FormatBytes(adapter.SharedMemoryBytes));
+			text.AppendLine(Localizer.Localize(StringCache.CachedString234(), StringCache.CachedString235()) + adapter.Vendor + (adapter.IsSoftware ? Localizer.Localize(StringCache.CachedString236(), StringCache.CachedString237()) : StringCache.CachedString99()));
+			text.AppendLine(Localizer.Localize(StringCache.CachedString238(), StringCache.CachedString239()) + FormatBytes(adapter.DedicatedMemoryBytes));
+			text.AppendLine(Localizer.Localize(StringCache.CachedString240(), StringCache.CachedString241()) + FormatBytes(adapter.SharedMemoryBytes));
 			text.AppendLine();
 		}
-		text.AppendLine(Localizer.Pick(StringCache.CachedString242(), StringCache.CachedString243()));
+		text.AppendLine(Localizer.Localize(StringCache.CachedString242(), StringCache.CachedString243()));
 		text.AppendLine(report.Cuda.Status switch
 		{
-			GpuProbeStatus.Available => Localizer.Pick(StringCache.CachedString244(), StringCache.CachedString245()),
-			GpuProbeStatus.DriverMissing => Localizer.Pick(StringCache.CachedString246(), StringCache.CachedString247()),
-			GpuProbeStatus.Failed => Localizer.Pick(StringCache.CachedString248(), StringCache.CachedString249()),
-			GpuProbeStatus.UnsupportedPlatform => Localizer.Pick(StringCache.CachedString250(), StringCache.CachedString251()),
-			_ => Localizer.Pick(StringCache.CachedString252(), StringCache.CachedString253()),
+			GpuProbeStatus.Available => Localizer.Localize(StringCache.CachedString244(), StringCache.CachedString245()),
+			GpuProbeStatus.DriverMissing => Localizer.Localize(StringCache.CachedString246(), StringCache.CachedString247()),
+			GpuProbeStatus.Failed => Localizer.Localize(StringCache.CachedString248(), StringCache.CachedString249()),
+			GpuProbeStatus.UnsupportedPlatform => Localizer.Localize(StringCache.CachedString250(), StringCache.CachedString251()),
+			_ => Localizer.Localize(StringCache.CachedString252(), StringCache.CachedString253()),
 		});
 		// The driver version is read as major*1000 + minor*10, so 12040 prints as 12 and 4.
 		if (report.Cuda.DriverApiVersion is int num)
 		{
-			text.AppendLine(Localizer.Pick(
+			text.AppendLine(Localizer.Localize(
 				$"{StringCache.CachedString254()}{num / 1000}{StringCache.CachedString255()}{num % 1000 / 10}",
 				$"{StringCache.CachedString256()}{num / 1000}{StringCache.CachedString255()}{num % 1000 / 10}"));
 		}
@@ -168,14 +168,14 @@ internal sealed class HardwareReportForm : Form
 		{
 			text.AppendLine();
 			text.AppendLine(device.Name);
-			text.AppendLine(Localizer.Pick(
+			text.AppendLine(Localizer.Localize(
 				$"{StringCache.CachedString257()}{device.ComputeCapabilityMajor}{StringCache.CachedString255()}{device.ComputeCapabilityMinor}",
 				$"{StringCache.CachedString258()}{device.ComputeCapabilityMajor}{StringCache.CachedString255()}{device.ComputeCapabilityMinor}"));
-			text.AppendLine(Localizer.Pick(StringCache.CachedString259(), StringCache.CachedString260()) + FormatBytes(device.TotalMemoryBytes));
-			text.AppendLine(Localizer.Pick(StringCache.CachedString261(), StringCache.CachedString262()) + device.MultiprocessorCount.ToString(global::System.Globalization.CultureInfo.CurrentCulture));
+			text.AppendLine(Localizer.Localize(StringCache.CachedString259(), StringCache.CachedString260()) + FormatBytes(device.TotalMemoryBytes));
+			text.AppendLine(Localizer.Localize(StringCache.CachedString261(), StringCache.CachedString262()) + device.MultiprocessorCount.ToString(global::System.Globalization.CultureInfo.CurrentCulture));
 			if (device.ComputeProhibited)
 			{
-				text.AppendLine(Localizer.Pick(StringCache.CachedString263(), StringCache.CachedString264()));
+				text.AppendLine(Localizer.Localize(StringCache.CachedString263(), StringCache.CachedString264()));
 			}
 		}
 		if (!string.IsNullOrWhiteSpace(report.Cuda.Detail))
@@ -184,15 +184,15 @@ internal sealed class HardwareReportForm : Form
 		}
 		if (report.Diagnostics.Count > 0)
 		{
-			text.AppendLine(Localizer.Pick(StringCache.CachedString266(), StringCache.CachedString267()));
+			text.AppendLine(Localizer.Localize(StringCache.CachedString266(), StringCache.CachedString267()));
 			foreach (string diagnostic in report.Diagnostics)
 			{
 				text.AppendLine(diagnostic);
 			}
 		}
 		text.AppendLine();
-		text.AppendLine(Localizer.Pick(StringCache.CachedString268(), StringCache.CachedString269()));
-		text.AppendLine(Localizer.Pick(StringCache.CachedString270(), StringCache.CachedString271()));
+		text.AppendLine(Localizer.Localize(StringCache.CachedString268(), StringCache.CachedString269()));
+		text.AppendLine(Localizer.Localize(StringCache.CachedString270(), StringCache.CachedString271()));
 		return text.ToString();
 	}
 
@@ -229,7 +229,7 @@ internal sealed class HardwareReportForm : Form
 		}
 		catch (global::System.Runtime.InteropServices.ExternalException)
 		{
-			MessageBox.Show(this, Localizer.Pick(StringCache.CachedString279(), StringCache.CachedString280()), Localizer.Pick(StringCache.CachedString216(), StringCache.CachedString217()), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+			MessageBox.Show(this, Localizer.Localize(StringCache.CachedString279(), StringCache.CachedString280()), Localizer.Localize(StringCache.CachedString216(), StringCache.CachedString217()), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 		}
 	}
 

@@ -7,7 +7,7 @@ using Jalrinix.Core;
 
 namespace ArchiveBrowser;
 
-/// <summary>The library's culture helper under the names the browser calls it by, with the browser's own folder names.</summary>
+/// <summary>The library's culture helper, with the browser's own folder names.</summary>
 internal static class Localizer
 {
     internal const string AppFolderName = "JALRINIX";
@@ -18,11 +18,8 @@ internal static class Localizer
     internal const string ExtractFolderName = "content";
 
     internal static bool IsItalian => CultureHelper.IsItalian;
-    internal static void a(string? name) => CultureHelper.SetCulture(name);
-    internal static string A(string italian, string english) => CultureHelper.Localize(italian, english);
-    internal static string Get(string italian, string english) => CultureHelper.Localize(italian, english);
-    internal static string Pick(string italian, string english) => CultureHelper.Localize(italian, english);
-    internal static string Translate(string italian, string english) => CultureHelper.Localize(italian, english);
+    internal static void SetCulture(string? name) => CultureHelper.SetCulture(name);
+    internal static string Localize(string italian, string english) => CultureHelper.Localize(italian, english);
 }
 
 // The library's members under the names the browser calls them by.

@@ -39,7 +39,7 @@ internal sealed partial class MainForm : Form
                 Form.OperationCancellationToken.ThrowIfCancellationRequested();
                 job.FilePath = FilePaths[i];
                 job.ProgressInfo = new FileProgress(progress, done, total, sizes[i], ArchiveOperationPhase.Extracting, System.IO.Path.GetFileName(job.FilePath));
-                Form.archiveSession?.AppendLog(Localizer.Get(StringCache.hO() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath), StringCache.hP() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath)));
+                Form.archiveSession?.AppendLog(Localizer.Localize(StringCache.hO() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath), StringCache.hP() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath)));
                 // Runs off the UI thread, and the await keeps archives one after another, never in
                 // parallel.
                 await Task.Run(job.Extract);
@@ -52,7 +52,7 @@ internal sealed partial class MainForm : Form
             // Reports a final total-of-total Completed step so the bar ends full, whatever the
             // per-file reports last showed.
             progress.Report(new ArchiveProgress(total, total, ArchiveOperationPhase.Completed, null, 0L, 0L));
-            Form.currentDirectory = Localizer.Get(FilePaths.Length.ToString(StringCache.BT()) + StringCache.hr(), FilePaths.Length.ToString(StringCache.BT()) + StringCache.hS());
+            Form.currentDirectory = Localizer.Localize(FilePaths.Length.ToString(StringCache.BT()) + StringCache.hr(), FilePaths.Length.ToString(StringCache.BT()) + StringCache.hS());
         }
     }
 
@@ -85,7 +85,7 @@ internal sealed partial class MainForm : Form
         /// </summary>
         public void OnCancelClicked(object? sender, EventArgs e)
         {
-            Owner.statusLabel.Text = Localizer.Get(StringCache.CachedString486(), StringCache.CachedString487());
+            Owner.statusLabel.Text = Localizer.Localize(StringCache.CachedString486(), StringCache.CachedString487());
             CancelSource.Cancel();
         }
     }
@@ -104,7 +104,7 @@ internal sealed partial class MainForm : Form
         {
             using OpenFileDialog dialog = new()
             {
-                Title = Localizer.Get(StringCache.CachedString714(), StringCache.CachedString715()),
+                Title = Localizer.Localize(StringCache.CachedString714(), StringCache.CachedString715()),
                 Multiselect = true,
                 CheckFileExists = true,
                 InitialDirectory = GetWorkingFolder()
@@ -138,8 +138,8 @@ internal sealed partial class MainForm : Form
 
         using OpenFileDialog dialog = new()
         {
-            Title = Localizer.Get(StringCache.CachedString716(), StringCache.CachedString717()),
-            Filter = Localizer.Get(StringCache.CachedString718(), StringCache.CachedString719()),
+            Title = Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()),
+            Filter = Localizer.Localize(StringCache.CachedString718(), StringCache.CachedString719()),
             CheckFileExists = true,
             InitialDirectory = GetWorkingFolder()
         };
@@ -237,7 +237,7 @@ internal sealed partial class MainForm : Form
         // Copies the paths so later changes to the caller's array or the dialog's Sources do not
         // reach the running job.
         job.InputFiles = paths.ToArray();
-        await RunWithProgressAsync(Localizer.Get(StringCache.BE(), StringCache.Be()), job.RunAsync);
+        await RunWithProgressAsync(Localizer.Localize(StringCache.BE(), StringCache.Be()), job.RunAsync);
     }
 
     public async Task OpenLaunchRequestAsync(LaunchOptions request)
@@ -278,7 +278,7 @@ internal sealed partial class MainForm : Form
                     await RenameEntryAsync(request.Paths[0]);
                     if (request.Paths.Length > 1)
                     {
-                        statusLabel.Text += Localizer.Get(StringCache.CachedString720() + request.Paths.Length.ToString(StringCache.BT()) + StringCache.CachedString721(), StringCache.CachedString722() + request.Paths.Length.ToString(StringCache.BT()) + StringCache.CachedString723());
+                        statusLabel.Text += Localizer.Localize(StringCache.CachedString720() + request.Paths.Length.ToString(StringCache.BT()) + StringCache.CachedString721(), StringCache.CachedString722() + request.Paths.Length.ToString(StringCache.BT()) + StringCache.CachedString723());
                     }
                     break;
                 case LaunchAction.Add:

@@ -47,7 +47,7 @@ internal sealed partial class MainForm : Form
                 progress.BytesCompleted < 0 ||
                 progress.BytesCompleted > expectedBytes)
             {
-                throw new IOException(Localizer.Get(StringCache.CachedString693(), StringCache.CachedString694()));
+                throw new IOException(Localizer.Localize(StringCache.CachedString693(), StringCache.CachedString694()));
             }
 
             // Only Extracting is replaced; every other phase passes through unchanged.

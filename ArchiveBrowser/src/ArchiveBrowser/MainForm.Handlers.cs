@@ -202,17 +202,17 @@ namespace ArchiveBrowser
                 // Layout is suspended so the button, update button and label changes cause a
                 // single relayout when it resumes.
                 RootLayout.SuspendLayout();
-                ActionButton.Text = IsBusy() ? Localizer.A(StringCache.CachedString441(), StringCache.CachedString442()) : Localizer.A(StringCache.CachedString439(), StringCache.CachedString440());
+                ActionButton.Text = IsBusy() ? Localizer.Localize(StringCache.CachedString441(), StringCache.CachedString442()) : Localizer.Localize(StringCache.CachedString439(), StringCache.CachedString440());
                 UpdateButton.Visible = ShellIntegration.NeedsUpdate;
                 // The pending-automatic state is checked first so its message wins over the
                 // enabled and automatic messages while the task runs.
                 StatusLabel.Text = !PendingTask.IsCompleted && ShellIntegration.IsAutomaticEnabled
-                    ? Localizer.A(StringCache.CachedString710(), StringCache.CachedString711())
+                    ? Localizer.Localize(StringCache.CachedString710(), StringCache.CachedString711())
                     : ShellIntegration.IsEnabled
-                        ? Localizer.A(StringCache.CachedString708(), StringCache.CachedString709())
+                        ? Localizer.Localize(StringCache.CachedString708(), StringCache.CachedString709())
                         : ShellIntegration.IsAutomaticEnabled
-                            ? Localizer.A(StringCache.CachedString706(), StringCache.CachedString707())
-                            : Localizer.A(StringCache.CachedString704(), StringCache.CachedString705());
+                            ? Localizer.Localize(StringCache.CachedString706(), StringCache.CachedString707())
+                            : Localizer.Localize(StringCache.CachedString704(), StringCache.CachedString705());
                 RootLayout.ResumeLayout(true);
             }
 
@@ -245,7 +245,7 @@ namespace ArchiveBrowser
                 }
                 catch (Exception ex) when (!(ex is OutOfMemoryException))
                 {
-                    MessageBox.Show(Window, ex.Message, Localizer.A(StringCache.CachedString712(), StringCache.CachedString713()), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(Window, ex.Message, Localizer.Localize(StringCache.CachedString712(), StringCache.CachedString713()), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
 
@@ -258,7 +258,7 @@ namespace ArchiveBrowser
                 }
                 catch (Exception ex) when (!(ex is OutOfMemoryException))
                 {
-                    MessageBox.Show(Window, ex.Message, Localizer.A(StringCache.CachedString712(), StringCache.CachedString713()), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(Window, ex.Message, Localizer.Localize(StringCache.CachedString712(), StringCache.CachedString713()), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
 
@@ -318,7 +318,7 @@ namespace ArchiveBrowser
                 // Statistics are computed on a worker thread. Reporting continues through the
                 // progress object, and the owner's cancellation token can stop the work.
                 ArchiveStatistics statistics = await Task.Run(new StatisticsJob { Job = this, Progress = progress }.ComputeStatistics);
-                Owner.currentDirectory = Localizer.A(
+                Owner.currentDirectory = Localizer.Localize(
                     StringCache.hb() + Path.GetFileName(ArchivePath2) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + Palette.A(statistics.ArchiveBytes),
                     StringCache.hc() + Path.GetFileName(ArchivePath2) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + Palette.A(statistics.ArchiveBytes));
                 await Owner.LoadArchiveAsync(ArchivePath2);

@@ -43,23 +43,23 @@ internal sealed partial class MainForm : Form
         string phaseText = report.Phase switch
         {
             ArchiveOperationPhase.Preparing =>
-                Localizer.A(StringCache.CachedString473(), StringCache.CachedString474()),
+                Localizer.Localize(StringCache.CachedString473(), StringCache.CachedString474()),
             ArchiveOperationPhase.Verifying =>
-                Localizer.A(StringCache.BE(), StringCache.Be()),
+                Localizer.Localize(StringCache.BE(), StringCache.Be()),
             ArchiveOperationPhase.Extracting =>
-                Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()),
+                Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()),
             ArchiveOperationPhase.Compressing =>
-                Localizer.A(StringCache.DT(), StringCache.Dt()),
+                Localizer.Localize(StringCache.DT(), StringCache.Dt()),
             ArchiveOperationPhase.Finalizing =>
-                Localizer.A(StringCache.CachedString477(), StringCache.CachedString478()),
-            _ => Localizer.A(StringCache.CachedString477(), StringCache.CachedString478())
+                Localizer.Localize(StringCache.CachedString477(), StringCache.CachedString478()),
+            _ => Localizer.Localize(StringCache.CachedString477(), StringCache.CachedString478())
         };
 
         string status;
         // A pending cancellation overrides whatever phase the last report carries.
         if (archiveSession.IsCancellationRequested)
         {
-            status = Localizer.A(StringCache.CachedString486(), StringCache.CachedString487());
+            status = Localizer.Localize(StringCache.CachedString486(), StringCache.CachedString487());
         }
         else if (report.Phase != ArchiveOperationPhase.Preparing || report.TotalBytes != 0)
         {
@@ -72,7 +72,7 @@ internal sealed partial class MainForm : Form
             string discovered = StringCache.CachedString482() +
                                 report.FilesDiscovered.ToString(StringCache.BT()) +
                                 StringCache.CachedString483();
-            status = Localizer.A(discovered,
+            status = Localizer.Localize(discovered,
                 StringCache.CachedString484() +
                 report.FilesDiscovered.ToString(StringCache.BT()) +
                 StringCache.CachedString485());
@@ -128,7 +128,7 @@ internal sealed partial class MainForm : Form
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception)
         {
             ShowError(ex.Message,
-                Localizer.A(StringCache.CachedString488(), StringCache.CachedString489()));
+                Localizer.Localize(StringCache.CachedString488(), StringCache.CachedString489()));
         }
     }
 
@@ -162,7 +162,7 @@ internal sealed partial class MainForm : Form
         // localized generic name.
         if (string.IsNullOrWhiteSpace(name) || name == StringCache.Cx() ||
             name == StringCache.CachedString490())
-            return Localizer.A(StringCache.ad(), StringCache.aE());
+            return Localizer.Localize(StringCache.ad(), StringCache.aE());
 
         return name;
     }

@@ -208,24 +208,24 @@ internal sealed partial class MainForm : Form
         void Add(string text, Func<Task> operation) =>
             contextMenu.Items.Add(text, null, new ContextItemHandler { Operation = operation, Owner = this }.OnRequested);
         if (builder.SelectedEntries.Count == 1 && builder.SelectedEntries[0].IsDirectory)
-            Add(Localizer.A(StringCache.CachedString716(), StringCache.CachedString717()), builder.ExtractFirstEntryAsync);
+            Add(Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()), builder.ExtractFirstEntryAsync);
         if (archives.Length == 1)
-            Add(Localizer.A(StringCache.CachedString716(), StringCache.CachedString717()), builder.ExtractFirstArchiveAsync);
+            Add(Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()), builder.ExtractFirstArchiveAsync);
         if (builder.SelectedPaths.Length > 0)
         {
-            Add(Localizer.A(StringCache.aZ(), StringCache.az()), builder.ExtractSelectedAsync);
-            Add(Localizer.A(StringCache.BE(), StringCache.Be()), builder.ExtractSelectedFlatAsync);
+            Add(Localizer.Localize(StringCache.aZ(), StringCache.az()), builder.ExtractSelectedAsync);
+            Add(Localizer.Localize(StringCache.BE(), StringCache.Be()), builder.ExtractSelectedFlatAsync);
         }
         if (builder.ArchivePaths.Length > 0)
         {
-            Add(Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()), builder.ExtractHereAsync);
-            Add(Localizer.A(StringCache.CachedString726(), StringCache.CachedString727()), builder.ExtractFolderAsync);
-            Add(Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()), builder.ExtractAllAsync);
+            Add(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), builder.ExtractHereAsync);
+            Add(Localizer.Localize(StringCache.CachedString726(), StringCache.CachedString727()), builder.ExtractFolderAsync);
+            Add(Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()), builder.ExtractAllAsync);
         }
         if (contextMenu.Items.Count > 0)
             contextMenu.Items.Add(new ToolStripSeparator());
         Add(StringCache.CachedString552(), builder.OpenOutputFolder);
-        Add(Localizer.A(StringCache.CachedString429(), StringCache.CachedString430()), builder.OpenArchiveFolder);
+        Add(Localizer.Localize(StringCache.CachedString429(), StringCache.CachedString430()), builder.OpenArchiveFolder);
         contextMenu.Show(control, position);
     }
 
@@ -317,6 +317,6 @@ internal sealed partial class MainForm : Form
         if (File.Exists(text))
             await RenameEntryAsync(text);
         else
-            await LoadDirectoryAsync(text == Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) ? StringCache.ax() : text);
+            await LoadDirectoryAsync(text == Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) ? StringCache.ax() : text);
     }
 }

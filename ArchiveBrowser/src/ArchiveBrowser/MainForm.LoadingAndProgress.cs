@@ -103,7 +103,7 @@ internal sealed partial class MainForm : Form
         int generation = closeCount;
         isBusy = true;
         UpdateButtonStates();
-        statusLabel.Text = Localizer.A(StringCache.CachedString731(), StringCache.CachedString732());
+        statusLabel.Text = Localizer.Localize(StringCache.CachedString731(), StringCache.CachedString732());
         try
         {
             ListingLoader loader = new ListingLoader
@@ -123,12 +123,12 @@ internal sealed partial class MainForm : Form
             archivePath = null;
             archiveManifest = null;
             currentDirectory2 = StringCache.ax();
-            hintLabel.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) : Path.GetFileName(Path.TrimEndingDirectorySeparator(loader.ArchivePath4)));
+            hintLabel.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) : Path.GetFileName(Path.TrimEndingDirectorySeparator(loader.ArchivePath4)));
             if (hintLabel.Text.Length == 0)
             {
                 hintLabel.Text = loader.ArchivePath4;
             }
-            pathBox.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) : loader.ArchivePath4);
+            pathBox.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) : loader.ArchivePath4);
             base.Text = hintLabel.Text + StringCache.CachedString730();
             folderTree.NavigateTo(loader.ArchivePath4);
             ShowEntries(entries);
@@ -137,7 +137,7 @@ internal sealed partial class MainForm : Form
         {
             if (!base.IsDisposed && !base.Disposing && generation == closeCount)
             {
-                ShowError(ex.Message, Localizer.A(StringCache.CachedString412(), StringCache.CachedString413()));
+                ShowError(ex.Message, Localizer.Localize(StringCache.CachedString412(), StringCache.CachedString413()));
             }
         }
         finally
@@ -161,24 +161,24 @@ internal sealed partial class MainForm : Form
         hasOpenArchive = true;
         UpdateButtonStates();
         statusLabel.ForeColor = Palette.fB;
-        statusLabel.Text = Localizer.A(StringCache.CachedString733(), StringCache.CachedString734());
+        statusLabel.Text = Localizer.Localize(StringCache.CachedString733(), StringCache.CachedString734());
         Exception failure = null;
         bool cancelled = false;
         long startBytes = MemoryMonitor.AllocatedBytes;
         try
         {
             await LoadArchiveAsync(path);
-            statusLabel.Text = Localizer.A(StringCache.CachedString735(), StringCache.CachedString736());
+            statusLabel.Text = Localizer.Localize(StringCache.CachedString735(), StringCache.CachedString736());
         }
         catch (OperationCanceledException)
         {
             cancelled = true;
-            statusLabel.Text = Localizer.A(StringCache.CachedString737(), StringCache.CachedString738());
+            statusLabel.Text = Localizer.Localize(StringCache.CachedString737(), StringCache.CachedString738());
         }
         catch (Exception ex) when (!(ex is OutOfMemoryException))
         {
             failure = ex;
-            statusLabel.Text = Localizer.A(StringCache.CachedString739(), StringCache.CachedString740());
+            statusLabel.Text = Localizer.Localize(StringCache.CachedString739(), StringCache.CachedString740());
         }
         finally
         {
@@ -200,7 +200,7 @@ internal sealed partial class MainForm : Form
         }
         if (failure != null)
         {
-            ShowError(failure.Message, Localizer.A(StringCache.au(), StringCache.aV()));
+            ShowError(failure.Message, Localizer.Localize(StringCache.au(), StringCache.aV()));
         }
     }
 
@@ -214,7 +214,7 @@ internal sealed partial class MainForm : Form
         {
             if (!entry.IsDirectory)
             {
-                statusLabel.Text = Localizer.A(StringCache.CachedString741(), StringCache.CachedString742());
+                statusLabel.Text = Localizer.Localize(StringCache.CachedString741(), StringCache.CachedString742());
                 return;
             }
             PushHistory();
@@ -230,7 +230,7 @@ internal sealed partial class MainForm : Form
         }
         else
         {
-            statusLabel.Text = Localizer.A(StringCache.CachedString743(), StringCache.CachedString744());
+            statusLabel.Text = Localizer.Localize(StringCache.CachedString743(), StringCache.CachedString744());
         }
     }
 
@@ -282,7 +282,7 @@ internal sealed partial class MainForm : Form
         {
             if (!previous.IsFinished)
             {
-                previous.FinishWithResult(Localizer.A(StringCache.CachedString745(), StringCache.CachedString746()), false);
+                previous.FinishWithResult(Localizer.Localize(StringCache.CachedString745(), StringCache.CachedString746()), false);
             }
             previous.Close();
             previous.Dispose();
@@ -290,7 +290,7 @@ internal sealed partial class MainForm : Form
         hasOpenArchive = true;
         isInitialized = false;
         filterText = title;
-        currentDirectory = Localizer.A(StringCache.CachedString541(), StringCache.CachedString542());
+        currentDirectory = Localizer.Localize(StringCache.CachedString541(), StringCache.CachedString542());
         handler.CancelSource = new CancellationTokenSource();
         try
         {
@@ -323,7 +323,7 @@ internal sealed partial class MainForm : Form
             catch (OperationCanceledException) when (handler.CancelSource.IsCancellationRequested)
             {
                 cancelled = true;
-                currentDirectory = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
+                currentDirectory = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
             }
             catch (Exception ex) when (!(ex is OutOfMemoryException))
             {
@@ -332,7 +332,7 @@ internal sealed partial class MainForm : Form
                 currentDirectory = ex.Message;
                 if (archiveSession != null && !archiveSession.IsDisposed)
                 {
-                    archiveSession.AppendLog(Localizer.A(StringCache.CachedString747(), StringCache.CachedString748()) + ex.Message);
+                    archiveSession.AppendLog(Localizer.Localize(StringCache.CachedString747(), StringCache.CachedString748()) + ex.Message);
                 }
             }
             finally
@@ -344,10 +344,10 @@ internal sealed partial class MainForm : Form
                 navigationState = null;
                 if (MemoryMonitor.ExceedsThreshold(startBytes))
                 {
-                    statusLabel.Text = Localizer.A(StringCache.CachedString749(), StringCache.CachedString750());
+                    statusLabel.Text = Localizer.Localize(StringCache.CachedString749(), StringCache.CachedString750());
                     if (archiveSession != null && !archiveSession.IsDisposed)
                     {
-                        archiveSession.AppendLog(Localizer.A(StringCache.CachedString749(), StringCache.CachedString750()));
+                        archiveSession.AppendLog(Localizer.Localize(StringCache.CachedString749(), StringCache.CachedString750()));
                     }
                     await Task.Run(MemoryMonitor.CollectMemory);
                 }

@@ -122,12 +122,12 @@ internal sealed partial class MainForm : Form
             }
             catch (OperationCanceledException)
             {
-                statusLabel.Text = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
+                statusLabel.Text = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
                 statusLabel.ForeColor = Palette.fB;
             }
             catch (Exception ex) when (!(ex is OutOfMemoryException))
             {
-                ShowError(ex.Message, Localizer.A(StringCache.CachedString728(), StringCache.CachedString729()));
+                ShowError(ex.Message, Localizer.Localize(StringCache.CachedString728(), StringCache.CachedString729()));
             }
         }
         finally
@@ -184,7 +184,7 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception ex) when (!(ex is OutOfMemoryException))
         {
-            ShowError(ex.Message, Localizer.A(StringCache.CachedString728(), StringCache.CachedString729()));
+            ShowError(ex.Message, Localizer.Localize(StringCache.CachedString728(), StringCache.CachedString729()));
         }
     }
 
@@ -231,7 +231,7 @@ internal sealed partial class MainForm : Form
             }
             FolderBrowserDialog folderBrowserDialog2 = new()
             {
-                Description = Localizer.A(StringCache.CachedString724(), StringCache.CachedString725()),
+                Description = Localizer.Localize(StringCache.CachedString724(), StringCache.CachedString725()),
                 UseDescriptionForTitle = true,
                 SelectedPath = GetWorkingFolder()
             };
@@ -251,7 +251,7 @@ internal sealed partial class MainForm : Form
         {
             return;
         }
-        await RunWithProgressAsync((job.FilePaths.Length == 1) ? Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()) : Localizer.A(StringCache.CachedString726(), StringCache.CachedString727()), job.RunAsync);
+        await RunWithProgressAsync((job.FilePaths.Length == 1) ? Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()) : Localizer.Localize(StringCache.CachedString726(), StringCache.CachedString727()), job.RunAsync);
         // These conditions are checked after the long-running job, and the folder opens only when
         // the form is initialized and a destination was chosen.
         if (isInitialized && flag && job.DestinationDir != null)
@@ -274,7 +274,7 @@ internal sealed partial class MainForm : Form
         }
         // The password is looked up only after the source opened successfully.
         job.Password = archiveSource.A(job.FilePath);
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
+        await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
         if (isInitialized && refreshAfter)
         {
             OpenFolderInExplorer(job.EntryPath);
@@ -294,7 +294,7 @@ internal sealed partial class MainForm : Form
             return;
         }
         job.Password = archiveSource.A(job.FilePath);
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
+        await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
         if (isInitialized && refreshAfter)
         {
             OpenFolderInExplorer(job.OutputDir);

@@ -14,7 +14,7 @@ internal sealed partial class MainForm : Form
     {
         using Form window = new() { FormBorderStyle = FormBorderStyle.FixedDialog, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false };
         Palette.ApplyFormTheme(window);
-        window.Text = Localizer.Translate(StringCache.CachedString354(), StringCache.CachedString355());
+        window.Text = Localizer.Localize(StringCache.CachedString354(), StringCache.CachedString355());
         MainLayout layout = new()
         {
             Window = window,
@@ -22,18 +22,18 @@ internal sealed partial class MainForm : Form
             PendingTask = ShellIntegration.RunInstallerAsync(),
             RootLayout = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1, Padding = new Padding(22), BackColor = Palette.BackgroundColor },
             ContentLayout = new TableLayoutPanel { AutoSize = true, ColumnCount = 1, Margin = new Padding(0, 0, 0, 14) },
-            SidebarCheckBox = new CheckBox { Text = Localizer.A(StringCache.CachedString491(), StringCache.CachedString492()), AutoSize = true, Checked = archiveFormats.Sidebar },
-            CompactCheckBox = new CheckBox { Text = Localizer.A(StringCache.CachedString445(), StringCache.CachedString446()), AutoSize = true, Checked = archiveFormats.Compact },
+            SidebarCheckBox = new CheckBox { Text = Localizer.Localize(StringCache.CachedString491(), StringCache.CachedString492()), AutoSize = true, Checked = archiveFormats.Sidebar },
+            CompactCheckBox = new CheckBox { Text = Localizer.Localize(StringCache.CachedString445(), StringCache.CachedString446()), AutoSize = true, Checked = archiveFormats.Compact },
             StatusLabel = Palette.CreateLabel(StringCache.CachedString99(), true),
             ActionButton = Palette.CreateThemedButton(StringCache.CachedString99()),
-            UpdateButton = Palette.CreateThemedButton(Localizer.A(StringCache.CachedString443(), StringCache.CachedString444())),
+            UpdateButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString443(), StringCache.CachedString444())),
             ButtonFlow = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 10, 0, 18) }
         };
         layout.ContentLayout.Controls.Add(layout.SidebarCheckBox);
         layout.ContentLayout.Controls.Add(layout.CompactCheckBox);
-        Button about = Palette.CreateThemedButton(Localizer.Get(StringCache.CachedString0(), StringCache.CachedString1()));
-        Button support = Palette.CreateThemedButton(Localizer.A(StringCache.CachedString447(), StringCache.CachedString448()));
-        Button close = Palette.CreateThemedButton(Localizer.Pick(StringCache.CloseText(), StringCache.CloseTextSecondary()), true);
+        Button about = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString0(), StringCache.CachedString1()));
+        Button support = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString447(), StringCache.CachedString448()));
+        Button close = Palette.CreateThemedButton(Localizer.Localize(StringCache.CloseText(), StringCache.CloseTextSecondary()), true);
         layout.ButtonFlow.Controls.AddRange(new Control[] { layout.ActionButton, layout.UpdateButton });
         FlowLayoutPanel footer = new() { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, Margin = Padding.Empty };
         footer.Controls.AddRange(new Control[] { close, about, support });

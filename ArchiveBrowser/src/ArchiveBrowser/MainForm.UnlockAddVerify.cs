@@ -24,7 +24,7 @@ internal sealed partial class MainForm
         var completed = false;
 
         UpdateButtonStates();
-        statusLabel.Text = Localizer.A(StringCache.CachedString733(), StringCache.CachedString734());
+        statusLabel.Text = Localizer.Localize(StringCache.CachedString733(), StringCache.CachedString734());
         statusLabel.ForeColor = Palette.fB;
 
         try
@@ -39,7 +39,7 @@ internal sealed partial class MainForm
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            ShowError(exception.Message, Localizer.A(StringCache.au(), StringCache.aV()));
+            ShowError(exception.Message, Localizer.Localize(StringCache.au(), StringCache.aV()));
             return false;
         }
         finally
@@ -48,7 +48,7 @@ internal sealed partial class MainForm
             if (completed)
                 statusLabel.Text = previousText;
             else if (statusLabel.ForeColor != Palette.fE)
-                statusLabel.Text = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
+                statusLabel.Text = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
             UpdateButtonStates();
         }
     }
@@ -87,18 +87,18 @@ internal sealed partial class MainForm
                 Environment.NewLine,
                 conflicts.Take(6).Select(conflict => "/" + conflict));
             if (conflicts.Length > 6)
-                list += Environment.NewLine + Localizer.A(
+                list += Environment.NewLine + Localizer.Localize(
                     StringCache.CachedString751() + (conflicts.Length - 6),
                     StringCache.CachedString752() + (conflicts.Length - 6) + StringCache.CachedString753());
             var answer = MessageBox.Show(this,
-                Localizer.A(StringCache.CachedString754(), StringCache.CachedString755())
-                + Environment.NewLine + Environment.NewLine + list + Environment.NewLine + Environment.NewLine + Localizer.A(StringCache.CachedString756(), StringCache.CachedString757())
-                , Localizer.A(StringCache.CachedString758(), StringCache.CachedString759()), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+                Localizer.Localize(StringCache.CachedString754(), StringCache.CachedString755())
+                + Environment.NewLine + Environment.NewLine + list + Environment.NewLine + Environment.NewLine + Localizer.Localize(StringCache.CachedString756(), StringCache.CachedString757())
+                , Localizer.Localize(StringCache.CachedString758(), StringCache.CachedString759()), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
             if (answer != DialogResult.Yes) return;
             context.OverwriteExisting = true;
         }
 
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString760(), StringCache.CachedString761()), context.RunAsync);
+        await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString760(), StringCache.CachedString761()), context.RunAsync);
     }
 
     private async Task OpenPathAsync(string path)
@@ -107,7 +107,7 @@ internal sealed partial class MainForm
         bool result = await TryOpenAllAsync(new SingleItemList<string>(path));
         if (!result) return;
 
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()),
+        await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()),
             new AddDirectoryJob { Form = this, DirectoryPath = path, Password = archiveSource.A(path) }.RunAsync);
     }
 
@@ -117,7 +117,7 @@ internal sealed partial class MainForm
             return;
         if (!await TryOpenAllAsync(paths)) return;
 
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString762(), StringCache.CachedString763()),
+        await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString762(), StringCache.CachedString763()),
             new ExtractionJobs { Form = this, FilePaths = paths }.VerifyAsync);
     }
 

@@ -46,18 +46,18 @@ internal sealed partial class MainForm : Form
 
     private readonly DataGridView entryGrid = new EntryGrid();
     private readonly TextBox pathBox = new TextBox();
-    private readonly Label statusLabel = Palette.CreateLabel(Localizer.Translate(StringCache.CachedString342(), StringCache.CachedString343()), true);
+    private readonly Label statusLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString342(), StringCache.CachedString343()), true);
     private readonly Label pathLabel = Palette.CreateLabel(StringCache.CachedString99(), true);
-    private readonly Label hintLabel = Palette.CreateLabel(Localizer.Translate(StringCache.CachedString344(), StringCache.CachedString345()), true);
-    private readonly Button openButton = Palette.CreateButton(Localizer.Translate(StringCache.CachedString346(), StringCache.CachedString347()), true);
-    private readonly Button backButton2 = Palette.CreateButton(Localizer.Translate(StringCache.CachedString348(), StringCache.CachedString349()), false);
-    private readonly Button copyButton = Palette.CreateButton(Localizer.Translate(StringCache.CachedString206(), StringCache.CachedString207()), false);
-    private readonly Button refreshButton = Palette.CreateButton(Localizer.Translate(StringCache.CachedString350(), StringCache.CachedString351()), false);
+    private readonly Label hintLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString344(), StringCache.CachedString345()), true);
+    private readonly Button openButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString346(), StringCache.CachedString347()), true);
+    private readonly Button backButton2 = Palette.CreateButton(Localizer.Localize(StringCache.CachedString348(), StringCache.CachedString349()), false);
+    private readonly Button copyButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString206(), StringCache.CachedString207()), false);
+    private readonly Button refreshButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString350(), StringCache.CachedString351()), false);
     private readonly Button backButton = Palette.CreateButton(StringCache.CachedString99(), false);
     private readonly Button cancelButton = Palette.CreateButton(StringCache.CachedString99(), false);
     private readonly Button extractButton = Palette.CreateButton(StringCache.CachedString99(), false);
-    private readonly Button closeButton = Palette.CreateButton(Localizer.Translate(StringCache.CachedString352(), StringCache.CachedString353()), false);
-    private readonly Button browseButton = Palette.CreateButton(Localizer.Translate(StringCache.CachedString354(), StringCache.CachedString355()), false);
+    private readonly Button closeButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString352(), StringCache.CachedString353()), false);
+    private readonly Button browseButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString354(), StringCache.CachedString355()), false);
     private readonly FileSystemView folderTree = new FileSystemView();
     private readonly ContextMenuStrip contextMenu = new ContextMenuStrip();
     private readonly ToolTip hintTips = new ToolTip();
@@ -238,20 +238,20 @@ internal sealed partial class MainForm : Form
         backButton.Image = LoadIcon(StringCache.CachedString360(), Palette.AccentBlue);
         cancelButton.Image = LoadIcon(StringCache.CachedString361(), Palette.AccentBlue);
         extractButton.Image = LoadIcon(StringCache.CachedString362(), Palette.AccentBlue);
-        backButton.AccessibleName = Localizer.Translate(StringCache.CachedString363(), StringCache.CachedString364());
-        cancelButton.AccessibleName = Localizer.Translate(StringCache.CachedString365(), StringCache.CachedString366());
-        extractButton.AccessibleName = Localizer.Translate(StringCache.CachedString367(), StringCache.CachedString368());
-        hintTips.SetToolTip(backButton, Localizer.Translate(StringCache.CachedString369(), StringCache.CachedString370()));
-        hintTips.SetToolTip(cancelButton, Localizer.Translate(StringCache.CachedString371(), StringCache.CachedString372()));
-        hintTips.SetToolTip(extractButton, Localizer.Translate(StringCache.CachedString373(), StringCache.CachedString374()));
-        hintTips.SetToolTip(openButton, Localizer.Translate(StringCache.CachedString375(), StringCache.CachedString376()));
-        hintTips.SetToolTip(copyButton, Localizer.Translate(StringCache.CachedString377(), StringCache.CachedString378()));
+        backButton.AccessibleName = Localizer.Localize(StringCache.CachedString363(), StringCache.CachedString364());
+        cancelButton.AccessibleName = Localizer.Localize(StringCache.CachedString365(), StringCache.CachedString366());
+        extractButton.AccessibleName = Localizer.Localize(StringCache.CachedString367(), StringCache.CachedString368());
+        hintTips.SetToolTip(backButton, Localizer.Localize(StringCache.CachedString369(), StringCache.CachedString370()));
+        hintTips.SetToolTip(cancelButton, Localizer.Localize(StringCache.CachedString371(), StringCache.CachedString372()));
+        hintTips.SetToolTip(extractButton, Localizer.Localize(StringCache.CachedString373(), StringCache.CachedString374()));
+        hintTips.SetToolTip(openButton, Localizer.Localize(StringCache.CachedString375(), StringCache.CachedString376()));
+        hintTips.SetToolTip(copyButton, Localizer.Localize(StringCache.CachedString377(), StringCache.CachedString378()));
         pathBox.Dock = DockStyle.Fill;
         pathBox.Margin = new Padding(4, 5, 10, 0);
         pathBox.BorderStyle = BorderStyle.FixedSingle;
         pathBox.BackColor = Palette.AppBackground;
         pathBox.ForeColor = Palette.TextPrimary;
-        pathBox.AccessibleName = Localizer.Translate(StringCache.CachedString379(), StringCache.CachedString380());
+        pathBox.AccessibleName = Localizer.Localize(StringCache.CachedString379(), StringCache.CachedString380());
         addressBar.Controls.Add(backButton, 0, 0);
         addressBar.Controls.Add(cancelButton, 1, 0);
         addressBar.Controls.Add(pathBox, 2, 0);
@@ -285,17 +285,17 @@ internal sealed partial class MainForm : Form
         // ellipsis instead.
         statusLabel.AutoEllipsis = pathLabel.AutoEllipsis = true;
         pathLabel.TextAlign = ContentAlignment.MiddleRight;
-        var actionButton = Palette.CreateButton(Localizer.Translate(StringCache.CachedString381(), StringCache.CachedString382()), false);
+        var actionButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString381(), StringCache.CachedString382()), false);
         actionButton.Name = StringCache.CachedString383();
-        actionButton.AccessibleName = Localizer.Translate(StringCache.CachedString384(), StringCache.CachedString385());
-        actionButton.AccessibleDescription = Localizer.Translate(StringCache.CachedString386(), StringCache.CachedString387());
+        actionButton.AccessibleName = Localizer.Localize(StringCache.CachedString384(), StringCache.CachedString385());
+        actionButton.AccessibleDescription = Localizer.Localize(StringCache.CachedString386(), StringCache.CachedString387());
         actionButton.MinimumSize = Size.Empty;
         actionButton.Padding = new Padding(10, 0, 10, 0);
         actionButton.Margin = new Padding(12, 0, 0, 0);
         actionButton.Anchor = AnchorStyles.Right;
         actionButton.BackColor = Palette.UseSystemColors ? SystemColors.Control : Palette.SelectionBackground;
         actionButton.ForeColor = Palette.UseSystemColors ? SystemColors.ControlText : Palette.TextMuted;
-        hintTips.SetToolTip(actionButton, Localizer.Translate(StringCache.CachedString388(), StringCache.CachedString389()));
+        hintTips.SetToolTip(actionButton, Localizer.Localize(StringCache.CachedString388(), StringCache.CachedString389()));
         actionButton.Click += OnOwnerClick;
         actionButton.FontChanged += (_, _) => UpdateButtonHeight();
         actionButton.OnDpiChangedAfterParent((_, _) => UpdateButtonHeight());
@@ -367,9 +367,9 @@ internal sealed partial class MainForm : Form
         entryGrid.Columns.Add(new DataGridViewImageColumn { Name = StringCache.CachedString390(), HeaderText = StringCache.CachedString99(), Width = 34, ImageLayout = DataGridViewImageCellLayout.Normal, SortMode = DataGridViewColumnSortMode.NotSortable });
         // Programmatic sort mode means a header click does not sort the grid by itself. Ordering
         // is done in the header-click handler.
-        entryGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = StringCache.CachedString391(), HeaderText = Localizer.Translate(StringCache.CachedString392(), StringCache.CachedString391()), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, MinimumWidth = 180, SortMode = DataGridViewColumnSortMode.Programmatic });
-        entryGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = StringCache.CachedString393(), HeaderText = Localizer.Translate(StringCache.CachedString394(), StringCache.CachedString393()), Width = 125, SortMode = DataGridViewColumnSortMode.Programmatic, DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleRight } });
-        entryGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = StringCache.CachedString395(), HeaderText = Localizer.Translate(StringCache.CachedString396(), StringCache.CachedString395()), Width = 180, SortMode = DataGridViewColumnSortMode.Programmatic });
+        entryGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = StringCache.CachedString391(), HeaderText = Localizer.Localize(StringCache.CachedString392(), StringCache.CachedString391()), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, MinimumWidth = 180, SortMode = DataGridViewColumnSortMode.Programmatic });
+        entryGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = StringCache.CachedString393(), HeaderText = Localizer.Localize(StringCache.CachedString394(), StringCache.CachedString393()), Width = 125, SortMode = DataGridViewColumnSortMode.Programmatic, DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleRight } });
+        entryGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = StringCache.CachedString395(), HeaderText = Localizer.Localize(StringCache.CachedString396(), StringCache.CachedString395()), Width = 180, SortMode = DataGridViewColumnSortMode.Programmatic });
         // In high-contrast mode the folder icon takes the primary text colour instead of the fixed
         // folder tint.
         Image folderIcon = LoadIcon(StringCache.CachedString397(), SystemInformation.HighContrast ? Palette.TextPrimary : Color.FromArgb(188, 133, 29));

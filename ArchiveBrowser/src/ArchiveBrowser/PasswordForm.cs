@@ -23,13 +23,13 @@ internal sealed class PasswordForm : Form
         ClientSize = new Size(420, 150);
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, Padding = new Padding(18) };
         layout.Controls.Add(Palette.CreateLabel(StringCache.aT()), 0, 0);
-        passwordBox.AccessibleName = Localizer.A(StringCache.BK(), StringCache.Bk());
+        passwordBox.AccessibleName = Localizer.Localize(StringCache.BK(), StringCache.Bk());
         passwordBox.BackColor = Palette.SurfaceColor;
         passwordBox.ForeColor = Palette.TextColor;
         layout.Controls.Add(passwordBox, 0, 1);
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
-        Button open = Palette.CreateThemedButton(Localizer.A(StringCache.CachedString716(), StringCache.CachedString717()), true);
-        Button cancel = Palette.CreateThemedButton(Localizer.A(StringCache.av(), StringCache.aW()));
+        Button open = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()), true);
+        Button cancel = Palette.CreateThemedButton(Localizer.Localize(StringCache.av(), StringCache.aW()));
         open.DialogResult = DialogResult.OK;
         cancel.DialogResult = DialogResult.Cancel;
         buttons.Controls.AddRange(new Control[] { open, cancel });

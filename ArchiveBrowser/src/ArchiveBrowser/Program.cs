@@ -10,7 +10,7 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
-        Localizer.a(null);
+        Localizer.SetCulture(null);
         // Setup commands are checked first; when one is handled, its exit code is returned without
         // starting the UI.
         if (AutoInstallGuard.RunCommandLine(args, out int exitCode)) return exitCode;
@@ -18,8 +18,8 @@ internal static class Program
         {
             // This command takes no extra arguments; any extras are reported on stderr with exit
             // code 1.
-            try { if (args.Length != 1) throw new ArgumentException(Localizer.A(StringCache.CachedString572(), StringCache.CachedString573())); ShellIntegration.EnableIntegration(); return 0; }
-            catch (Exception exception) when (exception is not OutOfMemoryException) { Console.Error.WriteLine(Localizer.A(StringCache.CachedString574(), StringCache.CachedString575()) + exception.Message); return 1; }
+            try { if (args.Length != 1) throw new ArgumentException(Localizer.Localize(StringCache.CachedString572(), StringCache.CachedString573())); ShellIntegration.EnableIntegration(); return 0; }
+            catch (Exception exception) when (exception is not OutOfMemoryException) { Console.Error.WriteLine(Localizer.Localize(StringCache.CachedString574(), StringCache.CachedString575()) + exception.Message); return 1; }
         }
         // The cache purge runs in the background and is not awaited.
         WinFormsSetup.Initialize(); _ = Task.Run(DragExportCache.PurgeExpiredCaches); Task installTask = Task.CompletedTask;

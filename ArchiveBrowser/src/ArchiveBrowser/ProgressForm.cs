@@ -10,10 +10,10 @@ using Jalrinix.Core;
 
 internal sealed class ProgressForm : Form
 {
-	private readonly Label titleLabel = Palette.a(Localizer.A(StringCache.CachedString503(), StringCache.CachedString504()), false);
+	private readonly Label titleLabel = Palette.a(Localizer.Localize(StringCache.CachedString503(), StringCache.CachedString504()), false);
 	private readonly Label percentLabel = Palette.a(StringCache.CachedString505(), false);
 	private readonly Label pathLabel = Palette.a(StringCache.ax(), true);
-	private readonly Label detailLabel = Palette.a(Localizer.A(StringCache.CachedString506(), StringCache.CachedString507()), true);
+	private readonly Label detailLabel = Palette.a(Localizer.Localize(StringCache.CachedString506(), StringCache.CachedString507()), true);
 	private readonly Label timingLabel = Palette.a(StringCache.ax(), true);
 	private readonly ProgressBar progressBar = new ProgressBar();
 	private readonly TextBox logTextBox = new TextBox
@@ -24,11 +24,11 @@ internal sealed class ProgressForm : Form
 		BorderStyle = BorderStyle.FixedSingle,
 		Dock = DockStyle.Fill
 	};
-	private readonly Button logButton = Palette.A(Localizer.A(StringCache.BN(), StringCache.Bn()), false);
-	private readonly Button actionButton = Palette.A(Localizer.A(StringCache.av(), StringCache.aW()), true);
+	private readonly Button logButton = Palette.A(Localizer.Localize(StringCache.BN(), StringCache.Bn()), false);
+	private readonly Button actionButton = Palette.A(Localizer.Localize(StringCache.av(), StringCache.aW()), true);
 	private readonly CheckBox closeWhenFinishedCheckBox = new CheckBox
 	{
-		Text = Localizer.A(StringCache.CachedString508(), StringCache.CachedString509()),
+		Text = Localizer.Localize(StringCache.CachedString508(), StringCache.CachedString509()),
 		Checked = true,
 		AutoSize = true,
 		Margin = new Padding(0, 8, 0, 0)
@@ -134,12 +134,12 @@ internal sealed class ProgressForm : Form
 		logTextBox.ForeColor = Palette.fB;
 		logTextBox.Font = new Font(StringCache.CachedString511(), 9F);
 		logTextBox.Margin = new Padding(0, 10, 0, 0);
-		logTextBox.AccessibleName = Localizer.A(StringCache.CachedString512(), StringCache.CachedString513());
+		logTextBox.AccessibleName = Localizer.Localize(StringCache.CachedString512(), StringCache.CachedString513());
 		logTextBox.Visible = false;
 		layout.Controls.Add(logTextBox, 0, 5);
 
 		closeWhenFinishedCheckBox.ForeColor = Palette.fa;
-		closeWhenFinishedCheckBox.AccessibleName = Localizer.A(StringCache.CachedString508(), StringCache.CachedString509());
+		closeWhenFinishedCheckBox.AccessibleName = Localizer.Localize(StringCache.CachedString508(), StringCache.CachedString509());
 		closeWhenFinishedCheckBox.CheckedChanged += OnCloseWhenFinishedChanged;
 		layout.Controls.Add(closeWhenFinishedCheckBox, 0, 6);
 
@@ -262,22 +262,22 @@ internal sealed class ProgressForm : Form
 		}
 		string text = update?.Phase switch
 		{
-			ArchiveOperationPhase.Preparing => Localizer.A(StringCache.CachedString514(), StringCache.CachedString515()),
-			ArchiveOperationPhase.Compressing => Localizer.A(StringCache.CachedString516(), StringCache.CachedString517()),
-			ArchiveOperationPhase.Finalizing => Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()),
-			ArchiveOperationPhase.Extracting => Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()),
-			ArchiveOperationPhase.Verifying => Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()),
+			ArchiveOperationPhase.Preparing => Localizer.Localize(StringCache.CachedString514(), StringCache.CachedString515()),
+			ArchiveOperationPhase.Compressing => Localizer.Localize(StringCache.CachedString516(), StringCache.CachedString517()),
+			ArchiveOperationPhase.Finalizing => Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()),
+			ArchiveOperationPhase.Extracting => Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()),
+			ArchiveOperationPhase.Verifying => Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()),
 			_ => operationTitle
 		};
 		// Cancellation states override the phase text so a late progress update cannot hide that
 		// the operation is stopping.
 		if (cancelling)
 		{
-			text = Localizer.A(StringCache.CachedString477(), StringCache.CachedString478());
+			text = Localizer.Localize(StringCache.CachedString477(), StringCache.CachedString478());
 		}
 		else if (IsCancellationRequested)
 		{
-			text = Localizer.A(StringCache.CachedString486(), StringCache.CachedString487());
+			text = Localizer.Localize(StringCache.CachedString486(), StringCache.CachedString487());
 		}
 		titleLabel.Text = text;
 		// Preparing with no known total means items are still being discovered, so counts are
@@ -291,10 +291,10 @@ internal sealed class ProgressForm : Form
 		percentLabel.Text = discovery ? StringCache.CachedString505() : string.Concat(percentage.ToString(StringCache.CachedString480()), StringCache.CachedString481());
 		pathLabel.Text = update?.CurrentPath ?? StringCache.ax();
 		detailLabel.Text = discovery
-			? Localizer.A(string.Concat(update!.FilesDiscovered.ToString(StringCache.BT()), StringCache.CachedString520(), Palette.A(update.BytesDiscovered)), string.Concat(update.FilesDiscovered.ToString(StringCache.BT()), StringCache.CachedString521(), Palette.A(update.BytesDiscovered)))
+			? Localizer.Localize(string.Concat(update!.FilesDiscovered.ToString(StringCache.BT()), StringCache.CachedString520(), Palette.A(update.BytesDiscovered)), string.Concat(update.FilesDiscovered.ToString(StringCache.BT()), StringCache.CachedString521(), Palette.A(update.BytesDiscovered)))
 			: update != null && update.TotalBytes > 0L
-				? Localizer.A(string.Concat(Palette.A(update.BytesCompleted), StringCache.CachedString518(), Palette.A(update.TotalBytes)), string.Concat(Palette.A(update.BytesCompleted), StringCache.CachedString519(), Palette.A(update.TotalBytes)))
-				: Localizer.A(StringCache.CachedString506(), StringCache.CachedString507());
+				? Localizer.Localize(string.Concat(Palette.A(update.BytesCompleted), StringCache.CachedString518(), Palette.A(update.TotalBytes)), string.Concat(Palette.A(update.BytesCompleted), StringCache.CachedString519(), Palette.A(update.TotalBytes)))
+				: Localizer.Localize(StringCache.CachedString506(), StringCache.CachedString507());
 		string timing = StringCache.ax();
 		// Only after 2 seconds and partial progress is the rate stable enough to extrapolate; both
 		// bounds keep the ratio finite.
@@ -309,13 +309,13 @@ internal sealed class ProgressForm : Form
 			if (double.IsFinite(estimate) && estimate >= 0 && estimate < TimeSpan.MaxValue.TotalSeconds)
 			{
 				string remaining = FormatDuration(TimeSpan.FromSeconds(Math.Ceiling(estimate)));
-				timing = Localizer.A(string.Concat(StringCache.CachedString522(), remaining), string.Concat(StringCache.CachedString523(), remaining, StringCache.CachedString524()));
+				timing = Localizer.Localize(string.Concat(StringCache.CachedString522(), remaining), string.Concat(StringCache.CachedString523(), remaining, StringCache.CachedString524()));
 			}
 		}
-		timingLabel.Text = string.Concat(Localizer.A(StringCache.CachedString525(), StringCache.CachedString526()), FormatDuration(elapsed), timing);
+		timingLabel.Text = string.Concat(Localizer.Localize(StringCache.CachedString525(), StringCache.CachedString526()), FormatDuration(elapsed), timing);
 		AccessibleDescription = discovery
 			? string.Concat(text, StringCache.CachedString529(), detailLabel.Text, StringCache.CachedString529(), timingLabel.Text)
-			: Localizer.A(
+			: Localizer.Localize(
 				string.Concat(text, StringCache.CachedString527(), percentage.ToString(StringCache.CachedString480()), StringCache.CachedString528(), detailLabel.Text, StringCache.CachedString529(), timingLabel.Text),
 				string.Concat(text, StringCache.CachedString527(), percentage.ToString(StringCache.CachedString480()), StringCache.CachedString530(), detailLabel.Text, StringCache.CachedString529(), timingLabel.Text));
 	}
@@ -340,10 +340,10 @@ internal sealed class ProgressForm : Form
 			return;
 		}
 		IsCancellationRequested = true;
-		titleLabel.Text = Localizer.A(StringCache.CachedString486(), StringCache.CachedString487());
-		actionButton.Text = Localizer.A(StringCache.CachedString486(), StringCache.CachedString487());
+		titleLabel.Text = Localizer.Localize(StringCache.CachedString486(), StringCache.CachedString487());
+		actionButton.Text = Localizer.Localize(StringCache.CachedString486(), StringCache.CachedString487());
 		actionButton.Enabled = false;
-		AppendLog(Localizer.A(StringCache.CachedString533(), StringCache.CachedString534()));
+		AppendLog(Localizer.Localize(StringCache.CachedString533(), StringCache.CachedString534()));
 		cancellationRequested?.Invoke(this, EventArgs.Empty);
 	}
 
@@ -357,8 +357,8 @@ internal sealed class ProgressForm : Form
 		// The pending request is cleared so UpdateProgress shows the cancelling text rather than
 		// the requested text.
 		IsCancellationRequested = false;
-		titleLabel.Text = Localizer.A(StringCache.CachedString477(), StringCache.CachedString478());
-		actionButton.Text = Localizer.A(StringCache.CachedString535(), StringCache.CachedString536());
+		titleLabel.Text = Localizer.Localize(StringCache.CachedString477(), StringCache.CachedString478());
+		actionButton.Text = Localizer.Localize(StringCache.CachedString535(), StringCache.CachedString536());
 		actionButton.Enabled = false;
 	}
 
@@ -368,7 +368,7 @@ internal sealed class ProgressForm : Form
 		// Setting IsFinished lets the form close, since HandleFormClosing otherwise cancels every
 		// close.
 		IsFinished = true;
-		titleLabel.Text = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
+		titleLabel.Text = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
 		titleLabel.ForeColor = Palette.fB;
 		percentLabel.ForeColor = Palette.fB;
 		pathLabel.Text = path;
@@ -383,8 +383,8 @@ internal sealed class ProgressForm : Form
 		IsFinished = true;
 		progressBar.Indeterminate = false;
 		titleLabel.Text = success
-			? Localizer.A(StringCache.CachedString541(), StringCache.CachedString542())
-			: Localizer.A(StringCache.CachedString539(), StringCache.CachedString540());
+			? Localizer.Localize(StringCache.CachedString541(), StringCache.CachedString542())
+			: Localizer.Localize(StringCache.CachedString539(), StringCache.CachedString540());
 		titleLabel.ForeColor = success ? Palette.fd : Palette.fE;
 		pathLabel.Text = path;
 		if (success)
@@ -405,7 +405,7 @@ internal sealed class ProgressForm : Form
 
 	private void ShowCloseButton()
 	{
-		actionButton.Text = Localizer.A(StringCache.L(), StringCache.l());
+		actionButton.Text = Localizer.Localize(StringCache.L(), StringCache.l());
 		actionButton.Enabled = true;
 		Palette.A(actionButton, true);
 		// After finishing, both Enter and Escape close the dialog through the same button.
@@ -451,7 +451,7 @@ internal sealed class ProgressForm : Form
 		// keep their size.
 		layout.RowStyles[5].Height = logVisible ? this.LogicalToDevice(180) : 0;
 		ClientSize = new Size(ClientSize.Width, baseClientHeight + (logVisible ? this.LogicalToDevice(180) : 0));
-		logButton.Text = logVisible ? Localizer.A(StringCache.Bv(), StringCache.BW()) : Localizer.A(StringCache.BN(), StringCache.Bn());
+		logButton.Text = logVisible ? Localizer.Localize(StringCache.Bv(), StringCache.BW()) : Localizer.Localize(StringCache.BN(), StringCache.Bn());
 		CenterOnOwner();
 	}
 
@@ -540,7 +540,7 @@ internal sealed class ProgressForm : Form
 		{
 			SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
 			AccessibleRole = AccessibleRole.ProgressBar;
-			AccessibleName = Localizer.A(StringCache.CachedString769(), StringCache.HV());
+			AccessibleName = Localizer.Localize(StringCache.CachedString769(), StringCache.HV());
 			BackColor = Palette.Fz;
 		}
 
@@ -564,7 +564,7 @@ internal sealed class ProgressForm : Form
 				e.Graphics.FillRectangle(fill, 0, 0, width, Height);
 			}
 			AccessibleDescription = Indeterminate
-				? Localizer.A(StringCache.Hv(), StringCache.CachedString515())
+				? Localizer.Localize(StringCache.Hv(), StringCache.CachedString515())
 				: string.Concat(value.ToString(StringCache.CachedString480()), StringCache.CachedString481());
 		}
 	}

@@ -290,7 +290,7 @@ internal static class ShellIntegration
                 if (IsExplicitlyDisabled)
                 {
                     throw new OperationCanceledException(
-                        Localizer.Get(StringCache.CachedString778(), StringCache.CachedString779()));
+                        Localizer.Localize(StringCache.CachedString778(), StringCache.CachedString779()));
                 }
 
                 RegisterShellExtension(explorerHost.ExecutablePath, explorerHost.ExtensionPath);
@@ -303,18 +303,18 @@ internal static class ShellIntegration
         if (RuntimeInformation.OSArchitecture != Architecture.X64)
         {
             throw new PlatformNotSupportedException(
-                Localizer.Get(StringCache.CachedString588(), StringCache.CachedString589()));
+                Localizer.Localize(StringCache.CachedString588(), StringCache.CachedString589()));
         }
 
         var stagedDirectory = AppContext.BaseDirectory;
         var processPath = Environment.ProcessPath ??
-            throw new IOException(Localizer.Get(StringCache.CachedString590(), StringCache.CachedString591()));
+            throw new IOException(Localizer.Localize(StringCache.CachedString590(), StringCache.CachedString591()));
         if (!Path.GetFileName(processPath).Equals(
                 StringCache.CachedString584(),
                 StringComparison.OrdinalIgnoreCase) ||
             File.Exists(Path.Combine(stagedDirectory, StringCache.CachedString585())))
         {
-            throw new IOException(Localizer.Get(StringCache.CachedString592(), StringCache.CachedString593()));
+            throw new IOException(Localizer.Localize(StringCache.CachedString592(), StringCache.CachedString593()));
         }
 
         var sourceFiles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
@@ -332,7 +332,7 @@ internal static class ShellIntegration
             if (!File.Exists(source))
             {
                 throw new FileNotFoundException(
-                    Localizer.Get(StringCache.CachedString594(), StringCache.CachedString595()),
+                    Localizer.Localize(StringCache.CachedString594(), StringCache.CachedString595()),
                     source);
             }
         }
@@ -397,7 +397,7 @@ internal static class ShellIntegration
                     // published.
                     if (HashFile(target) != checksums[source.Key])
                     {
-                        throw new IOException(Localizer.Get(StringCache.CachedString598(), StringCache.CachedString599()));
+                        throw new IOException(Localizer.Localize(StringCache.CachedString598(), StringCache.CachedString599()));
                     }
                 }
 
@@ -427,7 +427,7 @@ internal static class ShellIntegration
             if (!File.Exists(candidate) ||
                 HashFile(candidate) != artifact.Value)
             {
-                throw new IOException(Localizer.Get(StringCache.CachedString600(), StringCache.CachedString601()));
+                throw new IOException(Localizer.Localize(StringCache.CachedString600(), StringCache.CachedString601()));
             }
         }
 
@@ -515,7 +515,7 @@ internal static class ShellIntegration
         if (!entered)
         {
             throw new IOException(
-                Localizer.Get(StringCache.CachedString606(), StringCache.CachedString607()));
+                Localizer.Localize(StringCache.CachedString606(), StringCache.CachedString607()));
         }
 
         try
@@ -601,7 +601,7 @@ internal static class ShellIntegration
         {
             description.SetValue(
                 StringCache.CachedString99(),
-                Localizer.Get(StringCache.CachedString459(), StringCache.CachedString460()));
+                Localizer.Localize(StringCache.CachedString459(), StringCache.CachedString460()));
         }
 
         using (var icon = Registry.CurrentUser.CreateSubKey(StringCache.CachedString624()))
@@ -709,7 +709,7 @@ internal static class ShellIntegration
     {
         if (depth > 32 || key.ValueCount > 1024 || key.SubKeyCount > 256)
         {
-            throw new IOException(Localizer.Get(StringCache.CachedString637(), StringCache.CachedString638()));
+            throw new IOException(Localizer.Localize(StringCache.CachedString637(), StringCache.CachedString638()));
         }
 
         var values = new Dictionary<string, RegistryValueEntry>(StringComparer.OrdinalIgnoreCase);
@@ -730,7 +730,7 @@ internal static class ShellIntegration
             // A subkey listed by name but not openable fails the whole snapshot, since restoring a
             // partial tree would silently drop data.
             using var child = key.OpenSubKey(name) ??
-                throw new IOException(Localizer.Get(StringCache.CachedString639(), StringCache.CachedString640()));
+                throw new IOException(Localizer.Localize(StringCache.CachedString639(), StringCache.CachedString640()));
             children.Add(name, ReadClassSnapshot(child, depth + 1));
         }
 
@@ -787,7 +787,7 @@ internal static class ShellIntegration
             catch (Exception restoreException)
             {
                 throw new IOException(
-                    Localizer.Get(StringCache.CachedString629(), StringCache.CachedString630()),
+                    Localizer.Localize(StringCache.CachedString629(), StringCache.CachedString630()),
                     new AggregateException(ex, restoreException));
             }
 
@@ -845,7 +845,7 @@ internal static class ShellIntegration
                 Path.GetFullPath(root),
                 StringComparison.OrdinalIgnoreCase))
         {
-            throw new IOException(Localizer.Get(StringCache.CachedString631(), StringCache.CachedString632()));
+            throw new IOException(Localizer.Localize(StringCache.CachedString631(), StringCache.CachedString632()));
         }
     }
 
@@ -862,7 +862,7 @@ internal static class ShellIntegration
             {
                 if (File.GetAttributes(current).HasFlag(FileAttributes.ReparsePoint))
                 {
-                    throw new IOException(Localizer.Get(StringCache.CachedString633(), StringCache.CachedString634()));
+                    throw new IOException(Localizer.Localize(StringCache.CachedString633(), StringCache.CachedString634()));
                 }
             }
             catch (FileNotFoundException)

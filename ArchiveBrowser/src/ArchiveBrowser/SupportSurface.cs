@@ -25,7 +25,7 @@ internal static class SupportLinks
             // Drops any build metadata after '+', so a version like "2.1.0+abc123" becomes "2.1.0"
             // in the subject and body.
             string version = Application.ProductVersion.Split('+')[0];
-            string body = Localizer.A(StringCache.CachedString546() + version + StringCache.CachedString547(), StringCache.CachedString546() + version + StringCache.CachedString548());
+            string body = Localizer.Localize(StringCache.CachedString546() + version + StringCache.CachedString547(), StringCache.CachedString546() + version + StringCache.CachedString548());
             // Subject and body are escaped separately so spaces, '&' or '?' in the localized text
             // or version cannot break the query string.
             return StringCache.CachedString549() + Uri.EscapeDataString(StringCache.CachedString546() + version + StringCache.CachedString550()) + StringCache.CachedString551() + Uri.EscapeDataString(body);
@@ -33,10 +33,10 @@ internal static class SupportLinks
     }
 
     internal static LinkLabel CreateWebsiteLink(IWin32Window owner)
-        => CreateLink(StringCache.CachedString552(), Localizer.A(StringCache.CachedString553(), StringCache.CachedString554()), () => OpenWebsite(owner));
+        => CreateLink(StringCache.CachedString552(), Localizer.Localize(StringCache.CachedString553(), StringCache.CachedString554()), () => OpenWebsite(owner));
 
     internal static LinkLabel CreateFeedbackLink(IWin32Window owner)
-        => CreateLink(Localizer.A(StringCache.CachedString429(), StringCache.CachedString430()), Localizer.A(StringCache.CachedString555(), StringCache.CachedString556()), () => OpenFeedback(owner));
+        => CreateLink(Localizer.Localize(StringCache.CachedString429(), StringCache.CachedString430()), Localizer.Localize(StringCache.CachedString555(), StringCache.CachedString556()), () => OpenFeedback(owner));
 
     private static LinkLabel CreateLink(string text, string accessibleName, Action onOpen)
     {
@@ -70,7 +70,7 @@ internal static class SupportLinks
         {
             // The URL is appended to the message so the user can still reach the site by hand when
             // no browser can be launched.
-            MessageBox.Show(owner, Localizer.A(StringCache.CachedString558(), StringCache.CachedString559()) + StringCache.CachedString557(), Localizer.A(StringCache.CachedString426(), StringCache.CachedString427()), MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(owner, Localizer.Localize(StringCache.CachedString558(), StringCache.CachedString559()) + StringCache.CachedString557(), Localizer.Localize(StringCache.CachedString426(), StringCache.CachedString427()), MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
     }
 
@@ -99,7 +99,7 @@ internal static class SupportLinks
     {
         Form form = new();
         Palette.A(form);
-        form.Text = Localizer.A(StringCache.CachedString560(), StringCache.CachedString561());
+        form.Text = Localizer.Localize(StringCache.CachedString560(), StringCache.CachedString561());
         form.ClientSize = new Size(540, 210);
         form.MinimumSize = new Size(500, 240);
         // GrowAndShrink lets the dialog resize to fit localized text, with MinimumSize as the
@@ -112,20 +112,20 @@ internal static class SupportLinks
         TableLayoutPanel layout = new() { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1, RowCount = 3, Padding = new Padding(22), BackColor = Palette.Fz };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         for (int index = 0; index < 3; index++) layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        Label message = Palette.a(Localizer.A(StringCache.CachedString562(), StringCache.CachedString563()), false);
+        Label message = Palette.a(Localizer.Localize(StringCache.CachedString562(), StringCache.CachedString563()), false);
         // A zero height keeps the label unbounded vertically while wrapping it at 490 pixels wide.
         message.MaximumSize = new Size(490, 0);
         message.Margin = new Padding(0, 0, 0, 14);
         layout.Controls.Add(message, 0, 0);
-        TextBox details = new() { Text = StringCache.o(), ReadOnly = true, Dock = DockStyle.Top, BackColor = Palette.FZ, ForeColor = Palette.fa, AccessibleName = Localizer.A(StringCache.CachedString564(), StringCache.CachedString565()), Margin = new Padding(0, 0, 0, 16) };
+        TextBox details = new() { Text = StringCache.o(), ReadOnly = true, Dock = DockStyle.Top, BackColor = Palette.FZ, ForeColor = Palette.fa, AccessibleName = Localizer.Localize(StringCache.CachedString564(), StringCache.CachedString565()), Margin = new Padding(0, 0, 0, 16) };
         layout.Controls.Add(details, 0, 1);
         // RightToLeft places the first added control, Close, at the far right, with Copy to its
         // left.
         FlowLayoutPanel actions = new() { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Margin = Padding.Empty };
-        Button close = Palette.A(Localizer.A(StringCache.L(), StringCache.l()), true);
+        Button close = Palette.A(Localizer.Localize(StringCache.L(), StringCache.l()), true);
         close.DialogResult = DialogResult.OK;
         close.Margin = Padding.Empty;
-        Button copy = Palette.A(Localizer.A(StringCache.CachedString566(), StringCache.CachedString567()), false);
+        Button copy = Palette.A(Localizer.Localize(StringCache.CachedString566(), StringCache.CachedString567()), false);
         // If the clipboard is busy or the thread is not STA, the text is selected instead so the
         // user can copy it manually.
         copy.Click += (sender, e) => { try { Clipboard.SetText(StringCache.o()); } catch (Exception exception) when (exception is ExternalException or System.Threading.ThreadStateException) { _ = details.Focus(); details.SelectAll(); } };

@@ -85,7 +85,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
             // Names must fit the fixed 260-char field of a descriptor row, leaving room for the
             // terminator.
             if (entries.Any(static entry => entry.Name.Length >= 260))
-                throw new IOException(Localizer.Get(StringCache.CachedString658(), StringCache.CachedString659()));
+                throw new IOException(Localizer.Localize(StringCache.CachedString658(), StringCache.CachedString659()));
 
             descriptorFormat = GetClipboardFormat(StringCache.CachedString660());
             contentsFormat = GetClipboardFormat(StringCache.CachedString661());
@@ -236,7 +236,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
     public IEnumFORMATETC EnumFormatEtc(DATADIR direction)
     {
         if (direction != DATADIR.DATADIR_GET)
-            throw new COMException(Localizer.Get(StringCache.CachedString663(), StringCache.CachedString664()), -2147467263);
+            throw new COMException(Localizer.Localize(StringCache.CachedString663(), StringCache.CachedString664()), -2147467263);
         List<FORMATETC> formats =
         [
             CreateFormatEtc(descriptorFormat, TYMED.TYMED_HGLOBAL),
@@ -261,13 +261,13 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
     }
 
     public void GetDataHere(ref FORMATETC format, ref STGMEDIUM medium)
-        => throw new COMException(Localizer.Get(StringCache.CachedString665(), StringCache.CachedString666()), -2147467263);
+        => throw new COMException(Localizer.Localize(StringCache.CachedString665(), StringCache.CachedString666()), -2147467263);
     public int GetCanonicalFormatEtc(ref FORMATETC input, out FORMATETC output)
     { output = input; output.ptd = IntPtr.Zero; return DATA_S_SAMEFORMATETC; }
     public int DAdvise(ref FORMATETC format, ADVF adviseFlags, IAdviseSink sink, out int connection)
     { connection = 0; return OLE_E_ADVISENOTSUPPORTED; }
     public void DUnadvise(int connection)
-        => throw new COMException(Localizer.Get(StringCache.CachedString665(), StringCache.CachedString666()), OLE_E_ADVISENOTSUPPORTED);
+        => throw new COMException(Localizer.Localize(StringCache.CachedString665(), StringCache.CachedString666()), OLE_E_ADVISENOTSUPPORTED);
     public int EnumDAdvise(out IEnumSTATDATA enumeration)
     { enumeration = null!; return OLE_E_ADVISENOTSUPPORTED; }
 
@@ -298,7 +298,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
             return exportCache;
         }
 
-        ProgressForm progressForm = new(Localizer.Get(StringCache.CachedString667(), StringCache.CachedString668()));
+        ProgressForm progressForm = new(Localizer.Localize(StringCache.CachedString667(), StringCache.CachedString668()));
         Stopwatch stopwatch = Stopwatch.StartNew();
         ProgressReport? latestProgress = null;
         // The worker only stores the latest report; the UI timer reads it every 100 ms, so the
@@ -323,14 +323,14 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
                 exportCache = exportTask.GetAwaiter().GetResult();
                 cancellationToken.ThrowIfCancellationRequested();
                 progressForm.UpdateProgress(Volatile.Read(ref latestProgress), stopwatch.Elapsed,
-                    Localizer.Get(StringCache.CachedString667(), StringCache.CachedString668()));
-                progressForm.FinishWithResult(Localizer.Get(StringCache.CachedString669(), StringCache.CachedString670()), true);
+                    Localizer.Localize(StringCache.CachedString667(), StringCache.CachedString668()));
+                progressForm.FinishWithResult(Localizer.Localize(StringCache.CachedString669(), StringCache.CachedString670()), true);
                 return exportCache;
             }
             catch (OperationCanceledException)
             {
                 if (!progressForm.IsDisposed)
-                    progressForm.FinishWithError(Localizer.Get(StringCache.CachedString671(), StringCache.CachedString672()));
+                    progressForm.FinishWithError(Localizer.Localize(StringCache.CachedString671(), StringCache.CachedString672()));
                 throw;
             }
             catch (Exception exception)
@@ -351,7 +351,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
         void OnProgressTimerTick(object? sender, EventArgs e)
         {
             if (!progressForm.IsDisposed) progressForm.UpdateProgress(Volatile.Read(ref latestProgress), stopwatch.Elapsed,
-                Localizer.Get(StringCache.CachedString667(), StringCache.CachedString668()));
+                Localizer.Localize(StringCache.CachedString667(), StringCache.CachedString668()));
         }
 
         DragExportCache ExtractOnWorker()

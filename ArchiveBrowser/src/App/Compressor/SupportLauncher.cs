@@ -21,7 +21,7 @@ internal static class SupportLauncher
         }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException or NotSupportedException)
         {
-            System.Windows.Forms.MessageBox.Show(owner, ArchiveBrowser.Localizer.A("Não foi possível abrir o navegador automaticamente.\n\nAcesse: ", "Could not open the browser automatically.\n\nVisit: ") + SupportUrl, ArchiveBrowser.Localizer.A("Apoiar", "Support"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            System.Windows.Forms.MessageBox.Show(owner, ArchiveBrowser.Localizer.Localize("Não foi possível abrir o navegador automaticamente.\n\nAcesse: ", "Could not open the browser automatically.\n\nVisit: ") + SupportUrl, ArchiveBrowser.Localizer.Localize("Apoiar", "Support"), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
         }
     }
 }
