@@ -98,7 +98,7 @@ internal static class ArchiveExtractor
 
         try
         {
-            using ArchiveHandle archive = ArchiveOpener.Open(archivePath, password);
+            using ArchiveHandle archive = ArchiveOpener.OpenArchive(archivePath, password);
 
             List<ArchiveEntry> rootEntries = global::System.Linq.Enumerable.ToList(global::System.Linq.Enumerable.Where<ArchiveEntry>(archive.Manifest.Entries,
                 
@@ -115,7 +115,7 @@ internal static class ArchiveExtractor
                 ? rootEntries[0].Path : null;
 
             // The limit is 100 GiB, that is 107,374,182,400 bytes.
-            archive.ExtractTo(tempFolder, 100L * 1024 * 1024 * 1024, forwarder, cancellationToken);
+            archive.ExtractAll(tempFolder, 100L * 1024 * 1024 * 1024, forwarder, cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 

@@ -79,8 +79,8 @@ namespace ArchiveBrowser {
                     progressForm.AppendLog(Localizer.Localize(StringCache.hO() + (i + 1) + StringCache.bQ() + paths.Length + StringCache.ho() + path, StringCache.hP() + (i + 1) + StringCache.bQ() + paths.Length + StringCache.ho() + path));
                     await Task.Run(() => {
                         OperationCancellationToken.ThrowIfCancellationRequested();
-                        using ArchiveHandle archive = ArchiveOpener.A(path, passwordSource.A(path));
-                        archive.A(107374182400L, reporter, OperationCancellationToken);
+                        using ArchiveHandle archive = ArchiveOpener.OpenArchive(path, passwordSource.A(path));
+                        archive.Verify(107374182400L, reporter, OperationCancellationToken);
                     });
                     // Checked addition, so a byte count that overflows throws instead of wrapping
                     // into a negative progress offset.
@@ -140,8 +140,8 @@ namespace ArchiveBrowser {
                         // straight into the archive's own directory.
                         bool decompress = launchOptions.Action == LaunchAction.ExtractHere || (launchOptions.Action == LaunchAction.ExtractTo && sources.Length == 1 && Directory.Exists(target));
                         if (decompress) {
-                            using ArchiveHandle archive = ArchiveOpener.A(source, passwordSource.A(source));
-                            archive.A(target, 107374182400L, nested, OperationCancellationToken);
+                            using ArchiveHandle archive = ArchiveOpener.OpenArchive(source, passwordSource.A(source));
+                            archive.ExtractAll(target, 107374182400L, nested, OperationCancellationToken);
                         } else ArchiveExtractor.ExtractArchive(source, target, nested, passwordSource.A(source), OperationCancellationToken);
                     });
                     before = checked(before + sizes[i]);
@@ -297,7 +297,7 @@ namespace ArchiveBrowser {
             long[] result = new long[paths.Length];
             for (int index = 0; index < paths.Length; index++) {
                 OperationCancellationToken.ThrowIfCancellationRequested();
-                using ArchiveHandle archive = ArchiveOpener.A(paths[index], passwordSource.A(paths[index]));
+                using ArchiveHandle archive = ArchiveOpener.OpenArchive(paths[index], passwordSource.A(paths[index]));
                 foreach (Jalrinix.Core.ArchiveEntry entry in archive.Manifest.Entries) { OperationCancellationToken.ThrowIfCancellationRequested(); result[index] = checked(result[index] + entry.Length); }
             }
             return result;
@@ -372,7 +372,7 @@ namespace ArchiveBrowser {
             internal async Task ExecuteAsync(IProgress<ArchiveProgress> progress) {
                 // Compression runs on the thread pool with the context's current token. The
                 // statistics it returns feed the summary below.
-                ArchiveStatistics statistics = await Task.Run(() => ArchiveOpener.A(outputPath, sources, profile, progress, password, owner.OperationCancellationToken));
+                ArchiveStatistics statistics = await Task.Run(() => ArchiveOpener.Create(outputPath, sources, profile, progress, password, owner.OperationCancellationToken));
                 // The ratio is skipped when the original size is zero, which avoids a division by
                 // zero. For example, 25 bytes out of 100 gives 25.
                 string reduction = statistics.OriginalBytes > 0L ? Localizer.Localize(StringCache.CachedString479() + (100d * statistics.ArchiveBytes / statistics.OriginalBytes).ToString(StringCache.hd()) + StringCache.hE(), StringCache.CachedString479() + (100d * statistics.ArchiveBytes / statistics.OriginalBytes).ToString(StringCache.hd()) + StringCache.he()) : StringCache.ax();

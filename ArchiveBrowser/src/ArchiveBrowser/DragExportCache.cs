@@ -78,7 +78,7 @@ internal sealed class DragExportCache : IDisposable
         ArgumentNullException.ThrowIfNull(destinationDirectory);
         cancellationToken.ThrowIfCancellationRequested();
 
-        using (ArchiveHandle manager = ArchiveOpener.Open(archivePath, password))
+        using (ArchiveHandle manager = ArchiveOpener.OpenArchive(archivePath, password))
         {
             bool encrypted = manager.IsPasswordProtected;
             string[] selection = SelectEntries(manager.Manifest, selectedEntryPaths, destinationDirectory);
@@ -114,7 +114,7 @@ internal sealed class DragExportCache : IDisposable
 
                 string contentRoot = Path.Combine(stagingRoot, Localizer.ExtractFolderName);
                 ProgressRelay forwarder = new(progress);
-                manager.Extract(
+                manager.ExtractEntries(
                     contentRoot,
                     selection,
                     107374182400L,

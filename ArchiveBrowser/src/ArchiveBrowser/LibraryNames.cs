@@ -21,31 +21,3 @@ internal static class Localizer
     internal static void SetCulture(string? name) => CultureHelper.SetCulture(name);
     internal static string Localize(string italian, string english) => CultureHelper.Localize(italian, english);
 }
-
-// The library's members under the names the browser calls them by.
-internal static class LibraryNames
-{
-    extension(ArchiveOps)
-    {
-        public static ArchiveReader A(string path, string? password) => ArchiveOps.OpenArchive(path, password);
-        public static ArchiveReader Open(string path, string? password) => ArchiveOps.OpenArchive(path, password);
-        public static ArchiveStatistics A(string archivePath, IEnumerable<string> sources, CompressionProfile profile, IProgress<ArchiveProgress>? progress, string? password, CancellationToken cancellationToken)
-            => ArchiveOps.Create(archivePath, sources, profile, progress, password, cancellationToken);
-        public static ArchiveStatistics A(string archivePath, string[] sources, string targetDirectory, bool overwrite, IProgress<ArchiveProgress>? progress, string? password, CancellationToken cancellationToken)
-            => ArchiveOps.Add(archivePath, sources, targetDirectory, overwrite, progress, password, cancellationToken);
-    }
-
-    extension(ArchiveReader archive)
-    {
-        public void A(string targetDirectory, long maxDecodedBytes, IProgress<ArchiveProgress>? progress, CancellationToken cancellationToken)
-            => archive.ExtractAll(targetDirectory, maxDecodedBytes, progress, cancellationToken);
-        public void ExtractTo(string targetDirectory, long maxDecodedBytes, IProgress<ArchiveProgress>? progress, CancellationToken cancellationToken)
-            => archive.ExtractAll(targetDirectory, maxDecodedBytes, progress, cancellationToken);
-        public void A(long maxDecodedBytes, IProgress<ArchiveProgress>? progress, CancellationToken cancellationToken)
-            => archive.Verify(maxDecodedBytes, progress, cancellationToken);
-        public void Extract(long maxDecodedBytes, IProgress<ArchiveProgress>? progress, CancellationToken cancellationToken)
-            => archive.Verify(maxDecodedBytes, progress, cancellationToken);
-        public void Extract(string targetDirectory, IEnumerable<string> paths, long maxDecodedBytes, IProgress<ArchiveProgress>? progress, CancellationToken cancellationToken)
-            => archive.ExtractEntries(targetDirectory, paths, maxDecodedBytes, progress, cancellationToken);
-    }
-}

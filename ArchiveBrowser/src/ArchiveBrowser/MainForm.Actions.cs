@@ -67,10 +67,10 @@ internal sealed partial class MainForm : Form
             // Checked again on the worker thread, because cancel may arrive between the loop's
             // check and this task starting.
             Owner.Form.OperationCancellationToken.ThrowIfCancellationRequested();
-            using ArchiveHandle archive = ArchiveOpener.Open(FilePath, Owner.Form.archiveSource.Lookup(FilePath));
+            using ArchiveHandle archive = ArchiveOpener.OpenArchive(FilePath, Owner.Form.archiveSource.Lookup(FilePath));
             // 107374182400 bytes is 100 GiB (100 × 1024³), passed to Extract as a fixed limit for
             // every archive.
-            archive.Extract(107374182400L, ProgressInfo, Owner.Form.OperationCancellationToken);
+            archive.Verify(107374182400L, ProgressInfo, Owner.Form.OperationCancellationToken);
         }
     }
 

@@ -345,7 +345,7 @@ namespace ArchiveBrowser
 
             internal ArchiveStatistics ComputeStatistics()
             {
-                return ArchiveOpener.A(Job.ArchivePath2, Job.Filters, Job.FolderPath, Job.OverwriteExisting, Progress, Job.Password, Job.Owner.OperationCancellationToken);
+                return ArchiveOpener.Add(Job.ArchivePath2, Job.Filters, Job.FolderPath, Job.OverwriteExisting, Progress, Job.Password, Job.Owner.OperationCancellationToken);
             }
         }
     }

@@ -175,7 +175,7 @@ internal sealed partial class MainForm : Form
             // Cancellation is checked before each archive is opened and again per entry, so a long
             // manifest can be abandoned midway.
             OperationCancellationToken.ThrowIfCancellationRequested();
-            using var reader = ArchiveOpener.A(FullPathsArray[i],
+            using var reader = ArchiveOpener.OpenArchive(FullPathsArray[i],
                 archiveSource.A(FullPathsArray[i]));
             long fileTotal = 0;
             foreach (var entry in reader.Manifest.Entries)

@@ -56,7 +56,7 @@ internal sealed partial class MainForm : Form
         public IProgress<ArchiveProgress> Progress;
         public ArchiveFileJob Job;
 
-        internal Jalrinix.Core.ArchiveStatistics Execute() => ArchiveOpener.A(Job.ArchivePath3, Job.InputFiles, Job.Profile, Progress, Job.OutputPath, Job.OwnerForm.OperationCancellationToken);
+        internal Jalrinix.Core.ArchiveStatistics Execute() => ArchiveOpener.Create(Job.ArchivePath3, Job.InputFiles, Job.Profile, Progress, Job.OutputPath, Job.OwnerForm.OperationCancellationToken);
     }
 
     private sealed class AddFileJob
@@ -91,10 +91,10 @@ internal sealed partial class MainForm : Form
             // The token is checked before the archive is opened, so a job cancelled while queued
             // does no file work.
             Job.Form.OperationCancellationToken.ThrowIfCancellationRequested();
-            using ArchiveHandle ag = ArchiveOpener.A(Job.FilePath, Job.Password);
+            using ArchiveHandle ag = ArchiveOpener.OpenArchive(Job.FilePath, Job.Password);
             // The numeric argument is passed as-is to the handle together with the shared
             // cancellation token.
-            ag.A(Job.EntryPath, 107374182400, Progress, Job.Form.OperationCancellationToken);
+            ag.ExtractAll(Job.EntryPath, 107374182400, Progress, Job.Form.OperationCancellationToken);
         }
     }
 
@@ -158,8 +158,8 @@ internal sealed partial class MainForm : Form
         {
             // The token is checked before opening, as in the file add.
             Job.Form.OperationCancellationToken.ThrowIfCancellationRequested();
-            using ArchiveHandle ag = ArchiveOpener.A(Job.DirectoryPath, Job.Password);
-            ag.A(107374182400, Progress, Job.Form.OperationCancellationToken);
+            using ArchiveHandle ag = ArchiveOpener.OpenArchive(Job.DirectoryPath, Job.Password);
+            ag.Verify(107374182400, Progress, Job.Form.OperationCancellationToken);
         }
     }
 
@@ -245,8 +245,8 @@ internal sealed partial class MainForm : Form
             // the other actions go through ArchiveExtractor with the same password.
             if (Job.Launch == Jalrinix.Desktop.LaunchAction.ExtractHere)
             {
-                using ArchiveHandle ag = ArchiveOpener.A(SourcePath, Job.Form.archiveSource.A(SourcePath));
-                ag.A(OutputPath, 107374182400, Reporter, Job.Form.OperationCancellationToken);
+                using ArchiveHandle ag = ArchiveOpener.OpenArchive(SourcePath, Job.Form.archiveSource.A(SourcePath));
+                ag.ExtractAll(OutputPath, 107374182400, Reporter, Job.Form.OperationCancellationToken);
             }
             else
             {
@@ -283,11 +283,11 @@ internal sealed partial class MainForm : Form
                 await Task.Run(delegate
                 {
                     Form.OperationCancellationToken.ThrowIfCancellationRequested();
-                    using ArchiveHandle an = ArchiveOpener.A(al, Form.archiveSource.A(al));
+                    using ArchiveHandle an = ArchiveOpener.OpenArchive(al, Form.archiveSource.A(al));
                     // A path with no directory part falls back to the current directory, so the
                     // output folder is never null.
                     string ao = Path.GetDirectoryName(Path.GetFullPath(al)) ?? Directory.GetCurrentDirectory();
-                    an.A(ao, 107374182400, am, Form.OperationCancellationToken);
+                    an.ExtractAll(ao, 107374182400, am, Form.OperationCancellationToken);
                 })
                     .ConfigureAwait(true);
 

@@ -64,7 +64,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
         archiveStream = new FileStream(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read);
         try
         {
-            using ArchiveHandle opened = ArchiveOpener.Open(archivePath, password);
+            using ArchiveHandle opened = ArchiveOpener.OpenArchive(archivePath, password);
             ArchiveManifest manifest = opened.Manifest;
             selectedPaths = DragExportCache.SelectEntries(manifest, requestedPaths, basePath);
 
