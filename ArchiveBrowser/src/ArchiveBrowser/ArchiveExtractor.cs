@@ -115,7 +115,7 @@ internal static class ArchiveExtractor
                 ? rootEntries[0].Path : null;
 
             // The limit is 100 GiB, that is 107,374,182,400 bytes.
-            archive.ExtractAll(tempFolder, 100L * 1024 * 1024 * 1024, forwarder, cancellationToken);
+            archive.ExtractAll(tempFolder, ArchiveHandle.DefaultByteLimit, forwarder, cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
 

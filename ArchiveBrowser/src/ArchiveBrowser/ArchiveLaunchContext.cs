@@ -80,7 +80,7 @@ namespace ArchiveBrowser {
                     await Task.Run(() => {
                         OperationCancellationToken.ThrowIfCancellationRequested();
                         using ArchiveHandle archive = ArchiveOpener.OpenArchive(path, passwordSource.A(path));
-                        archive.Verify(107374182400L, reporter, OperationCancellationToken);
+                        archive.Verify(ArchiveHandle.DefaultByteLimit, reporter, OperationCancellationToken);
                     });
                     // Checked addition, so a byte count that overflows throws instead of wrapping
                     // into a negative progress offset.
@@ -141,7 +141,7 @@ namespace ArchiveBrowser {
                         bool decompress = launchOptions.Action == LaunchAction.ExtractHere || (launchOptions.Action == LaunchAction.ExtractTo && sources.Length == 1 && Directory.Exists(target));
                         if (decompress) {
                             using ArchiveHandle archive = ArchiveOpener.OpenArchive(source, passwordSource.A(source));
-                            archive.ExtractAll(target, 107374182400L, nested, OperationCancellationToken);
+                            archive.ExtractAll(target, ArchiveHandle.DefaultByteLimit, nested, OperationCancellationToken);
                         } else ArchiveExtractor.ExtractArchive(source, target, nested, passwordSource.A(source), OperationCancellationToken);
                     });
                     before = checked(before + sizes[i]);

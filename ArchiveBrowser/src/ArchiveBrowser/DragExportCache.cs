@@ -117,7 +117,7 @@ internal sealed class DragExportCache : IDisposable
                 manager.ExtractEntries(
                     contentRoot,
                     selection,
-                    107374182400L,
+                    ArchiveHandle.DefaultByteLimit,
                     forwarder,
                     cancellationToken);
 

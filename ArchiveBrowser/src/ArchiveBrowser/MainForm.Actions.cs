@@ -68,9 +68,9 @@ internal sealed partial class MainForm : Form
             // check and this task starting.
             Owner.Form.OperationCancellationToken.ThrowIfCancellationRequested();
             using ArchiveHandle archive = ArchiveOpener.OpenArchive(FilePath, Owner.Form.archiveSource.Lookup(FilePath));
-            // 107374182400 bytes is 100 GiB (100 × 1024³), passed to Extract as a fixed limit for
+            // 107374182400 bytes is 100 GiB (100 × 1024³), passed to Verify as a fixed limit for
             // every archive.
-            archive.Verify(107374182400L, ProgressInfo, Owner.Form.OperationCancellationToken);
+            archive.Verify(ArchiveHandle.DefaultByteLimit, ProgressInfo, Owner.Form.OperationCancellationToken);
         }
     }
 

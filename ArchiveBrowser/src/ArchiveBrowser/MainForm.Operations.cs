@@ -94,7 +94,7 @@ internal sealed partial class MainForm : Form
             using ArchiveHandle ag = ArchiveOpener.OpenArchive(Job.FilePath, Job.Password);
             // The numeric argument is passed as-is to the handle together with the shared
             // cancellation token.
-            ag.ExtractAll(Job.EntryPath, 107374182400, Progress, Job.Form.OperationCancellationToken);
+            ag.ExtractAll(Job.EntryPath, ArchiveHandle.DefaultByteLimit, Progress, Job.Form.OperationCancellationToken);
         }
     }
 
@@ -159,7 +159,7 @@ internal sealed partial class MainForm : Form
             // The token is checked before opening, as in the file add.
             Job.Form.OperationCancellationToken.ThrowIfCancellationRequested();
             using ArchiveHandle ag = ArchiveOpener.OpenArchive(Job.DirectoryPath, Job.Password);
-            ag.Verify(107374182400, Progress, Job.Form.OperationCancellationToken);
+            ag.Verify(ArchiveHandle.DefaultByteLimit, Progress, Job.Form.OperationCancellationToken);
         }
     }
 
@@ -246,7 +246,7 @@ internal sealed partial class MainForm : Form
             if (Job.Launch == Jalrinix.Desktop.LaunchAction.ExtractHere)
             {
                 using ArchiveHandle ag = ArchiveOpener.OpenArchive(SourcePath, Job.Form.archiveSource.A(SourcePath));
-                ag.ExtractAll(OutputPath, 107374182400, Reporter, Job.Form.OperationCancellationToken);
+                ag.ExtractAll(OutputPath, ArchiveHandle.DefaultByteLimit, Reporter, Job.Form.OperationCancellationToken);
             }
             else
             {
@@ -287,7 +287,7 @@ internal sealed partial class MainForm : Form
                     // A path with no directory part falls back to the current directory, so the
                     // output folder is never null.
                     string ao = Path.GetDirectoryName(Path.GetFullPath(al)) ?? Directory.GetCurrentDirectory();
-                    an.ExtractAll(ao, 107374182400, am, Form.OperationCancellationToken);
+                    an.ExtractAll(ao, ArchiveHandle.DefaultByteLimit, am, Form.OperationCancellationToken);
                 })
                     .ConfigureAwait(true);
 
