@@ -23,7 +23,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         Dock = System.Windows.Forms.DockStyle.Fill
     };
     private readonly System.Windows.Forms.Label
-    filesLabel = Palette.a(StringCache.ax(), true);
+    filesLabel = Palette.CreateLabel(StringCache.ax(), true);
     private readonly System.Windows.Forms.ListBox
     filesList = new()
     {
@@ -40,7 +40,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         ColumnCount = 1,
         RowCount = 9,
         Padding = new System.Windows.Forms.Padding(24),
-        BackColor = Palette.Fz
+        BackColor = Palette.BackgroundColor
     };
     private readonly System.Windows.Forms.Button
     toggleFilesButton;
@@ -101,7 +101,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         // "A.TXT" in one folder collapse to one entry. The list box and the remove handler rely on
         // sourcePaths holding no duplicates.
         sourcePaths = [.. sources.Select(System.IO.Path.GetFullPath).Distinct(System.StringComparer.OrdinalIgnoreCase)];
-        Palette.A(this);
+        Palette.ApplyFormTheme(this);
         Text = Localizer.Localize(StringCache.aZ(), StringCache.az());
         FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
@@ -118,11 +118,11 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         mainLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 0));
         mainLayout.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100));
         Controls.Add(mainLayout);
-        System.Windows.Forms.Label title = Palette.a(Localizer.Localize(StringCache.BA(), StringCache.Ba()), false);
+        System.Windows.Forms.Label title = Palette.CreateLabel(Localizer.Localize(StringCache.BA(), StringCache.Ba()), false);
         title.Font = new System.Drawing.Font(Font.FontFamily, 16, System.Drawing.FontStyle.Bold);
-        title.ForeColor = Palette.fD;
+        title.ForeColor = Palette.AccentColor;
         mainLayout.Controls.Add(title, 0, 0);
-        mainLayout.Controls.Add(Palette.a(Localizer.Localize(StringCache.BB(), StringCache.Bb()), false), 0, 1);
+        mainLayout.Controls.Add(Palette.CreateLabel(Localizer.Localize(StringCache.BB(), StringCache.Bb()), false), 0, 1);
         System.Windows.Forms.TableLayoutPanel outputRow = new()
         {
             Dock = System.Windows.Forms.DockStyle.Fill,
@@ -133,10 +133,10 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         outputRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100));
         outputRow.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 112));
         outputPathBox.Margin = new System.Windows.Forms.Padding(0, 2, 10, 0);
-        outputPathBox.BackColor = Palette.Fz;
-        outputPathBox.ForeColor = Palette.fa;
+        outputPathBox.BackColor = Palette.BackgroundColor;
+        outputPathBox.ForeColor = Palette.TextColor;
         outputPathBox.AccessibleName = Localizer.Localize(StringCache.BC(), StringCache.Bc());
-        System.Windows.Forms.Button browse = Palette.A(Localizer.Localize(StringCache.BD(), StringCache.Bd()), false);
+        System.Windows.Forms.Button browse = Palette.CreateThemedButton(Localizer.Localize(StringCache.BD(), StringCache.Bd()), false);
         browse.Dock = System.Windows.Forms.DockStyle.Top;
         browse.Margin = System.Windows.Forms.Padding.Empty;
         browse.Click += (_, _) => BrowseOutput();
@@ -152,18 +152,18 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         };
         formatRow.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 28));
         formatRow.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100));
-        formatRow.Controls.Add(Palette.a(Localizer.Localize(StringCache.BE(), StringCache.Be()), false), 0, 0);
+        formatRow.Controls.Add(Palette.CreateLabel(Localizer.Localize(StringCache.BE(), StringCache.Be()), false), 0, 0);
         profileBox.Items.AddRange([Localizer.Localize(StringCache.BF(), StringCache.Bf()), Localizer.Localize(StringCache.BG(), StringCache.Bg()), Localizer.Localize(StringCache.BH(), StringCache.Bh())]);
         // Index 1 selects the middle item, which maps to Balanced in Profile.
         profileBox.SelectedIndex = 1;
         profileBox.Margin = System.Windows.Forms.Padding.Empty;
-        profileBox.BackColor = Palette.Fz;
-        profileBox.ForeColor = Palette.fa;
+        profileBox.BackColor = Palette.BackgroundColor;
+        profileBox.ForeColor = Palette.TextColor;
         profileBox.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
         profileBox.AccessibleName = Localizer.Localize(StringCache.BI(), StringCache.Bi());
         formatRow.Controls.Add(profileBox, 0, 1);
         mainLayout.Controls.Add(formatRow, 0, 3);
-        passwordCheck.ForeColor = Palette.fa;
+        passwordCheck.ForeColor = Palette.TextColor;
         passwordCheck.Margin = new System.Windows.Forms.Padding(0, 5, 0, 0);
         mainLayout.Controls.Add(passwordCheck, 0, 4);
         System.Windows.Forms.TableLayoutPanel pwd = new()
@@ -179,10 +179,10 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         {
             pwd.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, size));
         }
-        pwd.Controls.Add(Palette.a(StringCache.aT(), false), 0, 0);
-        pwd.Controls.Add(Palette.a(Localizer.Localize(StringCache.BJ(), StringCache.Bj()), false), 1, 0);
-        passwordBox.BackColor = confirmBox.BackColor = Palette.FZ;
-        passwordBox.ForeColor = confirmBox.ForeColor = Palette.fa;
+        pwd.Controls.Add(Palette.CreateLabel(StringCache.aT(), false), 0, 0);
+        pwd.Controls.Add(Palette.CreateLabel(Localizer.Localize(StringCache.BJ(), StringCache.Bj()), false), 1, 0);
+        passwordBox.BackColor = confirmBox.BackColor = Palette.SurfaceColor;
+        passwordBox.ForeColor = confirmBox.ForeColor = Palette.TextColor;
         passwordBox.Margin = new System.Windows.Forms.Padding(0, 2, 12, 0);
         confirmBox.Margin = new System.Windows.Forms.Padding(0, 2, 0, 0);
         passwordBox.AccessibleName = Localizer.Localize(StringCache.BK(), StringCache.Bk());
@@ -193,7 +193,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         {
             Text = Localizer.Localize(StringCache.at(), StringCache.aU()),
             AutoSize = true,
-            ForeColor = Palette.fB,
+            ForeColor = Palette.MutedTextColor,
             Margin = new System.Windows.Forms.Padding(0, 1, 0, 0)
         };
         // Both boxes are masked or unmasked together so they always match.
@@ -201,7 +201,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
             passwordBox.UseSystemPasswordChar = confirmBox.UseSystemPasswordChar = !show.Checked;
         pwd.Controls.Add(show, 0, 2);
         pwd.SetColumnSpan(show, 2);
-        System.Windows.Forms.Label match = Palette.a(Localizer.Localize(StringCache.BM(), StringCache.Bm()), true);
+        System.Windows.Forms.Label match = Palette.CreateLabel(Localizer.Localize(StringCache.BM(), StringCache.Bm()), true);
         match.AutoSize = false;
         match.Dock = System.Windows.Forms.DockStyle.Fill;
         match.AutoEllipsis = true;
@@ -238,7 +238,7 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         filesHeader.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Absolute, 116));
         filesLabel.Dock = System.Windows.Forms.DockStyle.Fill;
         filesHeader.Controls.Add(filesLabel, 0, 0);
-        toggleFilesButton = Palette.A(Localizer.Localize(StringCache.BN(), StringCache.Bn()), false);
+        toggleFilesButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.BN(), StringCache.Bn()), false);
         toggleFilesButton.MinimumSize = new System.Drawing.Size(0, 30);
         toggleFilesButton.Padding = new System.Windows.Forms.Padding(8, 0, 8, 0);
         toggleFilesButton.Margin = System.Windows.Forms.Padding.Empty;
@@ -254,8 +254,8 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
         };
         filesPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100));
         filesPanel.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 42));
-        filesList.BackColor = Palette.FZ;
-        filesList.ForeColor = Palette.fa;
+        filesList.BackColor = Palette.SurfaceColor;
+        filesList.ForeColor = Palette.TextColor;
         filesList.SelectionMode = System.Windows.Forms.SelectionMode.MultiExtended;
         filesList.HorizontalScrollbar = true;
         filesList.AccessibleName = Localizer.Localize(StringCache.BO(), StringCache.Bo());
@@ -267,9 +267,9 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
             Padding = new System.Windows.Forms.Padding(0, 3, 0, 0),
             Margin = System.Windows.Forms.Padding.Empty
         };
-        System.Windows.Forms.Button add = Palette.A(Localizer.Localize(StringCache.BP(), StringCache.Bp()), false);
-        System.Windows.Forms.Button addFolder = Palette.A(Localizer.Localize(StringCache.BQ(), StringCache.Bq()), false);
-        System.Windows.Forms.Button remove = Palette.A(Localizer.Localize(StringCache.BR(), StringCache.Br()), false);
+        System.Windows.Forms.Button add = Palette.CreateThemedButton(Localizer.Localize(StringCache.BP(), StringCache.Bp()), false);
+        System.Windows.Forms.Button addFolder = Palette.CreateThemedButton(Localizer.Localize(StringCache.BQ(), StringCache.Bq()), false);
+        System.Windows.Forms.Button remove = Palette.CreateThemedButton(Localizer.Localize(StringCache.BR(), StringCache.Br()), false);
         add.Click += (_, _) => AddFiles();
         addFolder.Click += (_, _) => AddFolder();
         remove.Click += (_, _) =>
@@ -294,8 +294,8 @@ internal sealed class ArchiveDialog : System.Windows.Forms.Form
             Padding = new System.Windows.Forms.Padding(0, 16, 0, 0),
             Margin = System.Windows.Forms.Padding.Empty
         };
-        System.Windows.Forms.Button compress = Palette.A(Localizer.Localize(StringCache.BS(), StringCache.Bs()), true);
-        System.Windows.Forms.Button cancel = Palette.A(Localizer.Localize(StringCache.av(), StringCache.aW()), false);
+        System.Windows.Forms.Button compress = Palette.CreateThemedButton(Localizer.Localize(StringCache.BS(), StringCache.Bs()), true);
+        System.Windows.Forms.Button cancel = Palette.CreateThemedButton(Localizer.Localize(StringCache.av(), StringCache.aW()), false);
         cancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
         compress.Click += (_, _) => Confirm();
         buttons.Controls.AddRange(new System.Windows.Forms.Control[] { compress, cancel });

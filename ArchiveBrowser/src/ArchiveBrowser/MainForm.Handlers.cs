@@ -319,8 +319,8 @@ namespace ArchiveBrowser
                 // progress object, and the owner's cancellation token can stop the work.
                 ArchiveStatistics statistics = await Task.Run(new StatisticsJob { Job = this, Progress = progress }.ComputeStatistics);
                 Owner.currentDirectory = Localizer.Localize(
-                    StringCache.hb() + Path.GetFileName(ArchivePath2) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + Palette.A(statistics.ArchiveBytes),
-                    StringCache.hc() + Path.GetFileName(ArchivePath2) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + Palette.A(statistics.ArchiveBytes));
+                    StringCache.hb() + Path.GetFileName(ArchivePath2) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + Palette.FormatFileSize(statistics.ArchiveBytes),
+                    StringCache.hc() + Path.GetFileName(ArchivePath2) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + Palette.FormatFileSize(statistics.ArchiveBytes));
                 await Owner.LoadArchiveAsync(ArchivePath2);
                 // Navigation happens only for a non-empty FolderPath that exists as a directory
                 // entry in the loaded manifest. The predicate defaults to MatchesFolder and is

@@ -301,7 +301,7 @@ internal sealed partial class MainForm : Form
     {
         protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs e)
         {
-            using var brush = new SolidBrush(Palette.Fz);
+            using var brush = new SolidBrush(Palette.BackgroundColor);
             e.Graphics.FillRectangle(brush, e.AffectedBounds);
         }
 
@@ -309,7 +309,7 @@ internal sealed partial class MainForm : Form
         {
             if (e.Item.Selected)
             {
-                using var brush = new SolidBrush(Palette.fc);
+                using var brush = new SolidBrush(Palette.HoverBackColor);
                 e.Graphics.FillRectangle(brush, new Rectangle(Point.Empty, e.Item.Size));
             }
         }

@@ -160,7 +160,7 @@ internal sealed partial class MainForm : Form
         }
         hasOpenArchive = true;
         UpdateButtonStates();
-        statusLabel.ForeColor = Palette.fB;
+        statusLabel.ForeColor = Palette.MutedTextColor;
         statusLabel.Text = Localizer.Localize(StringCache.CachedString733(), StringCache.CachedString734());
         Exception failure = null;
         bool cancelled = false;
@@ -298,7 +298,7 @@ internal sealed partial class MainForm : Form
             navigationState = new ProgressReporter();
             elapsedTimer.Restart();
             statusLabel.Text = title + StringCache.CachedString505();
-            statusLabel.ForeColor = Palette.fB;
+            statusLabel.ForeColor = Palette.MutedTextColor;
             UpdateButtonStates();
             Exception failure = null;
             bool cancelled = false;
@@ -358,7 +358,7 @@ internal sealed partial class MainForm : Form
                 statusLabel.Text = currentDirectory;
                 // The colour shows cancelled, succeeded or failed, because currentDirectory holds
                 // either a status message or the exception text.
-                statusLabel.ForeColor = (cancelled ? Palette.fB : (isInitialized ? Palette.fd : Palette.fE));
+                statusLabel.ForeColor = (cancelled ? Palette.MutedTextColor : (isInitialized ? Palette.SuccessColor : Palette.DangerColor));
                 if (archiveSession != null && !archiveSession.IsDisposed)
                 {
                     if (cancelled)

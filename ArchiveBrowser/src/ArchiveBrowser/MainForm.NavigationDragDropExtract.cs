@@ -123,7 +123,7 @@ internal sealed partial class MainForm : Form
             catch (OperationCanceledException)
             {
                 statusLabel.Text = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
-                statusLabel.ForeColor = Palette.fB;
+                statusLabel.ForeColor = Palette.MutedTextColor;
             }
             catch (Exception ex) when (!(ex is OutOfMemoryException))
             {

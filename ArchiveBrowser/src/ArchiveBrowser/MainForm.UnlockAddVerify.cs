@@ -25,7 +25,7 @@ internal sealed partial class MainForm
 
         UpdateButtonStates();
         statusLabel.Text = Localizer.Localize(StringCache.CachedString733(), StringCache.CachedString734());
-        statusLabel.ForeColor = Palette.fB;
+        statusLabel.ForeColor = Palette.MutedTextColor;
 
         try
         {
@@ -47,7 +47,7 @@ internal sealed partial class MainForm
             hasOpenArchive = wasBusy;
             if (completed)
                 statusLabel.Text = previousText;
-            else if (statusLabel.ForeColor != Palette.fE)
+            else if (statusLabel.ForeColor != Palette.DangerColor)
                 statusLabel.Text = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
             UpdateButtonStates();
         }

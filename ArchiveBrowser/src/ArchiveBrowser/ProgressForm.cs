@@ -10,11 +10,11 @@ using Jalrinix.Core;
 
 internal sealed class ProgressForm : Form
 {
-	private readonly Label titleLabel = Palette.a(Localizer.Localize(StringCache.CachedString503(), StringCache.CachedString504()), false);
-	private readonly Label percentLabel = Palette.a(StringCache.CachedString505(), false);
-	private readonly Label pathLabel = Palette.a(StringCache.ax(), true);
-	private readonly Label detailLabel = Palette.a(Localizer.Localize(StringCache.CachedString506(), StringCache.CachedString507()), true);
-	private readonly Label timingLabel = Palette.a(StringCache.ax(), true);
+	private readonly Label titleLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString503(), StringCache.CachedString504()), false);
+	private readonly Label percentLabel = Palette.CreateLabel(StringCache.CachedString505(), false);
+	private readonly Label pathLabel = Palette.CreateLabel(StringCache.ax(), true);
+	private readonly Label detailLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString506(), StringCache.CachedString507()), true);
+	private readonly Label timingLabel = Palette.CreateLabel(StringCache.ax(), true);
 	private readonly ProgressBar progressBar = new ProgressBar();
 	private readonly TextBox logTextBox = new TextBox
 	{
@@ -24,8 +24,8 @@ internal sealed class ProgressForm : Form
 		BorderStyle = BorderStyle.FixedSingle,
 		Dock = DockStyle.Fill
 	};
-	private readonly Button logButton = Palette.A(Localizer.Localize(StringCache.BN(), StringCache.Bn()), false);
-	private readonly Button actionButton = Palette.A(Localizer.Localize(StringCache.av(), StringCache.aW()), true);
+	private readonly Button logButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.BN(), StringCache.Bn()), false);
+	private readonly Button actionButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.av(), StringCache.aW()), true);
 	private readonly CheckBox closeWhenFinishedCheckBox = new CheckBox
 	{
 		Text = Localizer.Localize(StringCache.CachedString508(), StringCache.CachedString509()),
@@ -65,7 +65,7 @@ internal sealed class ProgressForm : Form
 
 	internal ProgressForm(string operationTitle)
 	{
-		Palette.A(this);
+		Palette.ApplyFormTheme(this);
 		Text = string.Concat(operationTitle, StringCache.CachedString510());
 		ClientSize = new Size(600, 330);
 		FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -77,7 +77,7 @@ internal sealed class ProgressForm : Form
 			ColumnCount = 1,
 			RowCount = 8,
 			Padding = new Padding(24),
-			BackColor = Palette.Fz
+			BackColor = Palette.BackgroundColor
 		};
 		layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
 		layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 49F));
@@ -105,7 +105,7 @@ internal sealed class ProgressForm : Form
 		titleLabel.AutoEllipsis = true;
 		titleLabel.Text = operationTitle;
 		percentLabel.Font = new Font(Font.FontFamily, 23F, FontStyle.Bold);
-		percentLabel.ForeColor = Palette.fD;
+		percentLabel.ForeColor = Palette.AccentColor;
 		percentLabel.TextAlign = ContentAlignment.MiddleRight;
 		percentLabel.AutoSize = false;
 		percentLabel.Dock = DockStyle.Fill;
@@ -130,15 +130,15 @@ internal sealed class ProgressForm : Form
 		timingLabel.Dock = DockStyle.Fill;
 		layout.Controls.Add(timingLabel, 0, 4);
 
-		logTextBox.BackColor = Palette.FZ;
-		logTextBox.ForeColor = Palette.fB;
+		logTextBox.BackColor = Palette.SurfaceColor;
+		logTextBox.ForeColor = Palette.MutedTextColor;
 		logTextBox.Font = new Font(StringCache.CachedString511(), 9F);
 		logTextBox.Margin = new Padding(0, 10, 0, 0);
 		logTextBox.AccessibleName = Localizer.Localize(StringCache.CachedString512(), StringCache.CachedString513());
 		logTextBox.Visible = false;
 		layout.Controls.Add(logTextBox, 0, 5);
 
-		closeWhenFinishedCheckBox.ForeColor = Palette.fa;
+		closeWhenFinishedCheckBox.ForeColor = Palette.TextColor;
 		closeWhenFinishedCheckBox.AccessibleName = Localizer.Localize(StringCache.CachedString508(), StringCache.CachedString509());
 		closeWhenFinishedCheckBox.CheckedChanged += OnCloseWhenFinishedChanged;
 		layout.Controls.Add(closeWhenFinishedCheckBox, 0, 6);
@@ -160,7 +160,7 @@ internal sealed class ProgressForm : Form
 		logButton.Size = new Size(120, 38);
 		logButton.Margin = Padding.Empty;
 		logButton.Click += OnToggleLogClick;
-		Palette.A(actionButton, false);
+		Palette.ApplyButtonTheme(actionButton, false);
 		actionButton.AutoSize = false;
 		actionButton.Dock = DockStyle.None;
 		actionButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
@@ -291,9 +291,9 @@ internal sealed class ProgressForm : Form
 		percentLabel.Text = discovery ? StringCache.CachedString505() : string.Concat(percentage.ToString(StringCache.CachedString480()), StringCache.CachedString481());
 		pathLabel.Text = update?.CurrentPath ?? StringCache.ax();
 		detailLabel.Text = discovery
-			? Localizer.Localize(string.Concat(update!.FilesDiscovered.ToString(StringCache.BT()), StringCache.CachedString520(), Palette.A(update.BytesDiscovered)), string.Concat(update.FilesDiscovered.ToString(StringCache.BT()), StringCache.CachedString521(), Palette.A(update.BytesDiscovered)))
+			? Localizer.Localize(string.Concat(update!.FilesDiscovered.ToString(StringCache.BT()), StringCache.CachedString520(), Palette.FormatFileSize(update.BytesDiscovered)), string.Concat(update.FilesDiscovered.ToString(StringCache.BT()), StringCache.CachedString521(), Palette.FormatFileSize(update.BytesDiscovered)))
 			: update != null && update.TotalBytes > 0L
-				? Localizer.Localize(string.Concat(Palette.A(update.BytesCompleted), StringCache.CachedString518(), Palette.A(update.TotalBytes)), string.Concat(Palette.A(update.BytesCompleted), StringCache.CachedString519(), Palette.A(update.TotalBytes)))
+				? Localizer.Localize(string.Concat(Palette.FormatFileSize(update.BytesCompleted), StringCache.CachedString518(), Palette.FormatFileSize(update.TotalBytes)), string.Concat(Palette.FormatFileSize(update.BytesCompleted), StringCache.CachedString519(), Palette.FormatFileSize(update.TotalBytes)))
 				: Localizer.Localize(StringCache.CachedString506(), StringCache.CachedString507());
 		string timing = StringCache.ax();
 		// Only after 2 seconds and partial progress is the rate stable enough to extrapolate; both
@@ -369,8 +369,8 @@ internal sealed class ProgressForm : Form
 		// close.
 		IsFinished = true;
 		titleLabel.Text = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
-		titleLabel.ForeColor = Palette.fB;
-		percentLabel.ForeColor = Palette.fB;
+		titleLabel.ForeColor = Palette.MutedTextColor;
+		percentLabel.ForeColor = Palette.MutedTextColor;
 		pathLabel.Text = path;
 		progressBar.Indeterminate = false;
 		ShowCloseButton();
@@ -385,7 +385,7 @@ internal sealed class ProgressForm : Form
 		titleLabel.Text = success
 			? Localizer.Localize(StringCache.CachedString541(), StringCache.CachedString542())
 			: Localizer.Localize(StringCache.CachedString539(), StringCache.CachedString540());
-		titleLabel.ForeColor = success ? Palette.fd : Palette.fE;
+		titleLabel.ForeColor = success ? Palette.SuccessColor : Palette.DangerColor;
 		pathLabel.Text = path;
 		if (success)
 		{
@@ -395,7 +395,7 @@ internal sealed class ProgressForm : Form
 		else
 		{
 			progressBar.Failed = true;
-			percentLabel.ForeColor = Palette.fE;
+			percentLabel.ForeColor = Palette.DangerColor;
 		}
 		ShowCloseButton();
 		AppendLog(path);
@@ -407,7 +407,7 @@ internal sealed class ProgressForm : Form
 	{
 		actionButton.Text = Localizer.Localize(StringCache.L(), StringCache.l());
 		actionButton.Enabled = true;
-		Palette.A(actionButton, true);
+		Palette.ApplyButtonTheme(actionButton, true);
 		// After finishing, both Enter and Escape close the dialog through the same button.
 		AcceptButton = actionButton;
 		CancelButton = actionButton;
@@ -541,14 +541,14 @@ internal sealed class ProgressForm : Form
 			SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint, true);
 			AccessibleRole = AccessibleRole.ProgressBar;
 			AccessibleName = Localizer.Localize(StringCache.CachedString769(), StringCache.HV());
-			BackColor = Palette.Fz;
+			BackColor = Palette.BackgroundColor;
 		}
 
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			base.OnPaint(e);
-			using var track = new SolidBrush(Palette.fc);
-			using var fill = new SolidBrush(Failed ? Palette.fE : Palette.fb);
+			using var track = new SolidBrush(Palette.HoverBackColor);
+			using var fill = new SolidBrush(Failed ? Palette.DangerColor : Palette.AccentStrong);
 			e.Graphics.FillRectangle(track, ClientRectangle);
 			if (Indeterminate)
 			{

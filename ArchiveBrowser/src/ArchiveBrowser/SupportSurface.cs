@@ -46,9 +46,9 @@ internal static class SupportLinks
             AutoSize = true,
             UseMnemonic = false,
             TabStop = true,
-            LinkColor = Palette.fD,
-            ActiveLinkColor = Palette.fC,
-            VisitedLinkColor = Palette.fD,
+            LinkColor = Palette.AccentColor,
+            ActiveLinkColor = Palette.AccentHoverColor,
+            VisitedLinkColor = Palette.AccentColor,
             LinkBehavior = LinkBehavior.HoverUnderline,
             BackColor = Color.Transparent,
             AccessibleName = accessibleName,
@@ -98,7 +98,7 @@ internal static class SupportLinks
     internal static Form CreateFeedbackForm()
     {
         Form form = new();
-        Palette.A(form);
+        Palette.ApplyFormTheme(form);
         form.Text = Localizer.Localize(StringCache.CachedString560(), StringCache.CachedString561());
         form.ClientSize = new Size(540, 210);
         form.MinimumSize = new Size(500, 240);
@@ -109,23 +109,23 @@ internal static class SupportLinks
         form.MaximizeBox = false;
         form.MinimizeBox = false;
         form.ShowInTaskbar = false;
-        TableLayoutPanel layout = new() { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1, RowCount = 3, Padding = new Padding(22), BackColor = Palette.Fz };
+        TableLayoutPanel layout = new() { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 1, RowCount = 3, Padding = new Padding(22), BackColor = Palette.BackgroundColor };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         for (int index = 0; index < 3; index++) layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-        Label message = Palette.a(Localizer.Localize(StringCache.CachedString562(), StringCache.CachedString563()), false);
+        Label message = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString562(), StringCache.CachedString563()), false);
         // A zero height keeps the label unbounded vertically while wrapping it at 490 pixels wide.
         message.MaximumSize = new Size(490, 0);
         message.Margin = new Padding(0, 0, 0, 14);
         layout.Controls.Add(message, 0, 0);
-        TextBox details = new() { Text = StringCache.o(), ReadOnly = true, Dock = DockStyle.Top, BackColor = Palette.FZ, ForeColor = Palette.fa, AccessibleName = Localizer.Localize(StringCache.CachedString564(), StringCache.CachedString565()), Margin = new Padding(0, 0, 0, 16) };
+        TextBox details = new() { Text = StringCache.o(), ReadOnly = true, Dock = DockStyle.Top, BackColor = Palette.SurfaceColor, ForeColor = Palette.TextColor, AccessibleName = Localizer.Localize(StringCache.CachedString564(), StringCache.CachedString565()), Margin = new Padding(0, 0, 0, 16) };
         layout.Controls.Add(details, 0, 1);
         // RightToLeft places the first added control, Close, at the far right, with Copy to its
         // left.
         FlowLayoutPanel actions = new() { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Margin = Padding.Empty };
-        Button close = Palette.A(Localizer.Localize(StringCache.L(), StringCache.l()), true);
+        Button close = Palette.CreateThemedButton(Localizer.Localize(StringCache.L(), StringCache.l()), true);
         close.DialogResult = DialogResult.OK;
         close.Margin = Padding.Empty;
-        Button copy = Palette.A(Localizer.Localize(StringCache.CachedString566(), StringCache.CachedString567()), false);
+        Button copy = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString566(), StringCache.CachedString567()), false);
         // If the clipboard is busy or the thread is not STA, the text is selected instead so the
         // user can copy it manually.
         copy.Click += (sender, e) => { try { Clipboard.SetText(StringCache.o()); } catch (Exception exception) when (exception is ExternalException or System.Threading.ThreadStateException) { _ = details.Focus(); details.SelectAll(); } };
@@ -149,8 +149,8 @@ internal sealed class AboutBanner : Control {
         AccessibleRole = AccessibleRole.Graphic;
         AutoSize = true;
         TabStop = false;
-        BackColor = Palette.FZ;
-        ForeColor = Palette.fa;
+        BackColor = Palette.SurfaceColor;
+        ForeColor = Palette.TextColor;
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
         using Stream? stream = typeof(AboutBanner).Assembly.GetManifestResourceStream(StringCache.CachedString569());
         // The image is copied into a Bitmap so the resource stream can be disposed; the source
