@@ -14,7 +14,7 @@ internal sealed class AboutForm : Form
 {
     internal AboutForm()
     {
-        Palette.Apply(this);
+        Palette.ApplyFormTheme(this);
         Text = Localizer.Localize(StringCache.CachedString0(), StringCache.CachedString1());
         ClientSize = new Size(660, 570);
         MinimumSize = new Size(580, 500);
@@ -25,7 +25,7 @@ internal sealed class AboutForm : Form
 
         TableLayoutPanel layout = new()
         {
-            Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, Padding = new Padding(26), BackColor = Palette.WindowBackColor
+            Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, Padding = new Padding(26), BackColor = Palette.BackgroundColor
         };
 
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
@@ -40,7 +40,7 @@ internal sealed class AboutForm : Form
 
         title.Font = new Font(this.Font.FontFamily, 30f, FontStyle.Bold);
 
-        title.ForeColor = Palette.TitleColor;
+        title.ForeColor = Palette.AccentColor;
 
         title.Margin = new Padding(0, 0, 0, 2);
 
@@ -110,7 +110,7 @@ internal sealed class AboutForm : Form
 
         footer.Controls.Add(links, 0, 0);
 
-        Button closeButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString22(), StringCache.CachedString23()), true);
+        Button closeButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString22(), StringCache.CachedString23()), true);
 
         closeButton.DialogResult = DialogResult.OK;
 

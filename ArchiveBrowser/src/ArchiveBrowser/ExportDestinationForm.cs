@@ -16,35 +16,35 @@ internal sealed class ExportDestinationForm : Form
 
     internal ExportDestinationForm(string sourcePath, string suggestedPath)
     {
-        Palette.Apply(this);
+        Palette.ApplyFormTheme(this);
         Text = Localizer.Localize("Encrypt copy", "暗号化コピー — 加密副本");
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; ShowInTaskbar = false; ClientSize = new Size(650, 290);
 
-        var page = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, Padding = new Padding(24), BackColor = Palette.Background };
+        var page = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6, Padding = new Padding(24), BackColor = Palette.BackgroundColor };
         page.RowStyles.Add(new RowStyle(SizeType.Absolute, 35)); page.RowStyles.Add(new RowStyle(SizeType.Absolute, 32));
         page.RowStyles.Add(new RowStyle(SizeType.Absolute, 28)); page.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
         page.RowStyles.Add(new RowStyle(SizeType.Absolute, 32)); page.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         Controls.Add(page);
 
-        Label title = Palette.Label(Localizer.Localize("Encrypted output", "暗号化出力 — 加密输出"), false); title.Font = new Font(Font.FontFamily, 16, FontStyle.Bold); title.ForeColor = Palette.AccentStrong;
+        Label title = Palette.CreateLabel(Localizer.Localize("Encrypted output", "暗号化出力 — 加密输出"), false); title.Font = new Font(Font.FontFamily, 16, FontStyle.Bold); title.ForeColor = Palette.AccentStrong;
         page.Controls.Add(title, 0, 0);
-        Label source = Palette.Label(Path.GetFileName(sourcePath), true); source.AutoSize = false; source.Dock = DockStyle.Fill; source.AutoEllipsis = true;
+        Label source = Palette.CreateLabel(Path.GetFileName(sourcePath), true); source.AutoSize = false; source.Dock = DockStyle.Fill; source.AutoEllipsis = true;
         page.Controls.Add(source, 0, 1);
-        page.Controls.Add(Palette.Label(Localizer.Localize("Destination", "出力先 — 目标位置"), false), 0, 2);
+        page.Controls.Add(Palette.CreateLabel(Localizer.Localize("Destination", "出力先 — 目标位置"), false), 0, 2);
 
         var row = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
         row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 112));
-        _outputBox.Text = suggestedPath; _outputBox.Margin = new Padding(0, 2, 10, 0); _outputBox.BackColor = Palette.Background; _outputBox.ForeColor = Palette.Foreground; _outputBox.AccessibleName = Localizer.Localize("Destination", "出力先 — 目标位置");
-        Button browse = Palette.Button(Localizer.Localize("Browse…", "参照 — 浏览"), false); browse.Margin = Padding.Empty; browse.Dock = DockStyle.Top; browse.Click += Browse;
+        _outputBox.Text = suggestedPath; _outputBox.Margin = new Padding(0, 2, 10, 0); _outputBox.BackColor = Palette.BackgroundColor; _outputBox.ForeColor = Palette.TextColor; _outputBox.AccessibleName = Localizer.Localize("Destination", "出力先 — 目标位置");
+        Button browse = Palette.CreateThemedButton(Localizer.Localize("Browse…", "参照 — 浏览"), false); browse.Margin = Padding.Empty; browse.Dock = DockStyle.Top; browse.Click += Browse;
         row.Controls.Add(_outputBox, 0, 0); row.Controls.Add(browse, 1, 0);
         page.Controls.Add(row, 0, 3);
 
-        _openWhenDone.ForeColor = Palette.MutedForeground; _openWhenDone.Margin = new Padding(0, 3, 0, 0);
+        _openWhenDone.ForeColor = Palette.MutedTextColor; _openWhenDone.Margin = new Padding(0, 3, 0, 0);
         page.Controls.Add(_openWhenDone, 0, 4);
 
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, 15, 0, 0), Margin = Padding.Empty };
-        Button save = Palette.Button(Localizer.Localize("Save", "保存 — 保存"), true); Button cancel = Palette.Button(Localizer.Localize("Cancel", "取消 — 取消"), false); cancel.DialogResult = DialogResult.Cancel;
+        Button save = Palette.CreateThemedButton(Localizer.Localize("Save", "保存 — 保存"), true); Button cancel = Palette.CreateThemedButton(Localizer.Localize("Cancel", "取消 — 取消"), false); cancel.DialogResult = DialogResult.Cancel;
         actions.Controls.AddRange(new Control[] { save, cancel });
         save.Click += (_, _) => Save(); page.Controls.Add(actions, 0, 5); AcceptButton = save; CancelButton = cancel; Shown += (_, _) => { _outputBox.Focus(); _outputBox.SelectAll(); };
     }

@@ -21,8 +21,8 @@ internal sealed class HardwareReportForm : Form
 			Dock = DockStyle.Fill,
 			ReadOnly = true,
 			BorderStyle = BorderStyle.None,
-			BackColor = Palette.InputBackground,
-			ForeColor = Palette.InputForeground,
+			BackColor = Palette.SurfaceColor,
+			ForeColor = Palette.TextColor,
 			DetectUrls = false,
 			ScrollBars = RichTextBoxScrollBars.Vertical,
 			Margin = new Padding(0, 0, 0, 18),
@@ -30,9 +30,9 @@ internal sealed class HardwareReportForm : Form
 			Text = Localizer.Localize(StringCache.CachedString214(), StringCache.CachedString215()),
 			TabStop = true
 		};
-		copyButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString216(), StringCache.CachedString217()), false);
+		copyButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString216(), StringCache.CachedString217()), false);
 		statusLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString218(), StringCache.CachedString219()), true);
-		Palette.StyleForm(this);
+		Palette.ApplyFormTheme(this);
 		Text = Localizer.Localize(StringCache.CachedString220(), StringCache.CachedString221());
 		ClientSize = new(740, 550);
 		MinimumSize = new(580, 420);
@@ -45,7 +45,7 @@ internal sealed class HardwareReportForm : Form
 			ColumnCount = 1,
 			RowCount = 4,
 			Padding = new(24),
-			BackColor = Palette.SurfaceBackground
+			BackColor = Palette.SurfaceColor
 		};
 		layout.ColumnStyles.Add(new(SizeType.Percent, 100));
 		layout.RowStyles.Add(new(SizeType.AutoSize));
@@ -54,7 +54,7 @@ internal sealed class HardwareReportForm : Form
 		layout.RowStyles.Add(new(SizeType.AutoSize));
 		Label title = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString222(), StringCache.CachedString223()), false);
 		title.Font = new(Font.FontFamily, 18, FontStyle.Bold);
-		title.ForeColor = Palette.AccentForeground;
+		title.ForeColor = Palette.AccentColor;
 		title.Margin = new(0, 0, 0, 8);
 		statusLabel.Margin = new(0, 0, 0, 18);
 		statusLabel.TextAlign = ContentAlignment.TopLeft;
@@ -76,7 +76,7 @@ internal sealed class HardwareReportForm : Form
 			WrapContents = false,
 			Margin = Padding.Empty
 		};
-		Button closeButton = Palette.CreateButton(Localizer.Localize(StringCache.CloseText(), StringCache.CloseTextSecondary()), true);
+		Button closeButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CloseText(), StringCache.CloseTextSecondary()), true);
 		closeButton.DialogResult = DialogResult.OK;
 		closeButton.Margin = Padding.Empty;
 		// Stays off until a report has loaded, so the placeholder text is never copied.

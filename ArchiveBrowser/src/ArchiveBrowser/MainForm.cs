@@ -49,15 +49,15 @@ internal sealed partial class MainForm : Form
     private readonly Label statusLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString342(), StringCache.CachedString343()), true);
     private readonly Label pathLabel = Palette.CreateLabel(StringCache.CachedString99(), true);
     private readonly Label hintLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString344(), StringCache.CachedString345()), true);
-    private readonly Button openButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString346(), StringCache.CachedString347()), true);
-    private readonly Button backButton2 = Palette.CreateButton(Localizer.Localize(StringCache.CachedString348(), StringCache.CachedString349()), false);
-    private readonly Button copyButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString206(), StringCache.CachedString207()), false);
-    private readonly Button refreshButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString350(), StringCache.CachedString351()), false);
-    private readonly Button backButton = Palette.CreateButton(StringCache.CachedString99(), false);
-    private readonly Button cancelButton = Palette.CreateButton(StringCache.CachedString99(), false);
-    private readonly Button extractButton = Palette.CreateButton(StringCache.CachedString99(), false);
-    private readonly Button closeButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString352(), StringCache.CachedString353()), false);
-    private readonly Button browseButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString354(), StringCache.CachedString355()), false);
+    private readonly Button openButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString346(), StringCache.CachedString347()), true);
+    private readonly Button backButton2 = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString348(), StringCache.CachedString349()), false);
+    private readonly Button copyButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString206(), StringCache.CachedString207()), false);
+    private readonly Button refreshButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString350(), StringCache.CachedString351()), false);
+    private readonly Button backButton = Palette.CreateThemedButton(StringCache.CachedString99(), false);
+    private readonly Button cancelButton = Palette.CreateThemedButton(StringCache.CachedString99(), false);
+    private readonly Button extractButton = Palette.CreateThemedButton(StringCache.CachedString99(), false);
+    private readonly Button closeButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString352(), StringCache.CachedString353()), false);
+    private readonly Button browseButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString354(), StringCache.CachedString355()), false);
     private readonly FileSystemView folderTree = new FileSystemView();
     private readonly ContextMenuStrip contextMenu = new ContextMenuStrip();
     private readonly ToolTip hintTips = new ToolTip();
@@ -80,7 +80,7 @@ internal sealed partial class MainForm : Form
         // A null request falls back to a plain browse with no paths, so launchOptions is never
         // null after construction.
         launchOptions = request ?? new LaunchOptions(Jalrinix.Desktop.LaunchAction.Browse, Array.Empty<string>());
-        Palette.ApplyWindowStyle(this);
+        Palette.ApplyFormTheme(this);
         Text = StringCache.CachedString356();
         ClientSize = new Size(1100, 700);
         MinimumSize = new Size(830, 500);
@@ -140,7 +140,7 @@ internal sealed partial class MainForm : Form
     {
         // The layout has five rows: a header band, the toolbar, the address bar, the grid area
         // that takes all remaining height, and a 38-pixel status bar.
-        var linkTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, BackColor = Palette.AppBackground, Margin = Padding.Empty };
+        var linkTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, BackColor = Palette.BackgroundColor, Margin = Padding.Empty };
         linkTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         // Fixed heights of 58, 63 and 54 pixels apply to the header, toolbar and address bar, in
         // that order.
@@ -152,7 +152,7 @@ internal sealed partial class MainForm : Form
         linkTable.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
         Controls.Add(linkTable);
 
-        var buttonTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(20, 8, 16, 8), Margin = Padding.Empty, BackColor = Palette.SectionBackground };
+        var buttonTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(20, 8, 16, 8), Margin = Padding.Empty, BackColor = Palette.SurfaceColor };
         buttonTable.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         buttonTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         // The right column is fixed at 195 pixels for the browse button and the two links, and the
@@ -168,7 +168,7 @@ internal sealed partial class MainForm : Form
             Anchor = AnchorStyles.Right,
             Margin = Padding.Empty,
             Padding = Padding.Empty,
-            BackColor = Palette.SectionBackground
+            BackColor = Palette.SurfaceColor
         };
         infoPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         for (int i = 0; i < 3; i++)
@@ -186,7 +186,7 @@ internal sealed partial class MainForm : Form
         secondLink.Margin = new Padding(0, 6, 0, 0);
         hintLabel.Visible = false;
 
-        browseButton.Image = LoadIcon(StringCache.CachedString357(), Palette.AccentBlue);
+        browseButton.Image = LoadIcon(StringCache.CachedString357(), Palette.AccentColor);
         browseButton.AutoSize = false;
         browseButton.Dock = DockStyle.None;
         browseButton.Anchor = AnchorStyles.Right;
@@ -214,10 +214,10 @@ internal sealed partial class MainForm : Form
 
         var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(18, 12, 12, 10), Margin = Padding.Empty };
         openButton.Image = LoadIcon(StringCache.CachedString329(), openButton.ForeColor);
-        backButton2.Image = LoadIcon(StringCache.CachedString328(), Palette.TextMuted);
-        copyButton.Image = LoadIcon(StringCache.CachedString358(), Palette.TextMuted);
-        refreshButton.Image = LoadIcon(StringCache.CachedString327(), Palette.Highlight);
-        closeButton.Image = LoadIcon(StringCache.CachedString359(), Palette.AccentBlue);
+        backButton2.Image = LoadIcon(StringCache.CachedString328(), Palette.MutedTextColor);
+        copyButton.Image = LoadIcon(StringCache.CachedString358(), Palette.MutedTextColor);
+        refreshButton.Image = LoadIcon(StringCache.CachedString327(), Palette.AccentColor);
+        closeButton.Image = LoadIcon(StringCache.CachedString359(), Palette.AccentColor);
         toolbar.Controls.AddRange(new Control[] { openButton, backButton2, copyButton, refreshButton, closeButton });
         linkTable.Controls.Add(toolbar, 0, 1);
 
@@ -235,9 +235,9 @@ internal sealed partial class MainForm : Form
             b.Dock = DockStyle.Fill;
             b.Margin = new Padding(0, 0, 6, 0);
         }
-        backButton.Image = LoadIcon(StringCache.CachedString360(), Palette.AccentBlue);
-        cancelButton.Image = LoadIcon(StringCache.CachedString361(), Palette.AccentBlue);
-        extractButton.Image = LoadIcon(StringCache.CachedString362(), Palette.AccentBlue);
+        backButton.Image = LoadIcon(StringCache.CachedString360(), Palette.AccentColor);
+        cancelButton.Image = LoadIcon(StringCache.CachedString361(), Palette.AccentColor);
+        extractButton.Image = LoadIcon(StringCache.CachedString362(), Palette.AccentColor);
         backButton.AccessibleName = Localizer.Localize(StringCache.CachedString363(), StringCache.CachedString364());
         cancelButton.AccessibleName = Localizer.Localize(StringCache.CachedString365(), StringCache.CachedString366());
         extractButton.AccessibleName = Localizer.Localize(StringCache.CachedString367(), StringCache.CachedString368());
@@ -249,8 +249,8 @@ internal sealed partial class MainForm : Form
         pathBox.Dock = DockStyle.Fill;
         pathBox.Margin = new Padding(4, 5, 10, 0);
         pathBox.BorderStyle = BorderStyle.FixedSingle;
-        pathBox.BackColor = Palette.AppBackground;
-        pathBox.ForeColor = Palette.TextPrimary;
+        pathBox.BackColor = Palette.BackgroundColor;
+        pathBox.ForeColor = Palette.TextColor;
         pathBox.AccessibleName = Localizer.Localize(StringCache.CachedString379(), StringCache.CachedString380());
         addressBar.Controls.Add(backButton, 0, 0);
         addressBar.Controls.Add(cancelButton, 1, 0);
@@ -273,7 +273,7 @@ internal sealed partial class MainForm : Form
         gridPanel.Controls.Add(folderTree);
         linkTable.Controls.Add(gridPanel, 0, 3);
 
-        var buttonPanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(20, 2, 20, 1), Margin = Padding.Empty, BackColor = Palette.SectionBackground };
+        var buttonPanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(20, 2, 20, 1), Margin = Padding.Empty, BackColor = Palette.SurfaceColor };
         // Status text and path text split the spare width 70 to 30, and the action button keeps
         // its natural width in the auto-size column.
         buttonPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 70));
@@ -285,7 +285,7 @@ internal sealed partial class MainForm : Form
         // ellipsis instead.
         statusLabel.AutoEllipsis = pathLabel.AutoEllipsis = true;
         pathLabel.TextAlign = ContentAlignment.MiddleRight;
-        var actionButton = Palette.CreateButton(Localizer.Localize(StringCache.CachedString381(), StringCache.CachedString382()), false);
+        var actionButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString381(), StringCache.CachedString382()), false);
         actionButton.Name = StringCache.CachedString383();
         actionButton.AccessibleName = Localizer.Localize(StringCache.CachedString384(), StringCache.CachedString385());
         actionButton.AccessibleDescription = Localizer.Localize(StringCache.CachedString386(), StringCache.CachedString387());
@@ -293,8 +293,8 @@ internal sealed partial class MainForm : Form
         actionButton.Padding = new Padding(10, 0, 10, 0);
         actionButton.Margin = new Padding(12, 0, 0, 0);
         actionButton.Anchor = AnchorStyles.Right;
-        actionButton.BackColor = Palette.UseSystemColors ? SystemColors.Control : Palette.SelectionBackground;
-        actionButton.ForeColor = Palette.UseSystemColors ? SystemColors.ControlText : Palette.TextMuted;
+        actionButton.BackColor = Palette.IsHighContrast ? SystemColors.Control : Palette.HoverBackColor;
+        actionButton.ForeColor = Palette.IsHighContrast ? SystemColors.ControlText : Palette.MutedTextColor;
         hintTips.SetToolTip(actionButton, Localizer.Localize(StringCache.CachedString388(), StringCache.CachedString389()));
         actionButton.Click += OnOwnerClick;
         actionButton.FontChanged += (_, _) => UpdateButtonHeight();
@@ -328,7 +328,7 @@ internal sealed partial class MainForm : Form
     private void ConfigureGrid()
     {
         entryGrid.Dock = DockStyle.Fill;
-        entryGrid.BackgroundColor = Palette.AppBackground;
+        entryGrid.BackgroundColor = Palette.BackgroundColor;
         entryGrid.BorderStyle = BorderStyle.None;
         // Virtual mode means the grid holds no cell values of its own. Every value comes from
         // CellValueNeeded, so the row count and currentEntries must agree.
@@ -343,26 +343,26 @@ internal sealed partial class MainForm : Form
         entryGrid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
         entryGrid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle
         {
-            BackColor = Palette.AppBackground,
-            ForeColor = Palette.AccentBlue,
-            SelectionBackColor = Palette.AppBackground,
-            SelectionForeColor = Palette.AccentBlue,
+            BackColor = Palette.BackgroundColor,
+            ForeColor = Palette.AccentColor,
+            SelectionBackColor = Palette.BackgroundColor,
+            SelectionForeColor = Palette.AccentColor,
             // Mono paints header text with this style's own Font and does not inherit the grid's.
             Font = entryGrid.Font,
             Padding = new Padding(6, 0, 6, 0)
         };
         entryGrid.DefaultCellStyle = new DataGridViewCellStyle
         {
-            BackColor = Palette.AppBackground,
-            ForeColor = Palette.TextPrimary,
-            SelectionBackColor = Palette.SelectionBackground,
-            SelectionForeColor = Palette.TextMuted,
+            BackColor = Palette.BackgroundColor,
+            ForeColor = Palette.TextColor,
+            SelectionBackColor = Palette.HoverBackColor,
+            SelectionForeColor = Palette.MutedTextColor,
             // Mono paints cell text with this style's own Font as well.
             Font = entryGrid.Font,
             Padding = new Padding(6, 0, 6, 0)
         };
         entryGrid.RowTemplate.Height = 36;
-        entryGrid.GridColor = Palette.Separator;
+        entryGrid.GridColor = Palette.BorderColor;
         entryGrid.CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal;
         entryGrid.Columns.Add(new DataGridViewImageColumn { Name = StringCache.CachedString390(), HeaderText = StringCache.CachedString99(), Width = 34, ImageLayout = DataGridViewImageCellLayout.Normal, SortMode = DataGridViewColumnSortMode.NotSortable });
         // Programmatic sort mode means a header click does not sort the grid by itself. Ordering
@@ -372,10 +372,10 @@ internal sealed partial class MainForm : Form
         entryGrid.Columns.Add(new DataGridViewTextBoxColumn { Name = StringCache.CachedString395(), HeaderText = Localizer.Localize(StringCache.CachedString396(), StringCache.CachedString395()), Width = 180, SortMode = DataGridViewColumnSortMode.Programmatic });
         // In high-contrast mode the folder icon takes the primary text colour instead of the fixed
         // folder tint.
-        Image folderIcon = LoadIcon(StringCache.CachedString397(), SystemInformation.HighContrast ? Palette.TextPrimary : Color.FromArgb(188, 133, 29));
-        Image archiveIcon = LoadIcon(StringCache.CachedString398(), Palette.TextMuted);
-        Image fileIcon = LoadIcon(StringCache.CachedString399(), Palette.AccentBlue);
-        Image driveIcon = LoadIcon(StringCache.CachedString400(), Palette.TextMuted);
+        Image folderIcon = LoadIcon(StringCache.CachedString397(), SystemInformation.HighContrast ? Palette.TextColor : Color.FromArgb(188, 133, 29));
+        Image archiveIcon = LoadIcon(StringCache.CachedString398(), Palette.MutedTextColor);
+        Image fileIcon = LoadIcon(StringCache.CachedString399(), Palette.AccentColor);
+        Image driveIcon = LoadIcon(StringCache.CachedString400(), Palette.MutedTextColor);
         // The four row icons are loaded once and captured by the handler, so cell painting never
         // goes back to the cache.
         entryGrid.CellValueNeeded += (sender, e) => OnCellValueNeeded(e, folderIcon, archiveIcon, fileIcon, driveIcon);
