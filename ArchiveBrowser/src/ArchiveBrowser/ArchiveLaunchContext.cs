@@ -79,7 +79,7 @@ namespace ArchiveBrowser {
                     progressForm.AppendLog(Localizer.Localize(StringCache.hO() + (i + 1) + StringCache.bQ() + paths.Length + StringCache.ho() + path, StringCache.hP() + (i + 1) + StringCache.bQ() + paths.Length + StringCache.ho() + path));
                     await Task.Run(() => {
                         OperationCancellationToken.ThrowIfCancellationRequested();
-                        using ArchiveHandle archive = ArchiveOpener.OpenArchive(path, passwordSource.A(path));
+                        using ArchiveHandle archive = ArchiveOpener.OpenArchive(path, passwordSource.Lookup(path));
                         archive.Verify(ArchiveHandle.DefaultByteLimit, reporter, OperationCancellationToken);
                     });
                     // Checked addition, so a byte count that overflows throws instead of wrapping
@@ -140,9 +140,9 @@ namespace ArchiveBrowser {
                         // straight into the archive's own directory.
                         bool decompress = launchOptions.Action == LaunchAction.ExtractHere || (launchOptions.Action == LaunchAction.ExtractTo && sources.Length == 1 && Directory.Exists(target));
                         if (decompress) {
-                            using ArchiveHandle archive = ArchiveOpener.OpenArchive(source, passwordSource.A(source));
+                            using ArchiveHandle archive = ArchiveOpener.OpenArchive(source, passwordSource.Lookup(source));
                             archive.ExtractAll(target, ArchiveHandle.DefaultByteLimit, nested, OperationCancellationToken);
-                        } else ArchiveExtractor.ExtractArchive(source, target, nested, passwordSource.A(source), OperationCancellationToken);
+                        } else ArchiveExtractor.ExtractArchive(source, target, nested, passwordSource.Lookup(source), OperationCancellationToken);
                     });
                     before = checked(before + sizes[i]);
                 }
@@ -286,7 +286,7 @@ namespace ArchiveBrowser {
             return Path.Combine(folder, name + StringCache.bi() + Guid.NewGuid().ToString(StringCache.aI()));
         }
         private async Task<bool> CheckPasswordsAsync(IEnumerable<string> sources) {
-            foreach (string source in sources) if (!await passwordSource.A((IWin32Window)null, source)) return false;
+            foreach (string source in sources) if (!await passwordSource.UnlockAsync(null, source)) return false;
             return true;
         }
         /// <summary>
@@ -297,7 +297,7 @@ namespace ArchiveBrowser {
             long[] result = new long[paths.Length];
             for (int index = 0; index < paths.Length; index++) {
                 OperationCancellationToken.ThrowIfCancellationRequested();
-                using ArchiveHandle archive = ArchiveOpener.OpenArchive(paths[index], passwordSource.A(paths[index]));
+                using ArchiveHandle archive = ArchiveOpener.OpenArchive(paths[index], passwordSource.Lookup(paths[index]));
                 foreach (Jalrinix.Core.ArchiveEntry entry in archive.Manifest.Entries) { OperationCancellationToken.ThrowIfCancellationRequested(); result[index] = checked(result[index] + entry.Length); }
             }
             return result;

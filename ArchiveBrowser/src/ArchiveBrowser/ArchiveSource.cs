@@ -13,7 +13,7 @@ internal sealed class ArchiveSource : IDisposable
     /// <summary>
     /// Remembers the password an archive was written with; null means it is not protected.
     /// </summary>
-    internal void A(string path, string? password)
+    internal void Remember(string path, string? password)
     {
         lock (passwords)
         {
@@ -28,22 +28,20 @@ internal sealed class ArchiveSource : IDisposable
     /// The stored password, or null for an archive that needs none. Jobs read it from worker
     /// threads, hence the lock.
     /// </summary>
-    internal string? A(string path)
+    internal string? Lookup(string path)
     {
         lock (passwords)
             return passwords.TryGetValue(Path.GetFullPath(path), out string? password) ? password : null;
     }
 
-    internal string? Lookup(string path) => A(path);
-
     /// <summary>
     /// Makes sure the archive can be opened: a plain archive or a known password passes at once,
     /// a protected one asks until the library accepts the password. False means the user declined.
     /// </summary>
-    internal async Task<bool> A(IWin32Window? owner, string path)
+    internal async Task<bool> UnlockAsync(IWin32Window? owner, string path)
     {
         string fullPath = Path.GetFullPath(path);
-        if (A(fullPath) != null || !ArchiveOps.IsProtectedArchive(fullPath))
+        if (Lookup(fullPath) != null || !ArchiveOps.IsProtectedArchive(fullPath))
             return true;
         while (true)
         {
@@ -61,7 +59,7 @@ internal sealed class ArchiveSource : IDisposable
                 // Opening reads the encrypted manifest, so a wrong password fails here, off the UI
                 // thread because the key derivation is slow.
                 await Task.Run(() => ArchiveOps.OpenArchive(fullPath, password).Dispose());
-                A(fullPath, password);
+                Remember(fullPath, password);
                 return true;
             }
             catch (Exception exception) when (exception is ArchiveIntegrityException or ArgumentException)

@@ -176,7 +176,7 @@ internal sealed partial class MainForm : Form
             // manifest can be abandoned midway.
             OperationCancellationToken.ThrowIfCancellationRequested();
             using var reader = ArchiveOpener.OpenArchive(FullPathsArray[i],
-                archiveSource.A(FullPathsArray[i]));
+                archiveSource.Lookup(FullPathsArray[i]));
             long fileTotal = 0;
             foreach (var entry in reader.Manifest.Entries)
             {

@@ -72,11 +72,11 @@ internal sealed partial class MainForm : Form
         context.ArchiveFilePath = Path.GetFullPath(path);
         // A false result means the user declined, and it is reported as a cancellation so that
         // RenameEntryAsync treats it like a cancelled open.
-        if (!await archiveSource.A(this, context.ArchiveFilePath))
+        if (!await archiveSource.UnlockAsync(this, context.ArchiveFilePath))
         {
             throw new OperationCanceledException();
         }
-        context.InnerPath = archiveSource.A(context.ArchiveFilePath);
+        context.InnerPath = archiveSource.Lookup(context.ArchiveFilePath);
         // The manifest is read on a worker thread, and form state is only replaced after it
         // succeeds, so a failed read leaves the previous view intact.
         ArchiveManifest manifest = await Task.Run(() => context.ReadManifest());

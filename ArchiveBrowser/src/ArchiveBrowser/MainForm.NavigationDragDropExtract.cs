@@ -100,7 +100,7 @@ internal sealed partial class MainForm : Form
                     // the re-entry guards on other handlers see the drag as active while it is
                     // awaited.
                     hasOpenArchive = true;
-                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ArchiveEntry2 entry) => entry.ArchivePath), currentDirectory2, archiveSource.A(archivePath));
+                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ArchiveEntry2 entry) => entry.ArchivePath), currentDirectory2, archiveSource.Lookup(archivePath));
                     UpdateButtonStates();
                     await dragTask;
                 }
@@ -273,7 +273,7 @@ internal sealed partial class MainForm : Form
             return;
         }
         // The password is looked up only after the source opened successfully.
-        job.Password = archiveSource.A(job.FilePath);
+        job.Password = archiveSource.Lookup(job.FilePath);
         await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
         if (isInitialized && refreshAfter)
         {
@@ -293,7 +293,7 @@ internal sealed partial class MainForm : Form
         {
             return;
         }
-        job.Password = archiveSource.A(job.FilePath);
+        job.Password = archiveSource.Lookup(job.FilePath);
         await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
         if (isInitialized && refreshAfter)
         {

@@ -34,7 +34,7 @@ internal sealed partial class MainForm : Form
 
             // The new archive is registered with archiveSource before it is reloaded, so the later
             // load can find the output path it was written to.
-            OwnerForm.archiveSource.A(ArchivePath3, OutputPath);
+            OwnerForm.archiveSource.Remember(ArchivePath3, OutputPath);
             // A ratio is formed only when the original size is positive; zero or negative
             // originals take the fixed text instead, which avoids dividing by zero. For 1000 bytes
             // packed into 250, the ratio is 25.
@@ -245,12 +245,12 @@ internal sealed partial class MainForm : Form
             // the other actions go through ArchiveExtractor with the same password.
             if (Job.Launch == Jalrinix.Desktop.LaunchAction.ExtractHere)
             {
-                using ArchiveHandle ag = ArchiveOpener.OpenArchive(SourcePath, Job.Form.archiveSource.A(SourcePath));
+                using ArchiveHandle ag = ArchiveOpener.OpenArchive(SourcePath, Job.Form.archiveSource.Lookup(SourcePath));
                 ag.ExtractAll(OutputPath, ArchiveHandle.DefaultByteLimit, Reporter, Job.Form.OperationCancellationToken);
             }
             else
             {
-                ArchiveExtractor.ExtractArchive(SourcePath, OutputPath, Reporter, Job.Form.archiveSource.A(SourcePath), Job.Form.OperationCancellationToken);
+                ArchiveExtractor.ExtractArchive(SourcePath, OutputPath, Reporter, Job.Form.archiveSource.Lookup(SourcePath), Job.Form.OperationCancellationToken);
             }
         }
     }
@@ -283,7 +283,7 @@ internal sealed partial class MainForm : Form
                 await Task.Run(delegate
                 {
                     Form.OperationCancellationToken.ThrowIfCancellationRequested();
-                    using ArchiveHandle an = ArchiveOpener.OpenArchive(al, Form.archiveSource.A(al));
+                    using ArchiveHandle an = ArchiveOpener.OpenArchive(al, Form.archiveSource.Lookup(al));
                     // A path with no directory part falls back to the current directory, so the
                     // output folder is never null.
                     string ao = Path.GetDirectoryName(Path.GetFullPath(al)) ?? Directory.GetCurrentDirectory();

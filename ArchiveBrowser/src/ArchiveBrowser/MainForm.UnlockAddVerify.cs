@@ -31,7 +31,7 @@ internal sealed partial class MainForm
         {
             foreach (var path in paths)
             {
-                if (!await archiveSource.A(this, path).ConfigureAwait(true)) return false;
+                if (!await archiveSource.UnlockAsync(this, path).ConfigureAwait(true)) return false;
             }
             // completed is set only on full success. The finally block uses it to choose between
             // restoring the old status text and showing the failure text.
@@ -70,7 +70,7 @@ internal sealed partial class MainForm
             ArchivePath2 = path,
             Filters = files,
             FolderPath = folder.Trim('/'),
-            Password = archiveSource.A(path),
+            Password = archiveSource.Lookup(path),
             Owner = this
         };
         // Each file lands under its own name in the folder, as the add job writes it.
@@ -108,7 +108,7 @@ internal sealed partial class MainForm
         if (!result) return;
 
         await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()),
-            new AddDirectoryJob { Form = this, DirectoryPath = path, Password = archiveSource.A(path) }.RunAsync);
+            new AddDirectoryJob { Form = this, DirectoryPath = path, Password = archiveSource.Lookup(path) }.RunAsync);
     }
 
     private async Task OpenFilesAsync(string[] paths)
