@@ -116,7 +116,7 @@ public class DragDropTests : IDisposable
     {
         Localizer.SetCulture(null);
         WinFormsSetup.Initialize();
-        MainForm form = new(LaunchOptions.A([path]));
+        MainForm form = new(LaunchOptions.Parse([path]));
         form.Show();
         WaitFor(() => Grid(form).RowCount > 0);
         return form;

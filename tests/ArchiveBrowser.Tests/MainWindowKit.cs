@@ -31,7 +31,7 @@ internal static class MainWindowKit
         WinFormsSetup.Initialize();
         // As inside Application.Run: awaits in the window resume on this thread.
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        MainForm form = new(LaunchOptions.A(args));
+        MainForm form = new(LaunchOptions.Parse(args));
         form.Show();
         return form;
     }

@@ -13,7 +13,7 @@ public class MainWindowTests
             // As Program.Main starts the window.
             Localizer.SetCulture(null);
             WinFormsSetup.Initialize();
-            using MainForm form = new(LaunchOptions.A([folder]));
+            using MainForm form = new(LaunchOptions.Parse([folder]));
             form.Show();
             DataGridView grid = FindGrid(form)!;
             for (int i = 0; i < 200 && grid.RowCount == 0; i++) { Application.DoEvents(); Thread.Sleep(25); }

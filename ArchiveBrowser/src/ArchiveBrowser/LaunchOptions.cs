@@ -12,7 +12,7 @@ internal sealed class LaunchOptions(LaunchAction action, string[] paths)
     /// "--add a b" runs that action on the paths (likewise "--compress", "--extract-here", "--extract-folder",
     /// "--extract-to", "--verify", "--open", "--browse"); bare paths are browsed: a folder is shown, an archive opened.
     /// </summary>
-    internal static LaunchOptions A(string[] args)
+    internal static LaunchOptions Parse(string[] args)
         => args.Length > 0 && args[0].StartsWith("--", StringComparison.Ordinal)
             && Enum.TryParse(args[0].Substring(2).Replace("-", ""), true, out LaunchAction action)
             ? new(action, args.Skip(1).ToArray())

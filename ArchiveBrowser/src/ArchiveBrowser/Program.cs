@@ -24,7 +24,7 @@ internal static class Program
         // The cache purge runs in the background and is not awaited.
         WinFormsSetup.Initialize(); _ = Task.Run(DragExportCache.PurgeExpiredCaches); Task installTask = Task.CompletedTask;
         try {
-            LaunchOptions launchOptions = LaunchOptions.A(args); installTask = ShellIntegration.RunInstallerAsync(); if (ArchiveLaunchContext.IsSupportedAction(launchOptions)) using (ArchiveLaunchContext context = new(launchOptions)) Application.Run(context); else Application.Run(new MainForm(launchOptions));
+            LaunchOptions launchOptions = LaunchOptions.Parse(args); installTask = ShellIntegration.RunInstallerAsync(); if (ArchiveLaunchContext.IsSupportedAction(launchOptions)) using (ArchiveLaunchContext context = new(launchOptions)) Application.Run(context); else Application.Run(new MainForm(launchOptions));
         } catch (Exception exception) when (exception is not OutOfMemoryException) { _ = MessageBox.Show(exception.Message, StringCache.bJ(), MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         finally { installTask.GetAwaiter().GetResult(); }
         return 0;
