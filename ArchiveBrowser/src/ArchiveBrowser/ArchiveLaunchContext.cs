@@ -167,12 +167,12 @@ namespace ArchiveBrowser {
                     if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) { ExitThread(); return; }
                     sources = dialog.FileNames;
                 }
-                using ArchiveDialog dialog2 = new ArchiveDialog(sources, GetInitialDirectory()) { StartPosition = FormStartPosition.CenterScreen, ShowInTaskbar = true };
-                if (dialog2.ShowDialog() != System.Windows.Forms.DialogResult.OK) { ExitThread(); return; }
-                sources = dialog2.Sources;
-                operation.outputPath = dialog2.OutputPath;
-                operation.profile = dialog2.Profile;
-                operation.password = dialog2.Password;
+                using ArchiveDialog archiveDialog = new ArchiveDialog(sources, GetInitialDirectory()) { StartPosition = FormStartPosition.CenterScreen, ShowInTaskbar = true };
+                if (archiveDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) { ExitThread(); return; }
+                sources = archiveDialog.Sources;
+                operation.outputPath = archiveDialog.OutputPath;
+                operation.profile = archiveDialog.Profile;
+                operation.password = archiveDialog.Password;
             }
             // Copies the array so that later changes to the dialog's or launch options' array
             // cannot alter the job.

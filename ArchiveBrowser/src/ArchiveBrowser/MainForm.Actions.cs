@@ -121,7 +121,7 @@ internal sealed partial class MainForm : Form
         // the new-archive flow.
         if (archivePath is not null)
         {
-            await ImportFilesAsync(files, currentDirectory2);
+            await ImportFilesAsync(files, archiveFolder);
         }
         else
         {
@@ -218,7 +218,7 @@ internal sealed partial class MainForm : Form
                 return;
             }
 
-            job.ArchivePath3 = ArchiveExtractor.GetOutputPath(paths);
+            job.ArchivePath = ArchiveExtractor.GetOutputPath(paths);
         }
         else
         {
@@ -228,7 +228,7 @@ internal sealed partial class MainForm : Form
                 return;
             }
 
-            job.ArchivePath3 = dialog.OutputPath;
+            job.ArchivePath = dialog.OutputPath;
             paths = dialog.Sources;
             job.Profile = dialog.Profile;
             job.OutputPath = dialog.Password;

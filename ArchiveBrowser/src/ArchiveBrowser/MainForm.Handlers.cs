@@ -18,12 +18,12 @@ namespace ArchiveBrowser
                 return entry.Path.StartsWith(FolderPrefix, StringComparison.Ordinal) && entry.Path.Length > FolderPrefix.Length && !entry.Path.Substring(FolderPrefix.Length).Contains('/');
             }
 
-            internal ArchiveEntry2 ToListItem(ArchiveEntry entry)
+            internal ListItem ToListItem(ArchiveEntry entry)
             {
                 // The display name is the path with FolderPrefix cut off, so this must only be
                 // called for entries that already passed IsDirectChild, or Substring can throw or
                 // yield a wrong name.
-                return new ArchiveEntry2(entry.Path.Substring(FolderPrefix.Length), null, entry.Path, entry.IsDirectory, entry.Length, DescribeFileType(entry.Path, entry.IsDirectory), false);
+                return new ListItem(entry.Path.Substring(FolderPrefix.Length), null, entry.Path, entry.IsDirectory, entry.Length, DescribeFileType(entry.Path, entry.IsDirectory), false);
             }
         }
 
@@ -33,7 +33,7 @@ namespace ArchiveBrowser
 
             public string[] SelectedPaths;
 
-            public List<ArchiveEntry2> SelectedEntries;
+            public List<ListItem> SelectedEntries;
 
             public string[] ArchivePaths;
 
@@ -292,7 +292,7 @@ namespace ArchiveBrowser
         {
             public string OutputPrefix;
 
-            public string ArchivePath2;
+            public string ArchivePath;
 
             public string[] Filters;
 
@@ -319,9 +319,9 @@ namespace ArchiveBrowser
                 // progress object, and the owner's cancellation token can stop the work.
                 ArchiveStatistics statistics = await Task.Run(new StatisticsJob { Job = this, Progress = progress }.ComputeStatistics);
                 Owner.currentDirectory = Localizer.Localize(
-                    StringCache.hb() + Path.GetFileName(ArchivePath2) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + Palette.FormatFileSize(statistics.ArchiveBytes),
-                    StringCache.hc() + Path.GetFileName(ArchivePath2) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + Palette.FormatFileSize(statistics.ArchiveBytes));
-                await Owner.LoadArchiveAsync(ArchivePath2);
+                    StringCache.hb() + Path.GetFileName(ArchivePath) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + Palette.FormatFileSize(statistics.ArchiveBytes),
+                    StringCache.hc() + Path.GetFileName(ArchivePath) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + Palette.FormatFileSize(statistics.ArchiveBytes));
+                await Owner.LoadArchiveAsync(ArchivePath);
                 // Navigation happens only for a non-empty FolderPath that exists as a directory
                 // entry in the loaded manifest. The predicate defaults to MatchesFolder and is
                 // cached on first use.
@@ -345,7 +345,7 @@ namespace ArchiveBrowser
 
             internal ArchiveStatistics ComputeStatistics()
             {
-                return ArchiveOpener.Add(Job.ArchivePath2, Job.Filters, Job.FolderPath, Job.OverwriteExisting, Progress, Job.Password, Job.Owner.OperationCancellationToken);
+                return ArchiveOpener.Add(Job.ArchivePath, Job.Filters, Job.FolderPath, Job.OverwriteExisting, Progress, Job.Password, Job.Owner.OperationCancellationToken);
             }
         }
     }

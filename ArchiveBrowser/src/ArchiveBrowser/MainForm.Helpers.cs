@@ -241,7 +241,7 @@ internal sealed partial class MainForm : Form
         ShowContextMenu(entryGrid, clientPos);
     }
 
-    void OnFormClosing2(object? sender, FormClosingEventArgs e)
+    void RefuseClosingWhileBusy(object? sender, FormClosingEventArgs e)
     {
         // Closing is refused while an archive is open, and the session window is brought forward
         // instead so the user can finish or cancel there.
@@ -268,9 +268,9 @@ internal sealed partial class MainForm : Form
     private bool IsValidRow(DataGridViewRow row) =>
         row.Index >= 0 && row.Index < currentEntries.Count;
 
-    private ArchiveEntry2 GetEntryForRow(DataGridViewRow row) => currentEntries[row.Index];
+    private ListItem GetEntryForRow(DataGridViewRow row) => currentEntries[row.Index];
 
-    private Task OpenSelectedAsync2() => OpenEntryAsync(GetSelectedEntries()[0]);
+    private Task OpenSelectedEntryAsync() => OpenEntryAsync(GetSelectedEntries()[0]);
 
     private bool IsOperationPending()
     {
@@ -279,7 +279,7 @@ internal sealed partial class MainForm : Form
         return !(report != null && report.IsCompleted);
     }
 
-    sealed record ArchiveEntry2
+    sealed record ListItem
     (
         string Name,
         string FullPath,

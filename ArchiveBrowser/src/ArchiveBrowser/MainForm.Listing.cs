@@ -31,9 +31,9 @@ internal sealed partial class MainForm : Form
         /// <summary>
         /// A disk folder, or empty for the list of drives.
         /// </summary>
-        public string ArchivePath4;
+        public string FolderPath;
 
-        internal List<ArchiveEntry2> LoadEntries() => ListEntries(ArchivePath4);
+        internal List<ListItem> LoadEntries() => ListEntries(FolderPath);
     }
 
     private sealed class ArchiveContext
@@ -60,10 +60,10 @@ internal sealed partial class MainForm : Form
         return extension.Length > 1 ? extension.Substring(1).ToUpperInvariant() : StringCache.ax();
     }
 
-    private static ArchiveEntry2 CreateDriveEntry(DriveInfo drive) =>
+    private static ListItem CreateDriveEntry(DriveInfo drive) =>
         new(drive.Name, drive.RootDirectory.FullName, null, true, drive.TotalSize, drive.DriveFormat, true);
 
-    private void ShowEntries(List<ArchiveEntry2> entries)
+    private void ShowEntries(List<ListItem> entries)
     {
         currentEntries = sortColumn > 0 ? SortEntries(entries) : entries;
         // The virtual grid is emptied first so every row is rebuilt for the new list.
@@ -79,7 +79,7 @@ internal sealed partial class MainForm : Form
     {
         if (e.RowIndex < 0 || e.RowIndex >= currentEntries.Count)
             return;
-        ArchiveEntry2 entry = currentEntries[e.RowIndex];
+        ListItem entry = currentEntries[e.RowIndex];
         e.Value = e.ColumnIndex switch
         {
             0 => entry.IsDrive ? drive : entry.IsDirectory ? folder : entry.IsArchive ? archive : file,
@@ -105,7 +105,7 @@ internal sealed partial class MainForm : Form
     /// <summary>
     /// Folders stay ahead of files in either direction; the clicked column orders each group.
     /// </summary>
-    private List<ArchiveEntry2> SortEntries(List<ArchiveEntry2> entries)
+    private List<ListItem> SortEntries(List<ListItem> entries)
     {
         var folders = entries.OrderBy(entry => !entry.IsDirectory);
         var sorted = sortColumn switch
@@ -123,7 +123,7 @@ internal sealed partial class MainForm : Form
     {
         if (isHistoryPaused || currentFolder == null && archivePath == null)
             return;
-        folderHistory.Push(new ArchiveLocation(currentFolder, archivePath, currentDirectory2));
+        folderHistory.Push(new ArchiveLocation(currentFolder, archivePath, archiveFolder));
     }
 
     /// <summary>
@@ -134,9 +134,9 @@ internal sealed partial class MainForm : Form
         if (archiveManifest == null)
             return;
         folder = folder.Trim('/');
-        currentDirectory2 = folder;
+        archiveFolder = folder;
         EntryFilter filter = new() { FolderPrefix = folder.Length == 0 ? StringCache.ax() : folder + '/' };
-        List<ArchiveEntry2> entries = archiveManifest.Entries.Where(filter.IsDirectChild).Select(filter.ToListItem)
+        List<ListItem> entries = archiveManifest.Entries.Where(filter.IsDirectChild).Select(filter.ToListItem)
             .OrderBy(entry => !entry.IsDirectory).ThenBy(entry => entry.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
         pathBox.Text = folder.Length == 0 ? archivePath : archivePath + '/' + folder;
         folderTree.SelectPath(folder);
@@ -165,7 +165,7 @@ internal sealed partial class MainForm : Form
         extractButton.Enabled = idle;
     }
 
-    private List<ArchiveEntry2> GetSelectedEntries() =>
+    private List<ListItem> GetSelectedEntries() =>
         entryGrid.SelectedRows.Cast<DataGridViewRow>().Where(IsValidRow).OrderBy(row => row.Index).Select(GetEntryForRow).ToList();
 
     /// <summary>

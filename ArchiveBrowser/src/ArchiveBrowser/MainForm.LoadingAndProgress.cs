@@ -53,7 +53,7 @@ internal sealed partial class MainForm : Form
         case Keys.Return:
             if (entryGrid.Focused && GetSelectedEntries().Count == 1)
             {
-                action = OpenSelectedAsync2;
+                action = OpenSelectedEntryAsync;
             }
             break;
         }
@@ -84,7 +84,7 @@ internal sealed partial class MainForm : Form
         archivePath = context.ArchiveFilePath;
         currentFolder = null;
         archiveManifest = manifest;
-        currentDirectory2 = StringCache.ax();
+        archiveFolder = StringCache.ax();
         base.Text = Path.GetFileName(context.ArchiveFilePath) + StringCache.CachedString730();
         hintLabel.Text = Path.GetFileName(context.ArchiveFilePath);
         folderTree.LoadArchive(context.ArchiveFilePath, manifest, StringCache.ax());
@@ -108,9 +108,9 @@ internal sealed partial class MainForm : Form
         {
             ListingLoader loader = new ListingLoader
             {
-                ArchivePath4 = ((path.Length == 0) ? StringCache.ax() : Path.GetFullPath(path))
+                FolderPath = ((path.Length == 0) ? StringCache.ax() : Path.GetFullPath(path))
             };
-            List<ArchiveEntry2> entries = await Task.Run(() => loader.LoadEntries());
+            List<ListItem> entries = await Task.Run(() => loader.LoadEntries());
             // The generation counter discards results from a load that a newer load or close has
             // superseded, and skips them if the form was disposed while the background listing
             // ran.
@@ -119,18 +119,18 @@ internal sealed partial class MainForm : Form
                 return;
             }
             PushHistory();
-            currentFolder = loader.ArchivePath4;
+            currentFolder = loader.FolderPath;
             archivePath = null;
             archiveManifest = null;
-            currentDirectory2 = StringCache.ax();
-            hintLabel.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) : Path.GetFileName(Path.TrimEndingDirectorySeparator(loader.ArchivePath4)));
+            archiveFolder = StringCache.ax();
+            hintLabel.Text = ((loader.FolderPath.Length == 0) ? Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) : Path.GetFileName(Path.TrimEndingDirectorySeparator(loader.FolderPath)));
             if (hintLabel.Text.Length == 0)
             {
-                hintLabel.Text = loader.ArchivePath4;
+                hintLabel.Text = loader.FolderPath;
             }
-            pathBox.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) : loader.ArchivePath4);
+            pathBox.Text = ((loader.FolderPath.Length == 0) ? Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) : loader.FolderPath);
             base.Text = hintLabel.Text + StringCache.CachedString730();
-            folderTree.NavigateTo(loader.ArchivePath4);
+            folderTree.NavigateTo(loader.FolderPath);
             ShowEntries(entries);
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)
@@ -204,7 +204,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private async Task OpenEntryAsync(ArchiveEntry2 entry)
+    private async Task OpenEntryAsync(ListItem entry)
     {
         if (hasOpenArchive || isBusy)
         {
@@ -248,7 +248,7 @@ internal sealed partial class MainForm : Form
             {
                 // The folder inside the archive is saved first because reloading the archive
                 // resets navigation to its root.
-                string savedPath = currentDirectory2;
+                string savedPath = archiveFolder;
                 await RenameEntryAsync(archivePath);
                 NavigateTo(savedPath);
             }

@@ -50,13 +50,13 @@ internal sealed partial class MainForm : Form
         }
         if (archivePath != null)
         {
-            if (currentDirectory2.Length > 0)
+            if (archiveFolder.Length > 0)
             {
                 PushHistory();
                 // Dropping the last segment gives the parent. For example, "a/b/c" becomes "a/b",
                 // and "a" with no slash goes to the archive root.
-                int num = currentDirectory2.LastIndexOf('/');
-                NavigateTo((num < 0) ? StringCache.ax() : currentDirectory2[..num]);
+                int num = archiveFolder.LastIndexOf('/');
+                NavigateTo((num < 0) ? StringCache.ax() : archiveFolder[..num]);
             }
             else
             {
@@ -100,7 +100,7 @@ internal sealed partial class MainForm : Form
                     // the re-entry guards on other handlers see the drag as active while it is
                     // awaited.
                     hasOpenArchive = true;
-                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ArchiveEntry2 entry) => entry.ArchivePath), currentDirectory2, archiveSource.Lookup(archivePath));
+                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ListItem entry) => entry.ArchivePath), archiveFolder, archiveSource.Lookup(archivePath));
                     UpdateButtonStates();
                     await dragTask;
                 }
@@ -109,7 +109,7 @@ internal sealed partial class MainForm : Form
                     // Outside an archive, only directory entries are offered as a file-drop list.
                     // If there are none, it returns early, and the finally block still resets both
                     // flags.
-                    StringCollection stringCollection = [.. entries.Where((ArchiveEntry2 entry) => entry.IsDirectory).Select((ArchiveEntry2 entry) => entry.FullPath)];
+                    StringCollection stringCollection = [.. entries.Where((ListItem entry) => entry.IsDirectory).Select((ListItem entry) => entry.FullPath)];
                     if (stringCollection.Count == 0)
                     {
                         return;
@@ -157,7 +157,7 @@ internal sealed partial class MainForm : Form
             if (archivePath != null)
             {
                 // By default, files go into the folder currently shown inside the archive.
-                string newArchivePath = currentDirectory2;
+                string newArchivePath = archiveFolder;
                 if (object.ReferenceEquals(sender, entryGrid))
                 {
                     Point point = entryGrid.PointToClient(new Point(e.X, e.Y));
@@ -229,19 +229,19 @@ internal sealed partial class MainForm : Form
                 }
                 return;
             }
-            FolderBrowserDialog folderBrowserDialog2 = new()
+            FolderBrowserDialog folderBrowserDialog = new()
             {
                 Description = Localizer.Localize(StringCache.CachedString724(), StringCache.CachedString725()),
                 UseDescriptionForTitle = true,
                 SelectedPath = GetWorkingFolder()
             };
-            using (folderBrowserDialog2)
+            using (folderBrowserDialog)
             {
-                if (folderBrowserDialog2.ShowDialog(this) != DialogResult.OK)
+                if (folderBrowserDialog.ShowDialog(this) != DialogResult.OK)
                 {
                     return;
                 }
-                job.DestinationDir = folderBrowserDialog2.SelectedPath;
+                job.DestinationDir = folderBrowserDialog.SelectedPath;
                 // Only the multi-file folder-browser path sets this flag, so Explorer opens
                 // afterwards only in that case.
                 flag = true;

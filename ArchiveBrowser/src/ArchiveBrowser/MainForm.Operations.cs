@@ -14,7 +14,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private sealed class ArchiveFileJob
     {
-        public string ArchivePath3;
+        public string ArchivePath;
         public string[] InputFiles;
         public Jalrinix.Core.CompressionProfile Profile;
         public string OutputPath;
@@ -34,19 +34,19 @@ internal sealed partial class MainForm : Form
 
             // The new archive is registered with archiveSource before it is reloaded, so the later
             // load can find the output path it was written to.
-            OwnerForm.archiveSource.Remember(ArchivePath3, OutputPath);
+            OwnerForm.archiveSource.Remember(ArchivePath, OutputPath);
             // A ratio is formed only when the original size is positive; zero or negative
             // originals take the fixed text instead, which avoids dividing by zero. For 1000 bytes
             // packed into 250, the ratio is 25.
             string ai = 0 >= ah.OriginalBytes ? StringCache.ax() : Localizer.Localize($"{StringCache.CachedString479()}" + (100.0 * ah.ArchiveBytes / ah.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.hE()}", $"{StringCache.CachedString479()}" + (100.0 * ah.ArchiveBytes / ah.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.he()}");
             MainForm aj = OwnerForm;
-            aj.currentDirectory = Localizer.Localize($"{StringCache.hF()}" + Path.GetFileName(ArchivePath3) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(ah.ArchiveBytes) + ai, $"{StringCache.hG()}" + Path.GetFileName(ArchivePath3) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(ah.ArchiveBytes) + ai);
+            aj.currentDirectory = Localizer.Localize($"{StringCache.hF()}" + Path.GetFileName(ArchivePath) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(ah.ArchiveBytes) + ai, $"{StringCache.hG()}" + Path.GetFileName(ArchivePath) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(ah.ArchiveBytes) + ai);
             OwnerForm.archiveSession?.AppendLog(OwnerForm.currentDirectory);
             OwnerForm.archiveSession?.AppendLog(Localizer.Localize(ah.Files.ToString(StringCache.BT()) + $"{StringCache.hC()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hg()}" + Palette.FormatFileSize(ah.ReusedBytes) + $"{StringCache.hH()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}", ah.Files.ToString(StringCache.BT()) + $"{StringCache.hD()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hI()}" + Palette.FormatFileSize(ah.ReusedBytes) + $"{StringCache.hi()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}"));
 
             // The archive is reopened only after the statistics are logged, so the view shows the
             // file that was just written.
-            await OwnerForm.LoadArchiveAsync(ArchivePath3)
+            await OwnerForm.LoadArchiveAsync(ArchivePath)
                 .ConfigureAwait(true);
         }
     }
@@ -56,7 +56,7 @@ internal sealed partial class MainForm : Form
         public IProgress<ArchiveProgress> Progress;
         public ArchiveFileJob Job;
 
-        internal Jalrinix.Core.ArchiveStatistics Execute() => ArchiveOpener.Create(Job.ArchivePath3, Job.InputFiles, Job.Profile, Progress, Job.OutputPath, Job.OwnerForm.OperationCancellationToken);
+        internal Jalrinix.Core.ArchiveStatistics Execute() => ArchiveOpener.Create(Job.ArchivePath, Job.InputFiles, Job.Profile, Progress, Job.OutputPath, Job.OwnerForm.OperationCancellationToken);
     }
 
     private sealed class AddFileJob

@@ -67,7 +67,7 @@ internal sealed partial class MainForm
             OutputPrefix = folder.Length == 0
                 ? StringCache.ax()
                 : folder.Trim('/') + StringCache.bQ(),
-            ArchivePath2 = path,
+            ArchivePath = path,
             Filters = files,
             FolderPath = folder.Trim('/'),
             Password = archiveSource.Lookup(path),

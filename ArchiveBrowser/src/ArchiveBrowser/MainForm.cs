@@ -64,8 +64,8 @@ internal sealed partial class MainForm : Form
     private readonly Dictionary<string, Image> iconCache = new Dictionary<string, Image>();
     private readonly Stack<ArchiveLocation> folderHistory = new Stack<ArchiveLocation>();
     private readonly UserPreferences archiveFormats = UserPreferences.Load();
-    private List<ArchiveEntry2> currentEntries = new List<ArchiveEntry2>();
-    private string currentDirectory2 = StringCache.CachedString99();
+    private List<ListItem> currentEntries = new List<ListItem>();
+    private string archiveFolder = StringCache.CachedString99();
     /// <summary>
     /// A 125 ms interval gives about eight ticks per second.
     /// </summary>
@@ -128,7 +128,7 @@ internal sealed partial class MainForm : Form
         entryGrid.MouseMove += HandleMouseClickAsync;
         KeyDown += OnKeyDownAsync;
         Shown += OnShown;
-        FormClosing += OnFormClosing2;
+        FormClosing += RefuseClosingWhileBusy;
         refreshTimer.Tick += OnRefreshTick;
         FormClosed += OnFormClosed;
         // Button enablement is set once here, before anything is opened, so the buttons start in
@@ -382,14 +382,14 @@ internal sealed partial class MainForm : Form
         entryGrid.ColumnHeaderMouseClick += (sender, e) => OnColumnHeaderClick(e);
     }
 
-    private static List<ArchiveEntry2> ListEntries(string path)
+    private static List<ListItem> ListEntries(string path)
     {
         // An empty path lists the drives instead of a folder. Drives that are not ready, such as
         // an empty card reader, are left out.
         if (path.Length == 0)
             return DriveInfo.GetDrives().Where(drive => drive.IsReady).Select(CreateDriveEntry).ToList();
 
-        var entries = new List<ArchiveEntry2>();
+        var entries = new List<ListItem>();
         // Errors from opening or enumerating the directory itself are not caught here and reach
         // the caller; only per-entry failures inside the loop are swallowed.
         foreach (FileSystemInfo info in new DirectoryInfo(path).EnumerateFileSystemInfos())
@@ -399,7 +399,7 @@ internal sealed partial class MainForm : Form
                 bool isDirectory = (info.Attributes & FileAttributes.Directory) != 0;
                 // Directories always report a size of 0; the FileInfo cast only runs when the
                 // Directory attribute is clear.
-                entries.Add(new ArchiveEntry2(info.Name, info.FullName, null, isDirectory, isDirectory ? 0L : ((FileInfo)info).Length, DescribeFileType(info.Name, isDirectory), false));
+                entries.Add(new ListItem(info.Name, info.FullName, null, isDirectory, isDirectory ? 0L : ((FileInfo)info).Length, DescribeFileType(info.Name, isDirectory), false));
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
