@@ -90,7 +90,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    public async Task CloseArchiveAsync()
+    public async Task AddFilesAsync()
     {
         // Returns while hasOpenArchive is true. Every public action here makes the same check
         // first.
@@ -125,11 +125,11 @@ internal sealed partial class MainForm : Form
         }
         else
         {
-            await ExtractEntriesAsync(files, false);
+            await CreateArchiveAsync(files, false);
         }
     }
 
-    public async Task RefreshAsync()
+    public async Task BrowseForArchiveAsync()
     {
         if (hasOpenArchive)
         {
@@ -145,7 +145,7 @@ internal sealed partial class MainForm : Form
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)
         {
-            await RenameEntryAsync(dialog.FileName);
+            await OpenArchiveAsync(dialog.FileName);
         }
     }
 
@@ -172,7 +172,7 @@ internal sealed partial class MainForm : Form
         // dialog.
         if (paths.Length > 1)
         {
-            await OpenPathsAsync(paths, LaunchAction.ExtractTo);
+            await ExtractArchivesAsync(paths, LaunchAction.ExtractTo);
             return;
         }
 
@@ -187,15 +187,15 @@ internal sealed partial class MainForm : Form
         // not exist yet.
         if (Directory.Exists(dialog.Destination))
         {
-            await CopyEntryAsync(path, dialog.Destination, dialog.OpenWhenDone);
+            await ExtractIntoFolderAsync(path, dialog.Destination, dialog.OpenWhenDone);
         }
         else
         {
-            await SaveEntryAsync(path, dialog.Destination, dialog.OpenWhenDone);
+            await ExtractToNewFolderAsync(path, dialog.Destination, dialog.OpenWhenDone);
         }
     }
 
-    public async Task ExtractEntriesAsync(string[] paths, bool useCommandLine)
+    public async Task CreateArchiveAsync(string[] paths, bool withoutDialog)
     {
         // The job is created before the hasOpenArchive check, so an early return just drops it.
         ArchiveFileJob job = new()
@@ -211,7 +211,7 @@ internal sealed partial class MainForm : Form
         job.Profile = CompressionProfile.Balanced;
         // The command-line path skips the dialog and derives the output from the inputs, so an
         // empty list has nothing to build from.
-        if (useCommandLine)
+        if (withoutDialog)
         {
             if (paths.Length == 0)
             {
@@ -249,7 +249,7 @@ internal sealed partial class MainForm : Form
             string? archive = FindArchivePath(request);
             if (archive is not null)
             {
-                await RenameEntryAsync(archive);
+                await OpenArchiveAsync(archive);
                 return;
             }
 
@@ -265,17 +265,17 @@ internal sealed partial class MainForm : Form
                     // case-insensitively.
                     if (request.Paths.Length != 0 && File.Exists(request.Paths[0]) && System.IO.Path.GetExtension(request.Paths[0]).Equals(StringCache.aD(), StringComparison.OrdinalIgnoreCase))
                     {
-                        await RenameEntryAsync(request.Paths[0]);
+                        await OpenArchiveAsync(request.Paths[0]);
                     }
                     break;
                 case LaunchAction.Open:
                     if (request.Paths.Length == 0)
                     {
-                        await RefreshAsync();
+                        await BrowseForArchiveAsync();
                         break;
                     }
 
-                    await RenameEntryAsync(request.Paths[0]);
+                    await OpenArchiveAsync(request.Paths[0]);
                     if (request.Paths.Length > 1)
                     {
                         statusLabel.Text += Localizer.Localize(StringCache.CachedString720() + request.Paths.Length.ToString(StringCache.BT()) + StringCache.CachedString721(), StringCache.CachedString722() + request.Paths.Length.ToString(StringCache.BT()) + StringCache.CachedString723());
@@ -284,28 +284,28 @@ internal sealed partial class MainForm : Form
                 case LaunchAction.Add:
                     if (request.Paths.Length == 0)
                     {
-                        await CloseArchiveAsync();
+                        await AddFilesAsync();
                         break;
                     }
 
-                    await ExtractEntriesAsync(request.Paths, false);
+                    await CreateArchiveAsync(request.Paths, false);
                     break;
                 case LaunchAction.Compress:
-                    await ExtractEntriesAsync(request.Paths, true);
+                    await CreateArchiveAsync(request.Paths, true);
                     break;
                 case LaunchAction.ExtractHere:
                 case LaunchAction.ExtractFolder:
                 case LaunchAction.ExtractTo:
-                    await OpenPathsAsync(request.Paths, request.Action);
+                    await ExtractArchivesAsync(request.Paths, request.Action);
                     break;
                 case LaunchAction.Verify:
                     if (request.Paths.Length == 1)
                     {
-                        await OpenPathAsync(request.Paths[0]);
+                        await VerifyArchiveAsync(request.Paths[0]);
                     }
                     else
                     {
-                        await OpenFilesAsync(request.Paths);
+                        await VerifyArchivesAsync(request.Paths);
                     }
                     break;
             }

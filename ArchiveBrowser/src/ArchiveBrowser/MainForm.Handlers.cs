@@ -39,12 +39,12 @@ namespace ArchiveBrowser
 
             internal async Task ExtractSelectedAsync()
             {
-                await Owner.ExtractEntriesAsync(SelectedPaths, false);
+                await Owner.CreateArchiveAsync(SelectedPaths, false);
             }
 
             internal async Task ExtractSelectedFlatAsync()
             {
-                await Owner.ExtractEntriesAsync(SelectedPaths, true);
+                await Owner.CreateArchiveAsync(SelectedPaths, true);
             }
 
             internal async Task ExtractFirstEntryAsync()
@@ -56,22 +56,22 @@ namespace ArchiveBrowser
 
             internal async Task ExtractFirstArchiveAsync()
             {
-                await Owner.RenameEntryAsync(ArchivePaths[0]);
+                await Owner.OpenArchiveAsync(ArchivePaths[0]);
             }
 
             internal async Task ExtractHereAsync()
             {
-                await Owner.OpenPathsAsync(ArchivePaths, LaunchAction.ExtractHere);
+                await Owner.ExtractArchivesAsync(ArchivePaths, LaunchAction.ExtractHere);
             }
 
             internal async Task ExtractFolderAsync()
             {
-                await Owner.OpenPathsAsync(ArchivePaths, LaunchAction.ExtractFolder);
+                await Owner.ExtractArchivesAsync(ArchivePaths, LaunchAction.ExtractFolder);
             }
 
             internal async Task ExtractAllAsync()
             {
-                await Owner.OpenFilesAsync(ArchivePaths);
+                await Owner.VerifyArchivesAsync(ArchivePaths);
             }
 
             internal Task OpenOutputFolder()

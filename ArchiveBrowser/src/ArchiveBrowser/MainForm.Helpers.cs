@@ -167,16 +167,16 @@ internal sealed partial class MainForm : Form
         return name;
     }
 
-    long[] GetEntrySizes(string[] FullPathsArray)
+    long[] GetEntrySizes(string[] archivePaths)
     {
-        var sizes = new long[FullPathsArray.Length];
-        for (int i = 0; i < FullPathsArray.Length; ++i)
+        var sizes = new long[archivePaths.Length];
+        for (int i = 0; i < archivePaths.Length; ++i)
         {
             // Cancellation is checked before each archive is opened and again per entry, so a long
             // manifest can be abandoned midway.
             OperationCancellationToken.ThrowIfCancellationRequested();
-            using var reader = ArchiveOpener.OpenArchive(FullPathsArray[i],
-                archiveSource.Lookup(FullPathsArray[i]));
+            using var reader = ArchiveOpener.OpenArchive(archivePaths[i],
+                archiveSource.Lookup(archivePaths[i]));
             long fileTotal = 0;
             foreach (var entry in reader.Manifest.Entries)
             {

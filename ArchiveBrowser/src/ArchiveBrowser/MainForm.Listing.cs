@@ -185,13 +185,6 @@ internal sealed partial class MainForm : Form
             MessageBox.Show(this, message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
-    /// <summary>
-    /// Ctrl+T and Ctrl+E, offered while the test and extract buttons are: verify, and extract to a chosen place.
-    /// </summary>
-    private Task ValidateAsync() => OpenSelectedAsync();
-
-    private Task SearchAsync() => ExtractSelectedAsync();
-
     private void ShowContextMenu(Control control, Point position)
     {
         if (hasOpenArchive || isBusy)
@@ -267,13 +260,13 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnOpenClicked(object? sender, EventArgs e) => Run(CloseArchiveAsync);
+    private void OnOpenClicked(object? sender, EventArgs e) => Run(AddFilesAsync);
 
-    private void OnSecondaryBackClicked(object? sender, EventArgs e) => Run(RefreshAsync);
+    private void OnSecondaryBackClicked(object? sender, EventArgs e) => Run(BrowseForArchiveAsync);
 
-    private void OnCopyClicked(object? sender, EventArgs e) => Run(SearchAsync);
+    private void OnCopyClicked(object? sender, EventArgs e) => Run(ExtractSelectedAsync);
 
-    private void OnRefreshClicked(object? sender, EventArgs e) => Run(ValidateAsync);
+    private void OnRefreshClicked(object? sender, EventArgs e) => Run(VerifySelectedAsync);
 
     private void OnBackClicked(object? sender, EventArgs e) => Run(GoBackAsync);
 
@@ -315,7 +308,7 @@ internal sealed partial class MainForm : Form
             }
         }
         if (File.Exists(text))
-            await RenameEntryAsync(text);
+            await OpenArchiveAsync(text);
         else
             await LoadDirectoryAsync(text == Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) ? StringCache.ax() : text);
     }

@@ -24,21 +24,21 @@ internal sealed partial class MainForm : Form
         switch (e.KeyData)
         {
         case Keys.Control | Keys.O:
-            action = RefreshAsync;
+            action = BrowseForArchiveAsync;
             break;
         case Keys.Control | Keys.N:
-            action = CloseArchiveAsync;
+            action = AddFilesAsync;
             break;
         case Keys.Control | Keys.E:
             if (copyButton.Enabled)
             {
-                action = SearchAsync;
+                action = ExtractSelectedAsync;
             }
             break;
         case Keys.Control | Keys.T:
             if (refreshButton.Enabled)
             {
-                action = ValidateAsync;
+                action = VerifySelectedAsync;
             }
             break;
         case Keys.Alt | Keys.Up:
@@ -71,7 +71,7 @@ internal sealed partial class MainForm : Form
         ArchiveContext context = new ArchiveContext();
         context.ArchiveFilePath = Path.GetFullPath(path);
         // A false result means the user declined, and it is reported as a cancellation so that
-        // RenameEntryAsync treats it like a cancelled open.
+        // OpenArchiveAsync treats it like a cancelled open.
         if (!await archiveSource.UnlockAsync(this, context.ArchiveFilePath))
         {
             throw new OperationCanceledException();
@@ -152,7 +152,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private async Task RenameEntryAsync(string path)
+    private async Task OpenArchiveAsync(string path)
     {
         if (hasOpenArchive)
         {
@@ -226,7 +226,7 @@ internal sealed partial class MainForm : Form
         }
         else if (entry.IsArchive)
         {
-            await RenameEntryAsync(entry.FullPath);
+            await OpenArchiveAsync(entry.FullPath);
         }
         else
         {
@@ -249,7 +249,7 @@ internal sealed partial class MainForm : Form
                 // The folder inside the archive is saved first because reloading the archive
                 // resets navigation to its root.
                 string savedPath = archiveFolder;
-                await RenameEntryAsync(archivePath);
+                await OpenArchiveAsync(archivePath);
                 NavigateTo(savedPath);
             }
             else

@@ -27,7 +27,7 @@ internal sealed partial class MainForm : Form
         {
             if (location.Archive != null)
             {
-                await RenameEntryAsync(location.Archive);
+                await OpenArchiveAsync(location.Archive);
                 NavigateTo(location.Folder);
             }
             else
@@ -73,7 +73,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private async void HandleMouseClickAsync(object sender, MouseEventArgs e)
+    private async void HandleDragStartAsync(object sender, MouseEventArgs e)
     {
         // A left click counts as a drag only once the pointer leaves a DragSize rectangle centred
         // on the recorded press point. For example, a 4x4 drag size at (100,50) ignores releases
@@ -175,11 +175,11 @@ internal sealed partial class MainForm : Form
             }
             else if (strings.Length == 1 && System.IO.File.Exists(strings[0]) && strings[0].EndsWith(StringCache.aD(), StringComparison.OrdinalIgnoreCase))
             {
-                await RenameEntryAsync(strings[0]);
+                await OpenArchiveAsync(strings[0]);
             }
             else
             {
-                await ExtractEntriesAsync(strings, false);
+                await CreateArchiveAsync(strings, false);
             }
         }
         catch (Exception ex) when (!(ex is OutOfMemoryException))
@@ -188,7 +188,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private async Task OpenPathsAsync(string[] paths, LaunchAction action)
+    private async Task ExtractArchivesAsync(string[] paths, LaunchAction action)
     {
         ExtractSelectedJob job = new()
         {
@@ -220,11 +220,11 @@ internal sealed partial class MainForm : Form
                     }
                     if (Directory.Exists(destinationForm.Destination))
                     {
-                        await CopyEntryAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
+                        await ExtractIntoFolderAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
                     }
                     else
                     {
-                        await SaveEntryAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
+                        await ExtractToNewFolderAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
                     }
                 }
                 return;
@@ -260,7 +260,7 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private async Task CopyEntryAsync(string sourcePath, string destination, bool refreshAfter)
+    private async Task ExtractIntoFolderAsync(string sourcePath, string destination, bool openWhenDone)
     {
         AddFileJob job = new()
         {
@@ -275,13 +275,13 @@ internal sealed partial class MainForm : Form
         // The password is looked up only after the source opened successfully.
         job.Password = archiveSource.Lookup(job.FilePath);
         await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
-        if (isInitialized && refreshAfter)
+        if (isInitialized && openWhenDone)
         {
             OpenFolderInExplorer(job.EntryPath);
         }
     }
 
-    private async Task SaveEntryAsync(string sourcePath, string outputDir, bool refreshAfter)
+    private async Task ExtractToNewFolderAsync(string sourcePath, string outputDir, bool openWhenDone)
     {
         EntryContext job = new()
         {
@@ -295,7 +295,7 @@ internal sealed partial class MainForm : Form
         }
         job.Password = archiveSource.Lookup(job.FilePath);
         await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
-        if (isInitialized && refreshAfter)
+        if (isInitialized && openWhenDone)
         {
             OpenFolderInExplorer(job.OutputDir);
         }

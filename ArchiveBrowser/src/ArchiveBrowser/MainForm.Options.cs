@@ -62,7 +62,7 @@ internal sealed partial class MainForm : Form
     private static void WatchDpi(MainLayout layout) => layout.Window.DpiChanged += layout.OnDpiChanged;
 
     /// <summary>The status bar's button opens the hardware report.</summary>
-    private void OnOwnerClick(object? sender, EventArgs e)
+    private void OnHardwareReportClicked(object? sender, EventArgs e)
     {
         using HardwareReportForm report = new();
         report.ShowDialog(this);

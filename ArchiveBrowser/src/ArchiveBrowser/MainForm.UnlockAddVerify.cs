@@ -101,7 +101,7 @@ internal sealed partial class MainForm
         await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString760(), StringCache.CachedString761()), context.RunAsync);
     }
 
-    private async Task OpenPathAsync(string path)
+    private async Task VerifyArchiveAsync(string path)
     {
         if (hasOpenArchive) return;
         bool result = await TryOpenAllAsync(new SingleItemList<string>(path));
@@ -111,7 +111,7 @@ internal sealed partial class MainForm
             new AddDirectoryJob { Form = this, DirectoryPath = path, Password = archiveSource.Lookup(path) }.RunAsync);
     }
 
-    private async Task OpenFilesAsync(string[] paths)
+    private async Task VerifyArchivesAsync(string[] paths)
     {
         if (hasOpenArchive || paths.Length == 0)
             return;
@@ -121,7 +121,7 @@ internal sealed partial class MainForm
             new ExtractionJobs { Form = this, FilePaths = paths }.VerifyAsync);
     }
 
-    private async Task OpenSelectedAsync()
+    private async Task VerifySelectedAsync()
     {
         if (hasOpenArchive) return;
         var paths = GetExtractablePaths();
@@ -129,8 +129,8 @@ internal sealed partial class MainForm
         if (paths.Length == 0 && archivePath != null)
             paths = new[] { archivePath };
         if (paths.Length == 1)
-            await OpenPathAsync(paths[0]).ConfigureAwait(true);
+            await VerifyArchiveAsync(paths[0]).ConfigureAwait(true);
         else if (paths.Length > 1)
-            await OpenFilesAsync(paths).ConfigureAwait(true);
+            await VerifyArchivesAsync(paths).ConfigureAwait(true);
     }
 }

@@ -125,7 +125,7 @@ internal sealed partial class MainForm : Form
         DragDrop += HandleDropAsync;
         entryGrid.DragDrop += HandleDropAsync;
         entryGrid.MouseDown += RememberClickPoint;
-        entryGrid.MouseMove += HandleMouseClickAsync;
+        entryGrid.MouseMove += HandleDragStartAsync;
         KeyDown += OnKeyDownAsync;
         Shown += OnShown;
         FormClosing += RefuseClosingWhileBusy;
@@ -296,7 +296,7 @@ internal sealed partial class MainForm : Form
         actionButton.BackColor = Palette.IsHighContrast ? SystemColors.Control : Palette.HoverBackColor;
         actionButton.ForeColor = Palette.IsHighContrast ? SystemColors.ControlText : Palette.MutedTextColor;
         hintTips.SetToolTip(actionButton, Localizer.Localize(StringCache.CachedString388(), StringCache.CachedString389()));
-        actionButton.Click += OnOwnerClick;
+        actionButton.Click += OnHardwareReportClicked;
         actionButton.FontChanged += (_, _) => UpdateButtonHeight();
         actionButton.OnDpiChangedAfterParent((_, _) => UpdateButtonHeight());
         buttonPanel.Controls.Add(statusLabel, 0, 0);
