@@ -20,7 +20,7 @@ public class OptionsTests
             Control tree = Find<FileSystemView>(form).Single();
             DataGridView grid = Find<DataGridView>(form).Single();
             Assert.False(tree.Visible);
-            int tabs = OnDialog(((Button)Field(form, "browseButton")).PerformClick, options =>
+            int tabs = OnDialog(((Button)Field(form, "optionsButton")).PerformClick, options =>
             {
                 CheckBox[] boxes = Find<CheckBox>(options).ToArray();
                 boxes[0].Checked = boxes[1].Checked = true;
@@ -71,7 +71,7 @@ public class OptionsTests
         MainForm form = new();
         form.Show();
         // The header's button stays off while the first listing loads.
-        for (int i = 0; i < 400 && !((Button)Field(form, "browseButton")).Enabled; i++) { Application.DoEvents(); Thread.Sleep(25); }
+        for (int i = 0; i < 400 && !((Button)Field(form, "optionsButton")).Enabled; i++) { Application.DoEvents(); Thread.Sleep(25); }
         return form;
     }
 

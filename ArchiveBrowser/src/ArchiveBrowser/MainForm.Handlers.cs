@@ -249,7 +249,7 @@ namespace ArchiveBrowser
                 }
             }
 
-            internal void OnRefreshClicked(object sender, EventArgs e)
+            internal void OnUpdateClicked(object sender, EventArgs e)
             {
                 try
                 {

@@ -210,9 +210,9 @@ internal sealed partial class MainForm : Form
     }
 
     void PositionDropdownMenu(object? sender, EventArgs e) =>
-        ShowContextMenu(closeButton, new Point(0, closeButton.Height));
+        ShowContextMenu(menuButton, new Point(0, menuButton.Height));
 
-    void OnBrowseClicked(object? ignoredSender, EventArgs ignoredEventArgs)
+    void OnOptionsClicked(object? ignoredSender, EventArgs ignoredEventArgs)
     {
         ShowOptionsDialog();
     }

@@ -158,11 +158,11 @@ internal sealed partial class MainForm : Form
     {
         bool idle = !hasOpenArchive && !isBusy;
         bool hasArchive = archivePath != null || GetExtractablePaths().Length > 0;
-        openButton.Enabled = backButton2.Enabled = closeButton.Enabled = browseButton.Enabled = idle;
-        copyButton.Enabled = refreshButton.Enabled = idle && hasArchive;
+        addButton.Enabled = openButton.Enabled = menuButton.Enabled = optionsButton.Enabled = idle;
+        extractButton.Enabled = verifyButton.Enabled = idle && hasArchive;
         backButton.Enabled = idle && folderHistory.Count > 0;
-        cancelButton.Enabled = idle && (archivePath != null || !string.IsNullOrEmpty(currentFolder));
-        extractButton.Enabled = idle;
+        upButton.Enabled = idle && (archivePath != null || !string.IsNullOrEmpty(currentFolder));
+        reloadButton.Enabled = idle;
     }
 
     private List<ListItem> GetSelectedEntries() =>
@@ -234,7 +234,7 @@ internal sealed partial class MainForm : Form
     /// The header band's right column is 195 pixels wide; the options button fills it at the
     /// height its font needs.
     /// </summary>
-    private void ResizeButton() => browseButton.Size = new Size(195, browseButton.Font.Height + 12);
+    private void ResizeButton() => optionsButton.Size = new Size(195, optionsButton.Font.Height + 12);
 
     /// <summary>
     /// The status-bar button is found by its name and kept inside the 38-pixel bar.
@@ -260,19 +260,19 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private void OnOpenClicked(object? sender, EventArgs e) => Run(AddFilesAsync);
+    private void OnAddClicked(object? sender, EventArgs e) => Run(AddFilesAsync);
 
-    private void OnSecondaryBackClicked(object? sender, EventArgs e) => Run(BrowseForArchiveAsync);
+    private void OnOpenClicked(object? sender, EventArgs e) => Run(BrowseForArchiveAsync);
 
-    private void OnCopyClicked(object? sender, EventArgs e) => Run(ExtractSelectedAsync);
+    private void OnExtractClicked(object? sender, EventArgs e) => Run(ExtractSelectedAsync);
 
-    private void OnRefreshClicked(object? sender, EventArgs e) => Run(VerifySelectedAsync);
+    private void OnVerifyClicked(object? sender, EventArgs e) => Run(VerifySelectedAsync);
 
     private void OnBackClicked(object? sender, EventArgs e) => Run(GoBackAsync);
 
-    private void OnCancelClicked(object? sender, EventArgs e) => Run(GoUpAsync);
+    private void OnUpClicked(object? sender, EventArgs e) => Run(GoUpAsync);
 
-    private void OnExtractClicked(object? sender, EventArgs e) => Run(ReloadAsync);
+    private void OnReloadClicked(object? sender, EventArgs e) => Run(ReloadAsync);
 
     private void OnPathBoxKeyDown(object? sender, KeyEventArgs e)
     {

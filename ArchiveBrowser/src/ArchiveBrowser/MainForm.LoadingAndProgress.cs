@@ -30,13 +30,13 @@ internal sealed partial class MainForm : Form
             action = AddFilesAsync;
             break;
         case Keys.Control | Keys.E:
-            if (copyButton.Enabled)
+            if (extractButton.Enabled)
             {
                 action = ExtractSelectedAsync;
             }
             break;
         case Keys.Control | Keys.T:
-            if (refreshButton.Enabled)
+            if (verifyButton.Enabled)
             {
                 action = VerifySelectedAsync;
             }

@@ -44,7 +44,7 @@ internal sealed partial class MainForm : Form
         layout.SidebarCheckBox.CheckedChanged += layout.OnSidebarToggled;
         layout.CompactCheckBox.CheckedChanged += layout.OnCompactToggled;
         layout.ActionButton.Click += layout.OnRunClicked;
-        layout.UpdateButton.Click += layout.OnRefreshClicked;
+        layout.UpdateButton.Click += layout.OnUpdateClicked;
         about.Click += layout.OnAboutClicked;
         support.Click += (_, _) => SupportLauncher.OpenSupportPage(window);
         close.Click += layout.OnCloseClicked;

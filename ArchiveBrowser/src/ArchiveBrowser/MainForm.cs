@@ -49,15 +49,15 @@ internal sealed partial class MainForm : Form
     private readonly Label statusLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString342(), StringCache.CachedString343()), true);
     private readonly Label pathLabel = Palette.CreateLabel(StringCache.CachedString99(), true);
     private readonly Label hintLabel = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString344(), StringCache.CachedString345()), true);
-    private readonly Button openButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString346(), StringCache.CachedString347()), true);
-    private readonly Button backButton2 = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString348(), StringCache.CachedString349()), false);
-    private readonly Button copyButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString206(), StringCache.CachedString207()), false);
-    private readonly Button refreshButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString350(), StringCache.CachedString351()), false);
+    private readonly Button addButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString346(), StringCache.CachedString347()), true);
+    private readonly Button openButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString348(), StringCache.CachedString349()), false);
+    private readonly Button extractButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString206(), StringCache.CachedString207()), false);
+    private readonly Button verifyButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString350(), StringCache.CachedString351()), false);
     private readonly Button backButton = Palette.CreateThemedButton(StringCache.CachedString99(), false);
-    private readonly Button cancelButton = Palette.CreateThemedButton(StringCache.CachedString99(), false);
-    private readonly Button extractButton = Palette.CreateThemedButton(StringCache.CachedString99(), false);
-    private readonly Button closeButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString352(), StringCache.CachedString353()), false);
-    private readonly Button browseButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString354(), StringCache.CachedString355()), false);
+    private readonly Button upButton = Palette.CreateThemedButton(StringCache.CachedString99(), false);
+    private readonly Button reloadButton = Palette.CreateThemedButton(StringCache.CachedString99(), false);
+    private readonly Button menuButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString352(), StringCache.CachedString353()), false);
+    private readonly Button optionsButton = Palette.CreateThemedButton(Localizer.Localize(StringCache.CachedString354(), StringCache.CachedString355()), false);
     private readonly FileSystemView folderTree = new FileSystemView();
     private readonly ContextMenuStrip contextMenu = new ContextMenuStrip();
     private readonly ToolTip hintTips = new ToolTip();
@@ -103,15 +103,15 @@ internal sealed partial class MainForm : Form
         // setting of 28 would be overwritten.
         entryGrid.RowTemplate.Height = archiveFormats.Compact ? 28 : 36;
 
+        addButton.Click += OnAddClicked;
         openButton.Click += OnOpenClicked;
-        backButton2.Click += OnSecondaryBackClicked;
-        copyButton.Click += OnCopyClicked;
-        refreshButton.Click += OnRefreshClicked;
-        backButton.Click += OnBackClicked;
-        cancelButton.Click += OnCancelClicked;
         extractButton.Click += OnExtractClicked;
-        closeButton.Click += PositionDropdownMenu;
-        browseButton.Click += OnBrowseClicked;
+        verifyButton.Click += OnVerifyClicked;
+        backButton.Click += OnBackClicked;
+        upButton.Click += OnUpClicked;
+        reloadButton.Click += OnReloadClicked;
+        menuButton.Click += PositionDropdownMenu;
+        optionsButton.Click += OnOptionsClicked;
         pathBox.KeyDown += OnPathBoxKeyDown;
         entryGrid.CellDoubleClick += OnCellDoubleClick;
         entryGrid.SelectionChanged += OnSelectionChanged;
@@ -155,7 +155,7 @@ internal sealed partial class MainForm : Form
         var buttonTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, Padding = new Padding(20, 8, 16, 8), Margin = Padding.Empty, BackColor = Palette.SurfaceColor };
         buttonTable.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         buttonTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        // The right column is fixed at 195 pixels for the browse button and the two links, and the
+        // The right column is fixed at 195 pixels for the options button and the two links, and the
         // middle column absorbs any extra width.
         buttonTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 195));
         var info = new AboutBanner { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 24, 0) };
@@ -186,15 +186,15 @@ internal sealed partial class MainForm : Form
         secondLink.Margin = new Padding(0, 6, 0, 0);
         hintLabel.Visible = false;
 
-        browseButton.Image = LoadIcon(StringCache.CachedString357(), Palette.AccentColor);
-        browseButton.AutoSize = false;
-        browseButton.Dock = DockStyle.None;
-        browseButton.Anchor = AnchorStyles.Right;
-        browseButton.Margin = Padding.Empty;
-        browseButton.TextAlign = ContentAlignment.MiddleCenter;
-        browseButton.ImageAlign = ContentAlignment.MiddleLeft;
-        browseButton.TextImageRelation = TextImageRelation.Overlay;
-        infoPanel.Controls.Add(browseButton, 0, 0);
+        optionsButton.Image = LoadIcon(StringCache.CachedString357(), Palette.AccentColor);
+        optionsButton.AutoSize = false;
+        optionsButton.Dock = DockStyle.None;
+        optionsButton.Anchor = AnchorStyles.Right;
+        optionsButton.Margin = Padding.Empty;
+        optionsButton.TextAlign = ContentAlignment.MiddleCenter;
+        optionsButton.ImageAlign = ContentAlignment.MiddleLeft;
+        optionsButton.TextImageRelation = TextImageRelation.Overlay;
+        infoPanel.Controls.Add(optionsButton, 0, 0);
         infoPanel.Controls.Add(firstLink, 0, 1);
         infoPanel.Controls.Add(secondLink, 0, 2);
         buttonTable.Controls.Add(info, 0, 0);
@@ -202,8 +202,8 @@ internal sealed partial class MainForm : Form
         linkTable.Controls.Add(buttonTable, 0, 0);
         // These handlers only fire when the font or DPI changes. The direct call below sizes the
         // button once at startup.
-        browseButton.FontChanged += (_, _) => ResizeButton();
-        browseButton.OnDpiChangedAfterParent((_, _) => ResizeButton());
+        optionsButton.FontChanged += (_, _) => ResizeButton();
+        optionsButton.OnDpiChangedAfterParent((_, _) => ResizeButton());
         firstLink.FontChanged += (_, _) => ResizeButton();
         secondLink.FontChanged += (_, _) => ResizeButton();
         firstLink.OnDpiChangedAfterParent((_, _) => ResizeButton());
@@ -213,12 +213,12 @@ internal sealed partial class MainForm : Form
         ResizeButton();
 
         var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(18, 12, 12, 10), Margin = Padding.Empty };
-        openButton.Image = LoadIcon(StringCache.CachedString329(), openButton.ForeColor);
-        backButton2.Image = LoadIcon(StringCache.CachedString328(), Palette.MutedTextColor);
-        copyButton.Image = LoadIcon(StringCache.CachedString358(), Palette.MutedTextColor);
-        refreshButton.Image = LoadIcon(StringCache.CachedString327(), Palette.AccentColor);
-        closeButton.Image = LoadIcon(StringCache.CachedString359(), Palette.AccentColor);
-        toolbar.Controls.AddRange(new Control[] { openButton, backButton2, copyButton, refreshButton, closeButton });
+        addButton.Image = LoadIcon(StringCache.CachedString329(), addButton.ForeColor);
+        openButton.Image = LoadIcon(StringCache.CachedString328(), Palette.MutedTextColor);
+        extractButton.Image = LoadIcon(StringCache.CachedString358(), Palette.MutedTextColor);
+        verifyButton.Image = LoadIcon(StringCache.CachedString327(), Palette.AccentColor);
+        menuButton.Image = LoadIcon(StringCache.CachedString359(), Palette.AccentColor);
+        toolbar.Controls.AddRange(new Control[] { addButton, openButton, extractButton, verifyButton, menuButton });
         linkTable.Controls.Add(toolbar, 0, 1);
 
         var addressBar = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, Padding = new Padding(18, 5, 18, 10), Margin = Padding.Empty };
@@ -226,9 +226,9 @@ internal sealed partial class MainForm : Form
         addressBar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 44));
         addressBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         addressBar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 44));
-        // Back, cancel and extract share one square style with a minimum of 36 by 36 and a 6-pixel
+        // Back, up and reload share one square style with a minimum of 36 by 36 and a 6-pixel
         // gap on the right. They fill the 44-pixel columns of the address bar.
-        foreach (var b in new[] { backButton, cancelButton, extractButton })
+        foreach (var b in new[] { backButton, upButton, reloadButton })
         {
             b.MinimumSize = new Size(36, 36);
             b.Padding = Padding.Empty;
@@ -236,16 +236,16 @@ internal sealed partial class MainForm : Form
             b.Margin = new Padding(0, 0, 6, 0);
         }
         backButton.Image = LoadIcon(StringCache.CachedString360(), Palette.AccentColor);
-        cancelButton.Image = LoadIcon(StringCache.CachedString361(), Palette.AccentColor);
-        extractButton.Image = LoadIcon(StringCache.CachedString362(), Palette.AccentColor);
+        upButton.Image = LoadIcon(StringCache.CachedString361(), Palette.AccentColor);
+        reloadButton.Image = LoadIcon(StringCache.CachedString362(), Palette.AccentColor);
         backButton.AccessibleName = Localizer.Localize(StringCache.CachedString363(), StringCache.CachedString364());
-        cancelButton.AccessibleName = Localizer.Localize(StringCache.CachedString365(), StringCache.CachedString366());
-        extractButton.AccessibleName = Localizer.Localize(StringCache.CachedString367(), StringCache.CachedString368());
+        upButton.AccessibleName = Localizer.Localize(StringCache.CachedString365(), StringCache.CachedString366());
+        reloadButton.AccessibleName = Localizer.Localize(StringCache.CachedString367(), StringCache.CachedString368());
         hintTips.SetToolTip(backButton, Localizer.Localize(StringCache.CachedString369(), StringCache.CachedString370()));
-        hintTips.SetToolTip(cancelButton, Localizer.Localize(StringCache.CachedString371(), StringCache.CachedString372()));
-        hintTips.SetToolTip(extractButton, Localizer.Localize(StringCache.CachedString373(), StringCache.CachedString374()));
-        hintTips.SetToolTip(openButton, Localizer.Localize(StringCache.CachedString375(), StringCache.CachedString376()));
-        hintTips.SetToolTip(copyButton, Localizer.Localize(StringCache.CachedString377(), StringCache.CachedString378()));
+        hintTips.SetToolTip(upButton, Localizer.Localize(StringCache.CachedString371(), StringCache.CachedString372()));
+        hintTips.SetToolTip(reloadButton, Localizer.Localize(StringCache.CachedString373(), StringCache.CachedString374()));
+        hintTips.SetToolTip(addButton, Localizer.Localize(StringCache.CachedString375(), StringCache.CachedString376()));
+        hintTips.SetToolTip(extractButton, Localizer.Localize(StringCache.CachedString377(), StringCache.CachedString378()));
         pathBox.Dock = DockStyle.Fill;
         pathBox.Margin = new Padding(4, 5, 10, 0);
         pathBox.BorderStyle = BorderStyle.FixedSingle;
@@ -253,9 +253,9 @@ internal sealed partial class MainForm : Form
         pathBox.ForeColor = Palette.TextColor;
         pathBox.AccessibleName = Localizer.Localize(StringCache.CachedString379(), StringCache.CachedString380());
         addressBar.Controls.Add(backButton, 0, 0);
-        addressBar.Controls.Add(cancelButton, 1, 0);
+        addressBar.Controls.Add(upButton, 1, 0);
         addressBar.Controls.Add(pathBox, 2, 0);
-        addressBar.Controls.Add(extractButton, 3, 0);
+        addressBar.Controls.Add(reloadButton, 3, 0);
         linkTable.Controls.Add(addressBar, 0, 2);
 
         var gridPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(18, 0, 18, 0), Margin = Padding.Empty };
