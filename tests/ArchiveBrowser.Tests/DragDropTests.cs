@@ -49,7 +49,7 @@ public class DragDropTests : IDisposable
         };
         accept.Start();
         Drop(form, files);
-        WaitFor(() => output != null && File.Exists(output) && Field(form, "hasOpenArchive") is false);
+        WaitFor(() => output != null && File.Exists(output) && Field(form, "isOperationRunning") is false);
         using ArchiveReader reader = ArchiveOps.OpenArchive(output!, null);
         Assert.Equal(["a.txt", "b.txt"], reader.Manifest.Entries.Select(entry => entry.Path).OrderBy(path => path));
     }

@@ -39,7 +39,7 @@ internal sealed partial class MainForm : Form
                 Form.OperationCancellationToken.ThrowIfCancellationRequested();
                 job.FilePath = FilePaths[i];
                 job.ProgressInfo = new FileProgress(progress, done, total, sizes[i], ArchiveOperationPhase.Extracting, System.IO.Path.GetFileName(job.FilePath));
-                Form.archiveSession?.AppendLog(Localizer.Localize(StringCache.hO() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath), StringCache.hP() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath)));
+                Form.progressForm?.AppendLog(Localizer.Localize(StringCache.hO() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath), StringCache.hP() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath)));
                 // Runs off the UI thread, and the await keeps archives one after another, never in
                 // parallel.
                 await Task.Run(job.Extract);
@@ -52,7 +52,7 @@ internal sealed partial class MainForm : Form
             // Reports a final total-of-total Completed step so the bar ends full, whatever the
             // per-file reports last showed.
             progress.Report(new ArchiveProgress(total, total, ArchiveOperationPhase.Completed, null, 0L, 0L));
-            Form.currentDirectory = Localizer.Localize(FilePaths.Length.ToString(StringCache.BT()) + StringCache.hr(), FilePaths.Length.ToString(StringCache.BT()) + StringCache.hS());
+            Form.resultMessage = Localizer.Localize(FilePaths.Length.ToString(StringCache.BT()) + StringCache.hr(), FilePaths.Length.ToString(StringCache.BT()) + StringCache.hS());
         }
     }
 
@@ -92,9 +92,9 @@ internal sealed partial class MainForm : Form
 
     public async Task AddFilesAsync()
     {
-        // Returns while hasOpenArchive is true. Every public action here makes the same check
+        // Returns while isOperationRunning is true. Every public action here makes the same check
         // first.
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
@@ -131,7 +131,7 @@ internal sealed partial class MainForm : Form
 
     public async Task BrowseForArchiveAsync()
     {
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
@@ -151,7 +151,7 @@ internal sealed partial class MainForm : Form
 
     public async Task ExtractSelectedAsync()
     {
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
@@ -197,12 +197,12 @@ internal sealed partial class MainForm : Form
 
     public async Task CreateArchiveAsync(string[] paths, bool withoutDialog)
     {
-        // The job is created before the hasOpenArchive check, so an early return just drops it.
+        // The job is created before the isOperationRunning check, so an early return just drops it.
         ArchiveFileJob job = new()
         {
             OwnerForm = this
         };
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }

@@ -147,13 +147,13 @@ namespace ArchiveBrowser
 
             internal void OnSidebarToggled(object sender, EventArgs e)
             {
-                Owner.folderTree.Visible = (Owner.archiveFormats.Sidebar = SidebarCheckBox.Checked);
-                Owner.archiveFormats.Save();
+                Owner.folderTree.Visible = (Owner.preferences.Sidebar = SidebarCheckBox.Checked);
+                Owner.preferences.Save();
             }
 
             internal void OnCompactToggled(object sender, EventArgs e)
             {
-                Owner.archiveFormats.Compact = CompactCheckBox.Checked;
+                Owner.preferences.Compact = CompactCheckBox.Checked;
                 // Compact rows are 28 pixels and normal rows are 36.
                 Owner.entryGrid.RowTemplate.Height = CompactCheckBox.Checked ? 28 : 36;
                 // Resetting RowCount to zero before restoring it makes the virtual grid rebuild
@@ -161,7 +161,7 @@ namespace ArchiveBrowser
                 // existing rows at the old height.
                 Owner.entryGrid.RowCount = 0;
                 Owner.entryGrid.RowCount = Owner.currentEntries.Count;
-                Owner.archiveFormats.Save();
+                Owner.preferences.Save();
             }
 
             /// <summary>
@@ -318,7 +318,7 @@ namespace ArchiveBrowser
                 // Statistics are computed on a worker thread. Reporting continues through the
                 // progress object, and the owner's cancellation token can stop the work.
                 ArchiveStatistics statistics = await Task.Run(new StatisticsJob { Job = this, Progress = progress }.ComputeStatistics);
-                Owner.currentDirectory = Localizer.Localize(
+                Owner.resultMessage = Localizer.Localize(
                     StringCache.hb() + Path.GetFileName(ArchivePath) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + Palette.FormatFileSize(statistics.ArchiveBytes),
                     StringCache.hc() + Path.GetFileName(ArchivePath) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + Palette.FormatFileSize(statistics.ArchiveBytes));
                 await Owner.LoadArchiveAsync(ArchivePath);

@@ -29,16 +29,16 @@ internal sealed partial class MainForm : Form
 
     private void UpdateStatus()
     {
-        if (!hasOpenArchive || archiveSession is null || archiveSession.IsDisposed)
+        if (!isOperationRunning || progressForm is null || progressForm.IsDisposed)
             return;
 
         // Latest is written from the worker through Volatile.Write, so this read sees the most
         // recent whole report without locking.
-        var report = navigationState?.Latest;
+        var report = progressReporter?.Latest;
         if (report is null)
             return;
 
-        archiveSession.UpdateProgress(report, elapsedTimer.Elapsed, filterText);
+        progressForm.UpdateProgress(report, elapsedTimer.Elapsed, operationTitle);
 
         string phaseText = report.Phase switch
         {
@@ -57,7 +57,7 @@ internal sealed partial class MainForm : Form
 
         string status;
         // A pending cancellation overrides whatever phase the last report carries.
-        if (archiveSession.IsCancellationRequested)
+        if (progressForm.IsCancellationRequested)
         {
             status = Localizer.Localize(StringCache.CachedString486(), StringCache.CachedString487());
         }
@@ -245,10 +245,10 @@ internal sealed partial class MainForm : Form
     {
         // Closing is refused while an archive is open, and the session window is brought forward
         // instead so the user can finish or cancel there.
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             e.Cancel = true;
-            archiveSession?.Activate();
+            progressForm?.Activate();
         }
     }
 
@@ -256,7 +256,7 @@ internal sealed partial class MainForm : Form
 
     void OnFormClosed(object? sender, FormClosedEventArgs e)
     {
-        closeCount++;
+        loadGeneration++;
         refreshTimer.Dispose();
         hintTips.Dispose();
         contextMenu.Dispose();
@@ -274,7 +274,7 @@ internal sealed partial class MainForm : Form
 
     private bool IsOperationPending()
     {
-        var report = navigationState?.Latest;
+        var report = progressReporter?.Latest;
         // Pending when no report exists yet as well as when the last one is not completed.
         return !(report != null && report.IsCompleted);
     }

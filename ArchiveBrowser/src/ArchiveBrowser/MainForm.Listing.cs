@@ -148,7 +148,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private void HandlePath(string folder)
     {
-        if (hasOpenArchive || isBusy || archivePath == null)
+        if (isOperationRunning || isBusy || archivePath == null)
             return;
         PushHistory();
         NavigateTo(folder);
@@ -156,7 +156,7 @@ internal sealed partial class MainForm : Form
 
     private void UpdateButtonStates()
     {
-        bool idle = !hasOpenArchive && !isBusy;
+        bool idle = !isOperationRunning && !isBusy;
         bool hasArchive = archivePath != null || GetExtractablePaths().Length > 0;
         addButton.Enabled = openButton.Enabled = menuButton.Enabled = optionsButton.Enabled = idle;
         extractButton.Enabled = verifyButton.Enabled = idle && hasArchive;
@@ -187,7 +187,7 @@ internal sealed partial class MainForm : Form
 
     private void ShowContextMenu(Control control, Point position)
     {
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
             return;
         string[] archives = GetExtractablePaths();
         ContextMenuBuilder builder = new()
@@ -223,10 +223,10 @@ internal sealed partial class MainForm : Form
     }
 
     private void RememberClickPoint(object? sender, MouseEventArgs e) =>
-        contextMenuPoint = e.Button == MouseButtons.Left ? e.Location : null;
+        mouseDownPoint = e.Button == MouseButtons.Left ? e.Location : null;
 
     private void UpdateDragEffect(object? sender, DragEventArgs e) =>
-        e.Effect = !hasOpenArchive && !isBusy && !dragActive && e.Data != null && !DragDropHelper.IsArchiveExport(e.Data) && e.Data.GetDataPresent(DataFormats.FileDrop)
+        e.Effect = !isOperationRunning && !isBusy && !dragActive && e.Data != null && !DragDropHelper.IsArchiveExport(e.Data) && e.Data.GetDataPresent(DataFormats.FileDrop)
             ? DragDropEffects.Copy
             : DragDropEffects.None;
 
@@ -294,7 +294,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private async Task OpenTypedPathAsync()
     {
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
             return;
         string text = pathBox.Text.Trim();
         if (archivePath != null && archiveManifest != null && (text == archivePath || text.StartsWith(archivePath + '/', StringComparison.Ordinal)))

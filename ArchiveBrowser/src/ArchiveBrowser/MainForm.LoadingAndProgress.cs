@@ -16,7 +16,7 @@ internal sealed partial class MainForm : Form
     {
         // Shortcuts are ignored while a job or a listing is running, so that no second operation
         // starts over the first.
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
         {
             return;
         }
@@ -93,14 +93,14 @@ internal sealed partial class MainForm : Form
 
     private async Task LoadDirectoryAsync(string path)
     {
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
         // Each load takes a new generation number so that older loads still in flight can tell
         // they are stale.
-        closeCount++;
-        int generation = closeCount;
+        loadGeneration++;
+        int generation = loadGeneration;
         isBusy = true;
         UpdateButtonStates();
         statusLabel.Text = Localizer.Localize(StringCache.CachedString731(), StringCache.CachedString732());
@@ -114,7 +114,7 @@ internal sealed partial class MainForm : Form
             // The generation counter discards results from a load that a newer load or close has
             // superseded, and skips them if the form was disposed while the background listing
             // ran.
-            if (generation != closeCount || base.IsDisposed)
+            if (generation != loadGeneration || base.IsDisposed)
             {
                 return;
             }
@@ -135,7 +135,7 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)
         {
-            if (!base.IsDisposed && !base.Disposing && generation == closeCount)
+            if (!base.IsDisposed && !base.Disposing && generation == loadGeneration)
             {
                 ShowError(ex.Message, Localizer.Localize(StringCache.CachedString412(), StringCache.CachedString413()));
             }
@@ -144,7 +144,7 @@ internal sealed partial class MainForm : Form
         {
             // Only the latest load clears the busy flag; an older load finishing late must not
             // re-enable the buttons while a newer one is still running.
-            if (generation == closeCount && !base.IsDisposed && !base.Disposing)
+            if (generation == loadGeneration && !base.IsDisposed && !base.Disposing)
             {
                 isBusy = false;
                 UpdateButtonStates();
@@ -154,11 +154,11 @@ internal sealed partial class MainForm : Form
 
     private async Task OpenArchiveAsync(string path)
     {
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
-        hasOpenArchive = true;
+        isOperationRunning = true;
         UpdateButtonStates();
         statusLabel.ForeColor = Palette.MutedTextColor;
         statusLabel.Text = Localizer.Localize(StringCache.CachedString733(), StringCache.CachedString734());
@@ -188,7 +188,7 @@ internal sealed partial class MainForm : Form
             {
                 await Task.Run(MemoryMonitor.CollectMemory);
             }
-            hasOpenArchive = false;
+            isOperationRunning = false;
             UpdateButtonStates();
         }
         // If the very first open is cancelled, nothing has been shown yet, so the window closes
@@ -206,7 +206,7 @@ internal sealed partial class MainForm : Form
 
     private async Task OpenEntryAsync(ListItem entry)
     {
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
         {
             return;
         }
@@ -236,7 +236,7 @@ internal sealed partial class MainForm : Form
 
     private async Task ReloadAsync()
     {
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
         {
             return;
         }
@@ -271,13 +271,13 @@ internal sealed partial class MainForm : Form
         {
             Owner = this
         };
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
         // Any earlier progress window is closed before a new one replaces it, and one that is
         // still running is first marked as finished.
-        ProgressForm previous = archiveSession;
+        ProgressForm previous = progressForm;
         if (previous != null && !previous.IsDisposed)
         {
             if (!previous.IsFinished)
@@ -287,15 +287,15 @@ internal sealed partial class MainForm : Form
             previous.Close();
             previous.Dispose();
         }
-        hasOpenArchive = true;
-        isInitialized = false;
-        filterText = title;
-        currentDirectory = Localizer.Localize(StringCache.CachedString541(), StringCache.CachedString542());
+        isOperationRunning = true;
+        jobSucceeded = false;
+        operationTitle = title;
+        resultMessage = Localizer.Localize(StringCache.CachedString541(), StringCache.CachedString542());
         handler.CancelSource = new CancellationTokenSource();
         try
         {
             cancellationSource = handler.CancelSource;
-            navigationState = new ProgressReporter();
+            progressReporter = new ProgressReporter();
             elapsedTimer.Restart();
             statusLabel.Text = title + StringCache.CachedString505();
             statusLabel.ForeColor = Palette.MutedTextColor;
@@ -305,34 +305,34 @@ internal sealed partial class MainForm : Form
             long startBytes = MemoryMonitor.AllocatedBytes;
             try
             {
-                archiveSession = new ProgressForm(title);
+                progressForm = new ProgressForm(title);
                 // The window asks this form whether cancelling is still possible, instead of
                 // keeping its own copy of the state.
-                archiveSession.CancellationAvailable = IsOperationPending;
-                archiveSession.CancellationRequested += handler.OnCancelClicked;
-                archiveSession.ShowWithOwner(this);
-                archiveSession.AppendLog(title);
+                progressForm.CancellationAvailable = IsOperationPending;
+                progressForm.CancellationRequested += handler.OnCancelClicked;
+                progressForm.ShowWithOwner(this);
+                progressForm.AppendLog(title);
                 refreshTimer.Start();
-                await work(navigationState);
+                await work(progressReporter);
                 // This is set only after the work completes, and the finally block uses it to
                 // choose the success or failure colour and result.
-                isInitialized = true;
-                archiveSession.SetCancelling();
+                jobSucceeded = true;
+                progressForm.SetCancelling();
                 UpdateStatus();
             }
             catch (OperationCanceledException) when (handler.CancelSource.IsCancellationRequested)
             {
                 cancelled = true;
-                currentDirectory = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
+                resultMessage = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
             }
             catch (Exception ex) when (!(ex is OutOfMemoryException))
             {
                 refreshTimer.Stop();
                 failure = ex;
-                currentDirectory = ex.Message;
-                if (archiveSession != null && !archiveSession.IsDisposed)
+                resultMessage = ex.Message;
+                if (progressForm != null && !progressForm.IsDisposed)
                 {
-                    archiveSession.AppendLog(Localizer.Localize(StringCache.CachedString747(), StringCache.CachedString748()) + ex.Message);
+                    progressForm.AppendLog(Localizer.Localize(StringCache.CachedString747(), StringCache.CachedString748()) + ex.Message);
                 }
             }
             finally
@@ -341,33 +341,33 @@ internal sealed partial class MainForm : Form
                 elapsedTimer.Stop();
                 // Clearing the reporter before the timer could fire again stops late progress
                 // updates from reaching a finished job.
-                navigationState = null;
+                progressReporter = null;
                 if (MemoryMonitor.ExceedsThreshold(startBytes))
                 {
                     statusLabel.Text = Localizer.Localize(StringCache.CachedString749(), StringCache.CachedString750());
-                    if (archiveSession != null && !archiveSession.IsDisposed)
+                    if (progressForm != null && !progressForm.IsDisposed)
                     {
-                        archiveSession.AppendLog(Localizer.Localize(StringCache.CachedString749(), StringCache.CachedString750()));
+                        progressForm.AppendLog(Localizer.Localize(StringCache.CachedString749(), StringCache.CachedString750()));
                     }
                     await Task.Run(MemoryMonitor.CollectMemory);
                 }
                 // The shared source is cleared before the outer finally disposes it, so that
                 // nothing can cancel a disposed source.
                 cancellationSource = null;
-                hasOpenArchive = false;
-                statusLabel.Text = currentDirectory;
-                // The colour shows cancelled, succeeded or failed, because currentDirectory holds
+                isOperationRunning = false;
+                statusLabel.Text = resultMessage;
+                // The colour shows cancelled, succeeded or failed, because resultMessage holds
                 // either a status message or the exception text.
-                statusLabel.ForeColor = (cancelled ? Palette.MutedTextColor : (isInitialized ? Palette.SuccessColor : Palette.DangerColor));
-                if (archiveSession != null && !archiveSession.IsDisposed)
+                statusLabel.ForeColor = (cancelled ? Palette.MutedTextColor : (jobSucceeded ? Palette.SuccessColor : Palette.DangerColor));
+                if (progressForm != null && !progressForm.IsDisposed)
                 {
                     if (cancelled)
                     {
-                        archiveSession.FinishWithError(currentDirectory);
+                        progressForm.FinishWithError(resultMessage);
                     }
                     else
                     {
-                        archiveSession.FinishWithResult(currentDirectory, isInitialized);
+                        progressForm.FinishWithResult(resultMessage, jobSucceeded);
                     }
                 }
                 UpdateButtonStates();

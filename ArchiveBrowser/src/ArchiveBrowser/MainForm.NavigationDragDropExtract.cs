@@ -15,7 +15,7 @@ internal sealed partial class MainForm : Form
 {
     private async Task GoBackAsync()
     {
-        if (hasOpenArchive || isBusy || folderHistory.Count == 0)
+        if (isOperationRunning || isBusy || folderHistory.Count == 0)
         {
             return;
         }
@@ -44,7 +44,7 @@ internal sealed partial class MainForm : Form
 
     private async Task GoUpAsync()
     {
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
         {
             return;
         }
@@ -78,12 +78,12 @@ internal sealed partial class MainForm : Form
         // A left click counts as a drag only once the pointer leaves a DragSize rectangle centred
         // on the recorded press point. For example, a 4x4 drag size at (100,50) ignores releases
         // from (98,48) up to (102,52).
-        if (hasOpenArchive || isBusy || dragActive || !(contextMenuPoint is Point point) || e.Button != MouseButtons.Left || new Rectangle(point.X - SystemInformation.DragSize.Width / 2, point.Y - SystemInformation.DragSize.Height / 2, SystemInformation.DragSize.Width, SystemInformation.DragSize.Height).Contains(e.Location))
+        if (isOperationRunning || isBusy || dragActive || !(mouseDownPoint is Point point) || e.Button != MouseButtons.Left || new Rectangle(point.X - SystemInformation.DragSize.Width / 2, point.Y - SystemInformation.DragSize.Height / 2, SystemInformation.DragSize.Width, SystemInformation.DragSize.Height).Contains(e.Location))
         {
             return;
         }
         // The press point is cleared before any await, so one press starts at most one drag.
-        contextMenuPoint = null;
+        mouseDownPoint = null;
         if (GetSelectedEntries() is not { Count: > 0 } entries)
         {
             return;
@@ -99,7 +99,7 @@ internal sealed partial class MainForm : Form
                     // The busy flag is set before the drag task runs, so the button refresh and
                     // the re-entry guards on other handlers see the drag as active while it is
                     // awaited.
-                    hasOpenArchive = true;
+                    isOperationRunning = true;
                     Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ListItem entry) => entry.ArchivePath), archiveFolder, archiveSource.Lookup(archivePath));
                     UpdateButtonStates();
                     await dragTask;
@@ -134,12 +134,12 @@ internal sealed partial class MainForm : Form
         {
             // Memory is compared with the snapshot taken before the drag. Collection runs on a
             // worker thread so the UI stays responsive.
-            if (hasOpenArchive && MemoryMonitor.ExceedsThreshold(allocatedBytes))
+            if (isOperationRunning && MemoryMonitor.ExceedsThreshold(allocatedBytes))
             {
                 await Task.Run(MemoryMonitor.CollectMemory);
             }
             // Both flags are cleared on every exit path, including cancellation and errors.
-            hasOpenArchive = (dragActive = false);
+            isOperationRunning = (dragActive = false);
             UpdateButtonStates();
         }
     }
@@ -150,7 +150,7 @@ internal sealed partial class MainForm : Form
         {
             // Data this form exported itself is rejected, so a drag that comes back to the same
             // window does not import its own entries.
-            if (hasOpenArchive || isBusy || dragActive || e.Data == null || DragDropHelper.IsArchiveExport(e.Data) || !(e.Data.GetData(DataFormats.FileDrop) is string[] strings) || strings.Length == 0)
+            if (isOperationRunning || isBusy || dragActive || e.Data == null || DragDropHelper.IsArchiveExport(e.Data) || !(e.Data.GetData(DataFormats.FileDrop) is string[] strings) || strings.Length == 0)
             {
                 return;
             }
@@ -198,7 +198,7 @@ internal sealed partial class MainForm : Form
         };
         // The job is built before this check, but nothing runs when the form is busy or no paths
         // are given.
-        if (hasOpenArchive || job.FilePaths.Length == 0)
+        if (isOperationRunning || job.FilePaths.Length == 0)
         {
             return;
         }
@@ -254,7 +254,7 @@ internal sealed partial class MainForm : Form
         await RunWithProgressAsync((job.FilePaths.Length == 1) ? Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()) : Localizer.Localize(StringCache.CachedString726(), StringCache.CachedString727()), job.RunAsync);
         // These conditions are checked after the long-running job, and the folder opens only when
         // the form is initialized and a destination was chosen.
-        if (isInitialized && flag && job.DestinationDir != null)
+        if (jobSucceeded && flag && job.DestinationDir != null)
         {
             OpenFolderInExplorer(job.DestinationDir);
         }
@@ -268,14 +268,14 @@ internal sealed partial class MainForm : Form
             FilePath = sourcePath,
             EntryPath = destination
         };
-        if (hasOpenArchive || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
+        if (isOperationRunning || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
         {
             return;
         }
         // The password is looked up only after the source opened successfully.
         job.Password = archiveSource.Lookup(job.FilePath);
         await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
-        if (isInitialized && openWhenDone)
+        if (jobSucceeded && openWhenDone)
         {
             OpenFolderInExplorer(job.EntryPath);
         }
@@ -289,13 +289,13 @@ internal sealed partial class MainForm : Form
             OutputDir = outputDir,
             Form = this
         };
-        if (hasOpenArchive || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
+        if (isOperationRunning || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
         {
             return;
         }
         job.Password = archiveSource.Lookup(job.FilePath);
         await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
-        if (isInitialized && openWhenDone)
+        if (jobSucceeded && openWhenDone)
         {
             OpenFolderInExplorer(job.OutputDir);
         }

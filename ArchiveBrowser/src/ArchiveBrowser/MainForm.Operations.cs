@@ -40,9 +40,9 @@ internal sealed partial class MainForm : Form
             // packed into 250, the ratio is 25.
             string ai = 0 >= ah.OriginalBytes ? StringCache.ax() : Localizer.Localize($"{StringCache.CachedString479()}" + (100.0 * ah.ArchiveBytes / ah.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.hE()}", $"{StringCache.CachedString479()}" + (100.0 * ah.ArchiveBytes / ah.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.he()}");
             MainForm aj = OwnerForm;
-            aj.currentDirectory = Localizer.Localize($"{StringCache.hF()}" + Path.GetFileName(ArchivePath) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(ah.ArchiveBytes) + ai, $"{StringCache.hG()}" + Path.GetFileName(ArchivePath) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(ah.ArchiveBytes) + ai);
-            OwnerForm.archiveSession?.AppendLog(OwnerForm.currentDirectory);
-            OwnerForm.archiveSession?.AppendLog(Localizer.Localize(ah.Files.ToString(StringCache.BT()) + $"{StringCache.hC()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hg()}" + Palette.FormatFileSize(ah.ReusedBytes) + $"{StringCache.hH()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}", ah.Files.ToString(StringCache.BT()) + $"{StringCache.hD()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hI()}" + Palette.FormatFileSize(ah.ReusedBytes) + $"{StringCache.hi()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}"));
+            aj.resultMessage = Localizer.Localize($"{StringCache.hF()}" + Path.GetFileName(ArchivePath) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(ah.ArchiveBytes) + ai, $"{StringCache.hG()}" + Path.GetFileName(ArchivePath) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(ah.ArchiveBytes) + ai);
+            OwnerForm.progressForm?.AppendLog(OwnerForm.resultMessage);
+            OwnerForm.progressForm?.AppendLog(Localizer.Localize(ah.Files.ToString(StringCache.BT()) + $"{StringCache.hC()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hg()}" + Palette.FormatFileSize(ah.ReusedBytes) + $"{StringCache.hH()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}", ah.Files.ToString(StringCache.BT()) + $"{StringCache.hD()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hI()}" + Palette.FormatFileSize(ah.ReusedBytes) + $"{StringCache.hi()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}"));
 
             // The archive is reopened only after the statistics are logged, so the view shows the
             // file that was just written.
@@ -76,8 +76,8 @@ internal sealed partial class MainForm : Form
             }.Run)
                 .ConfigureAwait(true);
 
-            Form.currentDirectory = Localizer.Localize($"{StringCache.hJ()}" + Path.GetFileName(FilePath) + $"{StringCache.hj()}", $"{StringCache.hK()}" + Path.GetFileName(FilePath) + $"{StringCache.hk()}");
-            Form.archiveSession?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + EntryPath);
+            Form.resultMessage = Localizer.Localize($"{StringCache.hJ()}" + Path.GetFileName(FilePath) + $"{StringCache.hj()}", $"{StringCache.hK()}" + Path.GetFileName(FilePath) + $"{StringCache.hk()}");
+            Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + EntryPath);
         }
     }
 
@@ -115,8 +115,8 @@ internal sealed partial class MainForm : Form
             }.Run)
                 .ConfigureAwait(true);
 
-            Form.currentDirectory = Localizer.Localize($"{StringCache.hJ()}" + Path.GetFileName(FilePath) + $"{StringCache.hj()}", $"{StringCache.hK()}" + Path.GetFileName(FilePath) + $"{StringCache.hk()}");
-            Form.archiveSession?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + OutputDir);
+            Form.resultMessage = Localizer.Localize($"{StringCache.hJ()}" + Path.GetFileName(FilePath) + $"{StringCache.hj()}", $"{StringCache.hK()}" + Path.GetFileName(FilePath) + $"{StringCache.hk()}");
+            Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + OutputDir);
         }
     }
 
@@ -144,8 +144,8 @@ internal sealed partial class MainForm : Form
             }.Run)
                 .ConfigureAwait(true);
 
-            Form.currentDirectory = Localizer.Localize($"{StringCache.hM()}" + Path.GetFileName(DirectoryPath), $"{StringCache.hm()}" + Path.GetFileName(DirectoryPath));
-            Form.archiveSession?.AppendLog(Localizer.Localize($"{StringCache.hN()}", $"{StringCache.hn()}"));
+            Form.resultMessage = Localizer.Localize($"{StringCache.hM()}" + Path.GetFileName(DirectoryPath), $"{StringCache.hm()}" + Path.GetFileName(DirectoryPath));
+            Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hN()}", $"{StringCache.hn()}"));
         }
     }
 
@@ -207,8 +207,8 @@ internal sealed partial class MainForm : Form
                 // The reporter gets the offset of the finished archives, the grand total and this
                 // archive's own size, so progress stays on one scale across the whole batch.
                 al.Reporter = new FileProgress(ag, aj, ai, ah[ak], Jalrinix.Core.ArchiveOperationPhase.Extracting, Path.GetFileName(al.SourcePath));
-                Form.archiveSession?.AppendLog(Localizer.Localize($"{StringCache.hO()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al.SourcePath), $"{StringCache.hP()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al.SourcePath)));
-                Form.archiveSession?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + al.OutputPath);
+                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hO()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al.SourcePath), $"{StringCache.hP()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al.SourcePath)));
+                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + al.OutputPath);
 
                 await Task.Run(new Action(al.Run))
                     .ConfigureAwait(true);
@@ -225,7 +225,7 @@ internal sealed partial class MainForm : Form
             ag.Report(new ArchiveProgress(ai, ai, Jalrinix.Core.ArchiveOperationPhase.Completed, null, 0, 0));
             // The status text uses the count form for zero or several archives and the single form
             // only for exactly one.
-            Form.currentDirectory = FilePaths.Length != 1 ? Localizer.Localize(FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hp()}", FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hQ()}") : Localizer.Localize($"{StringCache.hq()}", $"{StringCache.hR()}");
+            Form.resultMessage = FilePaths.Length != 1 ? Localizer.Localize(FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hp()}", FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hQ()}") : Localizer.Localize($"{StringCache.hq()}", $"{StringCache.hR()}");
         }
 
         internal long[] GetSizes() => Form.GetEntrySizes(FilePaths);
@@ -277,8 +277,8 @@ internal sealed partial class MainForm : Form
                 Form.OperationCancellationToken.ThrowIfCancellationRequested();
                 string al = FilePaths[ak];
                 FileProgress am = new FileProgress(ag, aj, ai, ah[ak], Jalrinix.Core.ArchiveOperationPhase.Extracting, Path.GetFileName(al));
-                Form.archiveSession?.AppendLog(Localizer.Localize($"{StringCache.hO()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al), $"{StringCache.hP()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al)));
-                Form.archiveSession?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + al);
+                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hO()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al), $"{StringCache.hP()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al)));
+                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + al);
 
                 await Task.Run(delegate
                 {
@@ -300,7 +300,7 @@ internal sealed partial class MainForm : Form
             }
 
             ag.Report(new ArchiveProgress(ai, ai, Jalrinix.Core.ArchiveOperationPhase.Completed, null, 0, 0));
-            Form.currentDirectory = FilePaths.Length != 1 ? Localizer.Localize(FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hp()}", FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hQ()}") : Localizer.Localize($"{StringCache.hq()}", $"{StringCache.hR()}");
+            Form.resultMessage = FilePaths.Length != 1 ? Localizer.Localize(FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hp()}", FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hQ()}") : Localizer.Localize($"{StringCache.hq()}", $"{StringCache.hR()}");
         }
 
         internal long[] GetSizes() => Form.GetEntrySizes(FilePaths);

@@ -17,10 +17,10 @@ internal sealed partial class MainForm
     private async Task<bool> TryOpenAllAsync(IEnumerable<string> paths)
     {
         var previousText = statusLabel.Text;
-        // hasOpenArchive acts as the busy flag here. It is saved and restored instead of being
+        // isOperationRunning acts as the busy flag here. It is saved and restored instead of being
         // cleared, so a caller that was already busy stays busy afterwards.
-        var wasBusy = hasOpenArchive;
-        hasOpenArchive = true;
+        var wasBusy = isOperationRunning;
+        isOperationRunning = true;
         var completed = false;
 
         UpdateButtonStates();
@@ -44,7 +44,7 @@ internal sealed partial class MainForm
         }
         finally
         {
-            hasOpenArchive = wasBusy;
+            isOperationRunning = wasBusy;
             if (completed)
                 statusLabel.Text = previousText;
             else if (statusLabel.ForeColor != Palette.DangerColor)
@@ -56,7 +56,7 @@ internal sealed partial class MainForm
     private async Task ImportFilesAsync(string[] files, string folder)
     {
         // Nothing to do while busy, with no archive open, or with an empty file list.
-        if (hasOpenArchive || archivePath == null || archiveManifest == null || files.Length == 0) return;
+        if (isOperationRunning || archivePath == null || archiveManifest == null || files.Length == 0) return;
 
         var path = archivePath;
         // The archive must be unlocked before its entries can be touched.
@@ -103,7 +103,7 @@ internal sealed partial class MainForm
 
     private async Task VerifyArchiveAsync(string path)
     {
-        if (hasOpenArchive) return;
+        if (isOperationRunning) return;
         bool result = await TryOpenAllAsync(new SingleItemList<string>(path));
         if (!result) return;
 
@@ -113,7 +113,7 @@ internal sealed partial class MainForm
 
     private async Task VerifyArchivesAsync(string[] paths)
     {
-        if (hasOpenArchive || paths.Length == 0)
+        if (isOperationRunning || paths.Length == 0)
             return;
         if (!await TryOpenAllAsync(paths)) return;
 
@@ -123,7 +123,7 @@ internal sealed partial class MainForm
 
     private async Task VerifySelectedAsync()
     {
-        if (hasOpenArchive) return;
+        if (isOperationRunning) return;
         var paths = GetExtractablePaths();
         // With nothing extractable selected, the open archive itself is used.
         if (paths.Length == 0 && archivePath != null)

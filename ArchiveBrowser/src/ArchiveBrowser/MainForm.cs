@@ -19,15 +19,15 @@ internal sealed partial class MainForm : Form
     private string? currentFolder;
     private string? archivePath;
     private ArchiveManifest? archiveManifest;
-    private bool hasOpenArchive;
+    private bool isOperationRunning;
     private bool isBusy;
     private bool isHistoryPaused;
-    private int closeCount;
-    private ProgressReporter? navigationState;
-    private ProgressForm? archiveSession;
-    private Point? contextMenuPoint;
+    private int loadGeneration;
+    private ProgressReporter? progressReporter;
+    private ProgressForm? progressForm;
+    private Point? mouseDownPoint;
     private bool dragActive;
-    private bool isInitialized;
+    private bool jobSucceeded;
 
     /// <summary>
     /// With no active source this yields CancellationToken.None, so operations started when nothing
@@ -39,8 +39,8 @@ internal sealed partial class MainForm : Form
     {
         // Cancellation is requested before the base close logic runs, so any running archive work
         // is told to stop while the form still exists.
-        if (hasOpenArchive)
-            archiveSession?.RequestCancel();
+        if (isOperationRunning)
+            progressForm?.RequestCancel();
         base.OnFormClosing(e);
     }
 
@@ -63,7 +63,7 @@ internal sealed partial class MainForm : Form
     private readonly ToolTip hintTips = new ToolTip();
     private readonly Dictionary<string, Image> iconCache = new Dictionary<string, Image>();
     private readonly Stack<ArchiveLocation> folderHistory = new Stack<ArchiveLocation>();
-    private readonly UserPreferences archiveFormats = UserPreferences.Load();
+    private readonly UserPreferences preferences = UserPreferences.Load();
     private List<ListItem> currentEntries = new List<ListItem>();
     private string archiveFolder = StringCache.CachedString99();
     /// <summary>
@@ -71,8 +71,8 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private readonly System.Windows.Forms.Timer refreshTimer = new System.Windows.Forms.Timer { Interval = 125 };
     private readonly Stopwatch elapsedTimer = new Stopwatch();
-    private string filterText = StringCache.CachedString99();
-    private string currentDirectory = StringCache.CachedString99();
+    private string operationTitle = StringCache.CachedString99();
+    private string resultMessage = StringCache.CachedString99();
     private readonly ArchiveSource archiveSource = new ArchiveSource();
 
     public MainForm(LaunchOptions? request = null)
@@ -98,10 +98,10 @@ internal sealed partial class MainForm : Form
             folderTree.LoadDefaultRoots();
         // This runs after BuildLayout, which hides the sidebar. The saved preference therefore
         // decides visibility, and moving this line above BuildLayout would let the hide win.
-        folderTree.Visible = archiveFormats.Sidebar;
+        folderTree.Visible = preferences.Sidebar;
         // This must follow ConfigureGrid, which sets the row height to 36. Otherwise the compact
         // setting of 28 would be overwritten.
-        entryGrid.RowTemplate.Height = archiveFormats.Compact ? 28 : 36;
+        entryGrid.RowTemplate.Height = preferences.Compact ? 28 : 36;
 
         addButton.Click += OnAddClicked;
         openButton.Click += OnOpenClicked;
