@@ -30,7 +30,7 @@ internal sealed partial class MainForm : Form
             long done = 0;
             for (int i = 0; i < FilePaths.Length; i++)
             {
-                FileExtractJob job = new()
+                FileVerifyJob job = new()
                 {
                     Owner = this
                 };
@@ -42,7 +42,7 @@ internal sealed partial class MainForm : Form
                 Form.progressForm?.AppendLog(Localizer.Localize(StringCache.hO() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath), StringCache.hP() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath)));
                 // Runs off the UI thread, and the await keeps archives one after another, never in
                 // parallel.
-                await Task.Run(job.Extract);
+                await Task.Run(job.Verify);
                 // Added only after the extract returns, so a failed or cancelled archive never
                 // counts as done. checked turns an overflow into an exception instead of a wrapped
                 // negative total.
@@ -56,13 +56,13 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private sealed class FileExtractJob
+    private sealed class FileVerifyJob
     {
         public string FilePath;
         public FileProgress ProgressInfo;
         public ExtractionJobs Owner;
 
-        public void Extract()
+        public void Verify()
         {
             // Checked again on the worker thread, because cancel may arrive between the loop's
             // check and this task starting.
@@ -207,7 +207,7 @@ internal sealed partial class MainForm : Form
             return;
         }
 
-        job.OutputPath = null;
+        job.Password = null;
         job.Profile = CompressionProfile.Balanced;
         // The command-line path skips the dialog and derives the output from the inputs, so an
         // empty list has nothing to build from.
@@ -231,7 +231,7 @@ internal sealed partial class MainForm : Form
             job.ArchivePath = dialog.OutputPath;
             paths = dialog.Sources;
             job.Profile = dialog.Profile;
-            job.OutputPath = dialog.Password;
+            job.Password = dialog.Password;
         }
 
         // Copies the paths so later changes to the caller's array or the dialog's Sources do not

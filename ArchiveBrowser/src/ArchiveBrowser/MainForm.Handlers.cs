@@ -37,24 +37,24 @@ namespace ArchiveBrowser
 
             public string[] ArchivePaths;
 
-            internal async Task ExtractSelectedAsync()
+            internal async Task CreateArchiveAsync()
             {
                 await Owner.CreateArchiveAsync(SelectedPaths, false);
             }
 
-            internal async Task ExtractSelectedFlatAsync()
+            internal async Task CompressAsync()
             {
                 await Owner.CreateArchiveAsync(SelectedPaths, true);
             }
 
-            internal async Task ExtractFirstEntryAsync()
+            internal async Task OpenFirstEntryAsync()
             {
                 // Assumes at least one entry is selected; an empty list throws, and that error is
                 // reported by the item handler.
                 await Owner.OpenEntryAsync(SelectedEntries[0]);
             }
 
-            internal async Task ExtractFirstArchiveAsync()
+            internal async Task OpenFirstArchiveAsync()
             {
                 await Owner.OpenArchiveAsync(ArchivePaths[0]);
             }
@@ -69,18 +69,18 @@ namespace ArchiveBrowser
                 await Owner.ExtractArchivesAsync(ArchivePaths, LaunchAction.ExtractFolder);
             }
 
-            internal async Task ExtractAllAsync()
+            internal async Task VerifyAsync()
             {
                 await Owner.VerifyArchivesAsync(ArchivePaths);
             }
 
-            internal Task OpenOutputFolder()
+            internal Task OpenWebsite()
             {
                 SupportLinks.OpenWebsite(Owner);
                 return Task.CompletedTask;
             }
 
-            internal Task OpenArchiveFolder()
+            internal Task OpenFeedback()
             {
                 SupportLinks.OpenFeedback(Owner);
                 return Task.CompletedTask;
@@ -106,7 +106,7 @@ namespace ArchiveBrowser
             }
         }
 
-        private sealed class MainLayout
+        private sealed class OptionsLayout
         {
             public Form Window;
 
@@ -165,10 +165,10 @@ namespace ArchiveBrowser
             }
 
             /// <summary>
-            /// Counts as busy when integration is enabled, or when automatic integration is on and
+            /// Counts as on when integration is enabled, or when automatic integration is on and
             /// the pending task has not finished yet.
             /// </summary>
-            internal bool IsBusy()
+            internal bool IsIntegrationOn()
             {
                 if (!ShellIntegration.IsEnabled)
                 {
@@ -202,7 +202,7 @@ namespace ArchiveBrowser
                 // Layout is suspended so the button, update button and label changes cause a
                 // single relayout when it resumes.
                 RootLayout.SuspendLayout();
-                ActionButton.Text = IsBusy() ? Localizer.Localize(StringCache.CachedString441(), StringCache.CachedString442()) : Localizer.Localize(StringCache.CachedString439(), StringCache.CachedString440());
+                ActionButton.Text = IsIntegrationOn() ? Localizer.Localize(StringCache.CachedString441(), StringCache.CachedString442()) : Localizer.Localize(StringCache.CachedString439(), StringCache.CachedString440());
                 UpdateButton.Visible = ShellIntegration.NeedsUpdate;
                 // The pending-automatic state is checked first so its message wins over the
                 // enabled and automatic messages while the task runs.
@@ -233,7 +233,7 @@ namespace ArchiveBrowser
                 {
                     // The button toggles: when busy it disables integration, otherwise it enables
                     // it. The status is then refreshed so the text matches the new state.
-                    if (IsBusy())
+                    if (IsIntegrationOn())
                     {
                         ShellIntegration.DisableIntegration();
                     }
@@ -288,13 +288,13 @@ namespace ArchiveBrowser
             }
         }
 
-        private sealed class ExtractContext
+        private sealed class AddFilesJob
         {
             public string OutputPrefix;
 
             public string ArchivePath;
 
-            public string[] Filters;
+            public string[] Sources;
 
             public Func<ArchiveEntry, bool> EntryPredicate;
 
@@ -317,7 +317,7 @@ namespace ArchiveBrowser
             {
                 // Statistics are computed on a worker thread. Reporting continues through the
                 // progress object, and the owner's cancellation token can stop the work.
-                ArchiveStatistics statistics = await Task.Run(new StatisticsJob { Job = this, Progress = progress }.ComputeStatistics);
+                ArchiveStatistics statistics = await Task.Run(new AddFilesWorker { Job = this, Progress = progress }.Execute);
                 Owner.resultMessage = Localizer.Localize(
                     StringCache.hb() + Path.GetFileName(ArchivePath) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + Palette.FormatFileSize(statistics.ArchiveBytes),
                     StringCache.hc() + Path.GetFileName(ArchivePath) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + Palette.FormatFileSize(statistics.ArchiveBytes));
@@ -337,15 +337,15 @@ namespace ArchiveBrowser
             }
         }
 
-        private sealed class StatisticsJob
+        private sealed class AddFilesWorker
         {
-            public ExtractContext Job;
+            public AddFilesJob Job;
 
             public IProgress<ArchiveProgress> Progress;
 
-            internal ArchiveStatistics ComputeStatistics()
+            internal ArchiveStatistics Execute()
             {
-                return ArchiveOpener.Add(Job.ArchivePath, Job.Filters, Job.FolderPath, Job.OverwriteExisting, Progress, Job.Password, Job.Owner.OperationCancellationToken);
+                return ArchiveOpener.Add(Job.ArchivePath, Job.Sources, Job.FolderPath, Job.OverwriteExisting, Progress, Job.Password, Job.Owner.OperationCancellationToken);
             }
         }
     }

@@ -201,24 +201,24 @@ internal sealed partial class MainForm : Form
         void Add(string text, Func<Task> operation) =>
             contextMenu.Items.Add(text, null, new ContextItemHandler { Operation = operation, Owner = this }.OnRequested);
         if (builder.SelectedEntries.Count == 1 && builder.SelectedEntries[0].IsDirectory)
-            Add(Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()), builder.ExtractFirstEntryAsync);
+            Add(Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()), builder.OpenFirstEntryAsync);
         if (archives.Length == 1)
-            Add(Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()), builder.ExtractFirstArchiveAsync);
+            Add(Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()), builder.OpenFirstArchiveAsync);
         if (builder.SelectedPaths.Length > 0)
         {
-            Add(Localizer.Localize(StringCache.aZ(), StringCache.az()), builder.ExtractSelectedAsync);
-            Add(Localizer.Localize(StringCache.BE(), StringCache.Be()), builder.ExtractSelectedFlatAsync);
+            Add(Localizer.Localize(StringCache.aZ(), StringCache.az()), builder.CreateArchiveAsync);
+            Add(Localizer.Localize(StringCache.BE(), StringCache.Be()), builder.CompressAsync);
         }
         if (builder.ArchivePaths.Length > 0)
         {
             Add(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), builder.ExtractHereAsync);
             Add(Localizer.Localize(StringCache.CachedString726(), StringCache.CachedString727()), builder.ExtractFolderAsync);
-            Add(Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()), builder.ExtractAllAsync);
+            Add(Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()), builder.VerifyAsync);
         }
         if (contextMenu.Items.Count > 0)
             contextMenu.Items.Add(new ToolStripSeparator());
-        Add(StringCache.CachedString552(), builder.OpenOutputFolder);
-        Add(Localizer.Localize(StringCache.CachedString429(), StringCache.CachedString430()), builder.OpenArchiveFolder);
+        Add(StringCache.CachedString552(), builder.OpenWebsite);
+        Add(Localizer.Localize(StringCache.CachedString429(), StringCache.CachedString430()), builder.OpenFeedback);
         contextMenu.Show(control, position);
     }
 

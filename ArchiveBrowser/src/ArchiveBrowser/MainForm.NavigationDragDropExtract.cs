@@ -262,11 +262,11 @@ internal sealed partial class MainForm : Form
 
     private async Task ExtractIntoFolderAsync(string sourcePath, string destination, bool openWhenDone)
     {
-        AddFileJob job = new()
+        ExtractIntoFolderJob job = new()
         {
             Form = this,
             FilePath = sourcePath,
-            EntryPath = destination
+            Destination = destination
         };
         if (isOperationRunning || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
         {
@@ -277,13 +277,13 @@ internal sealed partial class MainForm : Form
         await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
         if (jobSucceeded && openWhenDone)
         {
-            OpenFolderInExplorer(job.EntryPath);
+            OpenFolderInExplorer(job.Destination);
         }
     }
 
     private async Task ExtractToNewFolderAsync(string sourcePath, string outputDir, bool openWhenDone)
     {
-        EntryContext job = new()
+        ExtractToNewFolderJob job = new()
         {
             FilePath = sourcePath,
             OutputDir = outputDir,

@@ -17,7 +17,7 @@ internal sealed partial class MainForm : Form
         public string ArchivePath;
         public string[] InputFiles;
         public Jalrinix.Core.CompressionProfile Profile;
-        public string OutputPath;
+        public string Password;
         public MainForm OwnerForm;
 
         internal async Task RunAsync(IProgress<ArchiveProgress> ag)
@@ -34,7 +34,7 @@ internal sealed partial class MainForm : Form
 
             // The new archive is registered with archiveSource before it is reloaded, so the later
             // load can find the output path it was written to.
-            OwnerForm.archiveSource.Remember(ArchivePath, OutputPath);
+            OwnerForm.archiveSource.Remember(ArchivePath, Password);
             // A ratio is formed only when the original size is positive; zero or negative
             // originals take the fixed text instead, which avoids dividing by zero. For 1000 bytes
             // packed into 250, the ratio is 25.
@@ -56,19 +56,19 @@ internal sealed partial class MainForm : Form
         public IProgress<ArchiveProgress> Progress;
         public ArchiveFileJob Job;
 
-        internal Jalrinix.Core.ArchiveStatistics Execute() => ArchiveOpener.Create(Job.ArchivePath, Job.InputFiles, Job.Profile, Progress, Job.OutputPath, Job.OwnerForm.OperationCancellationToken);
+        internal Jalrinix.Core.ArchiveStatistics Execute() => ArchiveOpener.Create(Job.ArchivePath, Job.InputFiles, Job.Profile, Progress, Job.Password, Job.OwnerForm.OperationCancellationToken);
     }
 
-    private sealed class AddFileJob
+    private sealed class ExtractIntoFolderJob
     {
         public MainForm Form;
         public string FilePath;
         public string Password;
-        public string EntryPath;
+        public string Destination;
 
         internal async Task RunAsync(IProgress<ArchiveProgress> ag)
         {
-            await Task.Run(new AddFileWorker()
+            await Task.Run(new ExtractIntoFolderWorker()
             {
                 Job = this,
 
@@ -77,14 +77,14 @@ internal sealed partial class MainForm : Form
                 .ConfigureAwait(true);
 
             Form.resultMessage = Localizer.Localize($"{StringCache.hJ()}" + Path.GetFileName(FilePath) + $"{StringCache.hj()}", $"{StringCache.hK()}" + Path.GetFileName(FilePath) + $"{StringCache.hk()}");
-            Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + EntryPath);
+            Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + Destination);
         }
     }
 
-    private sealed class AddFileWorker
+    private sealed class ExtractIntoFolderWorker
     {
         public IProgress<ArchiveProgress> Progress;
-        public AddFileJob Job;
+        public ExtractIntoFolderJob Job;
 
         internal void Run()
         {
@@ -94,11 +94,11 @@ internal sealed partial class MainForm : Form
             using ArchiveHandle ag = ArchiveOpener.OpenArchive(Job.FilePath, Job.Password);
             // The numeric argument is passed as-is to the handle together with the shared
             // cancellation token.
-            ag.ExtractAll(Job.EntryPath, ArchiveHandle.DefaultByteLimit, Progress, Job.Form.OperationCancellationToken);
+            ag.ExtractAll(Job.Destination, ArchiveHandle.DefaultByteLimit, Progress, Job.Form.OperationCancellationToken);
         }
     }
 
-    private sealed class EntryContext
+    private sealed class ExtractToNewFolderJob
     {
         public string FilePath;
         public string OutputDir;
@@ -107,7 +107,7 @@ internal sealed partial class MainForm : Form
 
         internal async Task RunAsync(IProgress<ArchiveProgress> ag)
         {
-            await Task.Run(new ExtractFileWorker()
+            await Task.Run(new ExtractToNewFolderWorker()
             {
                 Job = this,
 
@@ -120,23 +120,23 @@ internal sealed partial class MainForm : Form
         }
     }
 
-    private sealed class ExtractFileWorker
+    private sealed class ExtractToNewFolderWorker
     {
         public IProgress<ArchiveProgress> Progress;
-        public EntryContext Job;
+        public ExtractToNewFolderJob Job;
 
         internal void Run() => ArchiveExtractor.ExtractArchive(Job.FilePath, Job.OutputDir, Progress, Job.Password, Job.Form.OperationCancellationToken);
     }
 
-    private sealed class AddDirectoryJob
+    private sealed class VerifyJob
     {
         public MainForm Form;
-        public string DirectoryPath;
+        public string ArchivePath;
         public string Password;
 
         internal async Task RunAsync(IProgress<ArchiveProgress> ag)
         {
-            await Task.Run(new AddDirectoryWorker()
+            await Task.Run(new VerifyWorker()
             {
                 Job = this,
 
@@ -144,21 +144,21 @@ internal sealed partial class MainForm : Form
             }.Run)
                 .ConfigureAwait(true);
 
-            Form.resultMessage = Localizer.Localize($"{StringCache.hM()}" + Path.GetFileName(DirectoryPath), $"{StringCache.hm()}" + Path.GetFileName(DirectoryPath));
+            Form.resultMessage = Localizer.Localize($"{StringCache.hM()}" + Path.GetFileName(ArchivePath), $"{StringCache.hm()}" + Path.GetFileName(ArchivePath));
             Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hN()}", $"{StringCache.hn()}"));
         }
     }
 
-    private sealed class AddDirectoryWorker
+    private sealed class VerifyWorker
     {
         public IProgress<ArchiveProgress> Progress;
-        public AddDirectoryJob Job;
+        public VerifyJob Job;
 
         internal void Run()
         {
             // The token is checked before opening, as in the file add.
             Job.Form.OperationCancellationToken.ThrowIfCancellationRequested();
-            using ArchiveHandle ag = ArchiveOpener.OpenArchive(Job.DirectoryPath, Job.Password);
+            using ArchiveHandle ag = ArchiveOpener.OpenArchive(Job.ArchivePath, Job.Password);
             ag.Verify(ArchiveHandle.DefaultByteLimit, Progress, Job.Form.OperationCancellationToken);
         }
     }

@@ -7,7 +7,7 @@ namespace ArchiveBrowser;
 internal sealed partial class MainForm : Form
 {
     /// <summary>
-    /// The options window that MainLayout's handlers imply: the sidebar and compact-row check boxes,
+    /// The options window that OptionsLayout's handlers imply: the sidebar and compact-row check boxes,
     /// the Explorer integration status with its on/off and update buttons, About, support and Close.
     /// </summary>
     private void ShowOptionsDialog()
@@ -15,7 +15,7 @@ internal sealed partial class MainForm : Form
         using Form window = new() { FormBorderStyle = FormBorderStyle.FixedDialog, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false };
         Palette.ApplyFormTheme(window);
         window.Text = Localizer.Localize(StringCache.CachedString354(), StringCache.CachedString355());
-        MainLayout layout = new()
+        OptionsLayout layout = new()
         {
             Window = window,
             Owner = this,
@@ -59,7 +59,7 @@ internal sealed partial class MainForm : Form
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void WatchDpi(MainLayout layout) => layout.Window.DpiChanged += layout.OnDpiChanged;
+    private static void WatchDpi(OptionsLayout layout) => layout.Window.DpiChanged += layout.OnDpiChanged;
 
     /// <summary>The status bar's button opens the hardware report.</summary>
     private void OnHardwareReportClicked(object? sender, EventArgs e)

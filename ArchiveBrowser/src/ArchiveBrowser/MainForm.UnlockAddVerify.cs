@@ -62,13 +62,13 @@ internal sealed partial class MainForm
         // The archive must be unlocked before its entries can be touched.
         if (!await TryOpenAllAsync(new SingleItemList<string>(path))) return;
 
-        var context = new ExtractContext
+        var context = new AddFilesJob
         {
             OutputPrefix = folder.Length == 0
                 ? StringCache.ax()
                 : folder.Trim('/') + StringCache.bQ(),
             ArchivePath = path,
-            Filters = files,
+            Sources = files,
             FolderPath = folder.Trim('/'),
             Password = archiveSource.Lookup(path),
             Owner = this
@@ -108,7 +108,7 @@ internal sealed partial class MainForm
         if (!result) return;
 
         await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()),
-            new AddDirectoryJob { Form = this, DirectoryPath = path, Password = archiveSource.Lookup(path) }.RunAsync);
+            new VerifyJob { Form = this, ArchivePath = path, Password = archiveSource.Lookup(path) }.RunAsync);
     }
 
     private async Task VerifyArchivesAsync(string[] paths)
