@@ -32,14 +32,14 @@ internal static class AutoInstallGuard
 			// Throws for a missing file so that case reaches the missing-file handler before any
 			// registry access.
 			File.GetAttributes(path);
-			string text = GetFileStamp(path);
+			string stamp = GetFileStamp(path);
 			using global::Microsoft.Win32.RegistryKey registryKey = global::Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringCache.CachedString282());
-			string? text2 = registryKey?.GetValue(GetPathKey(path)) as string;
-			if (text2 != null && text2 == text)
+			string? storedStamp = registryKey?.GetValue(GetPathKey(path)) as string;
+			if (storedStamp != null && storedStamp == stamp)
 			{
 				// The stamp is read a second time so a file changed between the first read and the
 				// registry comparison still counts as present.
-				return GetFileStamp(path) != text;
+				return GetFileStamp(path) != stamp;
 			}
 			return true;
 		}
@@ -47,7 +47,7 @@ internal static class AutoInstallGuard
 		{
 			return false;
 		}
-		catch (Exception ex2) when (IsAccessError(ex2))
+		catch (Exception accessException) when (IsAccessError(accessException))
 		{
 			return true;
 		}
@@ -72,20 +72,20 @@ internal static class AutoInstallGuard
 		{
 			File.Delete(path);
 		}
-		catch (Exception ex2) when (ex2 is UnauthorizedAccessException || ex2 is IOException)
+		catch (Exception deleteException) when (deleteException is UnauthorizedAccessException || deleteException is IOException)
 		{
-			string text;
+			string currentStamp;
 			try
 			{
-				text = GetFileStamp(path);
+				currentStamp = GetFileStamp(path);
 			}
-			catch (Exception ex3) when (IsMissingFileError(ex3))
+			catch (Exception stampException) when (IsMissingFileError(stampException))
 			{
 				return;
 			}
 			// A changed stamp means the file was altered during deletion, so the stored stamp
 			// would no longer match; this throws instead of recording it.
-			if (text != stamp)
+			if (currentStamp != stamp)
 			{
 				throw new IOException(Localizer.Localize(StringCache.CachedString283(), StringCache.CachedString284()));
 			}
@@ -131,30 +131,30 @@ internal static class AutoInstallGuard
 
 	internal static string ResolveInstalledPath()
 	{
-		string text = global::System.IO.Path.TrimEndingDirectorySeparator(global::System.IO.Path.GetFullPath(global::System.AppContext.BaseDirectory));
+		string baseDirectory = global::System.IO.Path.TrimEndingDirectorySeparator(global::System.IO.Path.GetFullPath(global::System.AppContext.BaseDirectory));
 		// The registered location is used only when the process runs from under the per-user
 		// application data folder and is the installed executable; otherwise the actual base
 		// directory is returned.
-		if (IsSameOrUnder(text, global::System.IO.Path.Combine(global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.LocalApplicationData), StringCache.CachedString286(), StringCache.CachedString174(), StringCache.CachedString287())) && string.Equals(global::System.Environment.ProcessPath, ShellIntegration.InstalledExecutablePath, global::System.StringComparison.OrdinalIgnoreCase))
+		if (IsSameOrUnder(baseDirectory, global::System.IO.Path.Combine(global::System.Environment.GetFolderPath(global::System.Environment.SpecialFolder.LocalApplicationData), StringCache.CachedString286(), StringCache.CachedString174(), StringCache.CachedString287())) && string.Equals(global::System.Environment.ProcessPath, ShellIntegration.InstalledExecutablePath, global::System.StringComparison.OrdinalIgnoreCase))
 		{
 			using global::Microsoft.Win32.RegistryKey registryKey = global::Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringCache.CachedString288());
-			string? text2 = registryKey?.GetValue(StringCache.CachedString289()) as string;
+			string? registeredPath = registryKey?.GetValue(StringCache.CachedString289()) as string;
 			// A relative path in the registry is ignored.
-			if (text2 != null && global::System.IO.Path.IsPathFullyQualified(text2))
+			if (registeredPath != null && global::System.IO.Path.IsPathFullyQualified(registeredPath))
 			{
-				return text2;
+				return registeredPath;
 			}
 		}
-		return text;
+		return baseDirectory;
 	}
 
 	internal static bool IsRegisteredPath(string path)
 	{
 		using global::Microsoft.Win32.RegistryKey registryKey = global::Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringCache.CachedString288());
-		string? text = registryKey?.GetValue(StringCache.CachedString289()) as string;
-		if (text != null && global::System.IO.Path.IsPathFullyQualified(text))
+		string? installDirectory = registryKey?.GetValue(StringCache.CachedString289()) as string;
+		if (installDirectory != null && global::System.IO.Path.IsPathFullyQualified(installDirectory))
 		{
-			return IsSameOrUnder(text, path);
+			return IsSameOrUnder(installDirectory, path);
 		}
 		return false;
 	}
@@ -172,31 +172,31 @@ internal static class AutoInstallGuard
 		}
 		try
 		{
-			string? text = null;
-			int num = 1;
-			while (num < args.Length)
+			string? path = null;
+			int index = 1;
+			while (index < args.Length)
 			{
-				if (!(args[num] == StringCache.CachedString291()))
+				if (!(args[index] == StringCache.CachedString291()))
 				{
 					// The path option may appear only once and must be followed by a value;
 					// anything else throws.
-					if (args[num] == StringCache.CachedString292() && text == null && ++num < args.Length)
+					if (args[index] == StringCache.CachedString292() && path == null && ++index < args.Length)
 					{
-						text = global::System.IO.Path.GetFullPath(args[num]);
-						num++;
+						path = global::System.IO.Path.GetFullPath(args[index]);
+						index++;
 						continue;
 					}
 					throw new ArgumentException(Localizer.Localize(StringCache.CachedString293(), StringCache.CachedString294()));
 				}
-				num++;
+				index++;
 			}
-			if (text == null)
+			if (path == null)
 			{
 				ShellIntegration.DisableIntegration();
 			}
 			else
 			{
-				ShellIntegration.DisableForPath(text);
+				ShellIntegration.DisableForPath(path);
 			}
 		}
 		catch (Exception ex) when (!(ex is global::System.OutOfMemoryException))
@@ -209,13 +209,13 @@ internal static class AutoInstallGuard
 
 	private static bool IsSameOrUnder(string path, string root)
 	{
-		string text = global::System.IO.Path.TrimEndingDirectorySeparator(global::System.IO.Path.GetFullPath(path));
-		string text2 = global::System.IO.Path.TrimEndingDirectorySeparator(global::System.IO.Path.GetFullPath(root));
+		string fullPath = global::System.IO.Path.TrimEndingDirectorySeparator(global::System.IO.Path.GetFullPath(path));
+		string fullRoot = global::System.IO.Path.TrimEndingDirectorySeparator(global::System.IO.Path.GetFullPath(root));
 		// The separator is appended before the prefix test, so a sibling such as a folder named
 		// "AppX" does not count as under a root named "App".
-		if (!text.Equals(text2, global::System.StringComparison.OrdinalIgnoreCase))
+		if (!fullPath.Equals(fullRoot, global::System.StringComparison.OrdinalIgnoreCase))
 		{
-			return text.StartsWith(text2 + global::System.IO.Path.DirectorySeparatorChar, global::System.StringComparison.OrdinalIgnoreCase);
+			return fullPath.StartsWith(fullRoot + global::System.IO.Path.DirectorySeparatorChar, global::System.StringComparison.OrdinalIgnoreCase);
 		}
 		return true;
 	}

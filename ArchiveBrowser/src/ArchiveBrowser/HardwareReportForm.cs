@@ -158,11 +158,11 @@ internal sealed class HardwareReportForm : Form
 			_ => Localizer.Localize(StringCache.CachedString252(), StringCache.CachedString253()),
 		});
 		// The driver version is read as major*1000 + minor*10, so 12040 prints as 12 and 4.
-		if (report.Cuda.DriverApiVersion is int num)
+		if (report.Cuda.DriverApiVersion is int version)
 		{
 			text.AppendLine(Localizer.Localize(
-				$"{StringCache.CachedString254()}{num / 1000}{StringCache.CachedString255()}{num % 1000 / 10}",
-				$"{StringCache.CachedString256()}{num / 1000}{StringCache.CachedString255()}{num % 1000 / 10}"));
+				$"{StringCache.CachedString254()}{version / 1000}{StringCache.CachedString255()}{version % 1000 / 10}",
+				$"{StringCache.CachedString256()}{version / 1000}{StringCache.CachedString255()}{version % 1000 / 10}"));
 		}
 		foreach (var device in report.Cuda.Devices)
 		{
@@ -203,7 +203,7 @@ internal sealed class HardwareReportForm : Form
 	/// </summary>
 	private static string FormatBytes(ulong bytes)
 	{
-		string[] array = new string[5]
+		string[] units = new string[5]
 		{
 			StringCache.CachedString272(),
 			StringCache.CachedString273(),
@@ -211,14 +211,14 @@ internal sealed class HardwareReportForm : Form
 			StringCache.CachedString275(),
 			StringCache.CachedString276()
 		};
-		double d = bytes;
-		int num = 0;
-		while (d >= 1024.0 && num < array.Length - 1)
+		double size = bytes;
+		int unitIndex = 0;
+		while (size >= 1024.0 && unitIndex < units.Length - 1)
 		{
-			d /= 1024.0;
-			num++;
+			size /= 1024.0;
+			unitIndex++;
 		}
-		return d.ToString((num == 0) ? StringCache.CachedString142() : StringCache.CachedString277(), global::System.Globalization.CultureInfo.CurrentCulture) + StringCache.CachedString278() + array[num];
+		return size.ToString((unitIndex == 0) ? StringCache.CachedString142() : StringCache.CachedString277(), global::System.Globalization.CultureInfo.CurrentCulture) + StringCache.CachedString278() + units[unitIndex];
 	}
 
 	private void OnCopyClick(object? sender, EventArgs e)

@@ -186,14 +186,14 @@ namespace ArchiveBrowser
                 // Wrap width is the root's client width minus horizontal padding, kept at least 1.
                 // Sizes are assigned only when they change, which avoids triggering another layout
                 // pass for nothing.
-                int num = Math.Max(1, RootLayout.ClientSize.Width - RootLayout.Padding.Horizontal);
-                if (StatusLabel.MaximumSize.Width != num)
+                int width = Math.Max(1, RootLayout.ClientSize.Width - RootLayout.Padding.Horizontal);
+                if (StatusLabel.MaximumSize.Width != width)
                 {
-                    StatusLabel.MaximumSize = new Size(num, 0);
+                    StatusLabel.MaximumSize = new Size(width, 0);
                 }
-                if (ButtonFlow.MaximumSize.Width != num)
+                if (ButtonFlow.MaximumSize.Width != width)
                 {
-                    ButtonFlow.MaximumSize = new Size(num, 0);
+                    ButtonFlow.MaximumSize = new Size(width, 0);
                 }
             }
 
@@ -279,11 +279,11 @@ namespace ArchiveBrowser
                 // preferred width plus root padding, the window's non-client border width and a
                 // 12-pixel margin, then capped at the maximum width. For example, content 600 +
                 // padding 20 + border 16 + 12 gives 648.
-                int val = Math.Max(560, ContentLayout.GetPreferredSize(Size.Empty).Width + RootLayout.Padding.Horizontal + (Window.Width - Window.ClientSize.Width) + 12);
-                val = Math.Min(val, Window.MaximumSize.Width);
-                if (Window.MinimumSize.Width != val)
+                int minimumWidth = Math.Max(560, ContentLayout.GetPreferredSize(Size.Empty).Width + RootLayout.Padding.Horizontal + (Window.Width - Window.ClientSize.Width) + 12);
+                minimumWidth = Math.Min(minimumWidth, Window.MaximumSize.Width);
+                if (Window.MinimumSize.Width != minimumWidth)
                 {
-                    Window.MinimumSize = new Size(val, 0);
+                    Window.MinimumSize = new Size(minimumWidth, 0);
                 }
             }
         }

@@ -55,8 +55,8 @@ internal sealed partial class MainForm : Form
                 PushHistory();
                 // Dropping the last segment gives the parent. For example, "a/b/c" becomes "a/b",
                 // and "a" with no slash goes to the archive root.
-                int num = archiveFolder.LastIndexOf('/');
-                NavigateTo((num < 0) ? StringCache.ax() : archiveFolder[..num]);
+                int slash = archiveFolder.LastIndexOf('/');
+                NavigateTo((slash < 0) ? StringCache.ax() : archiveFolder[..slash]);
             }
             else
             {
@@ -203,7 +203,7 @@ internal sealed partial class MainForm : Form
             return;
         }
         job.DestinationDir = null;
-        bool flag = false;
+        bool openWhenDone = false;
         if (job.Launch == LaunchAction.ExtractTo)
         {
             if (job.FilePaths.Length == 1)
@@ -244,7 +244,7 @@ internal sealed partial class MainForm : Form
                 job.DestinationDir = folderBrowserDialog.SelectedPath;
                 // Only the multi-file folder-browser path sets this flag, so Explorer opens
                 // afterwards only in that case.
-                flag = true;
+                openWhenDone = true;
             }
         }
         if (!(await TryOpenAllAsync(job.FilePaths)))
@@ -254,7 +254,7 @@ internal sealed partial class MainForm : Form
         await RunWithProgressAsync((job.FilePaths.Length == 1) ? Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()) : Localizer.Localize(StringCache.CachedString726(), StringCache.CachedString727()), job.RunAsync);
         // These conditions are checked after the long-running job, and the folder opens only when
         // the form is initialized and a destination was chosen.
-        if (jobSucceeded && flag && job.DestinationDir != null)
+        if (jobSucceeded && openWhenDone && job.DestinationDir != null)
         {
             OpenFolderInExplorer(job.DestinationDir);
         }

@@ -20,15 +20,15 @@ internal sealed partial class MainForm : Form
         public string Password;
         public MainForm OwnerForm;
 
-        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        internal async Task RunAsync(IProgress<ArchiveProgress> progress)
         {
             // ConfigureAwait(true) brings the continuation back to the UI thread, which the form
             // field updates that follow rely on.
-            Jalrinix.Core.ArchiveStatistics ah = await Task.Run(new ArchiveFileWorker()
+            Jalrinix.Core.ArchiveStatistics statistics = await Task.Run(new ArchiveFileWorker()
             {
                 Job = this,
 
-                Progress = ag,
+                Progress = progress,
             }.Execute)
                 .ConfigureAwait(true);
 
@@ -38,11 +38,10 @@ internal sealed partial class MainForm : Form
             // A ratio is formed only when the original size is positive; zero or negative
             // originals take the fixed text instead, which avoids dividing by zero. For 1000 bytes
             // packed into 250, the ratio is 25.
-            string ai = 0 >= ah.OriginalBytes ? StringCache.ax() : Localizer.Localize($"{StringCache.CachedString479()}" + (100.0 * ah.ArchiveBytes / ah.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.hE()}", $"{StringCache.CachedString479()}" + (100.0 * ah.ArchiveBytes / ah.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.he()}");
-            MainForm aj = OwnerForm;
-            aj.resultMessage = Localizer.Localize($"{StringCache.hF()}" + Path.GetFileName(ArchivePath) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(ah.ArchiveBytes) + ai, $"{StringCache.hG()}" + Path.GetFileName(ArchivePath) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(ah.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(ah.ArchiveBytes) + ai);
+            string ratio = 0 >= statistics.OriginalBytes ? StringCache.ax() : Localizer.Localize($"{StringCache.CachedString479()}" + (100.0 * statistics.ArchiveBytes / statistics.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.hE()}", $"{StringCache.CachedString479()}" + (100.0 * statistics.ArchiveBytes / statistics.OriginalBytes).ToString(StringCache.hd()) + $"{StringCache.he()}");
+            OwnerForm.resultMessage = Localizer.Localize($"{StringCache.hF()}" + Path.GetFileName(ArchivePath) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(statistics.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(statistics.ArchiveBytes) + ratio, $"{StringCache.hG()}" + Path.GetFileName(ArchivePath) + $"{StringCache.CachedString479()}" + Palette.FormatFileSize(statistics.OriginalBytes) + $"{StringCache.hf()}" + Palette.FormatFileSize(statistics.ArchiveBytes) + ratio);
             OwnerForm.progressForm?.AppendLog(OwnerForm.resultMessage);
-            OwnerForm.progressForm?.AppendLog(Localizer.Localize(ah.Files.ToString(StringCache.BT()) + $"{StringCache.hC()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hg()}" + Palette.FormatFileSize(ah.ReusedBytes) + $"{StringCache.hH()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}", ah.Files.ToString(StringCache.BT()) + $"{StringCache.hD()}" + ah.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hI()}" + Palette.FormatFileSize(ah.ReusedBytes) + $"{StringCache.hi()}" + (ah.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}"));
+            OwnerForm.progressForm?.AppendLog(Localizer.Localize(statistics.Files.ToString(StringCache.BT()) + $"{StringCache.hC()}" + statistics.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hg()}" + Palette.FormatFileSize(statistics.ReusedBytes) + $"{StringCache.hH()}" + (statistics.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}", statistics.Files.ToString(StringCache.BT()) + $"{StringCache.hD()}" + statistics.UniqueBlocks.ToString(StringCache.BT()) + $"{StringCache.hI()}" + Palette.FormatFileSize(statistics.ReusedBytes) + $"{StringCache.hi()}" + (statistics.ElapsedMilliseconds / 1000.0).ToString(StringCache.hd()) + $"{StringCache.hh()}"));
 
             // The archive is reopened only after the statistics are logged, so the view shows the
             // file that was just written.
@@ -66,13 +65,13 @@ internal sealed partial class MainForm : Form
         public string Password;
         public string Destination;
 
-        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        internal async Task RunAsync(IProgress<ArchiveProgress> progress)
         {
             await Task.Run(new ExtractIntoFolderWorker()
             {
                 Job = this,
 
-                Progress = ag,
+                Progress = progress,
             }.Run)
                 .ConfigureAwait(true);
 
@@ -91,10 +90,10 @@ internal sealed partial class MainForm : Form
             // The token is checked before the archive is opened, so a job cancelled while queued
             // does no file work.
             Job.Form.OperationCancellationToken.ThrowIfCancellationRequested();
-            using ArchiveHandle ag = ArchiveOpener.OpenArchive(Job.FilePath, Job.Password);
+            using ArchiveHandle archive = ArchiveOpener.OpenArchive(Job.FilePath, Job.Password);
             // The numeric argument is passed as-is to the handle together with the shared
             // cancellation token.
-            ag.ExtractAll(Job.Destination, ArchiveHandle.DefaultByteLimit, Progress, Job.Form.OperationCancellationToken);
+            archive.ExtractAll(Job.Destination, ArchiveHandle.DefaultByteLimit, Progress, Job.Form.OperationCancellationToken);
         }
     }
 
@@ -105,13 +104,13 @@ internal sealed partial class MainForm : Form
         public string Password;
         public MainForm Form;
 
-        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        internal async Task RunAsync(IProgress<ArchiveProgress> progress)
         {
             await Task.Run(new ExtractToNewFolderWorker()
             {
                 Job = this,
 
-                Progress = ag,
+                Progress = progress,
             }.Run)
                 .ConfigureAwait(true);
 
@@ -134,13 +133,13 @@ internal sealed partial class MainForm : Form
         public string ArchivePath;
         public string Password;
 
-        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        internal async Task RunAsync(IProgress<ArchiveProgress> progress)
         {
             await Task.Run(new VerifyWorker()
             {
                 Job = this,
 
-                Progress = ag,
+                Progress = progress,
             }.Run)
                 .ConfigureAwait(true);
 
@@ -158,8 +157,8 @@ internal sealed partial class MainForm : Form
         {
             // The token is checked before opening, as in the file add.
             Job.Form.OperationCancellationToken.ThrowIfCancellationRequested();
-            using ArchiveHandle ag = ArchiveOpener.OpenArchive(Job.ArchivePath, Job.Password);
-            ag.Verify(ArchiveHandle.DefaultByteLimit, Progress, Job.Form.OperationCancellationToken);
+            using ArchiveHandle archive = ArchiveOpener.OpenArchive(Job.ArchivePath, Job.Password);
+            archive.Verify(ArchiveHandle.DefaultByteLimit, Progress, Job.Form.OperationCancellationToken);
         }
     }
 
@@ -174,55 +173,55 @@ internal sealed partial class MainForm : Form
         public string DestinationDir;
         public Func<long[]> CachedSizes;
 
-        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        internal async Task RunAsync(IProgress<ArchiveProgress> progress)
         {
             // The sizes are fetched once on a worker thread, and the delegate is kept in
             // CachedSizes so a rerun of this job reuses it instead of building a new one. The
             // array is indexed in step with FilePaths, so it must have one entry per path.
-            long[] ah = await Task.Run(CachedSizes ??= new Func<long[]>(GetSizes))
+            long[] sizes = await Task.Run(CachedSizes ??= new Func<long[]>(GetSizes))
                 .ConfigureAwait(true);
 
-            long ai = MainForm.SumSizes(ah);
-            long aj = 0;
+            long total = MainForm.SumSizes(sizes);
+            long done = 0;
 
-            for (int ak = 0; ak < FilePaths.Length; ak++)
+            for (int i = 0; i < FilePaths.Length; i++)
             {
-                ExtractSelectedFileWorker al = new ExtractSelectedFileWorker();
-                al.Job = this;
+                ExtractSelectedFileWorker worker = new ExtractSelectedFileWorker();
+                worker.Job = this;
 
                 // Cancellation is checked before each archive, so a cancel between archives stops
                 // the loop before the next one is opened and logged.
                 Form.OperationCancellationToken.ThrowIfCancellationRequested();
-                al.SourcePath = FilePaths[ak];
+                worker.SourcePath = FilePaths[i];
                 // ExtractHere writes beside the archive, ExtractTo writes to a fresh path named
                 // after the archive inside DestinationDir, and any other action falls back to a
                 // free path derived from the archive path itself.
-                al.OutputPath = Launch switch
+                worker.OutputPath = Launch switch
                 {
-                    Jalrinix.Desktop.LaunchAction.ExtractHere => Path.GetDirectoryName(Path.GetFullPath(al.SourcePath)),
-                    Jalrinix.Desktop.LaunchAction.ExtractTo => MainForm.GetUniquePath(Path.Combine(DestinationDir, MainForm.GetArchiveDisplayName(al.SourcePath))),
-                    _ => ArchiveExtractor.GetUniquePath(al.SourcePath),
+                    Jalrinix.Desktop.LaunchAction.ExtractHere => Path.GetDirectoryName(Path.GetFullPath(worker.SourcePath)),
+                    Jalrinix.Desktop.LaunchAction.ExtractTo => MainForm.GetUniquePath(Path.Combine(DestinationDir, MainForm.GetArchiveDisplayName(worker.SourcePath))),
+                    _ => ArchiveExtractor.GetUniquePath(worker.SourcePath),
                 };
 
                 // The reporter gets the offset of the finished archives, the grand total and this
                 // archive's own size, so progress stays on one scale across the whole batch.
-                al.Reporter = new FileProgress(ag, aj, ai, ah[ak], Jalrinix.Core.ArchiveOperationPhase.Extracting, Path.GetFileName(al.SourcePath));
-                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hO()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al.SourcePath), $"{StringCache.hP()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al.SourcePath)));
-                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + al.OutputPath);
+                worker.Reporter = new FileProgress(progress, done, total, sizes[i], Jalrinix.Core.ArchiveOperationPhase.Extracting, Path.GetFileName(worker.SourcePath));
+                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hO()}" + $"{i + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(worker.SourcePath), $"{StringCache.hP()}" + $"{i + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(worker.SourcePath)));
+                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + worker.OutputPath);
 
-                await Task.Run(new Action(al.Run))
+                await Task.Run(new Action(worker.Run))
                     .ConfigureAwait(true);
 
                 // The running offset grows only after an archive finishes, so each FileProgress
                 // starts where the previous archives ended; checked arithmetic throws instead of
                 // wrapping if the summed sizes overflow a long. With sizes 300 and 700, the second
                 // archive reports from offset 300 against a total of 1000.
-                aj = checked(aj + ah[ak]);
+                done = checked(done + sizes[i]);
             }
 
             // The final report sets done equal to total with the Completed phase, so the bar fills
             // even when the summed sizes are zero.
-            ag.Report(new ArchiveProgress(ai, ai, Jalrinix.Core.ArchiveOperationPhase.Completed, null, 0, 0));
+            progress.Report(new ArchiveProgress(total, total, Jalrinix.Core.ArchiveOperationPhase.Completed, null, 0, 0));
             // The status text uses the count form for zero or several archives and the single form
             // only for exactly one.
             Form.resultMessage = FilePaths.Length != 1 ? Localizer.Localize(FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hp()}", FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hQ()}") : Localizer.Localize($"{StringCache.hq()}", $"{StringCache.hR()}");
@@ -245,8 +244,8 @@ internal sealed partial class MainForm : Form
             // the other actions go through ArchiveExtractor with the same password.
             if (Job.Launch == Jalrinix.Desktop.LaunchAction.ExtractHere)
             {
-                using ArchiveHandle ag = ArchiveOpener.OpenArchive(SourcePath, Job.Form.archiveSource.Lookup(SourcePath));
-                ag.ExtractAll(OutputPath, ArchiveHandle.DefaultByteLimit, Reporter, Job.Form.OperationCancellationToken);
+                using ArchiveHandle archive = ArchiveOpener.OpenArchive(SourcePath, Job.Form.archiveSource.Lookup(SourcePath));
+                archive.ExtractAll(OutputPath, ArchiveHandle.DefaultByteLimit, Reporter, Job.Form.OperationCancellationToken);
             }
             else
             {
@@ -265,29 +264,29 @@ internal sealed partial class MainForm : Form
         public string[] FilePaths;
         public Func<long[]> SizeProvider;
 
-        internal async Task RunAsync(IProgress<ArchiveProgress> ag)
+        internal async Task RunAsync(IProgress<ArchiveProgress> progress)
         {
-            long[] ah = await Task.Run(SizeProvider ??= new Func<long[]>(GetSizes))
+            long[] sizes = await Task.Run(SizeProvider ??= new Func<long[]>(GetSizes))
                 .ConfigureAwait(true);
 
-            long ai = MainForm.SumSizes(ah);
-            long aj = 0;
-            for (int ak = 0; ak < FilePaths.Length; ak++)
+            long total = MainForm.SumSizes(sizes);
+            long done = 0;
+            for (int i = 0; i < FilePaths.Length; i++)
             {
                 Form.OperationCancellationToken.ThrowIfCancellationRequested();
-                string al = FilePaths[ak];
-                FileProgress am = new FileProgress(ag, aj, ai, ah[ak], Jalrinix.Core.ArchiveOperationPhase.Extracting, Path.GetFileName(al));
-                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hO()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al), $"{StringCache.hP()}" + $"{ak + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(al)));
-                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + al);
+                string path = FilePaths[i];
+                FileProgress reporter = new FileProgress(progress, done, total, sizes[i], Jalrinix.Core.ArchiveOperationPhase.Extracting, Path.GetFileName(path));
+                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hO()}" + $"{i + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(path), $"{StringCache.hP()}" + $"{i + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(path)));
+                Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + path);
 
                 await Task.Run(delegate
                 {
                     Form.OperationCancellationToken.ThrowIfCancellationRequested();
-                    using ArchiveHandle an = ArchiveOpener.OpenArchive(al, Form.archiveSource.Lookup(al));
+                    using ArchiveHandle archive = ArchiveOpener.OpenArchive(path, Form.archiveSource.Lookup(path));
                     // A path with no directory part falls back to the current directory, so the
                     // output folder is never null.
-                    string ao = Path.GetDirectoryName(Path.GetFullPath(al)) ?? Directory.GetCurrentDirectory();
-                    an.ExtractAll(ao, ArchiveHandle.DefaultByteLimit, am, Form.OperationCancellationToken);
+                    string folder = Path.GetDirectoryName(Path.GetFullPath(path)) ?? Directory.GetCurrentDirectory();
+                    archive.ExtractAll(folder, ArchiveHandle.DefaultByteLimit, reporter, Form.OperationCancellationToken);
                 })
                     .ConfigureAwait(true);
 
@@ -295,11 +294,11 @@ internal sealed partial class MainForm : Form
                 {
                     // Same overflow rule as in the selected-extraction job: the offset advances
                     // only after the archive completes.
-                    aj += ah[ak];
+                    done += sizes[i];
                 }
             }
 
-            ag.Report(new ArchiveProgress(ai, ai, Jalrinix.Core.ArchiveOperationPhase.Completed, null, 0, 0));
+            progress.Report(new ArchiveProgress(total, total, Jalrinix.Core.ArchiveOperationPhase.Completed, null, 0, 0));
             Form.resultMessage = FilePaths.Length != 1 ? Localizer.Localize(FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hp()}", FilePaths.Length.ToString(StringCache.BT()) + $"{StringCache.hQ()}") : Localizer.Localize($"{StringCache.hq()}", $"{StringCache.hR()}");
         }
 
