@@ -149,8 +149,6 @@ internal sealed class AboutForm : Form
 
         // The layout docks to the top and auto-sizes inside an AutoScroll panel, so tall content
         // scrolls instead of being clipped.
-        Panel panel = scrollPanel;
-
         updater.ContentLayout = new TableLayoutPanel()
         {
             Dock = DockStyle.Top,
@@ -196,9 +194,7 @@ internal sealed class AboutForm : Form
             AccessibleName = Localizer.Localize(StringCache.CachedString30(), StringCache.CachedString31())
         };
 
-        TextBox info = infoBox;
-
-        updater.ContentLayout.Controls.Add(info, 0, 2);
+        updater.ContentLayout.Controls.Add(infoBox, 0, 2);
 
         Label notice = Palette.CreateLabel(Localizer.Localize(StringCache.CachedString32(), StringCache.CachedString33()), false);
 
@@ -218,9 +214,9 @@ internal sealed class AboutForm : Form
         // is recomputed each time the layout resizes.
         updater.ContentLayout.SizeChanged += updater.OnContentSizeChanged;
 
-        panel.Controls.Add(updater.ContentLayout);
+        scrollPanel.Controls.Add(updater.ContentLayout);
 
-        page.Controls.Add(panel);
+        page.Controls.Add(scrollPanel);
 
         // Called once directly so the first layout already has a width, before any SizeChanged
         // event fires.
@@ -257,8 +253,6 @@ internal sealed class AboutForm : Form
             }
         }
 
-        Control.ControlCollection controls = page.Controls;
-
         RichTextBox textBox = new()
         {
             Text = text,
@@ -275,7 +269,7 @@ internal sealed class AboutForm : Form
             TabStop = true
         };
 
-        controls.Add(textBox);
+        page.Controls.Add(textBox);
 
         return page;
     }

@@ -177,15 +177,7 @@ internal static class ArchiveExtractor
             {
                 pending = value;
 
-                global::System.IProgress<ArchiveProgress> destination = target;
-
-                ArchiveProgress copy;
-
-                copy = value with { };
-
-                copy = copy with { Phase = ArchiveOperationPhase.Finalizing };
-
-                destination.Report(copy);
+                target.Report(value with { Phase = ArchiveOperationPhase.Finalizing });
             }
             else
             {

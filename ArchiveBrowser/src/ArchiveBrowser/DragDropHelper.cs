@@ -76,7 +76,7 @@ internal static class DragDropHelper
 
         try
         {
-            int result = NativeMethods.DoDragDrop(dataObject, (Jalrinix.Desktop.IArchiveDropSource)new ArchiveDropSource(dataObject.MarkDetached), (uint)global::System.Windows.Forms.DragDropEffects.Copy, out effects);
+            int result = NativeMethods.DoDragDrop(dataObject, new ArchiveDropSource(dataObject.MarkDetached), (uint)global::System.Windows.Forms.DragDropEffects.Copy, out effects);
 
             if (result < 0)
             {

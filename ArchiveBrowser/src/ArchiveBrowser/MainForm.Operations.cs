@@ -178,7 +178,7 @@ internal sealed partial class MainForm : Form
             // The sizes are fetched once on a worker thread, and the delegate is kept in
             // CachedSizes so a rerun of this job reuses it instead of building a new one. The
             // array is indexed in step with FilePaths, so it must have one entry per path.
-            long[] sizes = await Task.Run(CachedSizes ??= new Func<long[]>(GetSizes))
+            long[] sizes = await Task.Run(CachedSizes ??= GetSizes)
                 .ConfigureAwait(true);
 
             long total = MainForm.SumSizes(sizes);
@@ -209,7 +209,7 @@ internal sealed partial class MainForm : Form
                 Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hO()}" + $"{i + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(worker.SourcePath), $"{StringCache.hP()}" + $"{i + 1}" + $"{StringCache.bQ()}" + $"{FilePaths.Length}" + $"{StringCache.ho()}" + Path.GetFileName(worker.SourcePath)));
                 Form.progressForm?.AppendLog(Localizer.Localize($"{StringCache.hL()}", $"{StringCache.hl()}") + worker.OutputPath);
 
-                await Task.Run(new Action(worker.Run))
+                await Task.Run(worker.Run)
                     .ConfigureAwait(true);
 
                 // The running offset grows only after an archive finishes, so each FileProgress
@@ -266,7 +266,7 @@ internal sealed partial class MainForm : Form
 
         internal async Task RunAsync(IProgress<ArchiveProgress> progress)
         {
-            long[] sizes = await Task.Run(SizeProvider ??= new Func<long[]>(GetSizes))
+            long[] sizes = await Task.Run(SizeProvider ??= GetSizes)
                 .ConfigureAwait(true);
 
             long total = MainForm.SumSizes(sizes);

@@ -318,9 +318,8 @@ internal sealed partial class MainForm : Form
         if (!iconCache.TryGetValue(key, out Image? image))
         {
             // Icons are rendered at 20 pixels.
-            Bitmap bitmap = Palette.RenderIcon(name, 20, color);
-            image = bitmap;
-            iconCache.Add(key, bitmap);
+            image = Palette.RenderIcon(name, 20, color);
+            iconCache.Add(key, image);
         }
         return image;
     }

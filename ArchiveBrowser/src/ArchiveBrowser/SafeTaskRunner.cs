@@ -16,20 +16,16 @@ internal sealed class SafeTaskRunner
 
 	internal System.Threading.Tasks.Task GetOrStartTask()
 	{
-		System.Threading.Tasks.Task task;
 		lock (syncRoot)
 		{
-			System.Threading.Tasks.Task existing = runningTask;
-			if (existing == null)
+			if (runningTask == null)
 			{
 				// Starting inside the lock means concurrent first callers get one task;
 				// runningTask is never cleared, so a finished or failed run is never restarted.
-				runningTask = task = System.Threading.Tasks.Task.Run(this.RunSafely);
-				existing = task;
+				runningTask = System.Threading.Tasks.Task.Run(this.RunSafely);
 			}
-			task = existing;
+			return runningTask;
 		}
-		return task;
 	}
 
 	private void RunSafely()

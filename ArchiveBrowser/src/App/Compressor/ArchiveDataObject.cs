@@ -460,15 +460,14 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
         // owner thread.
         if (cleanedUp || cleanupPending) return;
 
-        Form? owner = ownerForm;
-        if (owner != null && !owner.IsDisposed && owner.IsHandleCreated && owner.InvokeRequired)
+        if (ownerForm != null && !ownerForm.IsDisposed && ownerForm.IsHandleCreated && ownerForm.InvokeRequired)
         {
             cleanupPending = true;
             try
             {
                 // Cleanup touches the owner's events and the cache on its thread; if the handle is
                 // gone, BeginInvoke throws and cleanup runs here instead.
-                owner.BeginInvoke(RunCleanupOnOwner);
+                ownerForm.BeginInvoke(RunCleanupOnOwner);
                 return;
             }
             catch (InvalidOperationException) { cleanupPending = false; }
