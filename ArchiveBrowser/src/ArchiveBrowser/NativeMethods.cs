@@ -17,7 +17,7 @@ internal static class NativeMethods
     internal static extern int SHCreateStdEnumFmtEtc(uint count, FORMATETC[] formats, out IEnumFORMATETC enumeration);
 
     [DllImport("ole32.dll", EntryPoint = "ReleaseStgMedium")]
-    internal static extern void SHReleaseStgMedium(ref STGMEDIUM medium);
+    internal static extern void ReleaseStgMedium(ref STGMEDIUM medium);
 
     [DllImport("user32.dll", SetLastError = true)]
     internal static extern uint MsgWaitForMultipleObjectsEx(uint count, nint[] handles, uint milliseconds, uint wakeMask, uint flags);
@@ -36,7 +36,7 @@ internal static class NativeMethods
     private static extern UIntPtr GlobalSize(IntPtr memory);
 
     /// <summary>Copies the bytes into new movable global memory, as an HGLOBAL medium needs.</summary>
-    internal static IntPtr SHAllocBytes(byte[] bytes)
+    internal static IntPtr CopyToHGlobal(byte[] bytes)
     {
         IntPtr memory = GlobalAlloc(0x0002, (UIntPtr)(uint)Math.Max(bytes.Length, 1));
         if (memory == IntPtr.Zero) throw new OutOfMemoryException();
@@ -46,7 +46,7 @@ internal static class NativeMethods
     }
 
     /// <summary>Copies the whole of an HGLOBAL medium into a byte array.</summary>
-    internal static byte[] SHCopyAllocatedMedium(IntPtr memory)
+    internal static byte[] CopyFromHGlobal(IntPtr memory)
     {
         byte[] bytes = new byte[(int)GlobalSize(memory).ToUInt32()];
         Marshal.Copy(GlobalLock(memory), bytes, 0, bytes.Length);

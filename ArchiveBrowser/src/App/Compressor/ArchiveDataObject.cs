@@ -24,9 +24,9 @@ namespace App.Compressor;
 sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataObject, Jalrinix.Desktop.IArchiveDataObjectAsyncCapability
 {
     const int
-        kQueryGetDataNoOptimization = -2147221404,
-        kDvInvalidLindex = -2147221400,
-        DVE_E_TYMED = -2147221399,
+        DV_E_FORMATETC = -2147221404,
+        DV_E_LINDEX = -2147221400,
+        DV_E_TYMED = -2147221399,
         DATA_S_SAMEFORMATETC = 0x40130,
         OLE_E_ADVISENOTSUPPORTED = -2147221501;
 
@@ -142,7 +142,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
             // A negative index asks for all contents at once, which this object cannot serve as
             // one stream, and directories have no data.
             if (format.lindex < 0 || entries[format.lindex].Directory)
-                Marshal.ThrowExceptionForHR(kDvInvalidLindex);
+                Marshal.ThrowExceptionForHR(DV_E_LINDEX);
             try
             {
                 // Extraction runs once for the whole selection; later indices reuse the same
@@ -178,7 +178,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
         medium = new()
         {
             tymed = TYMED.TYMED_HGLOBAL,
-            unionmember = SHAllocBytes(bytes),
+            unionmember = CopyToHGlobal(bytes),
             pUnkForRelease = null,
         };
     }
@@ -214,23 +214,23 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
     public int QueryGetData(ref FORMATETC format)
     {
         if (format.dwAspect != DVASPECT.DVASPECT_CONTENT || format.ptd != IntPtr.Zero)
-            return kQueryGetDataNoOptimization;
+            return DV_E_FORMATETC;
         if (format.cfFormat == contentsFormat)
         {
-            if ((format.tymed & TYMED.TYMED_ISTREAM) == 0) return DVE_E_TYMED;
+            if ((format.tymed & TYMED.TYMED_ISTREAM) == 0) return DV_E_TYMED;
             // -1 is accepted so a query without an index can test for the format; anything below
             // that or past the last entry is rejected.
             return format.lindex < -1 || format.lindex >= entries.Length || (format.lindex >= 0 && entries[format.lindex].Directory)
-                ? kDvInvalidLindex : 0;
+                ? DV_E_LINDEX : 0;
         }
 
         if (format.cfFormat != descriptorFormat && format.cfFormat != markerFormat && format.cfFormat != exportFormat
             && format.cfFormat != stateFormat && !customData.ContainsKey(format.cfFormat))
-            return kQueryGetDataNoOptimization;
+            return DV_E_FORMATETC;
 
         // Every format other than file contents is a single HGLOBAL with no per-item index.
-        if (format.lindex != -1) return kDvInvalidLindex;
-        return (format.tymed & TYMED.TYMED_HGLOBAL) != 0 ? 0 : DVE_E_TYMED;
+        if (format.lindex != -1) return DV_E_LINDEX;
+        return (format.tymed & TYMED.TYMED_HGLOBAL) != 0 ? 0 : DV_E_TYMED;
     }
 
     public IEnumFORMATETC EnumFormatEtc(DATADIR direction)
@@ -253,11 +253,11 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
 
     public void SetData(ref FORMATETC format, ref STGMEDIUM medium, bool release)
     {
-        if (medium.tymed != TYMED.TYMED_HGLOBAL) Marshal.ThrowExceptionForHR(DVE_E_TYMED);
+        if (medium.tymed != TYMED.TYMED_HGLOBAL) Marshal.ThrowExceptionForHR(DV_E_TYMED);
         // The medium is copied before release, because the caller may free it once this call
         // returns.
-        try { customData[format.cfFormat] = SHCopyAllocatedMedium(medium.unionmember); }
-        finally { if (release) SHReleaseStgMedium(ref medium); }
+        try { customData[format.cfFormat] = CopyFromHGlobal(medium.unionmember); }
+        finally { if (release) ReleaseStgMedium(ref medium); }
     }
 
     public void GetDataHere(ref FORMATETC format, ref STGMEDIUM medium)
