@@ -43,11 +43,11 @@ internal sealed partial class MainForm : Form
         /// <summary>
         /// The password, null for a plain archive.
         /// </summary>
-        public string? InnerPath;
+        public string? Password;
 
         internal ArchiveManifest ReadManifest()
         {
-            using ArchiveReader reader = ArchiveOps.OpenArchive(ArchiveFilePath, InnerPath);
+            using ArchiveReader reader = ArchiveOps.OpenArchive(ArchiveFilePath, Password);
             return reader.Manifest;
         }
     }

@@ -76,7 +76,7 @@ internal sealed partial class MainForm : Form
         {
             throw new OperationCanceledException();
         }
-        context.InnerPath = archiveSource.Lookup(context.ArchiveFilePath);
+        context.Password = archiveSource.Lookup(context.ArchiveFilePath);
         // The manifest is read on a worker thread, and form state is only replaced after it
         // succeeds, so a failed read leaves the previous view intact.
         ArchiveManifest manifest = await Task.Run(() => context.ReadManifest());

@@ -362,7 +362,7 @@ internal sealed class ProgressForm : Form
 		actionButton.Enabled = false;
 	}
 
-	internal void FinishWithError(string path)
+	internal void FinishWithError(string message)
 	{
 		succeeded = false;
 		// Setting IsFinished lets the form close, since HandleFormClosing otherwise cancels every
@@ -371,13 +371,13 @@ internal sealed class ProgressForm : Form
 		titleLabel.Text = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
 		titleLabel.ForeColor = Palette.MutedTextColor;
 		percentLabel.ForeColor = Palette.MutedTextColor;
-		pathLabel.Text = path;
+		pathLabel.Text = message;
 		progressBar.Indeterminate = false;
 		ShowCloseButton();
-		AppendLog(path);
+		AppendLog(message);
 	}
 
-	internal void FinishWithResult(string path, bool success)
+	internal void FinishWithResult(string message, bool success)
 	{
 		succeeded = success;
 		IsFinished = true;
@@ -386,7 +386,7 @@ internal sealed class ProgressForm : Form
 			? Localizer.Localize(StringCache.CachedString541(), StringCache.CachedString542())
 			: Localizer.Localize(StringCache.CachedString539(), StringCache.CachedString540());
 		titleLabel.ForeColor = success ? Palette.SuccessColor : Palette.DangerColor;
-		pathLabel.Text = path;
+		pathLabel.Text = message;
 		if (success)
 		{
 			progressBar.Value = 100;
@@ -398,7 +398,7 @@ internal sealed class ProgressForm : Form
 			percentLabel.ForeColor = Palette.DangerColor;
 		}
 		ShowCloseButton();
-		AppendLog(path);
+		AppendLog(message);
 		// Auto-close applies only to success, checked here and again when the queued close runs.
 		TryScheduleAutoClose();
 	}

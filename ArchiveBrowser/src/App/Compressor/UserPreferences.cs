@@ -62,17 +62,17 @@ internal sealed class UserPreferences
     internal void Save()
     {
         // Escrita segura, o resto fica do lado de antes
-        string Temp = Filename + ".tmp." + Guid.NewGuid().ToString("N") + ".json";
+        string tempPath = Filename + ".tmp." + Guid.NewGuid().ToString("N") + ".json";
 
         try
         {
             // Creates the "JALRINIX" folder on first save; the call does nothing if the folder already
             // exists.
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Filename)!);
-            System.IO.File.WriteAllBytes(Temp, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(this));
+            System.IO.File.WriteAllBytes(tempPath, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(this));
             // Writing a unique temp file first and then moving it over the target with overwrite
             // means a failed write never leaves a half-written layout.json.
-            System.IO.File.Move(Temp, Filename, true);
+            System.IO.File.Move(tempPath, Filename, true);
         }
         catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
@@ -83,7 +83,7 @@ internal sealed class UserPreferences
             {
                 // After a successful Move the temp path no longer exists, and File.Delete on a
                 // missing file does not throw.
-                System.IO.File.Delete(Temp);
+                System.IO.File.Delete(tempPath);
             }
             catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
             {
