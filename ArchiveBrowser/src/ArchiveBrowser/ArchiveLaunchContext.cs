@@ -156,8 +156,8 @@ namespace ArchiveBrowser {
             CompressJob operation = new CompressJob { owner = this, profile = CompressionProfile.Balanced };
             string[] sources = launchOptions.Paths;
             operation.password = null;
-            // Test mode never shows dialogs. The output path comes only from the sources, using
-            // the Standard profile and no password.
+            // Compress never shows dialogs. The output path comes only from the sources, using
+            // the Balanced profile and no password.
             if (launchOptions.Action != LaunchAction.Add) operation.outputPath = ArchiveExtractor.GetOutputPath(sources);
             else {
                 // Add started with no selection asks for files first. The archive dialog may then

@@ -509,7 +509,7 @@ internal sealed class DragExportCache : IDisposable
             if (value.IsCompleted)
             {
                 _completed = value;
-                // The completion report is sent to the caller as Finishing; the real report is
+                // The completion report is sent to the caller as Finalizing; the real report is
                 // held back for FlushCompleted.
                 target?.Report(value with { Phase = ArchiveOperationPhase.Finalizing });
                 return;

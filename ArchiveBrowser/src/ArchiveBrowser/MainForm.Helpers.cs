@@ -222,7 +222,7 @@ internal sealed partial class MainForm : Form
         UpdateButtonStates();
     }
 
-    void OnCellMouseClick(object? sender, DataGridViewCellMouseEventArgs e)
+    void OnCellMouseDown(object? sender, DataGridViewCellMouseEventArgs e)
     {
         if (e.Button != MouseButtons.Right || e.RowIndex < 0)
             return;

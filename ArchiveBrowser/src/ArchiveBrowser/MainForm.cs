@@ -115,7 +115,7 @@ internal sealed partial class MainForm : Form
         pathBox.KeyDown += OnPathBoxKeyDown;
         entryGrid.CellDoubleClick += OnCellDoubleClick;
         entryGrid.SelectionChanged += OnSelectionChanged;
-        entryGrid.CellMouseDown += OnCellMouseClick;
+        entryGrid.CellMouseDown += OnCellMouseDown;
         // Both the form and the grid accept drops, and each gets the same enter and drop handlers.
         // A drop lands the same way whether it is released over the grid or elsewhere on the
         // window.
