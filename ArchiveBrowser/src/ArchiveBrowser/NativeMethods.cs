@@ -8,7 +8,7 @@ namespace ArchiveBrowser;
 internal static class NativeMethods
 {
     [DllImport("ole32.dll")]
-    internal static extern int DoDragDrop(System.Runtime.InteropServices.ComTypes.IDataObject dataObject, IArchiveDropSource dropSource, uint okEffects, out uint effects);
+    internal static extern int DoDragDrop(System.Runtime.InteropServices.ComTypes.IDataObject dataObject, IDropSource dropSource, uint okEffects, out uint effects);
 
     [DllImport("shlwapi.dll", CharSet = CharSet.Unicode)]
     internal static extern int SHCreateStreamOnFileEx(string file, uint mode, uint attributes, bool create, IntPtr template, out IntPtr stream);

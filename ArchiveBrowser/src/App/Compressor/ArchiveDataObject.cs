@@ -21,7 +21,7 @@ using static ArchiveBrowser.NativeMethods;
 namespace App.Compressor;
 
 [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
-sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataObject, Jalrinix.Desktop.IArchiveDataObjectAsyncCapability
+sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataObject, Jalrinix.Desktop.IDataObjectAsyncCapability
 {
     const int
         DV_E_FORMATETC = -2147221404,
@@ -514,7 +514,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
 }
 
 [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
-sealed class ArchiveDropSource(Action cleanup) : Jalrinix.Desktop.IArchiveDropSource
+sealed class ArchiveDropSource(Action cleanup) : Jalrinix.Desktop.IDropSource
 {
     const int DRAGDROP_S_DROP = 0x40100, DRAGDROP_S_CANCEL = 0x40101, DRAGDROP_S_USEDEFAULTCURSORS = 0x40102;
     const uint MK_LBUTTON = 1;

@@ -10,7 +10,7 @@ namespace Jalrinix.Desktop;
 [ComVisible(true)]
 [Guid("00000121-0000-0000-C000-000000000046")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-public interface IArchiveDropSource
+public interface IDropSource
 {
     /// <summary>
     /// keyState carries the mouse-button and modifier flags of the drag.

@@ -10,7 +10,7 @@ namespace Jalrinix.Desktop;
 [ComVisible(true)]
 [Guid("3D8B0590-F691-11D2-8EA9-006097DF5BD4")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-public interface IArchiveDataObjectAsyncCapability
+public interface IDataObjectAsyncCapability
 {
     /// <summary>
     /// PreserveSig returns the HRESULT to the caller as an int instead of throwing.
