@@ -136,7 +136,7 @@ public sealed class LaunchActionsTests : IDisposable
         var text = (string?)domain.GetData("text");
         var seen = new HashSet<Form>();
         domain.SetData("texts", Array.Empty<string>());
-        domain.SetData("success", Localizer.A(StringCache.CachedString541(), StringCache.CachedString542()));
+        domain.SetData("success", Localizer.Localize(StringCache.CachedString541(), StringCache.CachedString542()));
         EventHandler idle = (_, _) =>
         {
             foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
@@ -144,12 +144,12 @@ public sealed class LaunchActionsTests : IDisposable
                 if (seen.Add(form))
                 {
                     form.FormClosing += (_, _) => domain.SetData("texts", All(form).Select(c => c.Text).Prepend(form.Text).ToArray());
-                    if (form is ProgressForm or MainForm2) continue;
+                    if (form is ProgressForm or MainForm) continue;
                     if (text != null) All(form).OfType<TextBox>().First().Text = text;
                     foreach (CheckBox box in All(form).OfType<CheckBox>()) box.Checked = false;
                     form.AcceptButton.PerformClick();
                 }
-                else if (form is ProgressForm { IsFinished: true } || form is MainForm2 && form.Text.Contains(StringCache.aD()))
+                else if (form is ProgressForm { IsFinished: true } || form is MainForm && form.Text.Contains(StringCache.aD()))
                     form.Close();
             }
         };

@@ -11,9 +11,9 @@ public class MainWindowTests
         try
         {
             // As Program.Main starts the window.
-            Localizer.a(null);
+            Localizer.SetCulture(null);
             WinFormsSetup.Initialize();
-            using MainForm2 form = new(LaunchOptions.A([folder]));
+            using MainForm form = new(LaunchOptions.Parse([folder]));
             form.Show();
             DataGridView grid = FindGrid(form)!;
             for (int i = 0; i < 200 && grid.RowCount == 0; i++) { Application.DoEvents(); Thread.Sleep(25); }

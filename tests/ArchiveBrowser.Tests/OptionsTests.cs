@@ -15,23 +15,23 @@ public class OptionsTests
     public void OptionsFromTheHeaderSaveSidebarAndCompactRowsForTheNextStartAndOpenAbout()
     {
         File.Delete(UserPreferences.Filename);
-        using (MainForm2 form = Start())
+        using (MainForm form = Start())
         {
             Control tree = Find<FileSystemView>(form).Single();
             DataGridView grid = Find<DataGridView>(form).Single();
             Assert.False(tree.Visible);
-            int tabs = OnDialog(((Button)Field(form, "browseButton")).PerformClick, options =>
+            int tabs = OnDialog(((Button)Field(form, "optionsButton")).PerformClick, options =>
             {
                 CheckBox[] boxes = Find<CheckBox>(options).ToArray();
                 boxes[0].Checked = boxes[1].Checked = true;
                 Assert.True(tree.Visible);
                 Assert.Equal(28, grid.RowTemplate.Height);
-                Button about = Find<Button>(options).Single(b => b.Text == Localizer.Get(StringCache.CachedString0(), StringCache.CachedString1()));
+                Button about = Find<Button>(options).Single(b => b.Text == Localizer.Localize(StringCache.CachedString0(), StringCache.CachedString1()));
                 return OnDialog(about.PerformClick, window => Find<TabControl>(window).Single().TabCount);
             });
             Assert.Equal(4, tabs);
         }
-        using MainForm2 restarted = Start();
+        using MainForm restarted = Start();
         Assert.True(Find<FileSystemView>(restarted).Single().Visible);
         Assert.Equal(28, Find<DataGridView>(restarted).Single().RowTemplate.Height);
     }
@@ -40,11 +40,11 @@ public class OptionsTests
     public void StatusBarButtonShowsAndCopiesTheLibrarysHardwareReport()
     {
         HardwareReport expected = HardwareProbe.CollectAsync().GetAwaiter().GetResult();
-        using MainForm2 form = Start();
+        using MainForm form = Start();
         Button button = Find<Button>(form).Single(b => b.Name == StringCache.CachedString383());
         string copied = OnDialog(button.PerformClick, report =>
         {
-            Button copy = Find<Button>(report).Single(b => b.Text == Localizer.Pick(StringCache.CachedString216(), StringCache.CachedString217()));
+            Button copy = Find<Button>(report).Single(b => b.Text == Localizer.Localize(StringCache.CachedString216(), StringCache.CachedString217()));
             for (int i = 0; i < 400 && !copy.Enabled; i++) { Application.DoEvents(); Thread.Sleep(25); }
             copy.PerformClick();
             return Clipboard.GetText();
@@ -64,14 +64,14 @@ public class OptionsTests
         Assert.False(UserPreferences.Load().Sidebar);
     }
 
-    private static MainForm2 Start()
+    private static MainForm Start()
     {
-        Localizer.a(null);
+        Localizer.SetCulture(null);
         WinFormsSetup.Initialize();
-        MainForm2 form = new();
+        MainForm form = new();
         form.Show();
         // The header's button stays off while the first listing loads.
-        for (int i = 0; i < 400 && !((Button)Field(form, "browseButton")).Enabled; i++) { Application.DoEvents(); Thread.Sleep(25); }
+        for (int i = 0; i < 400 && !((Button)Field(form, "optionsButton")).Enabled; i++) { Application.DoEvents(); Thread.Sleep(25); }
         return form;
     }
 

@@ -21,12 +21,12 @@ using static ArchiveBrowser.NativeMethods;
 namespace App.Compressor;
 
 [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
-sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataObject, Jalrinix.Desktop.IArchiveDataObjectAsyncCapability
+sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataObject, Jalrinix.Desktop.IDataObjectAsyncCapability
 {
     const int
-        kQueryGetDataNoOptimization = -2147221404,
-        kDvInvalidLindex = -2147221400,
-        DVE_E_TYMED = -2147221399,
+        DV_E_FORMATETC = -2147221404,
+        DV_E_LINDEX = -2147221400,
+        DV_E_TYMED = -2147221399,
         DATA_S_SAMEFORMATETC = 0x40130,
         OLE_E_ADVISENOTSUPPORTED = -2147221501;
 
@@ -64,7 +64,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
         archiveStream = new FileStream(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read);
         try
         {
-            using ArchiveHandle opened = ArchiveOpener.Open(archivePath, password);
+            using ArchiveHandle opened = ArchiveOpener.OpenArchive(archivePath, password);
             ArchiveManifest manifest = opened.Manifest;
             selectedPaths = DragExportCache.SelectEntries(manifest, requestedPaths, basePath);
 
@@ -85,7 +85,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
             // Names must fit the fixed 260-char field of a descriptor row, leaving room for the
             // terminator.
             if (entries.Any(static entry => entry.Name.Length >= 260))
-                throw new IOException(Localizer.Get(StringCache.CachedString658(), StringCache.CachedString659()));
+                throw new IOException(Localizer.Localize(StringCache.CachedString658(), StringCache.CachedString659()));
 
             descriptorFormat = GetClipboardFormat(StringCache.CachedString660());
             contentsFormat = GetClipboardFormat(StringCache.CachedString661());
@@ -142,7 +142,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
             // A negative index asks for all contents at once, which this object cannot serve as
             // one stream, and directories have no data.
             if (format.lindex < 0 || entries[format.lindex].Directory)
-                Marshal.ThrowExceptionForHR(kDvInvalidLindex);
+                Marshal.ThrowExceptionForHR(DV_E_LINDEX);
             try
             {
                 // Extraction runs once for the whole selection; later indices reuse the same
@@ -178,7 +178,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
         medium = new()
         {
             tymed = TYMED.TYMED_HGLOBAL,
-            unionmember = SHAllocBytes(bytes),
+            unionmember = CopyToHGlobal(bytes),
             pUnkForRelease = null,
         };
     }
@@ -214,29 +214,29 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
     public int QueryGetData(ref FORMATETC format)
     {
         if (format.dwAspect != DVASPECT.DVASPECT_CONTENT || format.ptd != IntPtr.Zero)
-            return kQueryGetDataNoOptimization;
+            return DV_E_FORMATETC;
         if (format.cfFormat == contentsFormat)
         {
-            if ((format.tymed & TYMED.TYMED_ISTREAM) == 0) return DVE_E_TYMED;
+            if ((format.tymed & TYMED.TYMED_ISTREAM) == 0) return DV_E_TYMED;
             // -1 is accepted so a query without an index can test for the format; anything below
             // that or past the last entry is rejected.
             return format.lindex < -1 || format.lindex >= entries.Length || (format.lindex >= 0 && entries[format.lindex].Directory)
-                ? kDvInvalidLindex : 0;
+                ? DV_E_LINDEX : 0;
         }
 
         if (format.cfFormat != descriptorFormat && format.cfFormat != markerFormat && format.cfFormat != exportFormat
             && format.cfFormat != stateFormat && !customData.ContainsKey(format.cfFormat))
-            return kQueryGetDataNoOptimization;
+            return DV_E_FORMATETC;
 
         // Every format other than file contents is a single HGLOBAL with no per-item index.
-        if (format.lindex != -1) return kDvInvalidLindex;
-        return (format.tymed & TYMED.TYMED_HGLOBAL) != 0 ? 0 : DVE_E_TYMED;
+        if (format.lindex != -1) return DV_E_LINDEX;
+        return (format.tymed & TYMED.TYMED_HGLOBAL) != 0 ? 0 : DV_E_TYMED;
     }
 
     public IEnumFORMATETC EnumFormatEtc(DATADIR direction)
     {
         if (direction != DATADIR.DATADIR_GET)
-            throw new COMException(Localizer.Get(StringCache.CachedString663(), StringCache.CachedString664()), -2147467263);
+            throw new COMException(Localizer.Localize(StringCache.CachedString663(), StringCache.CachedString664()), -2147467263);
         List<FORMATETC> formats =
         [
             CreateFormatEtc(descriptorFormat, TYMED.TYMED_HGLOBAL),
@@ -253,21 +253,21 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
 
     public void SetData(ref FORMATETC format, ref STGMEDIUM medium, bool release)
     {
-        if (medium.tymed != TYMED.TYMED_HGLOBAL) Marshal.ThrowExceptionForHR(DVE_E_TYMED);
+        if (medium.tymed != TYMED.TYMED_HGLOBAL) Marshal.ThrowExceptionForHR(DV_E_TYMED);
         // The medium is copied before release, because the caller may free it once this call
         // returns.
-        try { customData[format.cfFormat] = SHCopyAllocatedMedium(medium.unionmember); }
-        finally { if (release) SHReleaseStgMedium(ref medium); }
+        try { customData[format.cfFormat] = CopyFromHGlobal(medium.unionmember); }
+        finally { if (release) ReleaseStgMedium(ref medium); }
     }
 
     public void GetDataHere(ref FORMATETC format, ref STGMEDIUM medium)
-        => throw new COMException(Localizer.Get(StringCache.CachedString665(), StringCache.CachedString666()), -2147467263);
+        => throw new COMException(Localizer.Localize(StringCache.CachedString665(), StringCache.CachedString666()), -2147467263);
     public int GetCanonicalFormatEtc(ref FORMATETC input, out FORMATETC output)
     { output = input; output.ptd = IntPtr.Zero; return DATA_S_SAMEFORMATETC; }
     public int DAdvise(ref FORMATETC format, ADVF adviseFlags, IAdviseSink sink, out int connection)
     { connection = 0; return OLE_E_ADVISENOTSUPPORTED; }
     public void DUnadvise(int connection)
-        => throw new COMException(Localizer.Get(StringCache.CachedString665(), StringCache.CachedString666()), OLE_E_ADVISENOTSUPPORTED);
+        => throw new COMException(Localizer.Localize(StringCache.CachedString665(), StringCache.CachedString666()), OLE_E_ADVISENOTSUPPORTED);
     public int EnumDAdvise(out IEnumSTATDATA enumeration)
     { enumeration = null!; return OLE_E_ADVISENOTSUPPORTED; }
 
@@ -298,7 +298,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
             return exportCache;
         }
 
-        ProgressForm progressForm = new(Localizer.Get(StringCache.CachedString667(), StringCache.CachedString668()));
+        ProgressForm progressForm = new(Localizer.Localize(StringCache.CachedString667(), StringCache.CachedString668()));
         Stopwatch stopwatch = Stopwatch.StartNew();
         ProgressReport? latestProgress = null;
         // The worker only stores the latest report; the UI timer reads it every 100 ms, so the
@@ -323,14 +323,14 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
                 exportCache = exportTask.GetAwaiter().GetResult();
                 cancellationToken.ThrowIfCancellationRequested();
                 progressForm.UpdateProgress(Volatile.Read(ref latestProgress), stopwatch.Elapsed,
-                    Localizer.Get(StringCache.CachedString667(), StringCache.CachedString668()));
-                progressForm.FinishWithResult(Localizer.Get(StringCache.CachedString669(), StringCache.CachedString670()), true);
+                    Localizer.Localize(StringCache.CachedString667(), StringCache.CachedString668()));
+                progressForm.FinishWithResult(Localizer.Localize(StringCache.CachedString669(), StringCache.CachedString670()), true);
                 return exportCache;
             }
             catch (OperationCanceledException)
             {
                 if (!progressForm.IsDisposed)
-                    progressForm.FinishWithError(Localizer.Get(StringCache.CachedString671(), StringCache.CachedString672()));
+                    progressForm.FinishWithError(Localizer.Localize(StringCache.CachedString671(), StringCache.CachedString672()));
                 throw;
             }
             catch (Exception exception)
@@ -351,7 +351,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
         void OnProgressTimerTick(object? sender, EventArgs e)
         {
             if (!progressForm.IsDisposed) progressForm.UpdateProgress(Volatile.Read(ref latestProgress), stopwatch.Elapsed,
-                Localizer.Get(StringCache.CachedString667(), StringCache.CachedString668()));
+                Localizer.Localize(StringCache.CachedString667(), StringCache.CachedString668()));
         }
 
         DragExportCache ExtractOnWorker()
@@ -460,15 +460,14 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
         // owner thread.
         if (cleanedUp || cleanupPending) return;
 
-        Form? owner = ownerForm;
-        if (owner != null && !owner.IsDisposed && owner.IsHandleCreated && owner.InvokeRequired)
+        if (ownerForm != null && !ownerForm.IsDisposed && ownerForm.IsHandleCreated && ownerForm.InvokeRequired)
         {
             cleanupPending = true;
             try
             {
                 // Cleanup touches the owner's events and the cache on its thread; if the handle is
                 // gone, BeginInvoke throws and cleanup runs here instead.
-                owner.BeginInvoke(RunCleanupOnOwner);
+                ownerForm.BeginInvoke(RunCleanupOnOwner);
                 return;
             }
             catch (InvalidOperationException) { cleanupPending = false; }
@@ -515,7 +514,7 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
 }
 
 [ComVisible(true), ClassInterface(ClassInterfaceType.None)]
-sealed class ArchiveDropSource(Action cleanup) : Jalrinix.Desktop.IArchiveDropSource
+sealed class ArchiveDropSource(Action cleanup) : Jalrinix.Desktop.IDropSource
 {
     const int DRAGDROP_S_DROP = 0x40100, DRAGDROP_S_CANCEL = 0x40101, DRAGDROP_S_USEDEFAULTCURSORS = 0x40102;
     const uint MK_LBUTTON = 1;

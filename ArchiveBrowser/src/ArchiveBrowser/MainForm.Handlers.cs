@@ -5,7 +5,7 @@ using Jalrinix.Desktop;
 
 namespace ArchiveBrowser
 {
-    internal sealed partial class MainForm2 : Form
+    internal sealed partial class MainForm : Form
     {
         private sealed partial class EntryFilter
         {
@@ -18,69 +18,69 @@ namespace ArchiveBrowser
                 return entry.Path.StartsWith(FolderPrefix, StringComparison.Ordinal) && entry.Path.Length > FolderPrefix.Length && !entry.Path.Substring(FolderPrefix.Length).Contains('/');
             }
 
-            internal ArchiveEntry2 ToListItem(ArchiveEntry entry)
+            internal ListItem ToListItem(ArchiveEntry entry)
             {
                 // The display name is the path with FolderPrefix cut off, so this must only be
                 // called for entries that already passed IsDirectChild, or Substring can throw or
                 // yield a wrong name.
-                return new ArchiveEntry2(entry.Path.Substring(FolderPrefix.Length), null, entry.Path, entry.IsDirectory, entry.Length, DescribeFileType(entry.Path, entry.IsDirectory), false);
+                return new ListItem(entry.Path.Substring(FolderPrefix.Length), null, entry.Path, entry.IsDirectory, entry.Length, DescribeFileType(entry.Path, entry.IsDirectory), false);
             }
         }
 
         private sealed class ContextMenuBuilder
         {
-            public MainForm2 Owner;
+            public MainForm Owner;
 
             public string[] SelectedPaths;
 
-            public List<ArchiveEntry2> SelectedEntries;
+            public List<ListItem> SelectedEntries;
 
             public string[] ArchivePaths;
 
-            internal async Task ExtractSelectedAsync()
+            internal async Task CreateArchiveAsync()
             {
-                await Owner.ExtractEntriesAsync(SelectedPaths, false);
+                await Owner.CreateArchiveAsync(SelectedPaths, false);
             }
 
-            internal async Task ExtractSelectedFlatAsync()
+            internal async Task CompressAsync()
             {
-                await Owner.ExtractEntriesAsync(SelectedPaths, true);
+                await Owner.CreateArchiveAsync(SelectedPaths, true);
             }
 
-            internal async Task ExtractFirstEntryAsync()
+            internal async Task OpenFirstEntryAsync()
             {
                 // Assumes at least one entry is selected; an empty list throws, and that error is
                 // reported by the item handler.
                 await Owner.OpenEntryAsync(SelectedEntries[0]);
             }
 
-            internal async Task ExtractFirstArchiveAsync()
+            internal async Task OpenFirstArchiveAsync()
             {
-                await Owner.RenameEntryAsync(ArchivePaths[0]);
+                await Owner.OpenArchiveAsync(ArchivePaths[0]);
             }
 
             internal async Task ExtractHereAsync()
             {
-                await Owner.OpenPathsAsync(ArchivePaths, LaunchAction.ExtractHere);
+                await Owner.ExtractArchivesAsync(ArchivePaths, LaunchAction.ExtractHere);
             }
 
             internal async Task ExtractFolderAsync()
             {
-                await Owner.OpenPathsAsync(ArchivePaths, LaunchAction.ExtractFolder);
+                await Owner.ExtractArchivesAsync(ArchivePaths, LaunchAction.ExtractFolder);
             }
 
-            internal async Task ExtractAllAsync()
+            internal async Task VerifyAsync()
             {
-                await Owner.OpenFilesAsync(ArchivePaths);
+                await Owner.VerifyArchivesAsync(ArchivePaths);
             }
 
-            internal Task OpenOutputFolder()
+            internal Task OpenWebsite()
             {
                 SupportLinks.OpenWebsite(Owner);
                 return Task.CompletedTask;
             }
 
-            internal Task OpenArchiveFolder()
+            internal Task OpenFeedback()
             {
                 SupportLinks.OpenFeedback(Owner);
                 return Task.CompletedTask;
@@ -91,7 +91,7 @@ namespace ArchiveBrowser
         {
             public Func<Task> Operation;
 
-            public MainForm2 Owner;
+            public MainForm Owner;
 
             internal async void OnRequested(object sender, EventArgs e)
             {
@@ -106,7 +106,7 @@ namespace ArchiveBrowser
             }
         }
 
-        private sealed class MainLayout
+        private sealed class OptionsLayout
         {
             public Form Window;
 
@@ -120,7 +120,7 @@ namespace ArchiveBrowser
 
             public TableLayoutPanel ContentLayout;
 
-            public MainForm2 Owner;
+            public MainForm Owner;
 
             public CheckBox CompactCheckBox;
 
@@ -147,13 +147,13 @@ namespace ArchiveBrowser
 
             internal void OnSidebarToggled(object sender, EventArgs e)
             {
-                Owner.folderTree.Visible = (Owner.archiveFormats.Sidebar = SidebarCheckBox.Checked);
-                Owner.archiveFormats.Save();
+                Owner.folderTree.Visible = (Owner.preferences.Sidebar = SidebarCheckBox.Checked);
+                Owner.preferences.Save();
             }
 
             internal void OnCompactToggled(object sender, EventArgs e)
             {
-                Owner.archiveFormats.Compact = CompactCheckBox.Checked;
+                Owner.preferences.Compact = CompactCheckBox.Checked;
                 // Compact rows are 28 pixels and normal rows are 36.
                 Owner.entryGrid.RowTemplate.Height = CompactCheckBox.Checked ? 28 : 36;
                 // Resetting RowCount to zero before restoring it makes the virtual grid rebuild
@@ -161,14 +161,14 @@ namespace ArchiveBrowser
                 // existing rows at the old height.
                 Owner.entryGrid.RowCount = 0;
                 Owner.entryGrid.RowCount = Owner.currentEntries.Count;
-                Owner.archiveFormats.Save();
+                Owner.preferences.Save();
             }
 
             /// <summary>
-            /// Counts as busy when integration is enabled, or when automatic integration is on and
+            /// Counts as on when integration is enabled, or when automatic integration is on and
             /// the pending task has not finished yet.
             /// </summary>
-            internal bool IsBusy()
+            internal bool IsIntegrationOn()
             {
                 if (!ShellIntegration.IsEnabled)
                 {
@@ -186,14 +186,14 @@ namespace ArchiveBrowser
                 // Wrap width is the root's client width minus horizontal padding, kept at least 1.
                 // Sizes are assigned only when they change, which avoids triggering another layout
                 // pass for nothing.
-                int num = Math.Max(1, RootLayout.ClientSize.Width - RootLayout.Padding.Horizontal);
-                if (StatusLabel.MaximumSize.Width != num)
+                int width = Math.Max(1, RootLayout.ClientSize.Width - RootLayout.Padding.Horizontal);
+                if (StatusLabel.MaximumSize.Width != width)
                 {
-                    StatusLabel.MaximumSize = new Size(num, 0);
+                    StatusLabel.MaximumSize = new Size(width, 0);
                 }
-                if (ButtonFlow.MaximumSize.Width != num)
+                if (ButtonFlow.MaximumSize.Width != width)
                 {
-                    ButtonFlow.MaximumSize = new Size(num, 0);
+                    ButtonFlow.MaximumSize = new Size(width, 0);
                 }
             }
 
@@ -202,17 +202,17 @@ namespace ArchiveBrowser
                 // Layout is suspended so the button, update button and label changes cause a
                 // single relayout when it resumes.
                 RootLayout.SuspendLayout();
-                ActionButton.Text = IsBusy() ? Localizer.A(StringCache.CachedString441(), StringCache.CachedString442()) : Localizer.A(StringCache.CachedString439(), StringCache.CachedString440());
+                ActionButton.Text = IsIntegrationOn() ? Localizer.Localize(StringCache.CachedString441(), StringCache.CachedString442()) : Localizer.Localize(StringCache.CachedString439(), StringCache.CachedString440());
                 UpdateButton.Visible = ShellIntegration.NeedsUpdate;
                 // The pending-automatic state is checked first so its message wins over the
                 // enabled and automatic messages while the task runs.
                 StatusLabel.Text = !PendingTask.IsCompleted && ShellIntegration.IsAutomaticEnabled
-                    ? Localizer.A(StringCache.CachedString710(), StringCache.CachedString711())
+                    ? Localizer.Localize(StringCache.CachedString710(), StringCache.CachedString711())
                     : ShellIntegration.IsEnabled
-                        ? Localizer.A(StringCache.CachedString708(), StringCache.CachedString709())
+                        ? Localizer.Localize(StringCache.CachedString708(), StringCache.CachedString709())
                         : ShellIntegration.IsAutomaticEnabled
-                            ? Localizer.A(StringCache.CachedString706(), StringCache.CachedString707())
-                            : Localizer.A(StringCache.CachedString704(), StringCache.CachedString705());
+                            ? Localizer.Localize(StringCache.CachedString706(), StringCache.CachedString707())
+                            : Localizer.Localize(StringCache.CachedString704(), StringCache.CachedString705());
                 RootLayout.ResumeLayout(true);
             }
 
@@ -233,7 +233,7 @@ namespace ArchiveBrowser
                 {
                     // The button toggles: when busy it disables integration, otherwise it enables
                     // it. The status is then refreshed so the text matches the new state.
-                    if (IsBusy())
+                    if (IsIntegrationOn())
                     {
                         ShellIntegration.DisableIntegration();
                     }
@@ -245,11 +245,11 @@ namespace ArchiveBrowser
                 }
                 catch (Exception ex) when (!(ex is OutOfMemoryException))
                 {
-                    MessageBox.Show(Window, ex.Message, Localizer.A(StringCache.CachedString712(), StringCache.CachedString713()), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(Window, ex.Message, Localizer.Localize(StringCache.CachedString712(), StringCache.CachedString713()), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
 
-            internal void OnRefreshClicked(object sender, EventArgs e)
+            internal void OnUpdateClicked(object sender, EventArgs e)
             {
                 try
                 {
@@ -258,14 +258,14 @@ namespace ArchiveBrowser
                 }
                 catch (Exception ex) when (!(ex is OutOfMemoryException))
                 {
-                    MessageBox.Show(Window, ex.Message, Localizer.A(StringCache.CachedString712(), StringCache.CachedString713()), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(Window, ex.Message, Localizer.Localize(StringCache.CachedString712(), StringCache.CachedString713()), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
 
-            internal void OnSettingsClicked(object sender, EventArgs e)
+            internal void OnAboutClicked(object sender, EventArgs e)
             {
-                using MainForm settingsForm = new MainForm();
-                settingsForm.ShowDialog(Window);
+                using AboutForm aboutForm = new AboutForm();
+                aboutForm.ShowDialog(Window);
             }
 
             internal void OnCloseClicked(object sender, EventArgs e)
@@ -279,22 +279,22 @@ namespace ArchiveBrowser
                 // preferred width plus root padding, the window's non-client border width and a
                 // 12-pixel margin, then capped at the maximum width. For example, content 600 +
                 // padding 20 + border 16 + 12 gives 648.
-                int val = Math.Max(560, ContentLayout.GetPreferredSize(Size.Empty).Width + RootLayout.Padding.Horizontal + (Window.Width - Window.ClientSize.Width) + 12);
-                val = Math.Min(val, Window.MaximumSize.Width);
-                if (Window.MinimumSize.Width != val)
+                int minimumWidth = Math.Max(560, ContentLayout.GetPreferredSize(Size.Empty).Width + RootLayout.Padding.Horizontal + (Window.Width - Window.ClientSize.Width) + 12);
+                minimumWidth = Math.Min(minimumWidth, Window.MaximumSize.Width);
+                if (Window.MinimumSize.Width != minimumWidth)
                 {
-                    Window.MinimumSize = new Size(val, 0);
+                    Window.MinimumSize = new Size(minimumWidth, 0);
                 }
             }
         }
 
-        private sealed class ExtractContext
+        private sealed class AddFilesJob
         {
             public string OutputPrefix;
 
-            public string ArchivePath2;
+            public string ArchivePath;
 
-            public string[] Filters;
+            public string[] Sources;
 
             public Func<ArchiveEntry, bool> EntryPredicate;
 
@@ -304,7 +304,7 @@ namespace ArchiveBrowser
 
             public string Password;
 
-            public MainForm2 Owner;
+            public MainForm Owner;
 
             internal string BuildOutputPath(string path)
             {
@@ -317,11 +317,11 @@ namespace ArchiveBrowser
             {
                 // Statistics are computed on a worker thread. Reporting continues through the
                 // progress object, and the owner's cancellation token can stop the work.
-                ArchiveStatistics statistics = await Task.Run(new StatisticsJob { Job = this, Progress = progress }.ComputeStatistics);
-                Owner.currentDirectory = Localizer.A(
-                    StringCache.hb() + Path.GetFileName(ArchivePath2) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + Palette.A(statistics.ArchiveBytes),
-                    StringCache.hc() + Path.GetFileName(ArchivePath2) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + Palette.A(statistics.ArchiveBytes));
-                await Owner.LoadArchiveAsync(ArchivePath2);
+                ArchiveStatistics statistics = await Task.Run(new AddFilesWorker { Job = this, Progress = progress }.Execute);
+                Owner.resultMessage = Localizer.Localize(
+                    StringCache.hb() + Path.GetFileName(ArchivePath) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hC() + Palette.FormatFileSize(statistics.ArchiveBytes),
+                    StringCache.hc() + Path.GetFileName(ArchivePath) + StringCache.CachedString479() + statistics.Files.ToString(StringCache.BT()) + StringCache.hD() + Palette.FormatFileSize(statistics.ArchiveBytes));
+                await Owner.LoadArchiveAsync(ArchivePath);
                 // Navigation happens only for a non-empty FolderPath that exists as a directory
                 // entry in the loaded manifest. The predicate defaults to MatchesFolder and is
                 // cached on first use.
@@ -337,15 +337,15 @@ namespace ArchiveBrowser
             }
         }
 
-        private sealed class StatisticsJob
+        private sealed class AddFilesWorker
         {
-            public ExtractContext Job;
+            public AddFilesJob Job;
 
             public IProgress<ArchiveProgress> Progress;
 
-            internal ArchiveStatistics ComputeStatistics()
+            internal ArchiveStatistics Execute()
             {
-                return ArchiveOpener.A(Job.ArchivePath2, Job.Filters, Job.FolderPath, Job.OverwriteExisting, Progress, Job.Password, Job.Owner.OperationCancellationToken);
+                return ArchiveOpener.Add(Job.ArchivePath, Job.Sources, Job.FolderPath, Job.OverwriteExisting, Progress, Job.Password, Job.Owner.OperationCancellationToken);
             }
         }
     }

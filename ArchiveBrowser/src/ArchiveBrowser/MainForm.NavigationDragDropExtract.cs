@@ -11,11 +11,11 @@ using Jalrinix.Desktop;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private async Task GoBackAsync()
     {
-        if (hasOpenArchive || isBusy || folderHistory.Count == 0)
+        if (isOperationRunning || isBusy || folderHistory.Count == 0)
         {
             return;
         }
@@ -27,7 +27,7 @@ internal sealed partial class MainForm2 : Form
         {
             if (location.Archive != null)
             {
-                await RenameEntryAsync(location.Archive);
+                await OpenArchiveAsync(location.Archive);
                 NavigateTo(location.Folder);
             }
             else
@@ -44,19 +44,19 @@ internal sealed partial class MainForm2 : Form
 
     private async Task GoUpAsync()
     {
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
         {
             return;
         }
         if (archivePath != null)
         {
-            if (currentDirectory2.Length > 0)
+            if (archiveFolder.Length > 0)
             {
                 PushHistory();
                 // Dropping the last segment gives the parent. For example, "a/b/c" becomes "a/b",
                 // and "a" with no slash goes to the archive root.
-                int num = currentDirectory2.LastIndexOf('/');
-                NavigateTo((num < 0) ? StringCache.ax() : currentDirectory2[..num]);
+                int slash = archiveFolder.LastIndexOf('/');
+                NavigateTo((slash < 0) ? StringCache.ax() : archiveFolder[..slash]);
             }
             else
             {
@@ -73,17 +73,17 @@ internal sealed partial class MainForm2 : Form
         }
     }
 
-    private async void HandleMouseClickAsync(object sender, MouseEventArgs e)
+    private async void HandleDragStartAsync(object sender, MouseEventArgs e)
     {
         // A left click counts as a drag only once the pointer leaves a DragSize rectangle centred
         // on the recorded press point. For example, a 4x4 drag size at (100,50) ignores releases
         // from (98,48) up to (102,52).
-        if (hasOpenArchive || isBusy || dragActive || !(contextMenuPoint is Point point) || e.Button != MouseButtons.Left || new Rectangle(point.X - SystemInformation.DragSize.Width / 2, point.Y - SystemInformation.DragSize.Height / 2, SystemInformation.DragSize.Width, SystemInformation.DragSize.Height).Contains(e.Location))
+        if (isOperationRunning || isBusy || dragActive || !(mouseDownPoint is Point point) || e.Button != MouseButtons.Left || new Rectangle(point.X - SystemInformation.DragSize.Width / 2, point.Y - SystemInformation.DragSize.Height / 2, SystemInformation.DragSize.Width, SystemInformation.DragSize.Height).Contains(e.Location))
         {
             return;
         }
         // The press point is cleared before any await, so one press starts at most one drag.
-        contextMenuPoint = null;
+        mouseDownPoint = null;
         if (GetSelectedEntries() is not { Count: > 0 } entries)
         {
             return;
@@ -99,8 +99,8 @@ internal sealed partial class MainForm2 : Form
                     // The busy flag is set before the drag task runs, so the button refresh and
                     // the re-entry guards on other handlers see the drag as active while it is
                     // awaited.
-                    hasOpenArchive = true;
-                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ArchiveEntry2 entry) => entry.ArchivePath), currentDirectory2, archiveSource.A(archivePath));
+                    isOperationRunning = true;
+                    Task<DragDropEffects> dragTask = DragDropHelper.DoDragDropAsync(this, archivePath, entries.Select((ListItem entry) => entry.ArchivePath), archiveFolder, archiveSource.Lookup(archivePath));
                     UpdateButtonStates();
                     await dragTask;
                 }
@@ -109,7 +109,7 @@ internal sealed partial class MainForm2 : Form
                     // Outside an archive, only directory entries are offered as a file-drop list.
                     // If there are none, it returns early, and the finally block still resets both
                     // flags.
-                    StringCollection stringCollection = [.. entries.Where((ArchiveEntry2 entry) => entry.IsDirectory).Select((ArchiveEntry2 entry) => entry.FullPath)];
+                    StringCollection stringCollection = [.. entries.Where((ListItem entry) => entry.IsDirectory).Select((ListItem entry) => entry.FullPath)];
                     if (stringCollection.Count == 0)
                     {
                         return;
@@ -122,24 +122,24 @@ internal sealed partial class MainForm2 : Form
             }
             catch (OperationCanceledException)
             {
-                statusLabel.Text = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
-                statusLabel.ForeColor = Palette.fB;
+                statusLabel.Text = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
+                statusLabel.ForeColor = Palette.MutedTextColor;
             }
             catch (Exception ex) when (!(ex is OutOfMemoryException))
             {
-                ShowError(ex.Message, Localizer.A(StringCache.CachedString728(), StringCache.CachedString729()));
+                ShowError(ex.Message, Localizer.Localize(StringCache.CachedString728(), StringCache.CachedString729()));
             }
         }
         finally
         {
             // Memory is compared with the snapshot taken before the drag. Collection runs on a
             // worker thread so the UI stays responsive.
-            if (hasOpenArchive && MemoryMonitor.ExceedsThreshold(allocatedBytes))
+            if (isOperationRunning && MemoryMonitor.ExceedsThreshold(allocatedBytes))
             {
                 await Task.Run(MemoryMonitor.CollectMemory);
             }
             // Both flags are cleared on every exit path, including cancellation and errors.
-            hasOpenArchive = (dragActive = false);
+            isOperationRunning = (dragActive = false);
             UpdateButtonStates();
         }
     }
@@ -150,14 +150,14 @@ internal sealed partial class MainForm2 : Form
         {
             // Data this form exported itself is rejected, so a drag that comes back to the same
             // window does not import its own entries.
-            if (hasOpenArchive || isBusy || dragActive || e.Data == null || DragDropHelper.IsArchiveExport(e.Data) || !(e.Data.GetData(DataFormats.FileDrop) is string[] strings) || strings.Length == 0)
+            if (isOperationRunning || isBusy || dragActive || e.Data == null || DragDropHelper.IsArchiveExport(e.Data) || !(e.Data.GetData(DataFormats.FileDrop) is string[] strings) || strings.Length == 0)
             {
                 return;
             }
             if (archivePath != null)
             {
                 // By default, files go into the folder currently shown inside the archive.
-                string newArchivePath = currentDirectory2;
+                string newArchivePath = archiveFolder;
                 if (object.ReferenceEquals(sender, entryGrid))
                 {
                     Point point = entryGrid.PointToClient(new Point(e.X, e.Y));
@@ -175,20 +175,20 @@ internal sealed partial class MainForm2 : Form
             }
             else if (strings.Length == 1 && System.IO.File.Exists(strings[0]) && strings[0].EndsWith(StringCache.aD(), StringComparison.OrdinalIgnoreCase))
             {
-                await RenameEntryAsync(strings[0]);
+                await OpenArchiveAsync(strings[0]);
             }
             else
             {
-                await ExtractEntriesAsync(strings, false);
+                await CreateArchiveAsync(strings, false);
             }
         }
         catch (Exception ex) when (!(ex is OutOfMemoryException))
         {
-            ShowError(ex.Message, Localizer.A(StringCache.CachedString728(), StringCache.CachedString729()));
+            ShowError(ex.Message, Localizer.Localize(StringCache.CachedString728(), StringCache.CachedString729()));
         }
     }
 
-    private async Task OpenPathsAsync(string[] paths, LaunchAction action)
+    private async Task ExtractArchivesAsync(string[] paths, LaunchAction action)
     {
         ExtractSelectedJob job = new()
         {
@@ -198,12 +198,12 @@ internal sealed partial class MainForm2 : Form
         };
         // The job is built before this check, but nothing runs when the form is busy or no paths
         // are given.
-        if (hasOpenArchive || job.FilePaths.Length == 0)
+        if (isOperationRunning || job.FilePaths.Length == 0)
         {
             return;
         }
         job.DestinationDir = null;
-        bool flag = false;
+        bool openWhenDone = false;
         if (job.Launch == LaunchAction.ExtractTo)
         {
             if (job.FilePaths.Length == 1)
@@ -220,82 +220,82 @@ internal sealed partial class MainForm2 : Form
                     }
                     if (Directory.Exists(destinationForm.Destination))
                     {
-                        await CopyEntryAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
+                        await ExtractIntoFolderAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
                     }
                     else
                     {
-                        await SaveEntryAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
+                        await ExtractToNewFolderAsync(job.FilePaths[0], destinationForm.Destination, destinationForm.OpenWhenDone);
                     }
                 }
                 return;
             }
-            FolderBrowserDialog folderBrowserDialog2 = new()
+            FolderBrowserDialog folderBrowserDialog = new()
             {
-                Description = Localizer.A(StringCache.CachedString724(), StringCache.CachedString725()),
+                Description = Localizer.Localize(StringCache.CachedString724(), StringCache.CachedString725()),
                 UseDescriptionForTitle = true,
                 SelectedPath = GetWorkingFolder()
             };
-            using (folderBrowserDialog2)
+            using (folderBrowserDialog)
             {
-                if (folderBrowserDialog2.ShowDialog(this) != DialogResult.OK)
+                if (folderBrowserDialog.ShowDialog(this) != DialogResult.OK)
                 {
                     return;
                 }
-                job.DestinationDir = folderBrowserDialog2.SelectedPath;
+                job.DestinationDir = folderBrowserDialog.SelectedPath;
                 // Only the multi-file folder-browser path sets this flag, so Explorer opens
                 // afterwards only in that case.
-                flag = true;
+                openWhenDone = true;
             }
         }
         if (!(await TryOpenAllAsync(job.FilePaths)))
         {
             return;
         }
-        await RunWithProgressAsync((job.FilePaths.Length == 1) ? Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()) : Localizer.A(StringCache.CachedString726(), StringCache.CachedString727()), job.RunAsync);
+        await RunWithProgressAsync((job.FilePaths.Length == 1) ? Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()) : Localizer.Localize(StringCache.CachedString726(), StringCache.CachedString727()), job.RunAsync);
         // These conditions are checked after the long-running job, and the folder opens only when
         // the form is initialized and a destination was chosen.
-        if (isInitialized && flag && job.DestinationDir != null)
+        if (jobSucceeded && openWhenDone && job.DestinationDir != null)
         {
             OpenFolderInExplorer(job.DestinationDir);
         }
     }
 
-    private async Task CopyEntryAsync(string sourcePath, string destination, bool refreshAfter)
+    private async Task ExtractIntoFolderAsync(string sourcePath, string destination, bool openWhenDone)
     {
-        AddFileJob job = new()
+        ExtractIntoFolderJob job = new()
         {
             Form = this,
             FilePath = sourcePath,
-            EntryPath = destination
+            Destination = destination
         };
-        if (hasOpenArchive || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
+        if (isOperationRunning || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
         {
             return;
         }
         // The password is looked up only after the source opened successfully.
-        job.Password = archiveSource.A(job.FilePath);
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
-        if (isInitialized && refreshAfter)
+        job.Password = archiveSource.Lookup(job.FilePath);
+        await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
+        if (jobSucceeded && openWhenDone)
         {
-            OpenFolderInExplorer(job.EntryPath);
+            OpenFolderInExplorer(job.Destination);
         }
     }
 
-    private async Task SaveEntryAsync(string sourcePath, string outputDir, bool refreshAfter)
+    private async Task ExtractToNewFolderAsync(string sourcePath, string outputDir, bool openWhenDone)
     {
-        EntryContext job = new()
+        ExtractToNewFolderJob job = new()
         {
             FilePath = sourcePath,
             OutputDir = outputDir,
             Form = this
         };
-        if (hasOpenArchive || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
+        if (isOperationRunning || !(await TryOpenAllAsync(new SingleItemList<string>(job.FilePath))))
         {
             return;
         }
-        job.Password = archiveSource.A(job.FilePath);
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
-        if (isInitialized && refreshAfter)
+        job.Password = archiveSource.Lookup(job.FilePath);
+        await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), job.RunAsync);
+        if (jobSucceeded && openWhenDone)
         {
             OpenFolderInExplorer(job.OutputDir);
         }

@@ -10,13 +10,13 @@ using Jalrinix.Core;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private async void OnKeyDownAsync(object sender, KeyEventArgs e)
     {
         // Shortcuts are ignored while a job or a listing is running, so that no second operation
         // starts over the first.
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
         {
             return;
         }
@@ -24,21 +24,21 @@ internal sealed partial class MainForm2 : Form
         switch (e.KeyData)
         {
         case Keys.Control | Keys.O:
-            action = RefreshAsync;
+            action = BrowseForArchiveAsync;
             break;
         case Keys.Control | Keys.N:
-            action = CloseArchiveAsync;
+            action = AddFilesAsync;
             break;
         case Keys.Control | Keys.E:
-            if (copyButton.Enabled)
+            if (extractButton.Enabled)
             {
-                action = SearchAsync;
+                action = ExtractSelectedAsync;
             }
             break;
         case Keys.Control | Keys.T:
-            if (refreshButton.Enabled)
+            if (verifyButton.Enabled)
             {
-                action = ValidateAsync;
+                action = VerifySelectedAsync;
             }
             break;
         case Keys.Alt | Keys.Up:
@@ -53,7 +53,7 @@ internal sealed partial class MainForm2 : Form
         case Keys.Return:
             if (entryGrid.Focused && GetSelectedEntries().Count == 1)
             {
-                action = OpenSelectedAsync2;
+                action = OpenSelectedEntryAsync;
             }
             break;
         }
@@ -71,12 +71,12 @@ internal sealed partial class MainForm2 : Form
         ArchiveContext context = new ArchiveContext();
         context.ArchiveFilePath = Path.GetFullPath(path);
         // A false result means the user declined, and it is reported as a cancellation so that
-        // RenameEntryAsync treats it like a cancelled open.
-        if (!await archiveSource.A(this, context.ArchiveFilePath))
+        // OpenArchiveAsync treats it like a cancelled open.
+        if (!await archiveSource.UnlockAsync(this, context.ArchiveFilePath))
         {
             throw new OperationCanceledException();
         }
-        context.InnerPath = archiveSource.A(context.ArchiveFilePath);
+        context.Password = archiveSource.Lookup(context.ArchiveFilePath);
         // The manifest is read on a worker thread, and form state is only replaced after it
         // succeeds, so a failed read leaves the previous view intact.
         ArchiveManifest manifest = await Task.Run(() => context.ReadManifest());
@@ -84,7 +84,7 @@ internal sealed partial class MainForm2 : Form
         archivePath = context.ArchiveFilePath;
         currentFolder = null;
         archiveManifest = manifest;
-        currentDirectory2 = StringCache.ax();
+        archiveFolder = StringCache.ax();
         base.Text = Path.GetFileName(context.ArchiveFilePath) + StringCache.CachedString730();
         hintLabel.Text = Path.GetFileName(context.ArchiveFilePath);
         folderTree.LoadArchive(context.ArchiveFilePath, manifest, StringCache.ax());
@@ -93,58 +93,58 @@ internal sealed partial class MainForm2 : Form
 
     private async Task LoadDirectoryAsync(string path)
     {
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
         // Each load takes a new generation number so that older loads still in flight can tell
         // they are stale.
-        closeCount++;
-        int generation = closeCount;
+        loadGeneration++;
+        int generation = loadGeneration;
         isBusy = true;
         UpdateButtonStates();
-        statusLabel.Text = Localizer.A(StringCache.CachedString731(), StringCache.CachedString732());
+        statusLabel.Text = Localizer.Localize(StringCache.CachedString731(), StringCache.CachedString732());
         try
         {
             ListingLoader loader = new ListingLoader
             {
-                ArchivePath4 = ((path.Length == 0) ? StringCache.ax() : Path.GetFullPath(path))
+                FolderPath = ((path.Length == 0) ? StringCache.ax() : Path.GetFullPath(path))
             };
-            List<ArchiveEntry2> entries = await Task.Run(() => loader.LoadEntries());
+            List<ListItem> entries = await Task.Run(() => loader.LoadEntries());
             // The generation counter discards results from a load that a newer load or close has
             // superseded, and skips them if the form was disposed while the background listing
             // ran.
-            if (generation != closeCount || base.IsDisposed)
+            if (generation != loadGeneration || base.IsDisposed)
             {
                 return;
             }
             PushHistory();
-            currentFolder = loader.ArchivePath4;
+            currentFolder = loader.FolderPath;
             archivePath = null;
             archiveManifest = null;
-            currentDirectory2 = StringCache.ax();
-            hintLabel.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) : Path.GetFileName(Path.TrimEndingDirectorySeparator(loader.ArchivePath4)));
+            archiveFolder = StringCache.ax();
+            hintLabel.Text = ((loader.FolderPath.Length == 0) ? Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) : Path.GetFileName(Path.TrimEndingDirectorySeparator(loader.FolderPath)));
             if (hintLabel.Text.Length == 0)
             {
-                hintLabel.Text = loader.ArchivePath4;
+                hintLabel.Text = loader.FolderPath;
             }
-            pathBox.Text = ((loader.ArchivePath4.Length == 0) ? Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) : loader.ArchivePath4);
+            pathBox.Text = ((loader.FolderPath.Length == 0) ? Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) : loader.FolderPath);
             base.Text = hintLabel.Text + StringCache.CachedString730();
-            folderTree.NavigateTo(loader.ArchivePath4);
+            folderTree.NavigateTo(loader.FolderPath);
             ShowEntries(entries);
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)
         {
-            if (!base.IsDisposed && !base.Disposing && generation == closeCount)
+            if (!base.IsDisposed && !base.Disposing && generation == loadGeneration)
             {
-                ShowError(ex.Message, Localizer.A(StringCache.CachedString412(), StringCache.CachedString413()));
+                ShowError(ex.Message, Localizer.Localize(StringCache.CachedString412(), StringCache.CachedString413()));
             }
         }
         finally
         {
             // Only the latest load clears the busy flag; an older load finishing late must not
             // re-enable the buttons while a newer one is still running.
-            if (generation == closeCount && !base.IsDisposed && !base.Disposing)
+            if (generation == loadGeneration && !base.IsDisposed && !base.Disposing)
             {
                 isBusy = false;
                 UpdateButtonStates();
@@ -152,33 +152,33 @@ internal sealed partial class MainForm2 : Form
         }
     }
 
-    private async Task RenameEntryAsync(string path)
+    private async Task OpenArchiveAsync(string path)
     {
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
-        hasOpenArchive = true;
+        isOperationRunning = true;
         UpdateButtonStates();
-        statusLabel.ForeColor = Palette.fB;
-        statusLabel.Text = Localizer.A(StringCache.CachedString733(), StringCache.CachedString734());
+        statusLabel.ForeColor = Palette.MutedTextColor;
+        statusLabel.Text = Localizer.Localize(StringCache.CachedString733(), StringCache.CachedString734());
         Exception failure = null;
         bool cancelled = false;
         long startBytes = MemoryMonitor.AllocatedBytes;
         try
         {
             await LoadArchiveAsync(path);
-            statusLabel.Text = Localizer.A(StringCache.CachedString735(), StringCache.CachedString736());
+            statusLabel.Text = Localizer.Localize(StringCache.CachedString735(), StringCache.CachedString736());
         }
         catch (OperationCanceledException)
         {
             cancelled = true;
-            statusLabel.Text = Localizer.A(StringCache.CachedString737(), StringCache.CachedString738());
+            statusLabel.Text = Localizer.Localize(StringCache.CachedString737(), StringCache.CachedString738());
         }
         catch (Exception ex) when (!(ex is OutOfMemoryException))
         {
             failure = ex;
-            statusLabel.Text = Localizer.A(StringCache.CachedString739(), StringCache.CachedString740());
+            statusLabel.Text = Localizer.Localize(StringCache.CachedString739(), StringCache.CachedString740());
         }
         finally
         {
@@ -188,7 +188,7 @@ internal sealed partial class MainForm2 : Form
             {
                 await Task.Run(MemoryMonitor.CollectMemory);
             }
-            hasOpenArchive = false;
+            isOperationRunning = false;
             UpdateButtonStates();
         }
         // If the very first open is cancelled, nothing has been shown yet, so the window closes
@@ -200,13 +200,13 @@ internal sealed partial class MainForm2 : Form
         }
         if (failure != null)
         {
-            ShowError(failure.Message, Localizer.A(StringCache.au(), StringCache.aV()));
+            ShowError(failure.Message, Localizer.Localize(StringCache.au(), StringCache.aV()));
         }
     }
 
-    private async Task OpenEntryAsync(ArchiveEntry2 entry)
+    private async Task OpenEntryAsync(ListItem entry)
     {
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
         {
             return;
         }
@@ -214,7 +214,7 @@ internal sealed partial class MainForm2 : Form
         {
             if (!entry.IsDirectory)
             {
-                statusLabel.Text = Localizer.A(StringCache.CachedString741(), StringCache.CachedString742());
+                statusLabel.Text = Localizer.Localize(StringCache.CachedString741(), StringCache.CachedString742());
                 return;
             }
             PushHistory();
@@ -226,17 +226,17 @@ internal sealed partial class MainForm2 : Form
         }
         else if (entry.IsArchive)
         {
-            await RenameEntryAsync(entry.FullPath);
+            await OpenArchiveAsync(entry.FullPath);
         }
         else
         {
-            statusLabel.Text = Localizer.A(StringCache.CachedString743(), StringCache.CachedString744());
+            statusLabel.Text = Localizer.Localize(StringCache.CachedString743(), StringCache.CachedString744());
         }
     }
 
     private async Task ReloadAsync()
     {
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
         {
             return;
         }
@@ -248,8 +248,8 @@ internal sealed partial class MainForm2 : Form
             {
                 // The folder inside the archive is saved first because reloading the archive
                 // resets navigation to its root.
-                string savedPath = currentDirectory2;
-                await RenameEntryAsync(archivePath);
+                string savedPath = archiveFolder;
+                await OpenArchiveAsync(archivePath);
                 NavigateTo(savedPath);
             }
             else
@@ -271,68 +271,68 @@ internal sealed partial class MainForm2 : Form
         {
             Owner = this
         };
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
         // Any earlier progress window is closed before a new one replaces it, and one that is
         // still running is first marked as finished.
-        ProgressForm previous = archiveSession;
+        ProgressForm previous = progressForm;
         if (previous != null && !previous.IsDisposed)
         {
             if (!previous.IsFinished)
             {
-                previous.FinishWithResult(Localizer.A(StringCache.CachedString745(), StringCache.CachedString746()), false);
+                previous.FinishWithResult(Localizer.Localize(StringCache.CachedString745(), StringCache.CachedString746()), false);
             }
             previous.Close();
             previous.Dispose();
         }
-        hasOpenArchive = true;
-        isInitialized = false;
-        filterText = title;
-        currentDirectory = Localizer.A(StringCache.CachedString541(), StringCache.CachedString542());
+        isOperationRunning = true;
+        jobSucceeded = false;
+        operationTitle = title;
+        resultMessage = Localizer.Localize(StringCache.CachedString541(), StringCache.CachedString542());
         handler.CancelSource = new CancellationTokenSource();
         try
         {
             cancellationSource = handler.CancelSource;
-            navigationState = new ProgressReporter();
+            progressReporter = new ProgressReporter();
             elapsedTimer.Restart();
             statusLabel.Text = title + StringCache.CachedString505();
-            statusLabel.ForeColor = Palette.fB;
+            statusLabel.ForeColor = Palette.MutedTextColor;
             UpdateButtonStates();
             Exception failure = null;
             bool cancelled = false;
             long startBytes = MemoryMonitor.AllocatedBytes;
             try
             {
-                archiveSession = new ProgressForm(title);
+                progressForm = new ProgressForm(title);
                 // The window asks this form whether cancelling is still possible, instead of
                 // keeping its own copy of the state.
-                archiveSession.CancellationAvailable = IsOperationPending;
-                archiveSession.CancellationRequested += handler.OnCancelClicked;
-                archiveSession.ShowWithOwner(this);
-                archiveSession.AppendLog(title);
+                progressForm.CancellationAvailable = IsOperationPending;
+                progressForm.CancellationRequested += handler.OnCancelClicked;
+                progressForm.ShowWithOwner(this);
+                progressForm.AppendLog(title);
                 refreshTimer.Start();
-                await work(navigationState);
+                await work(progressReporter);
                 // This is set only after the work completes, and the finally block uses it to
                 // choose the success or failure colour and result.
-                isInitialized = true;
-                archiveSession.SetCancelling();
+                jobSucceeded = true;
+                progressForm.SetCancelling();
                 UpdateStatus();
             }
             catch (OperationCanceledException) when (handler.CancelSource.IsCancellationRequested)
             {
                 cancelled = true;
-                currentDirectory = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
+                resultMessage = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
             }
             catch (Exception ex) when (!(ex is OutOfMemoryException))
             {
                 refreshTimer.Stop();
                 failure = ex;
-                currentDirectory = ex.Message;
-                if (archiveSession != null && !archiveSession.IsDisposed)
+                resultMessage = ex.Message;
+                if (progressForm != null && !progressForm.IsDisposed)
                 {
-                    archiveSession.AppendLog(Localizer.A(StringCache.CachedString747(), StringCache.CachedString748()) + ex.Message);
+                    progressForm.AppendLog(Localizer.Localize(StringCache.CachedString747(), StringCache.CachedString748()) + ex.Message);
                 }
             }
             finally
@@ -341,33 +341,33 @@ internal sealed partial class MainForm2 : Form
                 elapsedTimer.Stop();
                 // Clearing the reporter before the timer could fire again stops late progress
                 // updates from reaching a finished job.
-                navigationState = null;
+                progressReporter = null;
                 if (MemoryMonitor.ExceedsThreshold(startBytes))
                 {
-                    statusLabel.Text = Localizer.A(StringCache.CachedString749(), StringCache.CachedString750());
-                    if (archiveSession != null && !archiveSession.IsDisposed)
+                    statusLabel.Text = Localizer.Localize(StringCache.CachedString749(), StringCache.CachedString750());
+                    if (progressForm != null && !progressForm.IsDisposed)
                     {
-                        archiveSession.AppendLog(Localizer.A(StringCache.CachedString749(), StringCache.CachedString750()));
+                        progressForm.AppendLog(Localizer.Localize(StringCache.CachedString749(), StringCache.CachedString750()));
                     }
                     await Task.Run(MemoryMonitor.CollectMemory);
                 }
                 // The shared source is cleared before the outer finally disposes it, so that
                 // nothing can cancel a disposed source.
                 cancellationSource = null;
-                hasOpenArchive = false;
-                statusLabel.Text = currentDirectory;
-                // The colour shows cancelled, succeeded or failed, because currentDirectory holds
+                isOperationRunning = false;
+                statusLabel.Text = resultMessage;
+                // The colour shows cancelled, succeeded or failed, because resultMessage holds
                 // either a status message or the exception text.
-                statusLabel.ForeColor = (cancelled ? Palette.fB : (isInitialized ? Palette.fd : Palette.fE));
-                if (archiveSession != null && !archiveSession.IsDisposed)
+                statusLabel.ForeColor = (cancelled ? Palette.MutedTextColor : (jobSucceeded ? Palette.SuccessColor : Palette.DangerColor));
+                if (progressForm != null && !progressForm.IsDisposed)
                 {
                     if (cancelled)
                     {
-                        archiveSession.FinishWithError(currentDirectory);
+                        progressForm.FinishWithError(resultMessage);
                     }
                     else
                     {
-                        archiveSession.FinishWithResult(currentDirectory, isInitialized);
+                        progressForm.FinishWithResult(resultMessage, jobSucceeded);
                     }
                 }
                 UpdateButtonStates();

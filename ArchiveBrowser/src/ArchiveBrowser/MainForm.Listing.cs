@@ -7,7 +7,7 @@ namespace ArchiveBrowser;
 /// <summary>
 /// Main Form — listing, navigation, selection and the window's own handlers.
 /// </summary>
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private int sortColumn;
     private bool sortDescending;
@@ -31,9 +31,9 @@ internal sealed partial class MainForm2 : Form
         /// <summary>
         /// A disk folder, or empty for the list of drives.
         /// </summary>
-        public string ArchivePath4;
+        public string FolderPath;
 
-        internal List<ArchiveEntry2> LoadEntries() => ListEntries(ArchivePath4);
+        internal List<ListItem> LoadEntries() => ListEntries(FolderPath);
     }
 
     private sealed class ArchiveContext
@@ -43,11 +43,11 @@ internal sealed partial class MainForm2 : Form
         /// <summary>
         /// The password, null for a plain archive.
         /// </summary>
-        public string? InnerPath;
+        public string? Password;
 
         internal ArchiveManifest ReadManifest()
         {
-            using ArchiveReader reader = ArchiveOps.OpenArchive(ArchiveFilePath, InnerPath);
+            using ArchiveReader reader = ArchiveOps.OpenArchive(ArchiveFilePath, Password);
             return reader.Manifest;
         }
     }
@@ -60,10 +60,10 @@ internal sealed partial class MainForm2 : Form
         return extension.Length > 1 ? extension.Substring(1).ToUpperInvariant() : StringCache.ax();
     }
 
-    private static ArchiveEntry2 CreateDriveEntry(DriveInfo drive) =>
+    private static ListItem CreateDriveEntry(DriveInfo drive) =>
         new(drive.Name, drive.RootDirectory.FullName, null, true, drive.TotalSize, drive.DriveFormat, true);
 
-    private void ShowEntries(List<ArchiveEntry2> entries)
+    private void ShowEntries(List<ListItem> entries)
     {
         currentEntries = sortColumn > 0 ? SortEntries(entries) : entries;
         // The virtual grid is emptied first so every row is rebuilt for the new list.
@@ -79,7 +79,7 @@ internal sealed partial class MainForm2 : Form
     {
         if (e.RowIndex < 0 || e.RowIndex >= currentEntries.Count)
             return;
-        ArchiveEntry2 entry = currentEntries[e.RowIndex];
+        ListItem entry = currentEntries[e.RowIndex];
         e.Value = e.ColumnIndex switch
         {
             0 => entry.IsDrive ? drive : entry.IsDirectory ? folder : entry.IsArchive ? archive : file,
@@ -105,7 +105,7 @@ internal sealed partial class MainForm2 : Form
     /// <summary>
     /// Folders stay ahead of files in either direction; the clicked column orders each group.
     /// </summary>
-    private List<ArchiveEntry2> SortEntries(List<ArchiveEntry2> entries)
+    private List<ListItem> SortEntries(List<ListItem> entries)
     {
         var folders = entries.OrderBy(entry => !entry.IsDirectory);
         var sorted = sortColumn switch
@@ -123,7 +123,7 @@ internal sealed partial class MainForm2 : Form
     {
         if (isHistoryPaused || currentFolder == null && archivePath == null)
             return;
-        folderHistory.Push(new ArchiveLocation(currentFolder, archivePath, currentDirectory2));
+        folderHistory.Push(new ArchiveLocation(currentFolder, archivePath, archiveFolder));
     }
 
     /// <summary>
@@ -134,9 +134,9 @@ internal sealed partial class MainForm2 : Form
         if (archiveManifest == null)
             return;
         folder = folder.Trim('/');
-        currentDirectory2 = folder;
+        archiveFolder = folder;
         EntryFilter filter = new() { FolderPrefix = folder.Length == 0 ? StringCache.ax() : folder + '/' };
-        List<ArchiveEntry2> entries = archiveManifest.Entries.Where(filter.IsDirectChild).Select(filter.ToListItem)
+        List<ListItem> entries = archiveManifest.Entries.Where(filter.IsDirectChild).Select(filter.ToListItem)
             .OrderBy(entry => !entry.IsDirectory).ThenBy(entry => entry.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
         pathBox.Text = folder.Length == 0 ? archivePath : archivePath + '/' + folder;
         folderTree.SelectPath(folder);
@@ -148,7 +148,7 @@ internal sealed partial class MainForm2 : Form
     /// </summary>
     private void HandlePath(string folder)
     {
-        if (hasOpenArchive || isBusy || archivePath == null)
+        if (isOperationRunning || isBusy || archivePath == null)
             return;
         PushHistory();
         NavigateTo(folder);
@@ -156,16 +156,16 @@ internal sealed partial class MainForm2 : Form
 
     private void UpdateButtonStates()
     {
-        bool idle = !hasOpenArchive && !isBusy;
+        bool idle = !isOperationRunning && !isBusy;
         bool hasArchive = archivePath != null || GetExtractablePaths().Length > 0;
-        openButton.Enabled = backButton2.Enabled = closeButton.Enabled = browseButton.Enabled = idle;
-        copyButton.Enabled = refreshButton.Enabled = idle && hasArchive;
+        addButton.Enabled = openButton.Enabled = menuButton.Enabled = optionsButton.Enabled = idle;
+        extractButton.Enabled = verifyButton.Enabled = idle && hasArchive;
         backButton.Enabled = idle && folderHistory.Count > 0;
-        cancelButton.Enabled = idle && (archivePath != null || !string.IsNullOrEmpty(currentFolder));
-        extractButton.Enabled = idle;
+        upButton.Enabled = idle && (archivePath != null || !string.IsNullOrEmpty(currentFolder));
+        reloadButton.Enabled = idle;
     }
 
-    private List<ArchiveEntry2> GetSelectedEntries() =>
+    private List<ListItem> GetSelectedEntries() =>
         entryGrid.SelectedRows.Cast<DataGridViewRow>().Where(IsValidRow).OrderBy(row => row.Index).Select(GetEntryForRow).ToList();
 
     /// <summary>
@@ -185,16 +185,9 @@ internal sealed partial class MainForm2 : Form
             MessageBox.Show(this, message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
-    /// <summary>
-    /// Ctrl+T and Ctrl+E, offered while the test and extract buttons are: verify, and extract to a chosen place.
-    /// </summary>
-    private Task ValidateAsync() => OpenSelectedAsync();
-
-    private Task SearchAsync() => ExtractSelectedAsync();
-
     private void ShowContextMenu(Control control, Point position)
     {
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
             return;
         string[] archives = GetExtractablePaths();
         ContextMenuBuilder builder = new()
@@ -208,32 +201,32 @@ internal sealed partial class MainForm2 : Form
         void Add(string text, Func<Task> operation) =>
             contextMenu.Items.Add(text, null, new ContextItemHandler { Operation = operation, Owner = this }.OnRequested);
         if (builder.SelectedEntries.Count == 1 && builder.SelectedEntries[0].IsDirectory)
-            Add(Localizer.A(StringCache.CachedString716(), StringCache.CachedString717()), builder.ExtractFirstEntryAsync);
+            Add(Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()), builder.OpenFirstEntryAsync);
         if (archives.Length == 1)
-            Add(Localizer.A(StringCache.CachedString716(), StringCache.CachedString717()), builder.ExtractFirstArchiveAsync);
+            Add(Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()), builder.OpenFirstArchiveAsync);
         if (builder.SelectedPaths.Length > 0)
         {
-            Add(Localizer.A(StringCache.aZ(), StringCache.az()), builder.ExtractSelectedAsync);
-            Add(Localizer.A(StringCache.BE(), StringCache.Be()), builder.ExtractSelectedFlatAsync);
+            Add(Localizer.Localize(StringCache.aZ(), StringCache.az()), builder.CreateArchiveAsync);
+            Add(Localizer.Localize(StringCache.BE(), StringCache.Be()), builder.CompressAsync);
         }
         if (builder.ArchivePaths.Length > 0)
         {
-            Add(Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()), builder.ExtractHereAsync);
-            Add(Localizer.A(StringCache.CachedString726(), StringCache.CachedString727()), builder.ExtractFolderAsync);
-            Add(Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()), builder.ExtractAllAsync);
+            Add(Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()), builder.ExtractHereAsync);
+            Add(Localizer.Localize(StringCache.CachedString726(), StringCache.CachedString727()), builder.ExtractFolderAsync);
+            Add(Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()), builder.VerifyAsync);
         }
         if (contextMenu.Items.Count > 0)
             contextMenu.Items.Add(new ToolStripSeparator());
-        Add(StringCache.CachedString552(), builder.OpenOutputFolder);
-        Add(Localizer.A(StringCache.CachedString429(), StringCache.CachedString430()), builder.OpenArchiveFolder);
+        Add(StringCache.CachedString552(), builder.OpenWebsite);
+        Add(Localizer.Localize(StringCache.CachedString429(), StringCache.CachedString430()), builder.OpenFeedback);
         contextMenu.Show(control, position);
     }
 
     private void RememberClickPoint(object? sender, MouseEventArgs e) =>
-        contextMenuPoint = e.Button == MouseButtons.Left ? e.Location : null;
+        mouseDownPoint = e.Button == MouseButtons.Left ? e.Location : null;
 
     private void UpdateDragEffect(object? sender, DragEventArgs e) =>
-        e.Effect = !hasOpenArchive && !isBusy && !dragActive && e.Data != null && !DragDropHelper.IsArchiveExport(e.Data) && e.Data.GetDataPresent(DataFormats.FileDrop)
+        e.Effect = !isOperationRunning && !isBusy && !dragActive && e.Data != null && !DragDropHelper.IsArchiveExport(e.Data) && e.Data.GetDataPresent(DataFormats.FileDrop)
             ? DragDropEffects.Copy
             : DragDropEffects.None;
 
@@ -241,7 +234,7 @@ internal sealed partial class MainForm2 : Form
     /// The header band's right column is 195 pixels wide; the options button fills it at the
     /// height its font needs.
     /// </summary>
-    private void ResizeButton() => browseButton.Size = new Size(195, browseButton.Font.Height + 12);
+    private void ResizeButton() => optionsButton.Size = new Size(195, optionsButton.Font.Height + 12);
 
     /// <summary>
     /// The status-bar button is found by its name and kept inside the 38-pixel bar.
@@ -267,19 +260,19 @@ internal sealed partial class MainForm2 : Form
         }
     }
 
-    private void OnOpenClicked(object? sender, EventArgs e) => Run(CloseArchiveAsync);
+    private void OnAddClicked(object? sender, EventArgs e) => Run(AddFilesAsync);
 
-    private void OnSecondaryBackClicked(object? sender, EventArgs e) => Run(RefreshAsync);
+    private void OnOpenClicked(object? sender, EventArgs e) => Run(BrowseForArchiveAsync);
 
-    private void OnCopyClicked(object? sender, EventArgs e) => Run(SearchAsync);
+    private void OnExtractClicked(object? sender, EventArgs e) => Run(ExtractSelectedAsync);
 
-    private void OnRefreshClicked(object? sender, EventArgs e) => Run(ValidateAsync);
+    private void OnVerifyClicked(object? sender, EventArgs e) => Run(VerifySelectedAsync);
 
     private void OnBackClicked(object? sender, EventArgs e) => Run(GoBackAsync);
 
-    private void OnCancelClicked(object? sender, EventArgs e) => Run(GoUpAsync);
+    private void OnUpClicked(object? sender, EventArgs e) => Run(GoUpAsync);
 
-    private void OnExtractClicked(object? sender, EventArgs e) => Run(ReloadAsync);
+    private void OnReloadClicked(object? sender, EventArgs e) => Run(ReloadAsync);
 
     private void OnPathBoxKeyDown(object? sender, KeyEventArgs e)
     {
@@ -301,7 +294,7 @@ internal sealed partial class MainForm2 : Form
     /// </summary>
     private async Task OpenTypedPathAsync()
     {
-        if (hasOpenArchive || isBusy)
+        if (isOperationRunning || isBusy)
             return;
         string text = pathBox.Text.Trim();
         if (archivePath != null && archiveManifest != null && (text == archivePath || text.StartsWith(archivePath + '/', StringComparison.Ordinal)))
@@ -315,8 +308,8 @@ internal sealed partial class MainForm2 : Form
             }
         }
         if (File.Exists(text))
-            await RenameEntryAsync(text);
+            await OpenArchiveAsync(text);
         else
-            await LoadDirectoryAsync(text == Localizer.A(StringCache.CachedString499(), StringCache.CachedString500()) ? StringCache.ax() : text);
+            await LoadDirectoryAsync(text == Localizer.Localize(StringCache.CachedString499(), StringCache.CachedString500()) ? StringCache.ax() : text);
     }
 }

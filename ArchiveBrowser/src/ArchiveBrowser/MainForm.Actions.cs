@@ -10,7 +10,7 @@ using Jalrinix.Desktop;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private sealed partial class ExtractionJobs
     {
@@ -30,7 +30,7 @@ internal sealed partial class MainForm2 : Form
             long done = 0;
             for (int i = 0; i < FilePaths.Length; i++)
             {
-                FileExtractJob job = new()
+                FileVerifyJob job = new()
                 {
                     Owner = this
                 };
@@ -39,10 +39,10 @@ internal sealed partial class MainForm2 : Form
                 Form.OperationCancellationToken.ThrowIfCancellationRequested();
                 job.FilePath = FilePaths[i];
                 job.ProgressInfo = new FileProgress(progress, done, total, sizes[i], ArchiveOperationPhase.Extracting, System.IO.Path.GetFileName(job.FilePath));
-                Form.archiveSession?.AppendLog(Localizer.Get(StringCache.hO() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath), StringCache.hP() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath)));
+                Form.progressForm?.AppendLog(Localizer.Localize(StringCache.hO() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath), StringCache.hP() + (i + 1) + StringCache.bQ() + FilePaths.Length + StringCache.ho() + System.IO.Path.GetFileName(job.FilePath)));
                 // Runs off the UI thread, and the await keeps archives one after another, never in
                 // parallel.
-                await Task.Run(job.Extract);
+                await Task.Run(job.Verify);
                 // Added only after the extract returns, so a failed or cancelled archive never
                 // counts as done. checked turns an overflow into an exception instead of a wrapped
                 // negative total.
@@ -52,32 +52,32 @@ internal sealed partial class MainForm2 : Form
             // Reports a final total-of-total Completed step so the bar ends full, whatever the
             // per-file reports last showed.
             progress.Report(new ArchiveProgress(total, total, ArchiveOperationPhase.Completed, null, 0L, 0L));
-            Form.currentDirectory = Localizer.Get(FilePaths.Length.ToString(StringCache.BT()) + StringCache.hr(), FilePaths.Length.ToString(StringCache.BT()) + StringCache.hS());
+            Form.resultMessage = Localizer.Localize(FilePaths.Length.ToString(StringCache.BT()) + StringCache.hr(), FilePaths.Length.ToString(StringCache.BT()) + StringCache.hS());
         }
     }
 
-    private sealed class FileExtractJob
+    private sealed class FileVerifyJob
     {
         public string FilePath;
         public FileProgress ProgressInfo;
         public ExtractionJobs Owner;
 
-        public void Extract()
+        public void Verify()
         {
             // Checked again on the worker thread, because cancel may arrive between the loop's
             // check and this task starting.
             Owner.Form.OperationCancellationToken.ThrowIfCancellationRequested();
-            using ArchiveHandle archive = ArchiveOpener.Open(FilePath, Owner.Form.archiveSource.Lookup(FilePath));
-            // 107374182400 bytes is 100 GiB (100 × 1024³), passed to Extract as a fixed limit for
+            using ArchiveHandle archive = ArchiveOpener.OpenArchive(FilePath, Owner.Form.archiveSource.Lookup(FilePath));
+            // 107374182400 bytes is 100 GiB (100 × 1024³), passed to Verify as a fixed limit for
             // every archive.
-            archive.Extract(107374182400L, ProgressInfo, Owner.Form.OperationCancellationToken);
+            archive.Verify(ArchiveHandle.DefaultByteLimit, ProgressInfo, Owner.Form.OperationCancellationToken);
         }
     }
 
     private sealed class CancelHandler
     {
         public System.Threading.CancellationTokenSource CancelSource;
-        public MainForm2 Owner;
+        public MainForm Owner;
 
         /// <summary>
         /// Updates the status text before cancelling, so the user sees a response even while
@@ -85,16 +85,16 @@ internal sealed partial class MainForm2 : Form
         /// </summary>
         public void OnCancelClicked(object? sender, EventArgs e)
         {
-            Owner.statusLabel.Text = Localizer.Get(StringCache.CachedString486(), StringCache.CachedString487());
+            Owner.statusLabel.Text = Localizer.Localize(StringCache.CachedString486(), StringCache.CachedString487());
             CancelSource.Cancel();
         }
     }
 
-    public async Task CloseArchiveAsync()
+    public async Task AddFilesAsync()
     {
-        // Returns while hasOpenArchive is true. Every public action here makes the same check
+        // Returns while isOperationRunning is true. Every public action here makes the same check
         // first.
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
@@ -104,7 +104,7 @@ internal sealed partial class MainForm2 : Form
         {
             using OpenFileDialog dialog = new()
             {
-                Title = Localizer.Get(StringCache.CachedString714(), StringCache.CachedString715()),
+                Title = Localizer.Localize(StringCache.CachedString714(), StringCache.CachedString715()),
                 Multiselect = true,
                 CheckFileExists = true,
                 InitialDirectory = GetWorkingFolder()
@@ -121,37 +121,37 @@ internal sealed partial class MainForm2 : Form
         // the new-archive flow.
         if (archivePath is not null)
         {
-            await ImportFilesAsync(files, currentDirectory2);
+            await ImportFilesAsync(files, archiveFolder);
         }
         else
         {
-            await ExtractEntriesAsync(files, false);
+            await CreateArchiveAsync(files, false);
         }
     }
 
-    public async Task RefreshAsync()
+    public async Task BrowseForArchiveAsync()
     {
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
 
         using OpenFileDialog dialog = new()
         {
-            Title = Localizer.Get(StringCache.CachedString716(), StringCache.CachedString717()),
-            Filter = Localizer.Get(StringCache.CachedString718(), StringCache.CachedString719()),
+            Title = Localizer.Localize(StringCache.CachedString716(), StringCache.CachedString717()),
+            Filter = Localizer.Localize(StringCache.CachedString718(), StringCache.CachedString719()),
             CheckFileExists = true,
             InitialDirectory = GetWorkingFolder()
         };
         if (dialog.ShowDialog(this) == DialogResult.OK)
         {
-            await RenameEntryAsync(dialog.FileName);
+            await OpenArchiveAsync(dialog.FileName);
         }
     }
 
     public async Task ExtractSelectedAsync()
     {
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
@@ -172,7 +172,7 @@ internal sealed partial class MainForm2 : Form
         // dialog.
         if (paths.Length > 1)
         {
-            await OpenPathsAsync(paths, LaunchAction.ExtractTo);
+            await ExtractArchivesAsync(paths, LaunchAction.ExtractTo);
             return;
         }
 
@@ -187,38 +187,38 @@ internal sealed partial class MainForm2 : Form
         // not exist yet.
         if (Directory.Exists(dialog.Destination))
         {
-            await CopyEntryAsync(path, dialog.Destination, dialog.OpenWhenDone);
+            await ExtractIntoFolderAsync(path, dialog.Destination, dialog.OpenWhenDone);
         }
         else
         {
-            await SaveEntryAsync(path, dialog.Destination, dialog.OpenWhenDone);
+            await ExtractToNewFolderAsync(path, dialog.Destination, dialog.OpenWhenDone);
         }
     }
 
-    public async Task ExtractEntriesAsync(string[] paths, bool useCommandLine)
+    public async Task CreateArchiveAsync(string[] paths, bool withoutDialog)
     {
-        // The job is created before the hasOpenArchive check, so an early return just drops it.
+        // The job is created before the isOperationRunning check, so an early return just drops it.
         ArchiveFileJob job = new()
         {
             OwnerForm = this
         };
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             return;
         }
 
-        job.OutputPath = null;
+        job.Password = null;
         job.Profile = CompressionProfile.Balanced;
         // The command-line path skips the dialog and derives the output from the inputs, so an
         // empty list has nothing to build from.
-        if (useCommandLine)
+        if (withoutDialog)
         {
             if (paths.Length == 0)
             {
                 return;
             }
 
-            job.ArchivePath3 = ArchiveExtractor.GetOutputPath(paths);
+            job.ArchivePath = ArchiveExtractor.GetOutputPath(paths);
         }
         else
         {
@@ -228,16 +228,16 @@ internal sealed partial class MainForm2 : Form
                 return;
             }
 
-            job.ArchivePath3 = dialog.OutputPath;
+            job.ArchivePath = dialog.OutputPath;
             paths = dialog.Sources;
             job.Profile = dialog.Profile;
-            job.OutputPath = dialog.Password;
+            job.Password = dialog.Password;
         }
 
         // Copies the paths so later changes to the caller's array or the dialog's Sources do not
         // reach the running job.
         job.InputFiles = paths.ToArray();
-        await RunWithProgressAsync(Localizer.Get(StringCache.BE(), StringCache.Be()), job.RunAsync);
+        await RunWithProgressAsync(Localizer.Localize(StringCache.BE(), StringCache.Be()), job.RunAsync);
     }
 
     public async Task OpenLaunchRequestAsync(LaunchOptions request)
@@ -249,7 +249,7 @@ internal sealed partial class MainForm2 : Form
             string? archive = FindArchivePath(request);
             if (archive is not null)
             {
-                await RenameEntryAsync(archive);
+                await OpenArchiveAsync(archive);
                 return;
             }
 
@@ -265,47 +265,47 @@ internal sealed partial class MainForm2 : Form
                     // case-insensitively.
                     if (request.Paths.Length != 0 && File.Exists(request.Paths[0]) && System.IO.Path.GetExtension(request.Paths[0]).Equals(StringCache.aD(), StringComparison.OrdinalIgnoreCase))
                     {
-                        await RenameEntryAsync(request.Paths[0]);
+                        await OpenArchiveAsync(request.Paths[0]);
                     }
                     break;
                 case LaunchAction.Open:
                     if (request.Paths.Length == 0)
                     {
-                        await RefreshAsync();
+                        await BrowseForArchiveAsync();
                         break;
                     }
 
-                    await RenameEntryAsync(request.Paths[0]);
+                    await OpenArchiveAsync(request.Paths[0]);
                     if (request.Paths.Length > 1)
                     {
-                        statusLabel.Text += Localizer.Get(StringCache.CachedString720() + request.Paths.Length.ToString(StringCache.BT()) + StringCache.CachedString721(), StringCache.CachedString722() + request.Paths.Length.ToString(StringCache.BT()) + StringCache.CachedString723());
+                        statusLabel.Text += Localizer.Localize(StringCache.CachedString720() + request.Paths.Length.ToString(StringCache.BT()) + StringCache.CachedString721(), StringCache.CachedString722() + request.Paths.Length.ToString(StringCache.BT()) + StringCache.CachedString723());
                     }
                     break;
                 case LaunchAction.Add:
                     if (request.Paths.Length == 0)
                     {
-                        await CloseArchiveAsync();
+                        await AddFilesAsync();
                         break;
                     }
 
-                    await ExtractEntriesAsync(request.Paths, false);
+                    await CreateArchiveAsync(request.Paths, false);
                     break;
                 case LaunchAction.Compress:
-                    await ExtractEntriesAsync(request.Paths, true);
+                    await CreateArchiveAsync(request.Paths, true);
                     break;
                 case LaunchAction.ExtractHere:
                 case LaunchAction.ExtractFolder:
                 case LaunchAction.ExtractTo:
-                    await OpenPathsAsync(request.Paths, request.Action);
+                    await ExtractArchivesAsync(request.Paths, request.Action);
                     break;
                 case LaunchAction.Verify:
                     if (request.Paths.Length == 1)
                     {
-                        await OpenPathAsync(request.Paths[0]);
+                        await VerifyArchiveAsync(request.Paths[0]);
                     }
                     else
                     {
-                        await OpenFilesAsync(request.Paths);
+                        await VerifyArchivesAsync(request.Paths);
                     }
                     break;
             }

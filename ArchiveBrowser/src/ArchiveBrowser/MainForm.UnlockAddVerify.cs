@@ -8,7 +8,7 @@ using App.Text;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2
+internal sealed partial class MainForm
 {
     /// <summary>
     /// Unlocks every path in order and stops at the first one that fails, so later paths are not
@@ -17,21 +17,21 @@ internal sealed partial class MainForm2
     private async Task<bool> TryOpenAllAsync(IEnumerable<string> paths)
     {
         var previousText = statusLabel.Text;
-        // hasOpenArchive acts as the busy flag here. It is saved and restored instead of being
+        // isOperationRunning acts as the busy flag here. It is saved and restored instead of being
         // cleared, so a caller that was already busy stays busy afterwards.
-        var wasBusy = hasOpenArchive;
-        hasOpenArchive = true;
+        var wasBusy = isOperationRunning;
+        isOperationRunning = true;
         var completed = false;
 
         UpdateButtonStates();
-        statusLabel.Text = Localizer.A(StringCache.CachedString733(), StringCache.CachedString734());
-        statusLabel.ForeColor = Palette.fB;
+        statusLabel.Text = Localizer.Localize(StringCache.CachedString733(), StringCache.CachedString734());
+        statusLabel.ForeColor = Palette.MutedTextColor;
 
         try
         {
             foreach (var path in paths)
             {
-                if (!await archiveSource.A(this, path).ConfigureAwait(true)) return false;
+                if (!await archiveSource.UnlockAsync(this, path).ConfigureAwait(true)) return false;
             }
             // completed is set only on full success. The finally block uses it to choose between
             // restoring the old status text and showing the failure text.
@@ -39,16 +39,16 @@ internal sealed partial class MainForm2
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            ShowError(exception.Message, Localizer.A(StringCache.au(), StringCache.aV()));
+            ShowError(exception.Message, Localizer.Localize(StringCache.au(), StringCache.aV()));
             return false;
         }
         finally
         {
-            hasOpenArchive = wasBusy;
+            isOperationRunning = wasBusy;
             if (completed)
                 statusLabel.Text = previousText;
-            else if (statusLabel.ForeColor != Palette.fE)
-                statusLabel.Text = Localizer.A(StringCache.CachedString537(), StringCache.CachedString538());
+            else if (statusLabel.ForeColor != Palette.DangerColor)
+                statusLabel.Text = Localizer.Localize(StringCache.CachedString537(), StringCache.CachedString538());
             UpdateButtonStates();
         }
     }
@@ -56,21 +56,21 @@ internal sealed partial class MainForm2
     private async Task ImportFilesAsync(string[] files, string folder)
     {
         // Nothing to do while busy, with no archive open, or with an empty file list.
-        if (hasOpenArchive || archivePath == null || archiveManifest == null || files.Length == 0) return;
+        if (isOperationRunning || archivePath == null || archiveManifest == null || files.Length == 0) return;
 
         var path = archivePath;
         // The archive must be unlocked before its entries can be touched.
         if (!await TryOpenAllAsync(new SingleItemList<string>(path))) return;
 
-        var context = new ExtractContext
+        var context = new AddFilesJob
         {
             OutputPrefix = folder.Length == 0
                 ? StringCache.ax()
                 : folder.Trim('/') + StringCache.bQ(),
-            ArchivePath2 = path,
-            Filters = files,
+            ArchivePath = path,
+            Sources = files,
             FolderPath = folder.Trim('/'),
-            Password = archiveSource.A(path),
+            Password = archiveSource.Lookup(path),
             Owner = this
         };
         // Each file lands under its own name in the folder, as the add job writes it.
@@ -87,50 +87,50 @@ internal sealed partial class MainForm2
                 Environment.NewLine,
                 conflicts.Take(6).Select(conflict => "/" + conflict));
             if (conflicts.Length > 6)
-                list += Environment.NewLine + Localizer.A(
+                list += Environment.NewLine + Localizer.Localize(
                     StringCache.CachedString751() + (conflicts.Length - 6),
                     StringCache.CachedString752() + (conflicts.Length - 6) + StringCache.CachedString753());
             var answer = MessageBox.Show(this,
-                Localizer.A(StringCache.CachedString754(), StringCache.CachedString755())
-                + Environment.NewLine + Environment.NewLine + list + Environment.NewLine + Environment.NewLine + Localizer.A(StringCache.CachedString756(), StringCache.CachedString757())
-                , Localizer.A(StringCache.CachedString758(), StringCache.CachedString759()), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
+                Localizer.Localize(StringCache.CachedString754(), StringCache.CachedString755())
+                + Environment.NewLine + Environment.NewLine + list + Environment.NewLine + Environment.NewLine + Localizer.Localize(StringCache.CachedString756(), StringCache.CachedString757())
+                , Localizer.Localize(StringCache.CachedString758(), StringCache.CachedString759()), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2);
             if (answer != DialogResult.Yes) return;
             context.OverwriteExisting = true;
         }
 
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString760(), StringCache.CachedString761()), context.RunAsync);
+        await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString760(), StringCache.CachedString761()), context.RunAsync);
     }
 
-    private async Task OpenPathAsync(string path)
+    private async Task VerifyArchiveAsync(string path)
     {
-        if (hasOpenArchive) return;
+        if (isOperationRunning) return;
         bool result = await TryOpenAllAsync(new SingleItemList<string>(path));
         if (!result) return;
 
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString422(), StringCache.CachedString423()),
-            new AddDirectoryJob { Form = this, DirectoryPath = path, Password = archiveSource.A(path) }.RunAsync);
+        await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString422(), StringCache.CachedString423()),
+            new VerifyJob { Form = this, ArchivePath = path, Password = archiveSource.Lookup(path) }.RunAsync);
     }
 
-    private async Task OpenFilesAsync(string[] paths)
+    private async Task VerifyArchivesAsync(string[] paths)
     {
-        if (hasOpenArchive || paths.Length == 0)
+        if (isOperationRunning || paths.Length == 0)
             return;
         if (!await TryOpenAllAsync(paths)) return;
 
-        await RunWithProgressAsync(Localizer.A(StringCache.CachedString762(), StringCache.CachedString763()),
+        await RunWithProgressAsync(Localizer.Localize(StringCache.CachedString762(), StringCache.CachedString763()),
             new ExtractionJobs { Form = this, FilePaths = paths }.VerifyAsync);
     }
 
-    private async Task OpenSelectedAsync()
+    private async Task VerifySelectedAsync()
     {
-        if (hasOpenArchive) return;
+        if (isOperationRunning) return;
         var paths = GetExtractablePaths();
         // With nothing extractable selected, the open archive itself is used.
         if (paths.Length == 0 && archivePath != null)
             paths = new[] { archivePath };
         if (paths.Length == 1)
-            await OpenPathAsync(paths[0]).ConfigureAwait(true);
+            await VerifyArchiveAsync(paths[0]).ConfigureAwait(true);
         else if (paths.Length > 1)
-            await OpenFilesAsync(paths).ConfigureAwait(true);
+            await VerifyArchivesAsync(paths).ConfigureAwait(true);
     }
 }

@@ -6,7 +6,7 @@ using Jalrinix.Core;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     /// <summary>
     /// Maps the progress of one archive step into the overall progress, relabelling the decompression phase
@@ -47,7 +47,7 @@ internal sealed partial class MainForm2 : Form
                 progress.BytesCompleted < 0 ||
                 progress.BytesCompleted > expectedBytes)
             {
-                throw new IOException(Localizer.Get(StringCache.CachedString693(), StringCache.CachedString694()));
+                throw new IOException(Localizer.Localize(StringCache.CachedString693(), StringCache.CachedString694()));
             }
 
             // Only Extracting is replaced; every other phase passes through unchanged.

@@ -8,7 +8,7 @@ using Jalrinix.Core;
 
 namespace ArchiveBrowser;
 
-internal sealed partial class MainForm2 : Form
+internal sealed partial class MainForm : Form
 {
     private string? GetSelectedArchivePath() => FindArchivePath(launchOptions);
 
@@ -29,37 +29,37 @@ internal sealed partial class MainForm2 : Form
 
     private void UpdateStatus()
     {
-        if (!hasOpenArchive || archiveSession is null || archiveSession.IsDisposed)
+        if (!isOperationRunning || progressForm is null || progressForm.IsDisposed)
             return;
 
         // Latest is written from the worker through Volatile.Write, so this read sees the most
         // recent whole report without locking.
-        var report = navigationState?.Latest;
+        var report = progressReporter?.Latest;
         if (report is null)
             return;
 
-        archiveSession.UpdateProgress(report, elapsedTimer.Elapsed, filterText);
+        progressForm.UpdateProgress(report, elapsedTimer.Elapsed, operationTitle);
 
         string phaseText = report.Phase switch
         {
             ArchiveOperationPhase.Preparing =>
-                Localizer.A(StringCache.CachedString473(), StringCache.CachedString474()),
+                Localizer.Localize(StringCache.CachedString473(), StringCache.CachedString474()),
             ArchiveOperationPhase.Verifying =>
-                Localizer.A(StringCache.BE(), StringCache.Be()),
+                Localizer.Localize(StringCache.BE(), StringCache.Be()),
             ArchiveOperationPhase.Extracting =>
-                Localizer.A(StringCache.CachedString475(), StringCache.CachedString476()),
+                Localizer.Localize(StringCache.CachedString475(), StringCache.CachedString476()),
             ArchiveOperationPhase.Compressing =>
-                Localizer.A(StringCache.DT(), StringCache.Dt()),
+                Localizer.Localize(StringCache.DT(), StringCache.Dt()),
             ArchiveOperationPhase.Finalizing =>
-                Localizer.A(StringCache.CachedString477(), StringCache.CachedString478()),
-            _ => Localizer.A(StringCache.CachedString477(), StringCache.CachedString478())
+                Localizer.Localize(StringCache.CachedString477(), StringCache.CachedString478()),
+            _ => Localizer.Localize(StringCache.CachedString477(), StringCache.CachedString478())
         };
 
         string status;
         // A pending cancellation overrides whatever phase the last report carries.
-        if (archiveSession.IsCancellationRequested)
+        if (progressForm.IsCancellationRequested)
         {
-            status = Localizer.A(StringCache.CachedString486(), StringCache.CachedString487());
+            status = Localizer.Localize(StringCache.CachedString486(), StringCache.CachedString487());
         }
         else if (report.Phase != ArchiveOperationPhase.Preparing || report.TotalBytes != 0)
         {
@@ -72,7 +72,7 @@ internal sealed partial class MainForm2 : Form
             string discovered = StringCache.CachedString482() +
                                 report.FilesDiscovered.ToString(StringCache.BT()) +
                                 StringCache.CachedString483();
-            status = Localizer.A(discovered,
+            status = Localizer.Localize(discovered,
                 StringCache.CachedString484() +
                 report.FilesDiscovered.ToString(StringCache.BT()) +
                 StringCache.CachedString485());
@@ -128,7 +128,7 @@ internal sealed partial class MainForm2 : Form
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception)
         {
             ShowError(ex.Message,
-                Localizer.A(StringCache.CachedString488(), StringCache.CachedString489()));
+                Localizer.Localize(StringCache.CachedString488(), StringCache.CachedString489()));
         }
     }
 
@@ -162,21 +162,21 @@ internal sealed partial class MainForm2 : Form
         // localized generic name.
         if (string.IsNullOrWhiteSpace(name) || name == StringCache.Cx() ||
             name == StringCache.CachedString490())
-            return Localizer.A(StringCache.ad(), StringCache.aE());
+            return Localizer.Localize(StringCache.ad(), StringCache.aE());
 
         return name;
     }
 
-    long[] GetEntrySizes(string[] FullPathsArray)
+    long[] GetEntrySizes(string[] archivePaths)
     {
-        var sizes = new long[FullPathsArray.Length];
-        for (int i = 0; i < FullPathsArray.Length; ++i)
+        var sizes = new long[archivePaths.Length];
+        for (int i = 0; i < archivePaths.Length; ++i)
         {
             // Cancellation is checked before each archive is opened and again per entry, so a long
             // manifest can be abandoned midway.
             OperationCancellationToken.ThrowIfCancellationRequested();
-            using var reader = ArchiveOpener.A(FullPathsArray[i],
-                archiveSource.A(FullPathsArray[i]));
+            using var reader = ArchiveOpener.OpenArchive(archivePaths[i],
+                archiveSource.Lookup(archivePaths[i]));
             long fileTotal = 0;
             foreach (var entry in reader.Manifest.Entries)
             {
@@ -210,9 +210,9 @@ internal sealed partial class MainForm2 : Form
     }
 
     void PositionDropdownMenu(object? sender, EventArgs e) =>
-        ShowContextMenu(closeButton, new Point(0, closeButton.Height));
+        ShowContextMenu(menuButton, new Point(0, menuButton.Height));
 
-    void OnBrowseClicked(object? ignoredSender, EventArgs ignoredEventArgs)
+    void OnOptionsClicked(object? ignoredSender, EventArgs ignoredEventArgs)
     {
         ShowOptionsDialog();
     }
@@ -222,7 +222,7 @@ internal sealed partial class MainForm2 : Form
         UpdateButtonStates();
     }
 
-    void OnCellMouseClick(object? sender, DataGridViewCellMouseEventArgs e)
+    void OnCellMouseDown(object? sender, DataGridViewCellMouseEventArgs e)
     {
         if (e.Button != MouseButtons.Right || e.RowIndex < 0)
             return;
@@ -241,14 +241,14 @@ internal sealed partial class MainForm2 : Form
         ShowContextMenu(entryGrid, clientPos);
     }
 
-    void OnFormClosing2(object? sender, FormClosingEventArgs e)
+    void RefuseClosingWhileBusy(object? sender, FormClosingEventArgs e)
     {
         // Closing is refused while an archive is open, and the session window is brought forward
         // instead so the user can finish or cancel there.
-        if (hasOpenArchive)
+        if (isOperationRunning)
         {
             e.Cancel = true;
-            archiveSession?.Activate();
+            progressForm?.Activate();
         }
     }
 
@@ -256,7 +256,7 @@ internal sealed partial class MainForm2 : Form
 
     void OnFormClosed(object? sender, FormClosedEventArgs e)
     {
-        closeCount++;
+        loadGeneration++;
         refreshTimer.Dispose();
         hintTips.Dispose();
         contextMenu.Dispose();
@@ -268,18 +268,18 @@ internal sealed partial class MainForm2 : Form
     private bool IsValidRow(DataGridViewRow row) =>
         row.Index >= 0 && row.Index < currentEntries.Count;
 
-    private ArchiveEntry2 GetEntryForRow(DataGridViewRow row) => currentEntries[row.Index];
+    private ListItem GetEntryForRow(DataGridViewRow row) => currentEntries[row.Index];
 
-    private Task OpenSelectedAsync2() => OpenEntryAsync(GetSelectedEntries()[0]);
+    private Task OpenSelectedEntryAsync() => OpenEntryAsync(GetSelectedEntries()[0]);
 
     private bool IsOperationPending()
     {
-        var report = navigationState?.Latest;
+        var report = progressReporter?.Latest;
         // Pending when no report exists yet as well as when the last one is not completed.
         return !(report != null && report.IsCompleted);
     }
 
-    sealed record ArchiveEntry2
+    sealed record ListItem
     (
         string Name,
         string FullPath,
@@ -301,7 +301,7 @@ internal sealed partial class MainForm2 : Form
     {
         protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs e)
         {
-            using var brush = new SolidBrush(Palette.Fz);
+            using var brush = new SolidBrush(Palette.BackgroundColor);
             e.Graphics.FillRectangle(brush, e.AffectedBounds);
         }
 
@@ -309,7 +309,7 @@ internal sealed partial class MainForm2 : Form
         {
             if (e.Item.Selected)
             {
-                using var brush = new SolidBrush(Palette.fc);
+                using var brush = new SolidBrush(Palette.HoverBackColor);
                 e.Graphics.FillRectangle(brush, new Rectangle(Point.Empty, e.Item.Size));
             }
         }
