@@ -194,8 +194,8 @@ sealed class ArchiveDataObject : System.Runtime.InteropServices.ComTypes.IDataOb
         {
             FileEntry entry = entries[i];
             Span<byte> row = buffer.AsSpan(4 + 592 * i, 592);
-            // Flags set the attributes, size and progress-UI bits for every row, and add the
-            // write-time bit only for files, so directories carry no timestamp.
+            // Flags set the Unicode, progress-UI and attributes bits for every row, and add the
+            // size bit only for files, so directories carry no length.
             BinaryPrimitives.WriteUInt32LittleEndian(row, (uint)(-2147467260 | (entry.Directory ? 0 : 64)));
             BinaryPrimitives.WriteUInt32LittleEndian(row[36..], (uint)(entry.Directory ? 16 : 128));
             // The 64-bit length is split high word first: a 5 GiB file (0x1_4000_0000) writes 1
